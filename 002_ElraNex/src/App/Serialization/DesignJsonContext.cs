@@ -1,0 +1,9 @@
+using System.Text.Json.Serialization;
+
+namespace App.Serialization;
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals)]
+[JsonSerializable(typeof(SceneDocument))]
+internal partial class DesignJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+using ElraNex.Core.Persistence;
+using ElraNex.Core.Settings;
+
+namespace App.Serialization;
+// Source-generated JSON metadata keeps trimming (PublishTrimmed) from silently
+// dropping a model's constructor or serializable members.
+[JsonSourceGenerationOptions(
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    ReadCommentHandling = JsonCommentHandling.Skip,
+    AllowTrailingCommas = true)]
+[JsonSerializable(typeof(AppSettings))]
+[JsonSerializable(typeof(SettingsExportFile))]
+[JsonSerializable(typeof(ElraNexNodeDto))]
+internal partial class SettingsJsonContext : JsonSerializerContext;
