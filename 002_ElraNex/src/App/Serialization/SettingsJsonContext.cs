@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using ElraNex.Core.Persistence;
 using ElraNex.Core.Settings;
@@ -11,7 +12,7 @@ namespace App.Serialization;
     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
     ReadCommentHandling = JsonCommentHandling.Skip,
     AllowTrailingCommas = true)]
-[JsonSerializable(typeof(AppSettings))]
-[JsonSerializable(typeof(SettingsExportFile))]
+[JsonSerializable(typeof(AppSettings), TypeInfoPropertyName = "AppSettingsTypeInfo")]
+[JsonSerializable(typeof(SettingsExportFile), TypeInfoPropertyName = "SettingsExportFileTypeInfo")]
 [JsonSerializable(typeof(ElraNexNodeDto))]
 internal partial class SettingsJsonContext : JsonSerializerContext;

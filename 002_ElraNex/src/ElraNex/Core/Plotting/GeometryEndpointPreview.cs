@@ -47,7 +47,7 @@ public sealed class GeometryPolygon
     public Guid? GroupId { get; }
 
     /// <summary>Цвет полигона в виде hex-строки, вычисляемый через стиль штриха для его цвета.</summary>
-    public string ColorHex => new GeometryStrokeStyle(IsOsi: false, IsMinorAxis: false, Color, false).ColorHex;
+    public string ColorHex => new GeometryStrokeStyle(Dashed: false, Thick: false, Color, false).ColorHex;
 
     /// <summary>Признак того, что полигон можно залить — у него не менее трёх вершин.</summary>
     public bool HasFill => Vertices.Count >= 3;
