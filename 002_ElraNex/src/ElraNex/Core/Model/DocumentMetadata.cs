@@ -1,0 +1,10 @@
+namespace ElraNex.Core.Model;
+
+/// <summary>Author and title of a document, asked for by the new-document dialog.</summary>
+public sealed class DocumentMetadata
+{
+    public string? Title { get; set; }
+    public string? AuthorFirstName { get; set; }
+    public string? AuthorLastName { get; set; }
+    public DateOnly? CreatedDate { get; set; }
+}

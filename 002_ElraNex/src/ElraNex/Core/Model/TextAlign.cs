@@ -1,0 +1,8 @@
+namespace ElraNex.Core.Model;
+
+public enum TextAlign
+{
+    Left,
+    Center,
+    Right,
+}

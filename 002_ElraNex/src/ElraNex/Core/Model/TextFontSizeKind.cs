@@ -1,0 +1,7 @@
+namespace ElraNex.Core.Model;
+
+public enum TextFontSizeKind
+{
+    Normal,
+    Title,
+}
