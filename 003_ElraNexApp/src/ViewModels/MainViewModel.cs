@@ -275,7 +275,6 @@ public partial class MainViewModel : ViewModelBase
     private bool _drawEdgeLabelFocusPending;
     private bool _drawCurveLabelUndoPushed;
 
-    private enum DrawTextTarget { None, Point, Edge, Selection }
 
     private DrawTextTarget _preferredDrawText = DrawTextTarget.None;
 
