@@ -47,7 +47,7 @@ internal static class ConfirmDialog
         string title = null)
     {
         title ??= Localization.Localizer.T("Dialog.SaveChangesTitle");
-        return await ElraNex.App.Services.BrowserOverlay.ShowAsync(host,
+        return await ElraNex.App.Services.BrowserOverlay.ShowAsync<SaveChangesPromptResult>(host,
             complete => BuildSaveChangesContent(message, true, value => complete(value), title), 440);
     }
 
@@ -168,7 +168,7 @@ internal static class ConfirmDialog
         title ??= Localization.Localizer.T("Dialog.Confirm");
         yesText ??= Localization.Localizer.T("Dialog.Yes");
         noText ??= Localization.Localizer.T("Dialog.No");
-        return await ElraNex.App.Services.BrowserOverlay.ShowAsync(host,
+        return await ElraNex.App.Services.BrowserOverlay.ShowAsync<bool>(host,
             complete => BuildYesNoContent(message, true, yesText, noText, value => complete(value), title), width,
             null, 2100);
     }

@@ -36,7 +36,7 @@ internal static class ShortcutsSettingsDialog
         var session = CreateSession(
             currentOverrides,
             async (message, title, yes, no) =>
-                await ConfirmDialog.ShowYesNoAsync(dialog, message, title, yes, no, minWidth: 440).ConfigureAwait(true),
+                await ConfirmDialog.ShowYesNoAsync(dialog, message, title, yes, no, width: 440).ConfigureAwait(true),
             overrides =>
             {
                 result = overrides;
@@ -80,7 +80,7 @@ internal static class ShortcutsSettingsDialog
                 session = CreateSession(
                     currentOverrides,
                     (message, title, yes, no) =>
-                        ConfirmDialog.ShowYesNoOverlayAsync(host, message, title, yes, no, minWidth: 440),
+                        ConfirmDialog.ShowYesNoOverlayAsync(host, message, title, yes, no, width: 440),
                     overrides => complete(overrides),
                     () => complete(null),
                     maxBodyHeight: 420);

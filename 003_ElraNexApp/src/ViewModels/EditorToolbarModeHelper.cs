@@ -6,13 +6,13 @@ namespace ElraNex.App.ViewModels;
 public static class EditorToolbarModeHelper
 {
     public static bool IsFormulaTopic(EditorToolbarMode mode) =>
-        mode is EditorToolbarMode.Math
-            or EditorToolbarMode.Physics
-            or EditorToolbarMode.Chemistry
-            or EditorToolbarMode.Science
-            or EditorToolbarMode.Symbols
-            or EditorToolbarMode.Organic
-            or EditorToolbarMode.Latex
-            or EditorToolbarMode.Code
-            or EditorToolbarMode.Table;
+        mode is EditorToolbarMode.FormulaBase
+            or EditorToolbarMode.FormulaGreek
+            or EditorToolbarMode.FormulaLog
+            or EditorToolbarMode.FormulaTrig
+            or EditorToolbarMode.FormulaAnalysis
+            or EditorToolbarMode.FormulaSymbols
+            or EditorToolbarMode.FormulaLogic
+            or EditorToolbarMode.FormulaChemistry
+            or EditorToolbarMode.FormulaMatrix;
 }

@@ -65,10 +65,10 @@ public partial class MainViewModel
                 OpenMathKeyboardForFormula();
                 return;
             case MathKeyAction.MoveLeft:
-                MoveLeft(markSelection: false);
+                MoveLeft(extendSelection: false);
                 break;
             case MathKeyAction.MoveRight:
-                MoveRight(markSelection: false);
+                MoveRight(extendSelection: false);
                 break;
             case MathKeyAction.NextSlot:
                 NextSlot();
@@ -321,8 +321,8 @@ public partial class MainViewModel
 
     private void ApplyImportedSettings(AppSettings settings)
     {
-        // persist: true writes the display values back as well as applying them.
-        ApplyDisplaySettings(settings.CharacterFontSize, settings.FormulaLineSpacing, persist: true);
+        // rebuild: true lays the existing lines out again with the imported values.
+        ApplyDisplaySettings(settings.CharacterFontSize, settings.FormulaLineSpacing, rebuild: true);
         ApplyFirstLevelBarVisibility(ToolbarFirstLevelVisibility.Normalize(settings.FirstLevelBar));
         ZoomLevel = SheetZoom.Clamp(settings.SheetZoomLevel);
         SidePlotPanelWidth = DisplaySettings.NormalizeSidePlotPanelWidth(settings.SidePlotPanelWidth);
@@ -450,6 +450,8 @@ public partial class MainViewModel
     }
 
     private bool CanRemoveSignChartFactor() => SignChartScene.Factors.Count > 1;
+
+    private bool CanDeleteSignChartSelection() => SignChartScene.SelectedZeroIndex is not null;
 
     [RelayCommand(CanExecute = nameof(CanDeleteSignChartSelection))]
     private void DeleteSignChartSelection()

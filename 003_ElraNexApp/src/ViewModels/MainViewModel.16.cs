@@ -68,10 +68,10 @@ public partial class MainViewModel : ViewModelBase
 
     partial void OnDrawToolChanged(DrawTool value)
     {
-        // Relies on the DrawTool order: every tool from TwoPointLine through ExtendedStraightLine,
+        // Relies on the DrawTool order: every tool from Line through Vector,
         // plus Polygon, keeps the endpoint preview. Any other tool clears it. Adding a tool inside
         // that range silently makes it keep the preview.
-        if (value is not (>= DrawTool.TwoPointLine and <= DrawTool.ExtendedStraightLine) and not DrawTool.Polygon)
+        if (value is not (>= DrawTool.Line and <= DrawTool.Vector) and not DrawTool.Polygon)
         {
             ClearDrawEndpointPreview();
         }

@@ -719,7 +719,7 @@ public partial class MainViewModel
                 return;
             }
 
-            GraffettaAnswer = notFound;
+            GraffettaAnswer = Localizer.T("Graffetta.NotFound");
         }
 
         void ApplyGuideTargetToUi(VisualGuideTarget target, bool clearPanel)
@@ -730,9 +730,7 @@ public partial class MainViewModel
                 GraffettaSectionTitle = string.Empty;
             }
 
-            GraffettaAnswer = target.IsUiControl
-                ? "Guida visuale disponibile in questa app."
-                : target.GuideText;
+            GraffettaAnswer = BuildGuideAnswer(target);
             _graffettaGuideTarget = target;
             HasGraffettaGuide = true;
             ShowGraffettaGuideCommand.NotifyCanExecuteChanged();

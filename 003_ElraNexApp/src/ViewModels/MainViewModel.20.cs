@@ -65,7 +65,7 @@ public partial class MainViewModel : ViewModelBase
             // invalid.
             if (error != ElraNex.Core.Settings.SettingsImportError.None || file is null)
             {
-                var key = error == ElraNex.Core.Settings.SettingsImportError.Unsupported ? "Settings.ImportUnsupportedVersion" : "Settings.ImportInvalid";
+                var key = error == ElraNex.Core.Settings.SettingsImportError.UnsupportedVersion ? "Settings.ImportUnsupportedVersion" : "Settings.ImportInvalid";
                 StatusText = ElraNex.App.Localization.Localizer.T(key);
                 await ShowTransferMessageAsync(dialogWindow, StatusText).ConfigureAwait(true);
                 return false;

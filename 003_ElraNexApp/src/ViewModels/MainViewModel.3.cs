@@ -219,7 +219,7 @@ public partial class MainViewModel : ViewModelBase
 
     public async Task<bool> TryCloseApplicationAsync()
     {
-        return await ConfirmProceedLeavingDocumentAsync(showConfirmDialog: true).ConfigureAwait(true);
+        return await ConfirmProceedLeavingDocumentAsync(isClosing: true).ConfigureAwait(true);
     }
 
     internal async Task OpenRecentDocumentByPathAsync(string path)
@@ -251,7 +251,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!await ConfirmProceedLeavingDocumentAsync(showConfirmDialog: false).ConfigureAwait(true))
+        if (!await ConfirmProceedLeavingDocumentAsync(isClosing: false).ConfigureAwait(true))
             return;
 
         if (!TryLoadDocumentFromPath(path, out var error))
@@ -284,7 +284,7 @@ public partial class MainViewModel : ViewModelBase
     /// Only a non-negative index is required here. Kind None always means no label.
     /// </summary>
     public bool HasDrawSelectedLabel =>
-        DrawSelectedLabelKind != DrawObjectLabelKind.None
+        DrawSelectedLabelKind != GeometryLabelTargetKind.None
         && DrawSelectedLabelIndex is int labelIdx
         && labelIdx >= 0;
 
@@ -329,7 +329,7 @@ public partial class MainViewModel : ViewModelBase
         (DrawSelectedSegmentIndex is int sIdx && sIdx >= 0 && sIdx < _drawSegments.Count)
         || (DrawSelectedVectorIndex is int vIdx && vIdx >= 0 && vIdx < _drawVectors.Count);
 
-    public bool ShowDrawLabelEditor => ResolveDrawTextTarget() != DrawTextEditTarget.None;
+    public bool ShowDrawLabelEditor => ResolveDrawTextTarget() != DrawTextTarget.None;
 
     public bool IsDrawPointLabelFocused { get; set; }
 
@@ -620,7 +620,6 @@ public partial class MainViewModel : ViewModelBase
 
         try
         {
-            ShowOcr = true;
             ToolbarMode = EditorToolbarMode.Ocr;
             StatusText = Localizer.T("Ocr.StatusVerifyingLocal");
 
@@ -737,7 +736,7 @@ public partial class MainViewModel : ViewModelBase
                 Localizer.T("Ocr.AuthorizeTitle"),
                 Localizer.T("Ocr.AuthorizeYes"),
                 Localizer.T("Dialog.Cancel"),
-                minWidth: 520)).ConfigureAwait(true);
+                width: 520)).ConfigureAwait(true);
         }
         finally
         {

@@ -68,7 +68,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!await ConfirmProceedLeavingDocumentAsync(silentIfClean: false).ConfigureAwait(true))
+        if (!await ConfirmProceedLeavingDocumentAsync(isClosing: false).ConfigureAwait(true))
         {
             StatusText = Localizer.T("Msg.Nuovo_documento_annullato");
             return;
@@ -101,7 +101,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!await ConfirmProceedLeavingDocumentAsync(silentIfClean: false).ConfigureAwait(true))
+        if (!await ConfirmProceedLeavingDocumentAsync(isClosing: false).ConfigureAwait(true))
         {
             StatusText = Localizer.T("Msg.Nuovo_documento_annullato");
             return;
@@ -161,7 +161,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!await ConfirmProceedLeavingDocumentAsync(silentIfClean: false).ConfigureAwait(true))
+        if (!await ConfirmProceedLeavingDocumentAsync(isClosing: false).ConfigureAwait(true))
         {
             StatusText = Localizer.T("Msg.Apri_annullato");
             return;

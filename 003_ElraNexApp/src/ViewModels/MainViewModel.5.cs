@@ -454,7 +454,7 @@ public partial class MainViewModel : ViewModelBase
             // below.
             if (AppHost.IsLimitedHost)
             {
-                await SaveLimitedHostDraftNowAsync(interactive: false).ConfigureAwait(true);
+                await SaveLimitedHostDraftNowAsync(showStatus: false).ConfigureAwait(true);
                 return;
             }
 
@@ -608,7 +608,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!TryBeginOcrSession(blockInBrowser: false))
+        if (!TryBeginOcrSession(showOverlay: false))
             return;
 
         // Stays null if the picker is cancelled or reading fails. The finally block must accept a
@@ -671,8 +671,7 @@ public partial class MainViewModel : ViewModelBase
                     ct,
                     ConfirmInstallOllamaAsync),
                 cts.Token,
-                insertOnFailure: false,
-                allowDowngradeToMath: false);
+                pasteImageOnFailure: false);
         }
         catch (OperationCanceledException)
         {
@@ -847,7 +846,7 @@ public partial class MainViewModel : ViewModelBase
                         ocr.Message ?? ocr.Status.ToString());
                     break;
                 default:
-                    InsertClassifiedOcrResult(ocr, png, allowDowngradeToMath: false);
+                    InsertClassifiedOcrResult(ocr, png);
                     okCount++;
                     break;
             }

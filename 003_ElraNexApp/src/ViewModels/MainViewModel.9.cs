@@ -250,7 +250,7 @@ public partial class MainViewModel : ViewModelBase
             {
                 DrawSelectedSegmentIndex = null;
                 DrawSelectedVectorIndex = _dragEdgeVectorIndex;
-                ReplaceMultiSelectionWithSingle(null, null, _dragEdgeVectorIndex, null, null, null);
+                ReplaceMultiSelectionWithSingle(null, null, [_dragEdgeVectorIndex], null, null, null);
                 DrawStatus = Localization.Localizer.T("Draw.VectorSelected");
                 StatusText = Localization.Localizer.T("Msg.Trascina_il_vettore");
             }
@@ -258,7 +258,7 @@ public partial class MainViewModel : ViewModelBase
             {
                 DrawSelectedVectorIndex = null;
                 DrawSelectedSegmentIndex = _dragEdgeSegmentIndex;
-                ReplaceMultiSelectionWithSingle(null, _dragEdgeSegmentIndex, null, null, null, null);
+                ReplaceMultiSelectionWithSingle(null, [_dragEdgeSegmentIndex], null, null, null, null);
                 DrawStatus = Localization.Localizer.T(SegmentStatusKey(_dragEdgeSegmentIndex, false));
                 StatusText = Localization.Localizer.T(SegmentMsgKey(_dragEdgeSegmentIndex, false));
             }

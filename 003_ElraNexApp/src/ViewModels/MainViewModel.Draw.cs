@@ -29,7 +29,7 @@ public partial class MainViewModel
             ClearDrawEdgeSelection();
             ClearDrawPointSelection();
             ClearDrawLabelSelection();
-            ClearDrawMultiSelection();
+            ClearDrawMultiSelection(clearScalars: false);
         }
 
         PublishDrawScene();

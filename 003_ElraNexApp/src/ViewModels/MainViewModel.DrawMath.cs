@@ -409,7 +409,7 @@ public partial class MainViewModel
         PruneBrokenPolygons();
         PruneUnsupportedAngles();
         ReleaseSingletonGroups();
-        ClearDrawMultiSelection(pushUndo: true);
+        ClearDrawMultiSelection(clearScalars: true);
         ClearDrawLabelSelection();
         RefreshIntersectionPoints();
         PublishDrawScene();

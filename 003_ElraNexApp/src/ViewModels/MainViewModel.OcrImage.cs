@@ -38,7 +38,7 @@ public partial class MainViewModel
         }
 
         // Every path after this point must reach the finally, which ends the session.
-        if (!TryBeginOcrSession())
+        if (!TryBeginOcrSession(showOverlay: false))
             return;
 
         // Stays null when returning before recognition starts, and the finally passes it as is.
@@ -136,7 +136,7 @@ public partial class MainViewModel
         if (DenyPremiumIfLocked())
             return;
 
-        if (!TryBeginOcrSession(resetOcrDownloadConsent: true))
+        if (!TryBeginOcrSession(showOverlay: true))
             return;
         CancellationTokenSource? cts = null;
         try
@@ -293,7 +293,7 @@ public partial class MainViewModel
         CancellationTokenSource? ownedCts = null;
         if (ownsSession)
         {
-            if (!TryBeginOcrSession(resetOcrDownloadConsent: true))
+            if (!TryBeginOcrSession(showOverlay: true))
                 return;
             ownedCts = CreateOcrCts();
         }
@@ -427,7 +427,7 @@ public partial class MainViewModel
         // resetDownloadConsent: false. This way an answer given for the first image is not
         // discarded before the next one.
         ResetOcrDownloadConsent();
-        if (!TryBeginOcrSession(resetOcrDownloadConsent: true))
+        if (!TryBeginOcrSession(showOverlay: true))
             return;
 
         var cts = CreateOcrCts();
@@ -466,12 +466,12 @@ public partial class MainViewModel
             index < _editor.Document.Lines.Count &&
             FormulaEditor.IsEmptyForOcrInsert(_editor.Document.Lines[index]))
         {
-            SelectLine(index, scrollIntoView: true);
+            SelectLine(index, caretAtEnd: true);
             return;
         }
 
         _editor.PrepareDropInsertTargetAtEnd();
-        SelectLine(_editor.Document.ActiveLineIndex, scrollIntoView: true);
+        SelectLine(_editor.Document.ActiveLineIndex, caretAtEnd: true);
     }
 
     private void PasteDroppedImage(byte[] bytes, string status)

@@ -40,12 +40,10 @@ public partial class MainViewModel : ViewModelBase
 {
     /// <summary>
     /// This is a field initializer, so it runs before any constructor body. ToList() copies the
-    /// saved templates, so adding or removing entries here does not alter the SettingsStore list.
+    /// saved templates, so adding or removing entries here does not alter the AppSettingsStore list.
     /// </summary>
     private List<CustomFormulaTemplateEntry> _customTemplates =
-        SettingsStore.Current.HasCustomTemplates
-            ? SettingsStore.Current.FormulaCustomTemplates.ToList()
-            : DefaultCustomFormulaTemplateColumn();
+        AppSettingsStore.GetCustomFormulaTemplates().ToList();
 
     /// <summary>
     /// The class must stay partial because the CommunityToolkit.Mvvm generator emits a public
@@ -612,7 +610,7 @@ public partial class MainViewModel : ViewModelBase
     private bool _mathKeyboardHandleVisible;
 
     [ObservableProperty]
-    private MathKeyboardPage _mathKeyboardPage = MathKeyboardPage.Main;
+    private MathKeyboardPage _mathKeyboardPage = MathKeyboardPage.Digits;
 
     private bool _phoneTemplatePanelClosed;
 
