@@ -453,6 +453,12 @@ public partial class MainViewModel
 
     private bool CanDeleteSignChartSelection() => SignChartScene.SelectedZeroIndex is not null;
 
+    /// <summary>
+    /// Selecting a sign-chart column clears the line selection, so Delete then acts on the side
+    /// selection rather than on the formula.
+    /// </summary>
+    public bool ShouldDeleteSideSelectionInsteadOfFormula => !HasLineSelection;
+
     [RelayCommand(CanExecute = nameof(CanDeleteSignChartSelection))]
     private void DeleteSignChartSelection()
     {

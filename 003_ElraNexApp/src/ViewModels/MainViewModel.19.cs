@@ -55,7 +55,8 @@ public partial class MainViewModel : ViewModelBase
 /// The payload is captured before the clipboard await, and the editor is checked again afterwards,
 /// because the user can move the cursor or edit while the write is pending.
 /// </summary>
-private async Task CutAsync()
+[RelayCommand]
+private async Task CutToClipboardAsync()
     {
         if (!_editor.TryCaptureClipboardCut(out var cutMark))
         {
