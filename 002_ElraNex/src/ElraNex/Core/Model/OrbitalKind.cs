@@ -14,4 +14,5 @@ public enum OrbitalKind
     Single,
     Pair,
     Empty,
+    Up,
 }
