@@ -169,9 +169,9 @@ public static class PdfExporter
             });
         }
 
-        // The sheet's display width (in px) sets the size, never wider than the column nor
-        // taller than a page.
-        var drawWidth = Math.Min(width, TextTypography.ToPdfPoints((float)(graph.DisplayWidthPx ?? image.Width)));
+        // The width the sheet shows it at sets the size, never wider than the column nor taller
+        // than a page.
+        var drawWidth = Math.Min(width, TextTypography.ToPdfPoints((float)graph.ResolveDisplayWidthPx(image.Width)));
         var drawHeight = drawWidth * image.Height / image.Width;
         if (drawHeight > ExportPageMetrics.ContentHeightPoints)
         {

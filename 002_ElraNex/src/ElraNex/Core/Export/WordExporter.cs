@@ -12,8 +12,8 @@ namespace ElraNex.Core.Export;
 /// <summary>
 /// Writes a document as an A4 .docx: text lines as paragraphs with their runs (bold, italic,
 /// underline, size, font, alignment), formula lines as pictures drawn by
-/// <see cref="FormulaImageRenderer"/>, graph lines as their images, separators as a bottom rule;
-/// the cells of a band side by side in a borderless table.
+/// <see cref="FormulaImageRenderer"/> with their LaTeX as description, graph lines as their
+/// images, separators as a bottom rule; the cells of a band side by side in a borderless table.
 /// </summary>
 public static class WordExporter
 {
@@ -94,7 +94,7 @@ public static class WordExporter
 
                 using (image)
                 {
-                    var widthPx = Math.Min((float)(graph.DisplayWidthPx ?? image.Width), widthPoints / 0.75f);
+                    var widthPx = Math.Min((float)graph.ResolveDisplayWidthPx(image.Width), widthPoints / 0.75f);
                     return new Paragraph(Picture(png, widthPx, widthPx * image.Height / image.Width, graph.Expression));
                 }
             }
@@ -105,9 +105,10 @@ public static class WordExporter
             }
 
             var bytes = FormulaImageRenderer.RenderTransparentPng(line.Content, formulaFontSize, SKColors.Black, Supersample, out var width, out var height);
-            // A formula wider than its column is scaled down to fit.
+            // A formula wider than its column is scaled down to fit; its LaTeX is the picture's
+            // description.
             var scale = Math.Min(1f, widthPoints / 0.75f / width);
-            return new Paragraph(Picture(bytes, width * scale, height * scale, "formula"));
+            return new Paragraph(Picture(bytes, width * scale, height * scale, LatexExporter.ToLatex(line.Content)));
         }
 
         private static Paragraph Text(FormattedText text)
