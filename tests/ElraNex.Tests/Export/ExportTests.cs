@@ -39,24 +39,42 @@ public class ExportTests
         return text;
     }
 
-    [Fact]
-    public void A_sheet_exports_to_a_pdf_whose_text_holds_its_text_lines()
+    /// <summary>The text pdftotext reads from the document's PDF; pages end in a form feed.</summary>
+    private static string PdfText(MathDocument document)
     {
         var path = Path.Combine(Path.GetTempPath(), $"elranex-test-{Guid.NewGuid():N}.pdf");
         using (var file = File.Create(path))
         {
-            PdfExporter.Export(Sheet(), file, 20f);
+            PdfExporter.Export(document, file, 20f);
         }
 
         var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
         var text = pdftotext.StandardOutput.ReadToEnd();
         pdftotext.WaitForExit();
         File.Delete(path);
+        return text;
+    }
 
+    [Fact]
+    public void A_sheet_exports_to_a_pdf_whose_text_holds_its_text_lines()
+    {
+        var text = PdfText(Sheet());
         Assert.Contains("Study the sign of every factor", text);
         Assert.Contains("Left column", text);
         Assert.Contains("Right column", text);
         Assert.Contains("Ada Byron", text);
+    }
+
+    [Fact]
+    public void A_long_sheet_breaks_across_pages_without_losing_a_line()
+    {
+        var document = new MathDocument();
+        document.SetBands(Enumerable.Range(1, 90).Select(i => new DocumentBand(DocumentLine.CreateText(Plain($"Line {i} end")))));
+
+        var text = PdfText(document);
+
+        Assert.True(text.Count(c => c == '\f') > 1);
+        Assert.All(Enumerable.Range(1, 90), i => Assert.Contains($"Line {i} end", text));
     }
 
     [Fact]
