@@ -46,8 +46,9 @@ public static class SignChartImageRenderer
         ArgumentNullException.ThrowIfNull(canvas);
         ArgumentNullException.ThrowIfNull(scene);
         var layout = SignChartLayout.Compute(scene, width, height);
-        using var typeface = ExportFonts.TryCreate(ExportFonts.SansSerif)
-                             ?? SKTypeface.FromFamilyName("sans-serif") ?? SKTypeface.Default;
+        // The typeface is not disposed: it may be SkiaSharp's shared default.
+        var typeface = ExportFonts.TryCreate(ExportFonts.SansSerif)
+                       ?? SKTypeface.FromFamilyName("sans-serif") ?? SKTypeface.Default;
         using var font = new SKFont(typeface, Math.Clamp(layout.RowHeight * 0.42f, 11f, 18f)) { Edging = SKFontEdging.Antialias };
         using var fill = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Fill };
         using var stroke = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = 1f };
