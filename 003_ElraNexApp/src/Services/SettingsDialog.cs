@@ -142,7 +142,7 @@ internal static class SettingsDialog
         formulaLineSpacing = DisplaySettings.NormalizeFormulaLineSpacing(formulaLineSpacing);
         var bar = ToolbarFirstLevelVisibility.Normalize(firstLevelBar);
         var languagePreference = AppLanguages.NormalizePreference(uiLanguage);
-        var previewPreference = editionPreview ?? EditionPreviewMode.Auto;
+        var previewPreference = editionPreview ?? EditionPreviewMode.Automatic;
         // The edition preview choice is offered only when premium access allows it.
         var hasPreviewOption = PremiumAccess.AllowEditionPreview;
 
@@ -207,7 +207,7 @@ internal static class SettingsDialog
             };
             var previewOptions = new (EditionPreviewMode Mode, string Label)[]
             {
-                (EditionPreviewMode.Auto, global::ElraNex.App.Localization.Localizer.T("Settings.EditionPreviewAuto")),
+                (EditionPreviewMode.Automatic, global::ElraNex.App.Localization.Localizer.T("Settings.EditionPreviewAuto")),
                 (EditionPreviewMode.StoreComplimentary, global::ElraNex.App.Localization.Localizer.T("Settings.EditionPreviewStoreComplimentary")),
                 (EditionPreviewMode.StoreLocked, global::ElraNex.App.Localization.Localizer.T("Settings.EditionPreviewStoreLocked")),
                 (EditionPreviewMode.Premium, global::ElraNex.App.Localization.Localizer.T("Settings.EditionPreviewPremium"))
