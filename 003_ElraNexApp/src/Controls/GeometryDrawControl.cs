@@ -964,7 +964,7 @@ public sealed partial class GeometryDrawControl : Control
         // and a drag pans.
         BeginPan(screen, mathX, mathY);
         _pendingEmptyToolClick = ActiveTool is DrawTool.Vector or DrawTool.Line
-            or DrawTool.InfiniteLine or DrawTool.Freehand or DrawTool.Polygon;
+            or DrawTool.InfiniteLine or DrawTool.Polygon;
         _capturePointer = pointer;
         pointer.Capture(this);
         return true;
@@ -1840,7 +1840,7 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         if (ActiveTool is DrawTool.Vector or DrawTool.Line
-            or DrawTool.InfiniteLine or DrawTool.Freehand or DrawTool.Polygon)
+            or DrawTool.InfiniteLine or DrawTool.Polygon)
         {
             Cursor = PencilCursor;
             return;

@@ -55,9 +55,9 @@ internal static class AboutDialog
         return BrowserOverlay.ShowAsync<object>(
             owner,
             complete => BuildContent(includeHeading: true, onClose: () => complete(null)),
-            width: 480,
-            height: null,
-            timeoutMs: 2000);
+            maxWidth: 480,
+            maxContentHeight: null,
+            zIndex: 2000);
     }
 
     /// <summary>
@@ -268,7 +268,7 @@ internal static class AboutDialog
             // Only a left press opens the URL. The success flag from TryOpenUrl is ignored, so a
             // failure is silent.
             if (e.GetCurrentPoint(link).Properties.IsLeftButtonPressed)
-                GeoGebraBridge.TryOpenUrl(url, out _);
+                GeoGebraBridge.TryOpenUrl(url, out var _);
         };
         return link;
     }
