@@ -1,5 +1,3 @@
-using ElraNex.Core.Editor;
-
 namespace ElraNex.App.Controls;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ElraNex.Core.Editor;
 
 namespace ElraNex.App.Controls;
 

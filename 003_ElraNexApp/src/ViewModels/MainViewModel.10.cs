@@ -11,8 +11,6 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
-using ElraNex.Core.Calibration;
-using ElraNex.Core.Input;
 using ElraNex.Core.Persistence;
 using ElraNex.Core.Plotting;
 using SkiaSharp;

@@ -5,14 +5,9 @@ using Avalonia.Metadata;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraNex.App.Rendering;
 using ElraNex.App.Services;
 using ElraNex.App.Views;
 using ElraNex.Core.Editing;
-using ElraNex.Core.Graffetta;
-using ElraNex.Core.Mathematics;
-using ElraNex.Core.Format;
-using ElraNex.Core.Graphing;
 using ElraNex.Core.Settings;
 
 namespace ElraNex.App.ViewModels;

@@ -17,17 +17,11 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
-using ElraNex.App.Services.Ai;
-using ElraNex.App.Services.Geometry;
-using ElraNex.App.Theme;
-using ElraNex.App.Visualization;
 using ElraNex.Core.Editing;
 using ElraNex.Core.Help;
 using ElraNex.Core.Model;
 using ElraNex.Core.Plotting;
-using ElraNex.Core.Session;
 using ElraNex.Core.Settings;
-using MatePoint = ElraNex.Core.Editing.FormulaEditor.Point;
 
 namespace ElraNex.App.ViewModels;
 

@@ -19,14 +19,9 @@ using CommunityToolkit.Mvvm.Input;
 using ElraNex.Core.Editing;
 using ElraNex.Core.Model;
 using ElraNex.Core.Ocr;
-using ElraNex.Core.Patterns;
-using ElraNex.Core.Terrain;
 using ElraNex.App.Services;
 using ElraNex.App.Localization;
-using ElraNex.Core.Patterns.Documents;
 using ElraNex.Core.Settings;
-using ElraNex.Core.Tables;
-using ElraNex.Core.Utils;
 
 namespace ElraNex.App.ViewModels;
 

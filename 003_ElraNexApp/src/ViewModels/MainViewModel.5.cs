@@ -14,7 +14,6 @@ using ElraNex.Core.Ocr;
 using ElraNex.Core.Parsing;
 using ElraNex.Core.Persistence;
 using ElraNex.Core.Settings;
-using ElraNex.Core.Text;
 
 namespace ElraNex.App.ViewModels;
 

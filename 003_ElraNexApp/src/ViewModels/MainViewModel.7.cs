@@ -3,10 +3,7 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Localization;
-using ElraNex.App.Rendering;
 using ElraNex.App.Services;
-using ElraNex.Core.Mathematics;
-using ElraNex.Core.Models;
 using ElraNex.Core.Plotting;
 
 namespace ElraNex.App.ViewModels;

@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Services;
-using ElraNex.Core.Abacus;
 using ElraNex.Core.Plotting;
 
 namespace ElraNex.App.ViewModels;

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Localization;
-using ElraNex.Core.Exporting;
 using ElraNex.Core.Plotting;
 
 namespace ElraNex.App.ViewModels;

@@ -6,7 +6,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Services;
 using ElraNex.Core.Plotting;
-using ElraNex.Core.Project;
 using SkiaSharp;
 using Avalonia;
 

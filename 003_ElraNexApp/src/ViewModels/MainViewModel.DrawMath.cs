@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
-using ElraNex.App.Common;
 using ElraNex.App.Localization;
 using ElraNex.Core.Plotting;
 

@@ -6,7 +6,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.Input;
-using ElraNex.App.Editing;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
 using ElraNex.Core.Editing;

@@ -6,10 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ElraNex.App.Display;
-using ElraNex.App.Native;
 using ElraNex.Core.Editing;
-using ElraNex.Core.Highlighting;
 using ElraNex.Core.Help;
 using ElraNex.Core.Parsing;
 using ElraNex.Core.Plotting;
@@ -17,7 +14,6 @@ using ElraNex.App.Services;
 using Avalonia.Platform.Storage;
 using ElraNex.App.Controls;
 using ElraNex.Core.Model;
-using ElraNex.Core.Pdf;
 using ElraNex.Core.Settings;
 
 namespace ElraNex.App.ViewModels;
