@@ -274,6 +274,13 @@ public partial class MainViewModel : ViewModelBase
 
     public bool PendingScrollActiveLineIntoView { get; set; }
 
+    /// <summary>Grabbing the sheet's scroll bar drops a pending jump to the active line, so the user's scroll wins.</summary>
+    public void SetSheetScrollBarDragging(bool dragging)
+    {
+        if (dragging)
+            PendingScrollActiveLineIntoView = false;
+    }
+
     /// <summary>
     /// Only a non-negative index is required here. Kind None always means no label.
     /// </summary>
