@@ -75,7 +75,10 @@ public static class GeoGebraBridge
     /// <summary>Any image SkiaSharp can read becomes a PNG graph line; anything else throws.</summary>
     public static EmbeddedGraph FromPngBytes(byte[] bytes, string caption)
     {
-        using var bitmap = SKBitmap.Decode(bytes)
+        // SKBitmap.Decode throws on data no codec recognises, so the codec is looked for first.
+        using var codec = SKCodec.Create(new SKMemoryStream(bytes))
+            ?? throw new InvalidDataException("The data is not a readable image.");
+        using var bitmap = SKBitmap.Decode(codec)
             ?? throw new InvalidDataException("The data is not a readable image.");
         var png = IsPng(bytes) ? bytes : EncodePng(bitmap);
         return EmbeddedGraph.FromImportedImage(png, caption);
