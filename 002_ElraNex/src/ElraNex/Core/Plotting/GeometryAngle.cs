@@ -1,6 +1,6 @@
 namespace ElraNex.Core.Plotting;
 
-public readonly record struct GeometryAngle(
+public record struct GeometryAngle(
     double VertexX,
     double VertexY,
     double Arm1X,

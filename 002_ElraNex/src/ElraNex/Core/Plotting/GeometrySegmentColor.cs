@@ -13,4 +13,8 @@ public enum GeometrySegmentColor
     Black,
     Red,
     Green,
+    /// <summary>The colour a stored value that names no colour loads as: the default.</summary>
+    Automatic = Blue,
+    /// <summary>The drawing's main colour: the default.</summary>
+    Primary = Blue,
 }
