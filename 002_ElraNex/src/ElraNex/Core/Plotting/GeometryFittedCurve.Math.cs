@@ -15,9 +15,9 @@ public sealed partial record GeometryFittedCurve
 
     /// <summary>
     /// A branch that runs into a pole is cut where it leaves its centre line by this many times
-    /// its scale, far outside any view.
+    /// its scale (A or Amp, at least 1), outside the usual view.
     /// </summary>
-    private const double PoleClampFactor = 1000;
+    private const double PoleClampFactor = 25;
 
     public bool IsClosed => Kind is GeometryCurveKind.Circle or GeometryCurveKind.Ellipse;
 
@@ -110,8 +110,9 @@ public sealed partial record GeometryFittedCurve
 
     /// <summary>
     /// The curve as one polyline of about n points (at least two). A closed curve is sampled
-    /// round from angle 0 and closes on its first point. Where a graph crosses a pole, its
-    /// branches are joined at the far ends of their cut, so the join runs along the asymptote.
+    /// round from angle 0 and closes on its first point. A graph is cut short of its poles, and
+    /// its branches are joined where they were cut: outside the view when two branches run off
+    /// on the same side, otherwise along the asymptote.
     /// </summary>
     public IReadOnlyList<(double X, double Y)> Sample(int n = DefaultSampleCount)
     {
@@ -120,7 +121,20 @@ public sealed partial record GeometryFittedCurve
             return pieces[0];
         var all = new List<(double X, double Y)>();
         foreach (var piece in pieces)
+        {
+            // Where the last branch ended off the top (or bottom) and this one has an end there
+            // too, it is walked from that end, so the join runs outside the view instead of
+            // across it (the branches of a tangent or cotangent).
+            if (all.Count > 0 && piece.Count > 1)
+            {
+                var side = all[^1].Y >= ClampCentre ? 1 : -1;
+                if (AtClamp(all[^1], side) && !AtClamp(piece[0], side) && AtClamp(piece[^1], side))
+                    piece.Reverse();
+            }
+
             all.AddRange(piece);
+        }
+
         return all;
     }
 
@@ -192,22 +206,36 @@ public sealed partial record GeometryFittedCurve
         var lo = Math.Min(XMin, XMax);
         var hi = Math.Max(XMin, XMax);
         var cuts = new List<double>();
+        var poleAtLo = false;
+        var poleAtHi = false;
         if (Kind == GeometryCurveKind.Logarithm)
         {
             // Only the side of the asymptote that the sign names is drawn.
-            if (LogSign > 0)
-                lo = Math.Max(lo, H);
-            else
-                hi = Math.Min(hi, H);
+            if (LogSign > 0 && lo <= H)
+                (lo, poleAtLo) = (H, true);
+            else if (LogSign < 0 && hi >= H)
+                (hi, poleAtHi) = (H, true);
         }
         else if (Kind is GeometryCurveKind.Hyperbola or GeometryCurveKind.Rational)
         {
             if (H > lo && H < hi)
                 cuts.Add(H);
+            poleAtLo = H == lo;
+            poleAtHi = H == hi;
         }
         else if (IsTrigKind)
         {
-            cuts.AddRange(TrigPoles(lo, hi));
+            // A pole on an end of the domain cuts that end.
+            var tol = 1e-9 * Math.Max(1, hi - lo);
+            foreach (var pole in TrigPoles(lo - tol, hi + tol))
+            {
+                if (pole <= lo + tol)
+                    poleAtLo = true;
+                else if (pole >= hi - tol)
+                    poleAtHi = true;
+                else
+                    cuts.Add(pole);
+            }
         }
 
         var ranges = new List<(double, double)>();
@@ -218,11 +246,14 @@ public sealed partial record GeometryFittedCurve
             return ranges;
         }
 
-        var start = lo;
         cuts.Add(hi);
-        foreach (var end in cuts)
+        var start = lo;
+        for (var i = 0; i < cuts.Count; i++)
         {
-            if (end - start > 1e-12 && TryTrim(start, end, out var a, out var b))
+            var end = cuts[i];
+            var trimStart = i == 0 ? poleAtLo : true;
+            var trimEnd = i < cuts.Count - 1 || poleAtHi;
+            if (end - start > 1e-12 && TryTrim(start, end, trimStart, trimEnd, out var a, out var b))
                 ranges.Add((a, b));
             start = end;
         }
@@ -289,11 +320,42 @@ public sealed partial record GeometryFittedCurve
                     piece.Add(p);
             }
 
+            if (piece.Count > 1 && !IsClosed && (AtClamp(piece[0]) || AtClamp(piece[^1])))
+                piece = Refine(piece);
             if (piece.Count > 0)
                 pieces.Add(piece);
         }
 
         return pieces;
+    }
+
+    /// <summary>
+    /// Adds points where a branch bends away from the chord between two samples, as it does
+    /// towards a pole, so the polyline follows it.
+    /// </summary>
+    private List<(double X, double Y)> Refine(List<(double X, double Y)> piece)
+    {
+        var tolerance = 0.002 * Math.Max(1, Math.Max(Math.Abs(A), Math.Abs(Amp)));
+        var refined = new List<(double X, double Y)>(piece.Count * 2) { piece[0] };
+        for (var i = 1; i < piece.Count; i++)
+        {
+            Split(piece[i - 1], piece[i], 0);
+            refined.Add(piece[i]);
+        }
+
+        return refined;
+
+        void Split((double X, double Y) a, (double X, double Y) b, int depth)
+        {
+            if (depth >= 12)
+                return;
+            var m = PointAt((a.X + b.X) / 2);
+            if (!double.IsFinite(m.Y) || GeometryArrowHead.DistanceToSegment(m.X, m.Y, a.X, a.Y, b.X, b.Y) <= tolerance)
+                return;
+            Split(a, m, depth + 1);
+            refined.Add(m);
+            Split(m, b, depth + 1);
+        }
     }
 
     private List<double> TrigPoles(double lo, double hi)
@@ -329,10 +391,16 @@ public sealed partial record GeometryFittedCurve
         return double.IsFinite(y) && Math.Abs(y - ClampCentre) <= ClampLimit;
     }
 
+    private bool AtClamp((double X, double Y) p, int side) =>
+        side * (p.Y - ClampCentre) >= ClampLimit * 0.999;
+
+    private bool AtClamp((double X, double Y) p) => AtClamp(p, 1) || AtClamp(p, -1);
+
     /// <summary>
-    /// Narrows a pole-free interval to the part inside the clamp band; false when none of it is.
+    /// Cuts an interval's pole ends (and any end where the curve is undefined) to where the curve
+    /// leaves the clamp band; false when none of it is inside.
     /// </summary>
-    private bool TryTrim(double a, double b, out double from, out double to)
+    private bool TryTrim(double a, double b, bool poleAtA, bool poleAtB, out double from, out double to)
     {
         from = a;
         to = b;
@@ -347,9 +415,9 @@ public sealed partial record GeometryFittedCurve
 
         if (double.IsNaN(inner))
             return false;
-        if (!WithinClamp(a))
+        if (poleAtA ? !WithinClamp(a) : !double.IsFinite(EvaluateY(a)))
             from = Bisect(inner, a);
-        if (!WithinClamp(b))
+        if (poleAtB ? !WithinClamp(b) : !double.IsFinite(EvaluateY(b)))
             to = Bisect(inner, b);
         return to > from;
     }
