@@ -222,7 +222,7 @@ public sealed partial class GeometryDrawControl : Control
     private int _dragSegmentIndex = -1;
     private int _dragVectorIndex = -1;
     private int _dragStrokeIndex = -1;
-    private GeometryLabelTargetKind _dragLabelKind = GeometryLabelTargetKind.Point;
+    private GeometryLabelTargetKind _dragLabelKind = GeometryLabelTargetKind.None;
     private int _dragLabelIndex = -1;
     private int _pressHighlightCurveIndex = -1;
     private int _pressHighlightStrokeIndex = -1;
@@ -778,7 +778,7 @@ public sealed partial class GeometryDrawControl : Control
         _dragSegmentIndex = -1;
         _dragVectorIndex = -1;
         _dragStrokeIndex = -1;
-        _dragLabelKind = GeometryLabelTargetKind.Point;
+        _dragLabelKind = GeometryLabelTargetKind.None;
         _dragLabelIndex = -1;
         _pressHighlightCurveIndex = -1;
         _pressHighlightStrokeIndex = -1;
@@ -819,7 +819,7 @@ public sealed partial class GeometryDrawControl : Control
         // because a hit of kind Point means no label.
         if (ActiveTool == DrawTool.Point
             && TryHitTestLabel(screen, out var labelKind, out var labelIndex, out var distLabel)
-            && labelKind != GeometryLabelTargetKind.Point)
+            && labelKind != GeometryLabelTargetKind.None)
         {
             var pointFirst = false;
             if (TryMeasureNearestPointDistancePx(screen, out var distPt))
@@ -847,7 +847,7 @@ public sealed partial class GeometryDrawControl : Control
                 RaiseEvent(started);
                 // A handler can refuse the label drag by setting Kind back to Point or Index below
                 // 0. The press then falls through to angle and point handling.
-                if (started.Kind != GeometryLabelTargetKind.Point && started.Index >= 0)
+                if (started.Kind != GeometryLabelTargetKind.None && started.Index >= 0)
                 {
                     _dragLabelKind = started.Kind;
                     _dragLabelIndex = started.Index;
@@ -1090,7 +1090,7 @@ public sealed partial class GeometryDrawControl : Control
         _lastHitTolerance = hitTolerance;
         RememberDragMath(mathX, mathY);
 
-        if (_dragLabelKind != GeometryLabelTargetKind.Point && _dragLabelIndex >= 0)
+        if (_dragLabelKind != GeometryLabelTargetKind.None && _dragLabelIndex >= 0)
         {
             RaiseEvent(new GeometryDrawLabelMoveEventArgs(
                 LabelMovingEvent,
@@ -1289,7 +1289,7 @@ public sealed partial class GeometryDrawControl : Control
             return;
         }
 
-        if (_dragLabelKind != GeometryLabelTargetKind.Point && _dragLabelIndex >= 0)
+        if (_dragLabelKind != GeometryLabelTargetKind.None && _dragLabelIndex >= 0)
         {
             if (!completed && _hasLastDragMath)
             {
@@ -1305,7 +1305,7 @@ public sealed partial class GeometryDrawControl : Control
                 mathX,
                 mathY));
             EndPointerCapture();
-            _dragLabelKind = GeometryLabelTargetKind.Point;
+            _dragLabelKind = GeometryLabelTargetKind.None;
             _dragLabelIndex = -1;
             UpdateHoverCursor(e.GetPosition(this));
             e.Handled = true;
@@ -1809,7 +1809,7 @@ public sealed partial class GeometryDrawControl : Control
             || _dragStrokeIndex >= 0
             || _dragSegmentIndex >= 0
             || _dragVectorIndex >= 0
-            || (_dragLabelKind != GeometryLabelTargetKind.Point && _dragLabelIndex >= 0));
+            || (_dragLabelKind != GeometryLabelTargetKind.None && _dragLabelIndex >= 0));
 
     /// <summary>
     /// Priority: a pan shows the move cursor. Point and area-select tools show grabbing while
@@ -1917,9 +1917,9 @@ public sealed partial class GeometryDrawControl : Control
                 xMax,
                 yMin,
                 yMax,
-                ref labelIndex,
+                out labelIndex,
                 MeasureDrawnLabel)
-            != GeometryLabelTargetKind.Point)
+            != GeometryLabelTargetKind.None)
         {
             return true;
         }
@@ -2179,7 +2179,7 @@ public sealed partial class GeometryDrawControl : Control
         distancePlotPx = double.PositiveInfinity;
         return TryHitTestLabel(pos, out var kind, out index, out distancePlotPx)
             ? kind
-            : GeometryLabelTargetKind.Point;
+            : GeometryLabelTargetKind.None;
     }
 
     private bool TryHitTestLabel(Point pos, out GeometryLabelTargetKind kind, out int index) =>
@@ -2191,7 +2191,7 @@ public sealed partial class GeometryDrawControl : Control
         out int index,
         out double distancePlotPx)
     {
-        kind = GeometryLabelTargetKind.Point;
+        kind = GeometryLabelTargetKind.None;
         index = -1;
         distancePlotPx = double.PositiveInfinity;
         var scene = Scene;
@@ -2217,10 +2217,10 @@ public sealed partial class GeometryDrawControl : Control
             xMax,
             yMin,
             yMax,
-            ref index,
-            ref distancePlotPx,
+            out index,
+            out distancePlotPx,
             MeasureDrawnLabel);
-        return kind != GeometryLabelTargetKind.Point;
+        return kind != GeometryLabelTargetKind.None;
     }
 
     /// <summary>
@@ -2501,7 +2501,7 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         var pos = e.GetPosition(this);
-        if (!TryHitTestLabel(pos, out var kind, out var index, out var distLabel) || kind == GeometryLabelTargetKind.Point)
+        if (!TryHitTestLabel(pos, out var kind, out var index, out var distLabel) || kind == GeometryLabelTargetKind.None)
         {
             return;
         }

@@ -112,7 +112,7 @@ public partial class MainViewModel
             }
         }
 
-        GeometryPoint created = new(x, y, attachedCurveId: attachedCurveId);
+        GeometryPoint created = new(x, y, AttachedCurveId: attachedCurveId);
         AddRealDrawPoint(created);
         return created;
     }

@@ -183,7 +183,7 @@ public partial class MainViewModel
                 else
                 {
                     var isInfinite = IsDrawInfiniteLineTool;
-                    _drawSegments.Add(new GeometrySegment(first.X, first.Y, second.X, second.Y, isInfinite: isInfinite));
+                    _drawSegments.Add(new GeometrySegment(first.X, first.Y, second.X, second.Y, Infinite: isInfinite));
                     ClearDrawPointSelection();
                     SyncSelectedPointLabelUi();
                     DrawSelectedVectorIndex = null;

@@ -115,7 +115,7 @@ public partial class MainViewModel
         // comparison uses the snapped form.
         GeometryAngle angle = GeometryAngles.SnapToSupportingLines(
             CaptureDrawScene(),
-            GeometryAngles.Create(vertex.X, vertex.Y, pair.First, pair.Second, userReversed: false));
+            GeometryAngles.Create(vertex.X, vertex.Y, pair.First, pair.Second, reflex: false));
 
         foreach (GeometryAngle existing in _drawAngles)
         {

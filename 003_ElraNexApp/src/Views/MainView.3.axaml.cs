@@ -68,7 +68,7 @@ public partial class MainView : UserControl
         {
             // This segment exists only to read ColorHex for the swatch. Its coordinates and label
             // play no part.
-            var seg = new GeometrySegment(0, 0, 1, 0, "", color: color);
+            var seg = new GeometrySegment(0, 0, 1, 0, "", Color: color);
             var item = new MenuItem
             {
                 Header = ElraNex.App.Localization.Localizer.T(SegmentColorKey(color)),

@@ -469,7 +469,7 @@ public partial class MainView
         structures.Children.Add(StructureKey("xⁿ", GeometryLabelStructure.Power));
         structures.Children.Add(StructureKey("xₙ", GeometryLabelStructure.Subscript));
         structures.Children.Add(StructureKey("a/b", GeometryLabelStructure.Fraction));
-        structures.Children.Add(StructureKey("√", GeometryLabelStructure.Radical));
+        structures.Children.Add(StructureKey("√", GeometryLabelStructure.Root));
         root.Children.Add(structures);
 
         root.Children.Add(Caption(Localizer.T("Ui.Txt.Etichetta_greche")));

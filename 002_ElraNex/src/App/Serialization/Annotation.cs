@@ -1,22 +1,23 @@
 namespace App.Serialization;
 
 using System;
+using System.Text.Json.Serialization;
 
 /// <summary>
 /// Rank and both values default to 0, and the other fields to null, until set.
 /// </summary>
 internal sealed class Annotation
 {
-    private double startValue;
-    private double endValue;
-    private string title;
-    private Guid? sourceId;
-    private int rank;
-    private bool? isVisible;
-    private double? minimumOverride;
-    private double? maximumOverride;
-    private string caption;
-    private Guid? targetId;
+    [JsonInclude, JsonPropertyName("x")] internal double startValue;
+    [JsonInclude, JsonPropertyName("y")] internal double endValue;
+    [JsonInclude, JsonPropertyName("label")] internal string title;
+    [JsonInclude, JsonPropertyName("attachedCurveId")] internal Guid? sourceId;
+    [JsonInclude, JsonPropertyName("role")] internal int rank;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? isVisible;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? minimumOverride;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? maximumOverride;
+    [JsonInclude, JsonPropertyName("intersectionKey")] internal string caption;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? targetId;
 
     public double GetStartValue() => startValue;
     public void SetStartValue(double value) => startValue = value;

@@ -1,6 +1,7 @@
 namespace App.Serialization;
 
 using System;
+using System.Text.Json.Serialization;
 
 /// <summary>
 /// Statistics default to 0 and nullable fields to null, so a stored 0 cannot be told from one never
@@ -8,18 +9,18 @@ using System;
 /// </summary>
 internal sealed class Measurement
 {
-    private double mean;
-    private double variance;
-    private double minimum;
-    private double maximum;
-    private double total;
-    private double weight;
-    private bool? isValid;
-    private string note;
-    private bool? isPinned;
-    private double? tolerance;
-    private double? offset;
-    private Guid? key;
+    [JsonInclude, JsonPropertyName("vertexX")] internal double mean;
+    [JsonInclude, JsonPropertyName("vertexY")] internal double variance;
+    [JsonInclude, JsonPropertyName("arm1X")] internal double minimum;
+    [JsonInclude, JsonPropertyName("arm1Y")] internal double maximum;
+    [JsonInclude, JsonPropertyName("arm2X")] internal double total;
+    [JsonInclude, JsonPropertyName("arm2Y")] internal double weight;
+    [JsonInclude, JsonPropertyName("reflex")] internal bool? isValid;
+    [JsonInclude, JsonPropertyName("label")] internal string note;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? isPinned;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? tolerance;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? offset;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? key;
 
     public double GetMean() => mean;
     public void SetMean(double value) => mean = value;

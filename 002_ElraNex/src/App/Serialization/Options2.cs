@@ -1,6 +1,7 @@
 namespace App.Serialization;
 
 using System;
+using System.Text.Json.Serialization;
 
 /// <summary>
 /// Display values that are not nullable default to 0 or false, so scale is 0 unless set. Nullable
@@ -8,20 +9,20 @@ using System;
 /// </summary>
 internal sealed class Options2
 {
-    private double originX;
-    private double originY;
-    private double scale;
-    private double rotation;
-    private string label;
-    private bool isLocked;
-    private bool isHidden;
-    private int zOrder;
-    private bool isSelected;
-    private bool? isEnabled;
-    private bool? isDefault;
-    private double? opacity;
-    private double? lineWidth;
-    private Guid? colorKey;
+    [JsonInclude, JsonPropertyName("x1")] internal double originX;
+    [JsonInclude, JsonPropertyName("y1")] internal double originY;
+    [JsonInclude, JsonPropertyName("x2")] internal double scale;
+    [JsonInclude, JsonPropertyName("y2")] internal double rotation;
+    [JsonInclude, JsonPropertyName("label")] internal string label;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool isLocked;
+    [JsonInclude, JsonPropertyName("thick")] internal bool isHidden;
+    [JsonInclude, JsonPropertyName("color")] internal int zOrder;
+    [JsonInclude, JsonPropertyName("thin")] internal bool isSelected;
+    [JsonInclude, JsonPropertyName("infinite")] internal bool? isEnabled;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? isDefault;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? opacity;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? lineWidth;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? colorKey;
 
     public double GetOriginX() => originX;
     public void SetOriginX(double value) => originX = value;

@@ -1,14 +1,16 @@
 namespace App.Serialization;
 
+using System.Text.Json.Serialization;
+
 /// <summary>
 /// Every flag starts false and mode starts at 0 until set; SetMode accepts any int.
 /// </summary>
 internal sealed class Options3
 {
-    private bool isActive;
-    private bool isReadOnly;
-    private int mode;
-    private bool isHidden;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool isActive;
+    [JsonInclude, JsonPropertyName("thick")] internal bool isReadOnly;
+    [JsonInclude, JsonPropertyName("color")] internal int mode;
+    [JsonInclude, JsonPropertyName("thin")] internal bool isHidden;
 
     public bool GetIsActive() => isActive;
 

@@ -1,49 +1,51 @@
 namespace App.Serialization;
 
+using System.Text.Json.Serialization;
+
 /// <summary>
 /// Plain holder: every setter stores its argument as given, so no range, sign or bounds check
 /// applies to the measurements, rank or priority.
 /// </summary>
 internal sealed class Sample
 {
-    private System.Guid identifier;
-    private int priority;
-    private double weight;
-    private double height;
-    private double depth;
-    private double length;
-    private double radius;
-    private double angle;
-    private double offset;
-    private double scale;
-    private double speed;
-    private double mass;
-    private double pressure;
-    private double temperature;
-    private double velocity;
-    private bool isEnabled;
-    private bool isVisible;
-    private int rank;
-    private bool isLocked;
+    [JsonInclude, JsonPropertyName("id")] internal System.Guid identifier;
+    [JsonInclude, JsonPropertyName("kind")] internal int priority;
+    [JsonInclude, JsonPropertyName("xMin")] internal double weight;
+    [JsonInclude, JsonPropertyName("xMax")] internal double height;
+    [JsonInclude, JsonPropertyName("a")] internal double depth;
+    [JsonInclude, JsonPropertyName("h")] internal double length;
+    [JsonInclude, JsonPropertyName("k")] internal double radius;
+    [JsonInclude, JsonPropertyName("m")] internal double angle;
+    [JsonInclude, JsonPropertyName("q")] internal double offset;
+    [JsonInclude, JsonPropertyName("rx")] internal double scale;
+    [JsonInclude, JsonPropertyName("ry")] internal double speed;
+    [JsonInclude, JsonPropertyName("omega")] internal double mass;
+    [JsonInclude, JsonPropertyName("phase")] internal double pressure;
+    [JsonInclude, JsonPropertyName("amp")] internal double temperature;
+    [JsonInclude, JsonPropertyName("baseline")] internal double velocity;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool isEnabled;
+    [JsonInclude, JsonPropertyName("thick")] internal bool isVisible;
+    [JsonInclude, JsonPropertyName("color")] internal int rank;
+    [JsonInclude, JsonPropertyName("thin")] internal bool isLocked;
     /// <summary>
     /// Tri-state: null stays distinct from false, so a record never set differs from one set to
     /// false.
     /// </summary>
-    private bool? confirmed;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? confirmed;
     /// <summary>
     /// Null until set; nothing checks that it differs from identifier.
     /// </summary>
-    private System.Guid? parentId;
+    [JsonInclude, JsonPropertyName("groupId")] internal System.Guid? parentId;
     /// <summary>
     /// Starts null despite the non-nullable type, so GetLabel returns null until SetLabel is
     /// called.
     /// </summary>
-    private string label = null!;
+    [JsonInclude, JsonPropertyName("label")] internal string label = null!;
     /// <summary>
     /// Either bound may be null on its own; nothing keeps minValue at or below maxValue.
     /// </summary>
-    private double? minValue;
-    private double? maxValue;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? minValue;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? maxValue;
 
     public System.Guid GetIdentifier() => identifier;
 
@@ -124,6 +126,14 @@ internal sealed class Sample
     public bool? GetConfirmed() => confirmed;
 
     public void SetConfirmed(bool? value) => confirmed = value;
+
+    /// <summary>
+    /// SetConfirmed is overloaded by argument type: Guid? stores parentId and double? stores
+    /// minValue.
+    /// </summary>
+    public void SetConfirmed(System.Guid? value) => parentId = value;
+
+    public void SetConfirmed(double? value) => minValue = value;
 
     public System.Guid? GetParentId() => parentId;
 

@@ -2,6 +2,7 @@ namespace App.Serialization;
 
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 /// <summary>
 /// Holds a trace's values, index and id. The values list and id stay null and the index stays 0
@@ -9,9 +10,9 @@ using System.Collections.Generic;
 /// </summary>
 internal sealed class Trace
 {
-    private List<double> values;
-    private int index;
-    private Guid? traceId;
+    [JsonInclude, JsonPropertyName("vertices")] internal List<double> values;
+    [JsonInclude, JsonPropertyName("color")] internal int index;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? traceId;
 
     public List<double> GetValues() => values;
     public void SetValues(List<double> value) => values = value;

@@ -1,15 +1,17 @@
 namespace App.Serialization;
 
+using System.Text.Json.Serialization;
+
 internal sealed class ValueRange
 {
     /// <summary>
     /// Limits are -10 and 10 when never set, and both overrides start null. Setters store values as
     /// given, with no ordering check between lower and upper.
     /// </summary>
-    private double lowerLimit = -10d;
-    private double upperLimit = 10d;
-    private double? lowerOverride;
-    private double? upperOverride;
+    [JsonInclude, JsonPropertyName("xMin")] internal double lowerLimit = -10d;
+    [JsonInclude, JsonPropertyName("xMax")] internal double upperLimit = 10d;
+    [JsonInclude, JsonPropertyName("yMin")] internal double? lowerOverride;
+    [JsonInclude, JsonPropertyName("yMax")] internal double? upperOverride;
 
     public double GetLowerLimit() => lowerLimit;
     public void SetLowerLimit(double value) => lowerLimit = value;

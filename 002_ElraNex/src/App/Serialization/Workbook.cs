@@ -2,6 +2,7 @@ namespace App.Serialization;
 
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 /// <summary>
 /// Plain holder filled by other code. Fields start at 0 or null until set, and each getter returns
@@ -9,13 +10,13 @@ using System.Collections.Generic;
 /// </summary>
 internal sealed class Workbook
 {
-    private int revision;
-    private ValueRange bounds;
-    private List<bool?> flags;
-    private List<Guid?> ids;
-    private List<string> names;
-    private List<double?> thresholds;
-    private List<double?> offsets;
+    [JsonInclude, JsonPropertyName("version")] internal int revision;
+    [JsonInclude, JsonPropertyName("viewport")] internal ValueRange bounds;
+    [JsonInclude, JsonPropertyName("strokeLocked")] internal List<bool?> flags;
+    [JsonInclude, JsonPropertyName("strokeGroupIds")] internal List<Guid?> ids;
+    [JsonInclude, JsonPropertyName("strokeLabels")] internal List<string> names;
+    [JsonInclude, JsonPropertyName("strokeLabelOffsetX")] internal List<double?> thresholds;
+    [JsonInclude, JsonPropertyName("strokeLabelOffsetY")] internal List<double?> offsets;
 
     public int GetRevision() => revision;
     public void SetRevision(int value) => revision = value;
@@ -23,11 +24,11 @@ internal sealed class Workbook
     public ValueRange GetBounds() => bounds;
     public void SetBounds(ValueRange value) => bounds = value;
 
-    public List<Annotation> Annotations { get; set; }
-    public List<Options2> Styles { get; set; }
-    public List<Options2> FallbackStyles { get; set; }
-    public List<List<double>> SeriesValues { get; set; }
-    public List<Options3> Markers { get; set; }
+    [JsonPropertyName("points")] public List<Annotation> Annotations { get; set; }
+    [JsonPropertyName("segments")] public List<Options2> Styles { get; set; }
+    [JsonPropertyName("vectors")] public List<Options2> FallbackStyles { get; set; }
+    [JsonPropertyName("strokes")] public List<List<double>> SeriesValues { get; set; }
+    [JsonPropertyName("strokeStyles")] public List<Options3> Markers { get; set; }
 
     public List<bool?> GetFlags() => flags;
     public void SetFlags(List<bool?> value) => flags = value;
@@ -48,7 +49,7 @@ internal sealed class Workbook
     public List<double?> GetOffsets() => offsets;
     public void SetOffsets(List<double?> value) => offsets = value;
 
-    public List<Sample> Labels { get; set; }
-    public List<Trace> Traces { get; set; }
-    public List<Measurement> Measurements { get; set; }
+    [JsonPropertyName("curves")] public List<Sample> Labels { get; set; }
+    [JsonPropertyName("polygons")] public List<Trace> Traces { get; set; }
+    [JsonPropertyName("angles")] public List<Measurement> Measurements { get; set; }
 }

@@ -16,4 +16,10 @@ public enum GeometryLabelTargetKind
     Angle = 4,
     Curve = 5,
     Stroke = 6,
+    /// <summary>The drawing pad names each label after the element it belongs to.</summary>
+    PointLabel = Point,
+    SegmentLabel = Segment,
+    VectorLabel = Vector,
+    CurveLabel = Curve,
+    StrokeLabel = Stroke,
 }

@@ -47,7 +47,7 @@ public static class GeometrySceneSerializer
         document.Traces = scene.Polygons.Count == 0 ? null : scene.Polygons.Select(Map).ToList();
         document.Measurements = scene.Angles.Count == 0 ? null : scene.Angles.Select(Map).ToList();
 
-        return JsonSerializer.Serialize(document, DrawingJsonContext.Default().DiagramTypeInfo);
+        return JsonSerializer.Serialize(document, DrawingJsonContext.Default.DiagramTypeInfo);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public static class GeometrySceneSerializer
 
         try
         {
-            var document = JsonSerializer.Deserialize(json, DrawingJsonContext.Default().DiagramTypeInfo);
+            var document = JsonSerializer.Deserialize(json, DrawingJsonContext.Default.DiagramTypeInfo);
             // A JSON literal of null deserializes to a null document, which also yields a null
             // scene rather than an empty one.
             return document is null ? null : Map(document);
