@@ -193,8 +193,8 @@ public sealed partial record GeometryFittedCurve
     }
 
     /// <summary>
-    /// The curve's continuous pieces in its own parameter: x for a graph (split at poles and cut
-    /// where it leaves the clamp band), the angle for a closed curve, y for a vertical line.
+    /// The curve's continuous pieces in its own parameter: x for a graph (split at its poles and
+    /// cut short of them), the angle for a closed curve, y for a vertical line.
     /// </summary>
     internal IReadOnlyList<(double S0, double S1)> ParameterRanges()
     {
@@ -274,7 +274,7 @@ public sealed partial record GeometryFittedCurve
     /// <summary>
     /// Signed measure of where (x, y) lies against the curve, zero on it: y − f(x) for a graph,
     /// the normalised ellipse equation for a closed curve, x − H for a vertical line. NaN where
-    /// the point is beyond the curve's extent (outside the domain, or past a pole's cut).
+    /// the point is beyond the curve's extent (outside the domain, or where the curve is undefined).
     /// </summary>
     internal double Implicit(double x, double y)
     {
