@@ -63,4 +63,17 @@ public static class GeometryArrowHead
         var cy = y1 + t * dy - py;
         return Math.Sqrt(cx * cx + cy * cy);
     }
+
+    /// <summary>
+    /// Distance to the segment as drawn: an infinite line counts along its solid core and faded
+    /// trails (see <see cref="GeometryInfiniteLineStroke"/>), a plain segment between its ends.
+    /// </summary>
+    public static double DistanceToEdge(
+        double px,
+        double py,
+        GeometrySegment segment,
+        IReadOnlyList<(double X, double Y)>? solidThroughPoints) =>
+        segment.Infinite
+            ? GeometryInfiniteLineStroke.DistanceToDrawnStroke(px, py, segment.X1, segment.Y1, segment.X2, segment.Y2, solidThroughPoints)
+            : DistanceToSegment(px, py, segment.X1, segment.Y1, segment.X2, segment.Y2);
 }
