@@ -11,11 +11,14 @@ namespace ElraNex.Core.Export;
 /// </summary>
 public static class LatexExporter
 {
-    /// <summary>The LaTeX of the active line (the preview): its formula, or its text as <c>\text{…}</c>.</summary>
+    /// <summary>
+    /// The document as LaTeX (the preview): one line per formula or text line, in reading order;
+    /// empty lines, separators and graphs are left out. It does not depend on the active line.
+    /// </summary>
     public static string ToLatex(MathDocument document)
     {
         ArgumentNullException.ThrowIfNull(document);
-        return ToLatex(document.ActiveLine);
+        return string.Join("\n", document.Lines.Select(ToLatex).Where(latex => latex.Length > 0));
     }
 
     /// <summary>A formula line as LaTeX, a text line as <c>\text{…}</c>; separators and graphs give "".</summary>

@@ -16,6 +16,7 @@ public sealed class DocumentLine
     /// <summary>The formula root (empty for other kinds).</summary>
     public RowNode Content { get; set; } = new();
 
+    /// <summary>The text of a text line, or the label of a separator (null for other kinds).</summary>
     public FormattedText? Text { get; set; }
 
     public EmbeddedGraph? Graph { get; set; }
@@ -28,7 +29,8 @@ public sealed class DocumentLine
     public static DocumentLine CreateText(FormattedText? text = null) =>
         new() { Kind = DocumentLineKind.Text, Text = text ?? new FormattedText() };
 
-    public static DocumentLine CreateSeparator() => new() { Kind = DocumentLineKind.Separator };
+    public static DocumentLine CreateSeparator(FormattedText? label = null) =>
+        new() { Kind = DocumentLineKind.Separator, Text = label ?? new FormattedText() };
 
     public static DocumentLine CreateGraph(EmbeddedGraph graph) => new() { Kind = DocumentLineKind.Graph, Graph = graph };
 }

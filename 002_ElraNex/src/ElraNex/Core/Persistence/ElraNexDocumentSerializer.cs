@@ -187,7 +187,7 @@ public static class ElraNexDocumentSerializer
             case DocumentLineKind.Text:
                 return new ElraNexLineDto { Kind = "text", Text = ToTextDto(line.Text ?? new FormattedText()) };
             case DocumentLineKind.Separator:
-                return new ElraNexLineDto { Kind = "separator" };
+                return new ElraNexLineDto { Kind = "separator", Text = line.Text is { IsEmpty: false } label ? ToTextDto(label) : null };
             case DocumentLineKind.Graph when line.Graph is not null:
                 return new ElraNexLineDto { Kind = "graph", Graph = ToGraphDto(line.Graph) };
             default:
@@ -202,7 +202,7 @@ public static class ElraNexDocumentSerializer
             case "text":
                 return DocumentLine.CreateText(FromTextDto(dto.Text));
             case "separator":
-                return DocumentLine.CreateSeparator();
+                return DocumentLine.CreateSeparator(dto.Text is null ? null : FromTextDto(dto.Text));
             case "graph":
                 if (dto.Graph is null)
                     throw new InvalidDataException("A graph line has no graph.");
