@@ -7,4 +7,14 @@ public sealed class DocumentMetadata
     public string? AuthorFirstName { get; set; }
     public string? AuthorLastName { get; set; }
     public DateOnly? CreatedDate { get; set; }
+
+    /// <summary>Takes every field from <paramref name="other"/>.</summary>
+    public void CopyFrom(DocumentMetadata other)
+    {
+        ArgumentNullException.ThrowIfNull(other);
+        Title = other.Title;
+        AuthorFirstName = other.AuthorFirstName;
+        AuthorLastName = other.AuthorLastName;
+        CreatedDate = other.CreatedDate;
+    }
 }

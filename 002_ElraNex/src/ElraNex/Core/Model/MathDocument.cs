@@ -23,6 +23,12 @@ public sealed class MathDocument
 
     public DocumentLine ActiveLine => Lines[ActiveLineIndex];
 
+    /// <summary>The band that holds the active line.</summary>
+    public int ActiveBandIndex => FromFlatIndex(ActiveLineIndex).BandIndex;
+
+    /// <summary>The column of the active line inside its band.</summary>
+    public int ActiveCellIndex => FromFlatIndex(ActiveLineIndex).CellIndex;
+
     /// <summary>Flat line index of a band cell.</summary>
     public int ToFlatIndex(int bandIndex, int cellIndex)
     {
