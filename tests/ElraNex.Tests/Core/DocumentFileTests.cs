@@ -44,6 +44,15 @@ public class DocumentFileTests
         }
     }
 
+    [Fact]
+    public void An_untitled_document_gets_its_default_name_from_the_core_string_table()
+    {
+        var path = DocumentSaveLocations.BuildDefaultFilePath(new DocumentMetadata { AuthorLastName = "Lovelace", CreatedDate = new DateOnly(2025, 3, 4) });
+
+        Assert.Equal("Untitled_(Lovelace)_20250304.smate", Path.GetFileName(path));
+        Assert.True(ElraNexDocumentSerializer.IsElraNexDocumentPath(path));
+    }
+
     [Theory]
     [InlineData("""{"format":"elranex","version":2,"lines":[{"kind":"formula","con""", typeof(JsonException))]
     [InlineData("""{"format":"other","lines":[]}""", typeof(InvalidDataException))]
