@@ -2,14 +2,17 @@ using ElraNex.Core.Model;
 
 namespace ElraNex.Core.Editing;
 
-/// <summary>Finds the structure that owns a slot and the slots of a structure, in reading order.</summary>
+/// <summary>
+/// Finds the structure that owns a slot and the slots of a structure, in reading order. A row
+/// nested directly in a row (a template placeholder) is its own structure with itself as its slot.
+/// </summary>
 public static class SlotNavigator
 {
     /// <summary>The structure whose slot this row is, or null for a root row.</summary>
-    public static MathNode? OwningStructure(RowNode? slot) => slot?.Parent;
+    public static MathNode? OwningStructure(RowNode? slot) => slot?.Parent is RowNode ? slot : slot?.Parent;
 
     public static IReadOnlyList<RowNode> StructureSlots(MathNode structure) =>
-        structure is RowNode ? [] : structure.GetChildren().OfType<RowNode>().ToList();
+        structure is RowNode row ? row.Parent is RowNode ? [row] : [] : structure.GetChildren().OfType<RowNode>().ToList();
 
     /// <summary>Position of a slot among its structure's slots; -1 when it is not one of them.</summary>
     public static int SlotIndex(MathNode structure, RowNode slot)
