@@ -84,6 +84,13 @@ public class FormulaEditorTests
         editor.TabBackward();
         Assert.Same(first, editor.Caret.Slot);
         Assert.Equal(1, editor.Caret.Index);
+
+        // The caret path of a placeholder slot survives undo.
+        editor.InsertText("0");
+        editor.Undo();
+        Assert.Equal("{2}x+{3}={7}", Latex(editor));
+        Assert.Equal(1, editor.Caret.Index);
+        Assert.Same(editor.Document.ActiveLine.Content.Children[0], editor.Caret.Slot);
     }
 
     [Fact]

@@ -52,9 +52,9 @@ public sealed partial class FormulaEditor
     /// <summary>A new empty formula cell beside the active line; false when its band is full.</summary>
     public bool NewColumn()
     {
-        var (band, cell) = ActivePosition;
-        if (_document.Bands[band].Count >= DocumentBand.MaxCellCount)
+        if (!_document.CanInsertCellAfter(_document.ActiveLineIndex))
             return false;
+        var (band, cell) = ActivePosition;
         var before = BeginEdit();
         _document.InsertCellAfter(band, cell, new DocumentLine());
         SetActiveLine(_document.ToFlatIndex(band, cell + 1), atEnd: true);

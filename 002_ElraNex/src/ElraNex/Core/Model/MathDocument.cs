@@ -77,6 +77,9 @@ public sealed class MathDocument
         _bands.Insert(to, band);
     }
 
+    /// <summary>True when the band of a line has room for another column.</summary>
+    public bool CanInsertCellAfter(int flatIndex) => _bands[FromFlatIndex(flatIndex).BandIndex].Count < DocumentBand.MaxCellCount;
+
     /// <summary>Adds a column beside a cell; false when the band is full.</summary>
     public bool InsertCellAfter(int bandIndex, int cellIndex, DocumentLine line)
     {
