@@ -37,6 +37,21 @@ public class FormulaEditorTests
     }
 
     [Fact]
+    public void Typed_shortcuts_put_the_number_or_letter_before_the_caret_into_the_structure()
+    {
+        var editor = new FormulaEditor();
+        editor.InsertText("12");
+        Assert.True(FormulaShortcuts.TryApply(editor, "^"));
+        editor.InsertText("3");
+        editor.MoveRight();
+        editor.InsertText("+a");
+        Assert.True(FormulaShortcuts.TryApply(editor, "/"));
+        editor.InsertText("b");
+        Assert.False(FormulaShortcuts.TryApply(editor, "x"));
+        Assert.Equal(@"{12}^{3}+\frac{a}{b}", Latex(editor));
+    }
+
+    [Fact]
     public void Every_structure_command_inserts_its_structure()
     {
         (Action<FormulaEditor> Insert, string Latex)[] cases =

@@ -143,6 +143,8 @@ public sealed partial class FormulaEditor
             _document = ElraNexDocumentSerializer.Load(stream);
         _document.ActiveLineIndex = snapshot.LineIndex;
         CancelPointerState();
+        _formulaAnchor = null;
+        _textAnchor = null;
         var line = _document.ActiveLine;
         if (line.IsFormula)
         {
