@@ -66,6 +66,7 @@ public class LatexTests
         var tooDeep = string.Concat(Enumerable.Repeat("{", depth)) + "x" + string.Concat(Enumerable.Repeat("}", depth));
 
         Assert.False(LatexImporter.TryParse(tooDeep).Success);
+        Assert.False(LatexImporter.TryParse(string.Concat(Enumerable.Repeat(@"\sqrt", 100_000)) + "x").Success);
         Assert.True(LatexImporter.TryParse(tooDeep[1..^1]).Success);
     }
 

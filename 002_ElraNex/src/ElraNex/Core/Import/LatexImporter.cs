@@ -418,6 +418,9 @@ public static class LatexImporter
 
         private void ParseAtom(ref int pos, int end, RowNode into, int depth)
         {
+            // Arguments without braces (\sqrt\sqrt…) nest through here rather than ParseRow.
+            if (depth > MaxNestingDepth)
+                throw new FormatException("The formula is nested too deeply.");
             var token = _tokens[pos];
             switch (token.Kind)
             {
