@@ -127,11 +127,12 @@ public static class LatexExporter
                     Matrix(matrix);
                     break;
                 case BoxNode box:
+                    // Single is drawn like a pair (two arrows), so it reads back as Pair.
                     Emit(box.Kind switch
                     {
-                        OrbitalKind.Pair => @"\boxed{\uparrow\downarrow}",
+                        OrbitalKind.Up => @"\boxed{\uparrow}",
                         OrbitalKind.Empty => @"\boxed{}",
-                        _ => @"\boxed{\uparrow}",
+                        _ => @"\boxed{\uparrow\downarrow}",
                     });
                     break;
                 case PhantomNode phantom:

@@ -135,7 +135,7 @@ public static class LatexImporter
                     sb.Append(matrix.Close);
                 break;
             case BoxNode box:
-                sb.Append(box.Kind switch { OrbitalKind.Pair => "[↑↓]", OrbitalKind.Empty => "[ ]", _ => "[↑]" });
+                sb.Append(box.Kind switch { OrbitalKind.Up => "[↑]", OrbitalKind.Empty => "[ ]", _ => "[↑↓]" });
                 break;
             case PhantomNode:
                 break;
@@ -799,7 +799,7 @@ public static class LatexImporter
             if (texts.Count == 0)
                 return new BoxNode(OrbitalKind.Empty);
             if (texts is ["↑"])
-                return new BoxNode(OrbitalKind.Single);
+                return new BoxNode(OrbitalKind.Up);
             if (texts is ["↑", "↓"])
                 return new BoxNode(OrbitalKind.Pair);
             // Any other boxed content is kept without its box.

@@ -1,13 +1,11 @@
+using ElraNex.Core.Export;
+
 namespace ElraNex.Core.Model;
 
 /// <summary>Font sizes and families of text lines, on screen and in exports.</summary>
 public static class TextTypography
 {
     public const string DefaultFontFamily = "Inter";
-
-    private static readonly string[] SerifFallbacks = ["Georgia", "Times New Roman", "DejaVu Serif", "Liberation Serif", "Noto Serif", "serif"];
-    private static readonly string[] SansFallbacks = ["Inter", "Arial", "Helvetica", "DejaVu Sans", "Liberation Sans", "Noto Sans", "sans-serif"];
-    private static readonly string[] MonoFallbacks = ["Consolas", "Menlo", "DejaVu Sans Mono", "Liberation Mono", "monospace"];
 
     /// <summary>Style words a face name may end with ("Noto Sans Bold Italic").</summary>
     private static readonly string[] StyleSuffixes =
@@ -22,20 +20,21 @@ public static class TextTypography
     public static float ToPdfPoints(float px) => px * 72f / 96f;
 
     /// <summary>
-    /// Families to try in turn for a text font in SkiaSharp: the family itself, then common faces
-    /// of its generic kind (serif, sans-serif or monospace), ending with the generic name.
+    /// The family names to try in turn when SkiaSharp draws text in <paramref name="family"/>: each
+    /// name of a comma list, then common faces of its generic kind (sans-serif, serif or
+    /// monospace), then the generic name itself.
     /// </summary>
     public static IEnumerable<string> SkiaFamilyFallbacks(string? family)
     {
-        var name = ToDisplayName(family);
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (seen.Add(name))
-            yield return name;
-        foreach (var candidate in FallbacksOf(name))
+        var names = (family ?? string.Empty).Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var generic = ExportFonts.GenericFamilyOf(names.FirstOrDefault() ?? DefaultFontFamily);
+        string[] kin = generic switch
         {
-            if (seen.Add(candidate))
-                yield return candidate;
-        }
+            ExportFonts.SansSerif => ["DejaVu Sans", "Liberation Sans", "Arial", "Helvetica"],
+            "monospace" => ["DejaVu Sans Mono", "Liberation Mono", "Courier New"],
+            _ => ["DejaVu Serif", "Liberation Serif", "Times New Roman", "Georgia"],
+        };
+        return names.Concat(kin).Append(generic).Distinct(StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
@@ -61,18 +60,5 @@ public static class TextTypography
         while (words.Count > 1 && StyleSuffixes.Contains(words[^1], StringComparer.OrdinalIgnoreCase))
             words.RemoveAt(words.Count - 1);
         return words.Count == 0 ? DefaultFontFamily : string.Join(' ', words);
-    }
-
-    private static string[] FallbacksOf(string family)
-    {
-        if (family.Contains("mono", StringComparison.OrdinalIgnoreCase)
-            || family.Contains("courier", StringComparison.OrdinalIgnoreCase)
-            || family.Contains("consolas", StringComparison.OrdinalIgnoreCase))
-            return MonoFallbacks;
-        if (family.Contains("sans", StringComparison.OrdinalIgnoreCase)
-            || SansFallbacks.Contains(family, StringComparer.OrdinalIgnoreCase)
-            || family.Equals("Segoe UI", StringComparison.OrdinalIgnoreCase))
-            return SansFallbacks;
-        return SerifFallbacks;
     }
 }
