@@ -18,6 +18,10 @@ internal sealed class ChatRequest
 
     [JsonPropertyName("options")]
     public ModelOptions? Options { get; set; }
+
+    /// <summary>"json" asks the model for a JSON reply (formula OCR).</summary>
+    [JsonPropertyName("format")]
+    public string? Format { get; set; }
 }
 
 internal sealed class ChatMessage
@@ -27,6 +31,10 @@ internal sealed class ChatMessage
 
     [JsonPropertyName("content")]
     public string Content { get; set; } = string.Empty;
+
+    /// <summary>Base64 images for a vision model (formula OCR).</summary>
+    [JsonPropertyName("images")]
+    public List<string>? Images { get; set; }
 }
 
 internal sealed class ModelOptions

@@ -33,7 +33,7 @@ public interface IHelpEmbeddingProvider
     /// Embeds <paramref name="texts"/> as asymmetric-retrieval queries
     /// (the <c>query:</c> side). One vector per input, in order.
     /// </summary>
-    Task<float[][]> EmbedAsync(
+    Task<float[][]?> EmbedAsync(
         IReadOnlyList<string> texts,
         CancellationToken cancellationToken);
 }

@@ -1,3 +1,5 @@
+using ElraNex.Core.Localization;
+
 namespace ElraNex.Core.Help;
 
 /// <summary>
@@ -9,5 +11,12 @@ public sealed record VisualGuideTarget(
     string Topic,
     string ControlName,
     string[] Aliases,
-    string MenuRootName = null,
-    string DescriptionKey = null);
+    string? MenuRootName = null,
+    string? DescriptionKey = null)
+{
+    /// <summary>The target is a control of the app's window that the guide can point at.</summary>
+    public bool IsUiControl => !string.IsNullOrEmpty(ControlName);
+
+    /// <summary>What the guide says about a target it can't point at: its description, else its label.</summary>
+    public string GuideText => CoreLocalizer.T(DescriptionKey ?? LabelKey);
+}
