@@ -1,0 +1,77 @@
+using ElraNex.Core.Help;
+using ElraNex.Core.Ocr;
+using Xunit;
+
+namespace ElraNex.Tests.Help;
+
+[Collection(OllamaCollection.Name)]
+public class GraffettaTests
+{
+    private const string NotFound = "This is not in the manual.";
+
+    [Fact]
+    public async Task A_question_about_a_job_retrieves_its_section_and_is_answered_from_it()
+    {
+        const string question = "How do I change the key combination of a keyboard shortcut?";
+        var service = GraffettaService.Instance!;
+        var (manual, language) = service.Select("en", question);
+
+        var retrieved = await manual.Retriever.RetrieveAsync(question, language, null, 2, TestContext.Current.CancellationToken);
+        Assert.StartsWith("14-settings", retrieved[0].Section.Id);
+
+        var answer = await service.Llm.AskAsync(manual, language, key => key, key => key, question, NotFound,
+            TestContext.Current.CancellationToken);
+        Assert.False(answer.NotFound);
+        Assert.StartsWith("14-settings", answer.Sections[0].Id);
+        Assert.Contains("press the new key combination to record it", answer.Text);
+    }
+
+    [Theory]
+    [InlineData("Solve x^2 - 5x + 6 = 0 for me")]
+    [InlineData("What is the capital of France?")]
+    public async Task Solve_this_and_out_of_scope_questions_get_the_not_found_answer_without_a_model_call(string question)
+    {
+        var (manual, language) = GraffettaService.Instance!.Select("en", question);
+        var llm = new CountingLlm();
+
+        var answer = await llm.AskAsync(manual, language, key => key, key => key, question, NotFound,
+            TestContext.Current.CancellationToken);
+
+        Assert.True(answer.NotFound);
+        Assert.Equal(NotFound, answer.Text);
+        Assert.Equal(0, llm.Calls);
+    }
+
+    [Fact]
+    public async Task The_runtime_pulls_a_missing_model_only_with_consent()
+    {
+        var runtime = new OllamaRuntime("standin-test-model:1b");
+
+        var declined = await runtime.EnsureReadyAllowingInstallAsync(_ => Task.FromResult(false), null, TestContext.Current.CancellationToken);
+        Assert.Equal(OllamaRuntimeFailure.DownloadDeclined, declined.Failure);
+
+        var asked = new List<OllamaDownloadNeed>();
+        var pulled = await runtime.EnsureReadyAllowingInstallAsync(need => { asked.Add(need); return Task.FromResult(true); },
+            null, TestContext.Current.CancellationToken);
+        Assert.True(pulled.IsReady, pulled.Message);
+        Assert.Equal([OllamaDownloadNeed.ModelOnly], asked);
+
+        var again = await runtime.EnsureReadyAllowingInstallAsync(null, null, TestContext.Current.CancellationToken);
+        Assert.True(again.IsReady);
+    }
+
+    private sealed class CountingLlm : IGraffettaLlm
+    {
+        public int Calls { get; private set; }
+
+        public async IAsyncEnumerable<string> StreamAsync(GraffettaPrompt prompt,
+            [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            Calls++;
+            await Task.CompletedTask;
+            yield return "an answer";
+        }
+
+        public Task WarmUpAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+}
