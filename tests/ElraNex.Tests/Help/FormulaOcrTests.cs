@@ -59,6 +59,19 @@ public class FormulaOcrTests
         }
     }
 
+    [Fact]
+    public void Replies_are_unescaped_without_breaking_latex_and_classified()
+    {
+        var (kind, content, caption) = OcrContentParser.ParseResponse(
+            """{"kind": "formula", "content": "\\\\frac{1}{2} \\\\neq \\\\nu", "caption": "a fraction"}""");
+        Assert.Equal(OcrContentKind.Formula, kind);
+        Assert.Equal(@"\frac{1}{2} \neq \nu", content);
+        Assert.Equal("a fraction", caption);
+
+        Assert.Equal(OcrContentKind.Mixed, OcrContentParser.ParseResponse("The area is $\\pi r^2$ here.").Kind);
+        Assert.True(OcrContentParser.LooksLikeJsonDump("""{"content": {"latex": "x"}, "kind": "formula"}"""));
+    }
+
     private static byte[] RenderText(string text)
     {
         using var bitmap = new SKBitmap(420, 100);

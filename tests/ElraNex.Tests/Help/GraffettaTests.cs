@@ -26,6 +26,18 @@ public class GraffettaTests
         Assert.Contains("press the new key combination to record it", answer.Text);
     }
 
+    [Fact]
+    public async Task An_italian_question_finds_the_english_section_through_the_glossary()
+    {
+        const string question = "come salvo il documento?";
+        var (manual, language) = GraffettaService.Instance!.Select("en", question);
+
+        var retrieved = await manual.Retriever.RetrieveAsync(question, language, null, 1, TestContext.Current.CancellationToken);
+
+        Assert.Equal("it", language);
+        Assert.StartsWith("5-documents", Assert.Single(retrieved).Section.Id);
+    }
+
     [Theory]
     [InlineData("Solve x^2 - 5x + 6 = 0 for me")]
     [InlineData("What is the capital of France?")]

@@ -114,12 +114,17 @@ public static class FormulaOcr
     /// <summary>PNG and JPEG go to the model as they are; other formats are re-encoded as PNG. Null when undecodable.</summary>
     private static byte[]? ToModelImage(byte[] bytes, string extension)
     {
-        using SKBitmap? bitmap = SKBitmap.Decode(bytes);
-        if (bitmap is null)
+        // SKCodec.Create gives null for bytes no codec reads; SKBitmap.Decode would throw.
+        using SKData data = SKData.CreateCopy(bytes);
+        using SKCodec? codec = SKCodec.Create(data);
+        if (codec is null)
             return null;
         string ext = extension.Trim().TrimStart('.').ToLowerInvariant();
-        if (ext is "png" or "jpg" or "jpeg")
+        if (ext is "png" or "jpg" or "jpeg" && codec.EncodedFormat is SKEncodedImageFormat.Png or SKEncodedImageFormat.Jpeg)
             return bytes;
+        using SKBitmap? bitmap = SKBitmap.Decode(codec);
+        if (bitmap is null)
+            return null;
         using SKData png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         return png.ToArray();
     }
