@@ -76,7 +76,7 @@ public partial class MainView : UserControl
         if (_lineReorderDragging)
             CancelLineReorderDrag();
         if (_formularioDragging)
-            ResetFormularioDragVisualState(positionFloat: false);
+            ResetFormularioDragVisualState(releaseCapture: false);
         _sidePanelResizing = false;
         _templatePanelResizing = false;
         this.FindControl<GeometryDrawControl>("DrawPlane")?.CancelTouchContextHold();

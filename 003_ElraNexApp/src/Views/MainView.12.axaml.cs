@@ -51,27 +51,8 @@ public partial class MainView : UserControl
                 }
             }
 
-            FocusEditor(placeCaretAtEnd: true);
+            FocusEditor();
             ApplyDrawWindowLayout();
-            // Posted at Input priority so the temporary layout runs after the current load pass
-            // has finished.
-            Avalonia.Threading.Dispatcher.UIThread.Post(RunTempLayout, Avalonia.Threading.DispatcherPriority.Input);
-            if (AppHost.IsBrowser)
-            {
-                // Browser only: a second pass at Background priority, after the Input-priority
-                // work, re-applies the layout and refits the panels.
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    ApplyDrawWindowLayout();
-                    FitInspectorToContent();
-                    FitMeasureToContent();
-                    if (DrawModeCheck.IsChecked == true)
-                    {
-                        ToggleDrawMode(true);
-                        FitDrawToContent();
-                    }
-                }, Avalonia.Threading.DispatcherPriority.Background);
-            }
         }
         catch (Exception ex)
         {

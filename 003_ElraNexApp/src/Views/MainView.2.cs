@@ -183,7 +183,7 @@ public partial class MainView : UserControl
 private void OpenLineContextMenu(int lineIndex)
     {
         if (_vm is null) return;
-        if (FindControl<StackPanel>("SheetLines") is null) return;
+        if (this.FindControl<StackPanel>("SheetLines") is null) return;
         // Only rows with a registered border get a menu. The menu is attached to that border
         // before opening, so it is anchored to the row.
         if (!_lineBordersByIndex.TryGetValue(lineIndex, out var rowBorder)) return;
@@ -200,8 +200,8 @@ private void OpenLineContextMenu(int lineIndex)
     private void ApplyPageKeepTogether()
     {
         if (_vm is null) return;
-        var sheet = FindControl<StackPanel>("SheetLines");
-        var sheetBorder = FindControl<Border>("SheetBorder");
+        var sheet = this.FindControl<StackPanel>("SheetLines");
+        var sheetBorder = this.FindControl<Border>("SheetBorder");
         if (sheet is null || sheetBorder is null) return;
 
         int pageH = ExportPageMetrics.PageHeightPx;

@@ -106,31 +106,23 @@ public partial class MainView : UserControl
             ToggleType = MenuItemToggleType.CheckBox,
             IsChecked = style.Thick
         };
+        // One state object per menu: its handlers know the target and index, and re-read every
+        // check mark from the view model after each change.
+        var menuState = new DrawStyleMenuState
+        {
+            Owner = this,
+            Target = target,
+            Index = index,
+            ColorItems = colorItems,
+            DashedItem = dashedItem,
+            ThinItem = thinItem,
+            ThickItem = thickItem
+        };
         foreach (var (item, color) in colorItems)
-        {
-            item.Click += (_, _) =>
-            {
-                // Each click selects the target again, because the selection can change while the
-                // menu is open. If it can no longer be selected, the click does nothing.
-                if (_vm.SelectDrawStyleTarget(target, index))
-                    _vm.SetSelectedDrawStrokeColor(color);
-            };
-        }
-        dashedItem.Click += (_, _) =>
-        {
-            if (_vm.SelectDrawStyleTarget(target, index))
-                _vm.SetSelectedDrawStrokeDashed(dashedItem.IsChecked);
-        };
-        thinItem.Click += (_, _) =>
-        {
-            if (_vm.SelectDrawStyleTarget(target, index))
-                _vm.SetSelectedDrawStrokeThin(thinItem.IsChecked);
-        };
-        thickItem.Click += (_, _) =>
-        {
-            if (_vm.SelectDrawStyleTarget(target, index))
-                _vm.SetSelectedDrawStrokeThick(thickItem.IsChecked);
-        };
+            item.Click += new DrawStyleColorItemState { Color = color, Menu = menuState }.OnClick;
+        dashedItem.Click += menuState.OnDashedClick;
+        thinItem.Click += menuState.OnThinClick;
+        thickItem.Click += menuState.OnThickClick;
         items.Add(dashedItem);
         items.Add(thinItem);
         items.Add(thickItem);
@@ -179,44 +171,24 @@ public partial class MainView : UserControl
             rows.Insert(0, new Separator());
 
         var submenu = new MenuItem { Header = ElraNex.App.Localization.Localizer.T("Draw.Menu.CreateAngle") };
-        var checkItems = new List<(MenuItem Item, AngleWedge Wedge)>();
+        var menuState = new AngleAddMenuState { Owner = this, CheckItems = [] };
         _vm.SetDrawAngleWedgeGuides(wedges);
         foreach (var wedge in wedges)
         {
-            var chosen = wedge;
             var item = new MenuItem
             {
-                Header = chosen.Index.ToString(CultureInfo.InvariantCulture),
+                Header = wedge.Index.ToString(CultureInfo.InvariantCulture),
                 ToggleType = MenuItemToggleType.CheckBox,
-                IsChecked = _vm.IsAngleWedgePresent(chosen),
+                IsChecked = _vm.IsAngleWedgePresent(wedge),
                 StaysOpenOnClick = true
             };
-            item.Click += (_, _) =>
-            {
-                // IsChecked is read as the state the click asks for. StaysOpenOnClick keeps the
-                // submenu open so several wedges can be toggled in a row.
-                if (item.IsChecked)
-                    _vm.CreateAngleKeepingMenuAtSelectedPoint(chosen);
-                else
-                    _vm.RemoveAngleKeepingMenuAtSelectedPoint(chosen);
-                // Every row is re-read from the view model rather than trusted from its own
-                // toggle, so all check marks match the angles that actually exist.
-                foreach (var entry in checkItems)
-                {
-                    entry.Item.IsChecked = _vm.IsAngleWedgePresent(entry.Wedge);
-                }
-                // Restores the guides for all wedges after a hover may have narrowed them to one.
-                _vm.SetDrawAngleWedgeGuides(wedges);
-            };
-            item.PointerEntered += (_, _) =>
-            {
-                // Hovering an unchecked wedge previews only that wedge. Checked ones already exist
-                // and need no preview.
-                if (!item.IsChecked)
-                    _vm.SetDrawAngleWedgeGuides([chosen]);
-            };
-            item.PointerExited += OnDrawAngleWedgeMenuPointerExited;
-            checkItems.Add((item, chosen));
+            // StaysOpenOnClick keeps the submenu open so several wedges can be toggled in a row;
+            // hovering a wedge previews it.
+            var itemState = new AngleWedgeItemState { Chosen = wedge, Menu = menuState };
+            item.Click += itemState.OnClick;
+            item.PointerEntered += itemState.OnPointerEntered;
+            item.PointerExited += menuState.OnPointerExited;
+            menuState.CheckItems.Add((item, wedge));
             submenu.Items.Add(item);
         }
 
@@ -578,6 +550,8 @@ public partial class MainView : UserControl
             _vm.PropertyChanged -= OnVmPropertyChanged;
         if (_vm is not null)
             _vm.DrawAngleMeasureFocusRequested -= OnDrawAngleMeasureFocusRequested;
+        if (_vm is not null)
+            _vm.GraffettaGuideRequested -= OnGraffettaGuideRequested;
         _vm = DataContext as MainViewModel;
         if (_vm is not null)
         {
@@ -586,6 +560,7 @@ public partial class MainView : UserControl
             _vm.ModalHost = this.FindControl<Panel>("ModalOverlayHost");
             _vm.PropertyChanged += OnVmPropertyChanged;
             _vm.DrawAngleMeasureFocusRequested += OnDrawAngleMeasureFocusRequested;
+            _vm.GraffettaGuideRequested += OnGraffettaGuideRequested;
             AttachFormulaSymbolPopup();
             // Assigned rather than added, so it replaces any earlier handler.
             _vm.ShortcutsChanged = () =>

@@ -180,13 +180,14 @@ public partial class MainView : UserControl
             return;
 
         // Bars are looked up again after every template apply, because a new template creates new
-        // ScrollBar instances. Dragging counts as active when either the bar or one of its thumbs
-        // is dragging.
+        // ScrollBar instances. Dragging is active from a thumb's drag start to its drag end.
         void HookBars()
         {
             foreach (var bar in sheetScroll.GetVisualDescendants().OfType<ScrollBar>())
-                bar.DraggingChanged += (_, _) => _vm?.SetSheetScrollBarDragging(
-                    bar.IsDragging || bar.GetVisualDescendants().OfType<Thumb>().Any(t => t.IsDragging));
+            {
+                bar.AddHandler(Thumb.DragStartedEvent, (_, _) => _vm?.SetSheetScrollBarDragging(true));
+                bar.AddHandler(Thumb.DragCompletedEvent, (_, _) => _vm?.SetSheetScrollBarDragging(false));
+            }
         }
 
         sheetScroll.TemplateApplied += (_, _) => HookBars();

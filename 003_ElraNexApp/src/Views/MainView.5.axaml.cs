@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -510,7 +511,7 @@ public partial class MainView : UserControl
             _sheetImages.Retain(_vm.Editor.Document.Lines.Select(l => l.Graph?.ImagePng));
             UpdatePageGuides();
             UpdateSheetChrome();
-            FocusEditor(selectAllFormulaCell: false);
+            FocusEditor();
 
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {

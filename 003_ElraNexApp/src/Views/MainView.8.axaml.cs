@@ -592,52 +592,23 @@ public partial class MainView : UserControl
         ToolTip.SetTip(handle, Localizer.T("Ui.Tip.DragResize"));
         host.Children.Add(handle);
 
-        // Aspect is height over width. For 520 × 280 it is about 0.54, so dragging to 800 wide
-        // gives about 431 high.
-        var aspect = naturalHeight / Math.Max(1d, naturalWidth);
-        var resizing = false;
-        var startX = 0d;
-        var startWidth = media.Width;
-        handle.PointerPressed += (_, ev) =>
+        // Aspect is height over width, so the height follows the width while dragging. The width
+        // is committed to the view model on release or capture loss.
+        var resize = new GraphResizeHandlers
         {
-            resizing = true;
-            startX = ev.GetPosition(host).X;
-            // The width is re-read on each press, because earlier drags have changed it.
-            startWidth = media.Width;
-            ev.Pointer.Capture(handle);
-            ev.Handled = true;
+            owner = this,
+            aspect = naturalHeight / Math.Max(1d, naturalWidth),
+            media = media,
+            frame = frame,
+            host = host,
+            handle = handle,
+            graph = graph,
+            naturalWidth = naturalWidth
         };
-        handle.PointerMoved += (_, ev) =>
-        {
-            if (!resizing)
-                return;
-            var x = ev.GetPosition(host).X;
-            // Width is clamped to 160..1400 and height separately to 90..700. At aspect 0.54, a
-            // width of 1400 gives 754, which stops at 700.
-            media.Width = Math.Clamp(startWidth + (x - startX), 160, 1400);
-            media.Height = Math.Clamp(media.Width * aspect, 90, 700);
-            // The frame adds its left and right border thickness to the media width.
-            frame.Width = media.Width + frame.BorderThickness.Horizontal;
-            ToolTip.SetTip(handle,
-                $"{Math.Round(media.Width)} × {Math.Round(media.Height)} px");
-            ev.Handled = true;
-        };
-        handle.PointerReleased += (_, ev) =>
-        {
-            resizing = false;
-            ev.Pointer.Capture(null);
-            ToolTip.SetTip(handle, Localizer.T("Ui.Tip.DragResize"));
-            // A width within half a pixel of the natural width is sent as null, otherwise the new
-            // width is sent.
-            _vm?.ResizeEmbeddedGraph(graph.ImageKey,
-                media.Width < naturalWidth - 0.5 || media.Width > naturalWidth + 0.5
-                    ? media.Width
-                    : null);
-            ev.Handled = true;
-        };
-        // Annullamento (uscita finestra, comando di sistema, altro dispositivo):
-        // senza reset l'handle resterebbe "resizing" al prossimo passaggio.
-        handle.PointerCaptureLost += (_, _) => resizing = false;
+        handle.PointerPressed += resize.OnHandlePressed;
+        handle.PointerMoved += resize.OnHandleMoved;
+        handle.PointerReleased += resize.OnHandleReleased;
+        handle.PointerCaptureLost += resize.OnHandleCaptureLost;
     }
 
     private void OnWindowPointerWheelChanged(object? sender, PointerWheelEventArgs e)

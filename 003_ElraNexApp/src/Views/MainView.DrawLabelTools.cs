@@ -88,7 +88,7 @@ public partial class MainView
         {
             if (ReferenceEquals(border, _formularioSourceBorder)
                 || ReferenceEquals(e.Source as Visual, _formularioDragHandle))
-                ResetFormularioDragVisualState();
+                ResetFormularioDragVisualState(releaseCapture: false);
         }
         var menu = new global::Avalonia.Controls.ContextMenu();
         menu.Items.Add(new MenuItem
@@ -219,6 +219,17 @@ public partial class MainView
         global::Avalonia.Threading.Dispatcher.UIThread.Post(
             PollInputMethodAvailability,
             global::Avalonia.Threading.DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// Runs after the pending work that follows DisableSystemIme: unless the touch IME was turned on
+    /// again or an editable TextBox took focus meanwhile, the view's input method stays off.
+    /// </summary>
+    private void PollInputMethodAvailability()
+    {
+        if (_touchImeEnabled || FocusedEditableTextBox() is not null)
+            return;
+        InputMethod.SetIsInputMethodEnabled(this, false);
     }
 
     private void ScrollCaretIntoView()

@@ -27,6 +27,71 @@ public partial class MainView : UserControl
     private bool _closeWithoutPrompt;
     private Cursor? _cursorBeforeOcrBusy;
 
+    private GraffettaVisualGuide? _visualGuide;
+
+    public MainView()
+    {
+        _sheetImages = new SheetImageCache();
+        // The generated InitializeComponent(bool) loads the XAML and assigns the x:Name fields;
+        // the parameterless one in MainView.3 would only load it.
+        InitializeComponent(loadXaml: true);
+
+        DataContextChanged += OnDataContextChanged;
+        AttachDrawToolRailWrap();
+        AttachSheetPinchZoom();
+        AttachSheetImageDrop();
+        AttachSheetBackgroundClearSelection();
+        HookMathKeyboard();
+        AttachTextBoxSystemKeyboard();
+        AttachTouchRecovery();
+        ApplyTouchScrollBars();
+
+        // Removed again in OnDetachedFromVisualTree.
+        AppHost.DeviceInfoChanged += OnDeviceInfoChangedForScrollBars;
+        AppHost.DeviceInfoChanged += OnAndroidDrawLayoutMetricsChanged;
+        AppHost.HostDeactivated += OnAndroidHostDeactivated;
+        if (AppHost.IsAndroid)
+            Loaded += OnAndroidDrawToolRailLoaded;
+        if (AppHost.IsBrowser)
+            SizeChanged += OnBrowserFirstSizeChanged;
+
+        // Sheet rows mark their presses handled, so the touch pipeline listens with
+        // handledEventsToo. Ctrl+wheel zoom tunnels, so it runs before the sheet ScrollViewer
+        // scrolls.
+        AddHandler(PointerPressedEvent, OnTouchPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(PointerReleasedEvent, OnTouchPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
+        AddHandler(PointerWheelChangedEvent, OnWindowPointerWheelChanged, RoutingStrategies.Tunnel);
+
+        if (this.FindControl<ScrollViewer>("SheetScrollViewer") is { } sheetScroll)
+        {
+            var hooks = new SheetScrollHooks { sheetScroll = sheetScroll, owner = this };
+            hooks.InstallDragScroll();
+            sheetScroll.TemplateApplied += hooks.OnTemplateApplied;
+            sheetScroll.TemplateApplied += new SheetScrollBarMarker { sheetForBars = sheetScroll }.OnTemplateApplied;
+        }
+    }
+
+    /// <summary>
+    /// A target starts a visual guide that points at its control; null ends the running one.
+    /// The mascot beside the assistant ("GraffettaMate") is the guide's home.
+    /// </summary>
+    private void OnGraffettaGuideRequested(ElraNex.Core.Help.VisualGuideTarget? target)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => OnGraffettaGuideRequested(target));
+            return;
+        }
+
+        _visualGuide?.Dispose();
+        _visualGuide = null;
+        if (target is null || _vm is null)
+            return;
+
+        _visualGuide = new GraffettaVisualGuide(this, _vm, this.FindControl<Control>("GraffettaMate"));
+        _visualGuide.Start(target);
+    }
+
     private Window? HostWindow => TopLevel.GetTopLevel(this) as Window;
 
     private IStorageProvider? ResolveStorageProvider() =>
