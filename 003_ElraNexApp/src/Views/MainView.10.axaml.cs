@@ -7,11 +7,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using System;
 using ElraNex.App.Controls;
-using ElraNex.App.Controls.Templates;
-using ElraNex.App.Model;
 using ElraNex.App.ViewModels;
 using ElraNex.Core.Model;
-using ElraNex.Core.Services;
 
 namespace ElraNex.App.Views;
 

@@ -6,10 +6,8 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using ElraNex.App.Services;
-using ElraNex.App.Services.Files;
 using ElraNex.Core;
 using ElraNex.Core.Plotting;
-using ElraNex.Core.Scpi;
 using ElraNex.App.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -18,7 +16,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using ElraNex.App.Controls;
 using ElraNex.App.Localization;
-using ElraNex.Core.Services.Persistence;
 
 namespace ElraNex.App.Views;
 

@@ -11,9 +11,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using ElraNex.App.Controls;
 using ElraNex.App.Localization;
-using ElraNex.App.Models;
 using ElraNex.App.ViewModels;
-using ElraNex.Core.Document;
 using ElraNex.Core.Export;
 
 namespace ElraNex.App.Views;

@@ -16,9 +16,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using ElraNex.App.Controls;
 using ElraNex.Core.Plotting;
-using ElraNex.Core.Presentation;
 using ElraNex.App.ViewModels;
-using ElraNex.Core.Grafted;
 using ElraNex.App.Localization;
 
 namespace ElraNex.App.Views;

@@ -14,8 +14,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ElraNex.App.Controls;
-using ElraNex.App.Fonts;
-using ElraNex.App.Platform.Storage;
 using ElraNex.App.ViewModels;
 using ElraNex.Core.Editing;
 using ElraNex.Core.Model;

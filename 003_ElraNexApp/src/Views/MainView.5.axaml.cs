@@ -9,10 +9,7 @@ using ElraNex.App.Controls;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
 using ElraNex.Core.Editing;
-using ElraNex.Core.Formulas;
 using ElraNex.Core.Model;
-using ElraNex.Core.Templates;
-using NodeType = ElraNex.Core.Formulas.NodeType;
 
 namespace ElraNex.App.Views;
 

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using ElraNex.App.Localization;
-using ElraNex.App.Models;
 using ElraNex.App.Services;
 using Avalonia.Controls.Shapes;
 using ElraNex.App.ViewModels;

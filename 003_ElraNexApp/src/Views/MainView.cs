@@ -14,18 +14,13 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using ElraNex.App.Controls;
-using ElraNex.App.Interop;
 using ElraNex.App.Localization;
-using ElraNex.App.Ocr;
 using ElraNex.App.ViewModels;
 using ElraNex.App.Views;
 using ElraNex.Core.Editing;
-using ElraNex.Core.Logging;
-using ElraNex.Core.Math;
 using ElraNex.Core.Model;
 using ElraNex.Core.Persistence;
 using ElraNex.Core.Rendering;
-using ElraNex.Core.Serialization;
 
 namespace ElraNex.App.Views;
 
