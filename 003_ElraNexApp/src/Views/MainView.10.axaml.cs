@@ -7,11 +7,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using System;
 using ElraNex.App.Controls;
-using ElraNex.App.Controls.Templates;
-using ElraNex.App.Model;
 using ElraNex.App.ViewModels;
 using ElraNex.Core.Model;
-using ElraNex.Core.Services;
 
 namespace ElraNex.App.Views;
 
@@ -76,7 +73,7 @@ public partial class MainView : UserControl
         if (_lineReorderDragging)
             CancelLineReorderDrag();
         if (_formularioDragging)
-            ResetFormularioDragVisualState(positionFloat: false);
+            ResetFormularioDragVisualState(releaseCapture: false);
         _sidePanelResizing = false;
         _templatePanelResizing = false;
         this.FindControl<GeometryDrawControl>("DrawPlane")?.CancelTouchContextHold();
