@@ -23,79 +23,6 @@ namespace ElraNex.App.ViewModels;
 /// </summary>
 public partial class MainViewModel : ViewModelBase
 {
-    private readonly FormulaEditor _editor;
-    private string? _documentPath;
-    private bool _suppressDirty;
-    private bool _sessionStarted;
-    private string? _saveLocationHint;
-    private bool _autoSaveRunning;
-    private bool _autoSaveQueued;
-    private bool _editFailedDialogOpen;
-
-    public ObservableCollection<RecentDocumentItemViewModel> RecentDocuments { get; }
-
-    public bool HasRecentDocuments { get; }
-
-    public IStorageProvider? StorageProvider { get; set; }
-
-    /// <summary>Finestra proprietaria per dialoghi modali from ViewModel.</summary>
-    public Window? DialogOwner { get; set; }
-
-    public Panel? ModalHost { get; set; }
-
-    public string WindowTitle
-    {
-        get
-        {
-            var name = string.IsNullOrWhiteSpace(_documentPath)
-                ? Localizer.T("Ui.Cnt.Senza_titolo")
-                : Path.GetFileNameWithoutExtension(_documentPath);
-            return IsDirty ? $"StoneMate — {name} *" : $"StoneMate — {name}";
-        }
-    }
-
-    private static FilePickerFileType FormulaImageFileType { get; } =
-        new(Localizer.T("Ui.Cnt.Immagini"))
-        {
-            Patterns = ["*.png", "*.jpg", "*.jpeg", "*.bmp", "*.gif", "*.tif", "*.tiff", "*.webp"]
-        };
-
-    private static FilePickerFileType FormulaPdfFileType { get; } =
-        new(Localizer.T("Ui.Cnt.PDF"))
-        {
-            Patterns = ["*.pdf"]
-        };
-
-    public Action? ShortcutsChanged { get; set; }
-
-    [ObservableProperty] private string statusText =
-        Localizer.T("Msg.StoneMate_pronto_Scegli_elemento_dalle_toolbar");
-    [ObservableProperty] private string latexPreview = "=";
-    [ObservableProperty] private EditorToolbarMode toolbarMode = EditorToolbarMode.FormulaBase;
-    [ObservableProperty] private bool showToolbarBase = true;
-    [ObservableProperty] private bool showToolbarGreek = true;
-    [ObservableProperty] private bool showToolbarLog = true;
-    [ObservableProperty] private bool showToolbarTrig = true;
-    [ObservableProperty] private bool showToolbarAnalysis = true;
-    [ObservableProperty] private bool showToolbarSymbols = true;
-    [ObservableProperty] private bool showToolbarLogic;
-    [ObservableProperty] private bool showToolbarChemistry;
-    [ObservableProperty] private bool showToolbarMatrix = true;
-    [ObservableProperty] private bool showToolbarText = true;
-    [ObservableProperty] private bool showToolbarGraph = true;
-    [ObservableProperty] private bool showToolbarDraw = true;
-    [ObservableProperty] private bool showToolbarSignChart = true;
-    [ObservableProperty] private bool showToolbarOcr = true;
-    [ObservableProperty] private bool showLatexPreview = true;
-    [ObservableProperty] private bool showToolbarModeSeparator = true;
-    [ObservableProperty] private bool isTitleSize;
-    [ObservableProperty] private double selectedTextFontSize = DisplaySettings.DefaultCharacterFontSize;
-    [ObservableProperty] private double zoomLevel = SheetZoom.Default;
-    [ObservableProperty] private bool showPageGuides = true;
-    [ObservableProperty] private double formulaLineSpacing = FormulaLineSpacingMetrics.Normal;
-    [ObservableProperty] private bool isDirty;
-    [ObservableProperty] private bool isOcrBusy;
-
     [RelayCommand]
     private async Task OpenShortcutsSettingsAsync()
     {
@@ -527,7 +454,7 @@ public partial class MainViewModel : ViewModelBase
             // below.
             if (AppHost.IsLimitedHost)
             {
-                await SaveLimitedHostDraftNowAsync(interactive: false).ConfigureAwait(true);
+                await SaveLimitedHostDraftNowAsync(showStatus: false).ConfigureAwait(true);
                 return;
             }
 
@@ -681,7 +608,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (!TryBeginOcrSession(blockInBrowser: false))
+        if (!TryBeginOcrSession(showOverlay: false))
             return;
 
         // Stays null if the picker is cancelled or reading fails. The finally block must accept a
@@ -744,8 +671,7 @@ public partial class MainViewModel : ViewModelBase
                     ct,
                     ConfirmInstallOllamaAsync),
                 cts.Token,
-                insertOnFailure: false,
-                allowDowngradeToMath: false);
+                pasteImageOnFailure: false);
         }
         catch (OperationCanceledException)
         {
@@ -920,7 +846,7 @@ public partial class MainViewModel : ViewModelBase
                         ocr.Message ?? ocr.Status.ToString());
                     break;
                 default:
-                    InsertClassifiedOcrResult(ocr, png, allowDowngradeToMath: false);
+                    InsertClassifiedOcrResult(ocr, png);
                     okCount++;
                     break;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
@@ -8,10 +9,7 @@ using ElraNex.App.Controls;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
 using ElraNex.Core.Editing;
-using ElraNex.Core.Formulas;
 using ElraNex.Core.Model;
-using ElraNex.Core.Templates;
-using NodeType = ElraNex.Core.Formulas.NodeType;
 
 namespace ElraNex.App.Views;
 
@@ -510,7 +508,7 @@ public partial class MainView : UserControl
             _sheetImages.Retain(_vm.Editor.Document.Lines.Select(l => l.Graph?.ImagePng));
             UpdatePageGuides();
             UpdateSheetChrome();
-            FocusEditor(selectAllFormulaCell: false);
+            FocusEditor();
 
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {

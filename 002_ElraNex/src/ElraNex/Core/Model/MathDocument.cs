@@ -23,6 +23,12 @@ public sealed class MathDocument
 
     public DocumentLine ActiveLine => Lines[ActiveLineIndex];
 
+    /// <summary>The band that holds the active line.</summary>
+    public int ActiveBandIndex => FromFlatIndex(ActiveLineIndex).BandIndex;
+
+    /// <summary>The column of the active line inside its band.</summary>
+    public int ActiveCellIndex => FromFlatIndex(ActiveLineIndex).CellIndex;
+
     /// <summary>Flat line index of a band cell.</summary>
     public int ToFlatIndex(int bandIndex, int cellIndex)
     {
@@ -70,6 +76,9 @@ public sealed class MathDocument
         _bands.RemoveAt(from);
         _bands.Insert(to, band);
     }
+
+    /// <summary>True when the band of a line has room for another column.</summary>
+    public bool CanInsertCellAfter(int flatIndex) => _bands[FromFlatIndex(flatIndex).BandIndex].Count < DocumentBand.MaxCellCount;
 
     /// <summary>Adds a column beside a cell; false when the band is full.</summary>
     public bool InsertCellAfter(int bandIndex, int cellIndex, DocumentLine line)
