@@ -6,10 +6,8 @@ using CommunityToolkit.Mvvm.Input;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using ElraNex.App.Services;
-using ElraNex.App.Services.Files;
 using ElraNex.Core;
 using ElraNex.Core.Plotting;
-using ElraNex.Core.Scpi;
 using ElraNex.App.ViewModels;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -18,7 +16,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using ElraNex.App.Controls;
 using ElraNex.App.Localization;
-using ElraNex.Core.Services.Persistence;
 
 namespace ElraNex.App.Views;
 
@@ -51,27 +48,8 @@ public partial class MainView : UserControl
                 }
             }
 
-            FocusEditor(placeCaretAtEnd: true);
+            FocusEditor();
             ApplyDrawWindowLayout();
-            // Posted at Input priority so the temporary layout runs after the current load pass
-            // has finished.
-            Avalonia.Threading.Dispatcher.UIThread.Post(RunTempLayout, Avalonia.Threading.DispatcherPriority.Input);
-            if (AppHost.IsBrowser)
-            {
-                // Browser only: a second pass at Background priority, after the Input-priority
-                // work, re-applies the layout and refits the panels.
-                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                {
-                    ApplyDrawWindowLayout();
-                    FitInspectorToContent();
-                    FitMeasureToContent();
-                    if (DrawModeCheck.IsChecked == true)
-                    {
-                        ToggleDrawMode(true);
-                        FitDrawToContent();
-                    }
-                }, Avalonia.Threading.DispatcherPriority.Background);
-            }
         }
         catch (Exception ex)
         {

@@ -135,7 +135,7 @@ public static class LatexImporter
                     sb.Append(matrix.Close);
                 break;
             case BoxNode box:
-                sb.Append(box.Kind switch { OrbitalKind.Pair => "[↑↓]", OrbitalKind.Empty => "[ ]", _ => "[↑]" });
+                sb.Append(box.Kind switch { OrbitalKind.Up => "[↑]", OrbitalKind.Empty => "[ ]", _ => "[↑↓]" });
                 break;
             case PhantomNode:
                 break;
@@ -418,6 +418,9 @@ public static class LatexImporter
 
         private void ParseAtom(ref int pos, int end, RowNode into, int depth)
         {
+            // Arguments without braces (\sqrt\sqrt…) nest through here rather than ParseRow.
+            if (depth > MaxNestingDepth)
+                throw new FormatException("The formula is nested too deeply.");
             var token = _tokens[pos];
             switch (token.Kind)
             {
@@ -796,7 +799,7 @@ public static class LatexImporter
             if (texts.Count == 0)
                 return new BoxNode(OrbitalKind.Empty);
             if (texts is ["↑"])
-                return new BoxNode(OrbitalKind.Single);
+                return new BoxNode(OrbitalKind.Up);
             if (texts is ["↑", "↓"])
                 return new BoxNode(OrbitalKind.Pair);
             // Any other boxed content is kept without its box.
