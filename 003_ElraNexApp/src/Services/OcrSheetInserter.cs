@@ -29,9 +29,9 @@ public static class OcrSheetInserter
 
     /// <summary>
     /// <paramref name="prepareTarget"/> chooses the line to fill; it runs only when there is
-    /// something to insert.
+    /// something to insert. Without a kind from the engine the content is classified here.
     /// </summary>
-    public static Result Insert(FormulaEditor editor, string content, OcrContentKind kind, Action prepareTarget)
+    public static Result Insert(FormulaEditor editor, string content, OcrContentKind? kind, Action prepareTarget)
     {
         ArgumentNullException.ThrowIfNull(editor);
         var text = OcrContentParser.UnescapeOcrContent(content ?? string.Empty).Trim();
@@ -39,7 +39,7 @@ public static class OcrSheetInserter
             return new Result(Outcome.EmptyOrUnusable, string.Empty);
 
         prepareTarget();
-        switch (kind)
+        switch (kind ?? OcrContentParser.Classify(text))
         {
             case OcrContentKind.Text:
                 InsertText(editor, text);

@@ -453,7 +453,7 @@ public partial class MainViewModel
             FormattedText? text = _editor.Document.ActiveLine.Text;
             if (text is not null)
             {
-                IsTitleSize = text.FontSize == TextFontSizeKind.TitleSize;
+                IsTitleSize = text.FontSize == TextFontSizeKind.Title;
                 IsCenterAlign = text.Alignment == TextAlign.Center;
                 // Allinea lo spinbox dimensione e la fonte al testo selezionato.
                 if (Math.Abs(SelectedTextFontSize - text.FontSizePx) > 0.01)
