@@ -390,7 +390,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void AddSignChartColumn()
     {
-        EnsureSignChartPanel();
+        if (!EnsureSignChartPanel())
+            return;
         SignChartTool = SignChartTool.AddColumn;
         // The undo snapshot is pushed before the scene is replaced, so the stack always holds the
         // state from before the change.
@@ -405,7 +406,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void SelectSignChartSelectMoveTool()
     {
-        EnsureSignChartPanel();
+        if (!EnsureSignChartPanel())
+            return;
         SignChartTool = SignChartTool.SelectMove;
         SignChartStatus = Localizer.T("Msg.Trascina_una_colonna_sull_asse_Canc_elimina_la_s");
     }
@@ -413,7 +415,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void SelectSignChartLabelTool()
     {
-        EnsureSignChartPanel();
+        if (!EnsureSignChartPanel())
+            return;
         SignChartTool = SignChartTool.Label;
         SignChartStatus = Localizer.T("Msg.Seleziona_colonna_o_funzione_poi_modifica_l_etic");
     }
@@ -421,7 +424,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void AddSignChartFactor()
     {
-        EnsureSignChartPanel();
+        if (!EnsureSignChartPanel())
+            return;
         PushSignChartUndo();
         SignChartScene = SignChartOps.AddFactor(SignChartScene);
         SyncEditLabelFromSelection();
@@ -630,6 +634,8 @@ public partial class MainViewModel
         // The undo stack is cleared so undo cannot go back to a chart that belongs to another
         // sheet line.
         SelectSignChartMode();
+        if (!IsSignChartPanelOpen)
+            return;
         ClearLineSelection();
         _signChartUndoStack.Clear();
         SignChartScene = scene;
@@ -679,7 +685,8 @@ public partial class MainViewModel
     /// </summary>
     public void HandleSignChartPressed(SignChartLayout layout, double x, double y)
     {
-        EnsureSignChartPanel();
+        if (!EnsureSignChartPanel())
+            return;
         _signChartDragZeroIndex = null;
         _signChartDragMoved = false;
         _signChartDragUndoPushed = false;

@@ -69,12 +69,15 @@ public partial class MainViewModel : ViewModelBase
         NotifySignChartCommands();
     }
 
-    private void EnsureSignChartPanel()
+    /// <summary>False when the sign chart stays closed because the premium gate refused it.</summary>
+    private bool EnsureSignChartPanel()
     {
         if (!IsSignChartMode && !IsSignChartPanelOpen)
         {
             SelectSignChartMode();
         }
+
+        return IsSignChartMode || IsSignChartPanelOpen;
     }
 
     private void PushSignChartUndo()

@@ -1,0 +1,124 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using ElraNex.App.Services;
+using ElraNex.App.ViewModels;
+using ElraNex.Core.Export;
+using ElraNex.Core.Model;
+using ElraNex.Core.Settings;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(ElraNex.Tests.App.HeadlessApp))]
+
+namespace ElraNex.Tests.App;
+
+public sealed class HeadlessApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "elranex-tests-" + Environment.ProcessId);
+        Directory.CreateDirectory(home);
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+}
+
+public sealed class MainViewModelTests : IDisposable
+{
+    public void Dispose()
+    {
+        PremiumAccess.SetEditionForTesting(null);
+        PremiumAccess.SetClockForTesting(null);
+    }
+
+    [AvaloniaFact]
+    public void Formula_line_and_text_commands_edit_the_sheet()
+    {
+        var vm = new MainViewModel();
+        Assert.Single(vm.Lines);
+
+        vm.InsertFractionCommand.Execute(null);
+        Assert.Contains(@"\frac", vm.LatexPreview);
+
+        vm.NewLineCommand.Execute(null);
+        Assert.Equal(2, vm.Lines.Count);
+
+        vm.SelectTextModeCommand.Execute(null);
+        vm.ToggleBoldCommand.Execute(null);
+        Assert.True(vm.IsBoldActive);
+    }
+
+    [AvaloniaFact]
+    public async Task A_saved_document_opens_again()
+    {
+        var vm = new MainViewModel();
+        vm.InsertFractionCommand.Execute(null);
+        var latex = vm.LatexPreview;
+        await vm.SaveDocumentCommand.ExecuteAsync(null);
+        var path = Assert.Single(vm.RecentDocuments).Entry.Path;
+        Assert.True(File.Exists(path));
+
+        var reopened = new MainViewModel { DialogOwner = new Window() };
+        await reopened.OpenRecentDocumentByPathAsync(path);
+        Assert.Equal(latex, reopened.LatexPreview);
+    }
+
+    [AvaloniaFact]
+    public void A_draw_point_lands_in_the_scene()
+    {
+        var vm = new MainViewModel();
+        vm.SelectDrawModeCommand.Execute(null);
+        vm.SelectDrawPointToolCommand.Execute(null);
+        vm.PlaceDrawPoint(1, 2);
+        var point = Assert.Single(vm.DrawScene!.Points);
+        Assert.Equal((1d, 2d), (point.X, point.Y));
+    }
+
+    [AvaloniaFact]
+    public void Sign_chart_factors_need_the_unlocked_gate()
+    {
+        var locked = new MainViewModel();
+        locked.AddSignChartFactorCommand.Execute(null);
+        Assert.False(locked.IsSignChartPanelOpen);
+        Assert.Empty(locked.SignChartScene!.Factors);
+
+        PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
+        var vm = new MainViewModel();
+        vm.AddSignChartFactorCommand.Execute(null);
+        Assert.True(vm.IsSignChartPanelOpen);
+        Assert.Equal(2, vm.SignChartScene!.Factors.Count);
+    }
+
+    [AvaloniaFact]
+    public void The_launch_edition_is_complimentary_before_the_cutoff_and_locked_from_it()
+    {
+        PremiumAccess.SetClockForTesting(() => new DateTime(2026, 8, 31));
+        Assert.True(PremiumAccess.CanUsePremiumFeatures);
+        Assert.True(PremiumAccess.ShowComplimentaryStar);
+        Assert.False(PremiumAccess.AllowEditionPreview);
+
+        PremiumAccess.SetClockForTesting(() => new DateTime(2026, 9, 1));
+        Assert.True(PremiumAccess.DenyIfLocked(out var reason));
+        Assert.False(string.IsNullOrEmpty(reason));
+    }
+
+    [AvaloniaFact]
+    public void The_stored_edition_preview_is_ignored_unless_previews_are_allowed()
+    {
+        AppSettingsStore.RememberEditionPreview(EditionPreviewMode.Premium);
+        try
+        {
+            Assert.False(PremiumAccess.CanUsePremiumFeatures);
+
+            PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
+            AppSettingsStore.RememberEditionPreview(EditionPreviewMode.StoreLocked);
+            Assert.False(PremiumAccess.CanUsePremiumFeatures);
+        }
+        finally
+        {
+            AppSettingsStore.RememberEditionPreview(EditionPreviewMode.Automatic);
+        }
+    }
+}
