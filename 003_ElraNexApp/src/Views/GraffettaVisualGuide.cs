@@ -460,7 +460,7 @@ sealed class GraffettaVisualGuide : IDisposable
 
     private static double Distance(Point a, Point b)
     {
-        var dx = b.X - a.X, dy = b.Y - a.Y;
+        double dx = b.X - a.X, dy = b.Y - a.Y;
         return Math.Sqrt(dx * dx + dy * dy);
     }
 

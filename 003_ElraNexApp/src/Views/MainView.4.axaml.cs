@@ -347,7 +347,7 @@ public partial class MainView : UserControl
 
             // The surrounding Border, when present, is the hit box, so its padding counts as part
             // of the slot.
-            Visual hit = (panel.GetVisualParent() as Border) ?? panel;
+            Visual hit = (Visual?)(panel.GetVisualParent() as Border) ?? panel;
             if (hit.TransformToVisual(this) is { } hitToLine)
                 candidates.Add(new TouchSlotPicker.Candidate<RowNode>(
                     slot, new Rect(hit.Bounds.Size).TransformToAABB(hitToLine), slot.IsEmpty));

@@ -85,7 +85,7 @@ public partial class MainView : UserControl
         // On touch, a row not shown with the formula renderer is selected through the panel on its
         // first tap.
         if (AppHost.IsSheetTouchPointer(e.Pointer.Type) && !ElraNex.Core.Editing.LineVisualRules.ShouldShowFormulaRenderer(_vm.Editor.Document.Lines[releasedLine]))
-            _vm.SelectLine(releasedLine, panelSelect: true);
+            _vm.SelectLine(releasedLine);
         _sheetGraphEditArmLine = releasedLine;
         _sheetGraphEditArmTimestamp = System.Diagnostics.Stopwatch.GetTimestamp();
     }

@@ -112,7 +112,7 @@ public partial class MainView : UserControl
         if (moved)
             _vm.MoveLineAt(from, insertBefore);
         else
-            _vm.SelectLine(from, discardEmptyActive: true);
+            _vm.SelectLine(from);
     }
 
     private void CancelLineReorderDrag()

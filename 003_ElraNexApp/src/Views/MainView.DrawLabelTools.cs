@@ -137,7 +137,7 @@ public partial class MainView
 
         if (_vm.MathKeyboardOpen || _vm.MathKeyboardSystemBar || _touchImeEnabled)
         {
-            _vm.HideMathKeyboard(source: true);
+            _vm.HideMathKeyboard(keepHandle: true);
             DisableSystemIme();
         }
     }
@@ -160,7 +160,7 @@ public partial class MainView
 
         if (textLine)
         {
-            _vm.OpenSystemKeyboardForText();
+            _vm.OpenSystemKeyboardForText(true);
             EnableSystemIme();
             _sheetImeClient?.ShowInputPane();
             AppHost.SetSoftKeyboardOpen?.Invoke(true);

@@ -26,6 +26,43 @@ internal sealed partial class ScreenRegionCaptureOverlay : Window
 
     public event EventHandler<ScreenRegionSelection?>? SelectionCompleted;
 
+    /// <summary>A borderless topmost window over one screen, showing its frozen frame.</summary>
+    public ScreenRegionCaptureOverlay(Screen screen, byte[] freezePng)
+    {
+        _screenBounds = screen.Bounds;
+        _scaling = screen.Scaling;
+        _freezePng = freezePng;
+        using (var stream = new System.IO.MemoryStream(freezePng))
+            _freezeBitmap = new Bitmap(stream);
+        _layer = new SelectionLayer(this);
+
+        SystemDecorations = Avalonia.Controls.WindowDecorations.None;
+        Topmost = true;
+        ShowInTaskbar = false;
+        CanResize = false;
+        Position = _screenBounds.Position;
+        Width = _screenBounds.Width / _scaling;
+        Height = _screenBounds.Height / _scaling;
+        Cursor = new Cursor(StandardCursorType.Cross);
+        Content = new Panel
+        {
+            Children = { new Image { Source = _freezeBitmap, Stretch = Stretch.Fill }, _layer },
+        };
+
+        PointerPressed += OnPointerPressed;
+        PointerMoved += OnPointerMoved;
+        PointerReleased += OnPointerReleased;
+        KeyDown += OnKeyDown;
+        Closed += OnWindowClosed;
+    }
+
+    /// <summary>A rectangle in this window's DIPs as physical pixels of the whole desktop.</summary>
+    private PixelRect ClientRectToGlobalPixels(Rect rect) => new(
+        _screenBounds.X + (int)Math.Round(rect.X * _scaling),
+        _screenBounds.Y + (int)Math.Round(rect.Y * _scaling),
+        Math.Max(1, (int)Math.Round(rect.Width * _scaling)),
+        Math.Max(1, (int)Math.Round(rect.Height * _scaling)));
+
     private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         // Only a left press starts a drag. Other buttons leave the current frame as it is.
