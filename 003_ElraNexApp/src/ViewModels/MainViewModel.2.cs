@@ -642,11 +642,11 @@ public partial class MainViewModel
 
             if (answer.NotFound && answer.Sections.Count > 0)
             {
-                GraffettaSectionTitle = string.Join(" · ", answer.Sections.Select(s => s.Title));
+                GraffettaSectionTitle = string.Join(" · ", answer.Sections.Select(s => s.Title).Distinct());
             }
             else if (!answer.NotFound)
             {
-                GraffettaSectionTitle = string.Join(" · ", answer.Sections.Select(s => s.Title));
+                GraffettaSectionTitle = string.Join(" · ", answer.Sections.Select(s => s.Title).Distinct());
                 // Images are de-duplicated by file name and capped at 4. Missing files are
                 // skipped, and a file that fails to decode is left out without failing the answer.
                 foreach (var image in answer.Sections.SelectMany(s => s.Images).DistinctBy(i => i.FileName).Take(4))
@@ -724,13 +724,15 @@ public partial class MainViewModel
 
         void ApplyGuideTargetToUi(VisualGuideTarget target, bool clearPanel)
         {
+            // Only a panel without the manual's answer shows the guide's own text; an answer from
+            // the manual stays, and the guide points at the control beside it.
             if (clearPanel)
             {
                 GraffettaImages.Clear();
                 GraffettaSectionTitle = string.Empty;
+                GraffettaAnswer = BuildGuideAnswer(target);
             }
 
-            GraffettaAnswer = BuildGuideAnswer(target);
             _graffettaGuideTarget = target;
             HasGraffettaGuide = true;
             ShowGraffettaGuideCommand.NotifyCanExecuteChanged();
