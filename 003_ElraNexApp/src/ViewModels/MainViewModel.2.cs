@@ -857,6 +857,10 @@ public partial class MainViewModel
         }
         finally
         {
+            // A preparation that did not finish puts back the answer it replaced, so its progress
+            // text does not stay behind to be restored as the answer next time.
+            if (!_graffettaRuntimeReady)
+                GraffettaAnswer = previousAnswer;
             _graffettaPreparing = false;
             IsGraffettaBusy = false;
         }

@@ -6,7 +6,9 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using ElraNex.App.Localization;
 using ElraNex.App.Views;
+using ElraNex.Core.Ocr;
 using ElraNex.Tests.Help;
 using Xunit;
 
@@ -58,10 +60,34 @@ public sealed class GraffettaJobTests
         Assert.False(app.View.FindControl<MenuItem>("GuideFileMenu")!.IsSubMenuOpen);
     }
 
+    [AvaloniaFact]
+    public async Task After_a_failed_preparation_the_assistant_opens_with_its_greeting()
+    {
+        using var app = await AppWindowDriver.StartAsync();
+        string? standIn = Environment.GetEnvironmentVariable(OllamaFormulaOcr.BaseAddressVariable);
+        Environment.SetEnvironmentVariable(OllamaFormulaOcr.BaseAddressVariable, $"http://127.0.0.1:{OllamaStandIn.FreePort()}");
+        try
+        {
+            Mascot(app).Command!.Execute(null);
+            (await app.WaitForWindowAsync<Window>(w => w.Title == Localizer.T("Graffetta.Title"))).Close();
+            await AppWindowDriver.WaitUntilAsync(() => !app.Vm.IsGraffettaBusy);
+            Assert.False(app.Vm.IsGraffettaEnabled);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(OllamaFormulaOcr.BaseAddressVariable, standIn);
+        }
+
+        await OpenAssistantAsync(app);
+        Assert.Equal(Localizer.T("Graffetta.Greeting"), app.Vm.GraffettaAnswer);
+    }
+
+    private static Button Mascot(AppWindowDriver app) =>
+        app.View.FindControl<MatePebble>("GraffettaMate")!.FindLogicalAncestorOfType<Button>()!;
+
     private static async Task OpenAssistantAsync(AppWindowDriver app)
     {
-        var mascot = app.View.FindControl<MatePebble>("GraffettaMate")!.FindLogicalAncestorOfType<Button>()!;
-        mascot.Command!.Execute(null);
+        Mascot(app).Command!.Execute(null);
         await AppWindowDriver.WaitUntilAsync(() => app.Vm.IsGraffettaOpen && !app.Vm.IsGraffettaBusy);
         Assert.True(app.Vm.IsGraffettaEnabled);
     }
