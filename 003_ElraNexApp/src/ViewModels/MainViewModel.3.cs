@@ -606,6 +606,11 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
+        // OCR is a premium mode (LeavePremiumModesIfLocked leaves it), so a locked edition neither
+        // enters it nor prepares its engine.
+        if (DenyPremiumIfLocked())
+            return;
+
         if (!TryBeginOcrSession(showOverlay: false))
             return;
 

@@ -15,7 +15,7 @@ namespace ElraNex.Tests.App;
 /// The program's main window as App builds it (MainWindow, DataContext MainViewModel), started
 /// headless past its start dialogs; finds the windows it opens and clicks their buttons.
 /// </summary>
-internal sealed class AppWindowDriver : IDisposable
+internal sealed class AppWindowDriver : IAsyncDisposable
 {
     private readonly List<Window> _opened = [];
     private readonly IDisposable _openedHandler;
@@ -104,14 +104,17 @@ internal sealed class AppWindowDriver : IDisposable
         }
     }
 
-    public void Dispose()
+    public async ValueTask DisposeAsync()
     {
         _openedHandler.Dispose();
         foreach (var window in OpenDialogs().ToList())
             window.Close();
         Vm.SetGraffettaEnabled(false);
         Window.Hide();
-        Dispatcher.UIThread.RunJobs();
+        // An autosave still writing would record its document in the settings after they are put back.
+        for (int i = 0; i < 250 && Vm.IsDirty; i++)
+            await Task.Delay(20);
+        await PumpAsync();
         if (_settingsBefore is null)
             File.Delete(AppSettingsStore.SettingsFilePath);
         else

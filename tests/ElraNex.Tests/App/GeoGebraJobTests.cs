@@ -26,7 +26,7 @@ public sealed class GeoGebraJobTests : IDisposable
     public async Task The_file_menu_opens_geogebra_and_imports_a_ggb_file_as_a_graph_line()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         string opened = Path.Combine(_dir, "opened.txt");
         string? path = Environment.GetEnvironmentVariable("PATH");
         File.WriteAllText(Path.Combine(_dir, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}'\n");
@@ -55,7 +55,7 @@ public sealed class GeoGebraJobTests : IDisposable
     [AvaloniaFact]
     public async Task Opening_and_importing_are_refused_while_locked()
     {
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         app.Vm.StorageProvider = PickedFile.Picking(WriteGgb("parabola.ggb", out byte[] thumbnail));
 
         await ((IAsyncRelayCommand)Menu(app, "MenuFileImportGeoGebra").Command!).ExecuteAsync(null);

@@ -20,7 +20,7 @@ public sealed class GraffettaJobTests
     [AvaloniaFact]
     public async Task The_mascot_turns_the_assistant_on_and_a_question_is_answered_from_the_manual()
     {
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
 
         await OpenAssistantAsync(app);
         await AskAsync(app, "How do I read a formula from the screen with OCR?");
@@ -33,7 +33,7 @@ public sealed class GraffettaJobTests
     [AvaloniaFact]
     public async Task The_visual_guide_points_at_the_control_the_question_names()
     {
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         await OpenAssistantAsync(app);
 
         await AskAsync(app, "How do I save the document?");
@@ -63,7 +63,7 @@ public sealed class GraffettaJobTests
     [AvaloniaFact]
     public async Task After_a_failed_preparation_the_assistant_opens_with_its_greeting()
     {
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         string? standIn = Environment.GetEnvironmentVariable(OllamaFormulaOcr.BaseAddressVariable);
         Environment.SetEnvironmentVariable(OllamaFormulaOcr.BaseAddressVariable, $"http://127.0.0.1:{OllamaStandIn.FreePort()}");
         try

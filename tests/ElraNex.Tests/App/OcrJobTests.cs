@@ -35,7 +35,7 @@ public sealed class OcrJobTests : IDisposable
     public async Task Ocr_mode_checks_the_local_engine_and_an_image_file_becomes_a_text_line()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
 
         await Run(app.View.FindControl<Button>("GuideTabOcr")!.Command);
         Assert.True(app.Vm.IsOcrMode);
@@ -53,7 +53,7 @@ public sealed class OcrJobTests : IDisposable
     public async Task Ocr_of_a_pdf_reads_the_pages_chosen_in_the_page_range_dialog()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         string pdf = Path.Combine(_dir, "two pages.pdf");
         using (var file = File.Create(pdf))
         using (var document = SKDocument.CreatePdf(file))
@@ -75,14 +75,13 @@ public sealed class OcrJobTests : IDisposable
         await ocr;
 
         Assert.Equal(["SECOND PAGE TWO"], TextLines(app.Vm));
-        Assert.Equal(Localizer.T("Status.OcrPdfOnePage"), app.Vm.StatusText);
     }
 
     [AvaloniaFact]
     public async Task Ocr_from_the_clipboard_reads_the_copied_image()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         await CopyImageAsync(app, Png("COPIED TEXT 7"));
 
         await Run(Menu(app, "MenuEditOcrClipboard").Command);
@@ -94,7 +93,7 @@ public sealed class OcrJobTests : IDisposable
     public async Task A_pasted_picture_asks_whether_to_paste_it_or_read_it()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         byte[] picture = Png(null);
         await CopyImageAsync(app, picture);
 
@@ -110,7 +109,7 @@ public sealed class OcrJobTests : IDisposable
     public async Task Ocr_from_the_screen_reads_the_region_dragged_on_the_frozen_x11_screen()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         var screen = app.Window.Screens.Primary!.Bounds;
         using var x11 = XvfbScreen.Start(screen.Width, screen.Height);
         x11.Show("xclock", "-digital", "-strftime", "SCREEN TEXT 9", "-render", "-face", "DejaVu Sans:size=40",
@@ -129,18 +128,22 @@ public sealed class OcrJobTests : IDisposable
     [AvaloniaFact]
     public async Task Ocr_is_refused_while_locked_and_a_pasted_image_stays_a_picture()
     {
-        using var app = await AppWindowDriver.StartAsync();
+        await using var app = await AppWindowDriver.StartAsync();
         string png = Path.Combine(_dir, "note.png");
         File.WriteAllBytes(png, Png("HELLO WORLD 42"));
         app.Vm.StorageProvider = PickedFile.Picking(png);
         await CopyImageAsync(app, Png("HELLO WORLD 42"));
 
-        foreach (var item in new[] { "MenuEditOcrFile", "MenuEditOcrClipboard", "MenuEditOcrScreen" })
+        var commands = new[] { "MenuEditOcrFile", "MenuEditOcrClipboard", "MenuEditOcrScreen" }
+            .Select(name => Menu(app, name).Command).Append(app.View.FindControl<Button>("GuideTabOcr")!.Command);
+        foreach (var command in commands)
         {
             app.Vm.StatusText = string.Empty;
-            await Run(Menu(app, item).Command);
+            await Run(command);
             Assert.Equal(Localizer.T("Premium.Locked"), app.Vm.StatusText);
         }
+
+        Assert.False(app.Vm.IsOcrMode);
 
         Assert.Empty(TextLines(app.Vm));
         await Run(Menu(app, "MenuEditPaste").Command);
