@@ -21,7 +21,9 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The program's theme, so the views' XAML finds the control themes it builds on.
+        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(b => b.Instance!.Styles.Add(new Avalonia.Themes.Fluent.FluentTheme()));
     }
 }
 

@@ -1,0 +1,263 @@
+using Avalonia;
+using Avalonia.Automation.Peers;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ElraNex.App.Controls;
+using ElraNex.App.Services;
+using ElraNex.App.ViewModels;
+using ElraNex.App.Views;
+using ElraNex.Core.Settings;
+using Xunit;
+
+namespace ElraNex.Tests.App;
+
+/// <summary>
+/// The formulary, the favourite symbols, the math keyboard, the settings and shortcut dialogs, the
+/// About dialog, the update link and the calculator, driven through the main window as the
+/// program builds it. Each test puts the stored settings back, since the test process shares them.
+/// </summary>
+public sealed class PanelsTests : IDisposable
+{
+    private readonly AppSettings _stored = AppSettingsStore.Load();
+
+    public void Dispose()
+    {
+        PremiumAccess.SetEditionForTesting(null);
+        AppSettingsStore.Save(_stored);
+        KeyboardShortcutsRuntime.ReloadFromStore();
+    }
+
+    [AvaloniaFact]
+    public void The_template_panel_inserts_templates_and_keeps_custom_formulas_in_order()
+    {
+        var (window, vm) = Start();
+        Click(Named<Button>(window, "GuideTemplateToggle"));
+        Assert.True(vm.IsTemplatePanelOpen);
+
+        var topics = Named<Border>(window, "TemplatePanel").GetLogicalDescendants().OfType<ComboBox>().First();
+        topics.SelectedItem = vm.TemplateTopics.First(t => t.Id == "eq");
+        Click(TemplateButton(window, "eq-second"));
+        Assert.Equal("{}x^{2}+{}x+{}=0", vm.LatexPreview);
+
+        // "Add to formulary" of the line's context menu, twice, with another formula the second time.
+        vm.AddCustomFormulaTemplateCommand.Execute("custom");
+        vm.NewLineCommand.Execute(null);
+        vm.InsertFractionCommand.Execute(null);
+        vm.AddCustomFormulaTemplateCommand.Execute("custom");
+        Assert.Equal("custom", vm.SelectedTemplateTopic!.Id);
+        Assert.Equal(2, vm.TemplateItems.Count);
+        var fraction = vm.TemplateItems[1].Id;
+
+        // Drag the fraction's handle above the first entry.
+        Layout(window);
+        var handles = window.GetVisualDescendants().OfType<Border>().Where(b => b.Cursor?.ToString() == "SizeNorthSouth").ToList();
+        var from = Centre(handles[1], window);
+        var to = Centre(handles[0], window) - new Point(0, 20);
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(from - new Point(0, 10));
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
+        Assert.Equal(fraction, vm.TemplateItems[0].Id);
+        Assert.Equal(fraction, AppSettingsStore.GetCustomFormulaTemplates()[0].Id);
+
+        // Insert it, then delete it through its menu command and the confirmation.
+        vm.NewLineCommand.Execute(null);
+        Click(TemplateButton(window, fraction));
+        Assert.Equal(@"\frac{}{}", vm.LatexPreview.Split('\n').Last());
+        vm.TemplateItems[0].DeleteCommand.Execute(null);
+        Answer(window, "Yes");
+        Assert.DoesNotContain(AppSettingsStore.GetCustomFormulaTemplates(), e => e.Id == fraction);
+        Assert.Single(vm.TemplateItems);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void A_favourite_symbol_chip_inserts_its_symbol_and_moves_to_the_front()
+    {
+        var (window, vm) = Start();
+        Layout(window);
+        var chip = window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.Classes.Contains("favoriteSymbolChip") && ((FavoriteSymbolItemViewModel)b.DataContext!).Symbol == "π");
+        Click(chip);
+        Assert.Equal(@"\pi", vm.LatexPreview.Split('\n').Last());
+        Assert.Equal("π", vm.FavoriteBarItems[0].Symbol);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void The_math_keyboard_keys_edit_the_formula_and_its_chemistry_page_is_locked()
+    {
+        var (window, vm) = Start();
+        // The keyboard's host shows on touch browser and Android hosts only; its keys still run here.
+        Assert.False(vm.ShowMathKeyboardHost);
+        var keyboard = Named<MathKeyboardControl>(window, "MathKeyboard");
+
+        Click(Key(keyboard, "f(x)"));
+        Assert.Equal(MathKeyboardPage.Structures, keyboard.Page);
+        Click(Key(keyboard, "a/b"));
+        Click(Key(keyboard, "123"));
+        Click(Key(keyboard, "7"));
+        Click(Key(keyboard, "⇥"));
+        Click(Key(keyboard, "8"));
+        Click(Key(keyboard, "⌫"));
+        Click(Key(keyboard, "9"));
+        Assert.Equal(@"\frac{7}{9}", vm.LatexPreview.Split('\n').Last());
+
+        Click(Key(keyboard, "⇌"));
+        Assert.Equal(MathKeyboardPage.Digits, keyboard.Page);
+        PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
+        Click(Key(keyboard, "⇌"));
+        Assert.Equal(MathKeyboardPage.Chemistry, keyboard.Page);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Settings_shortcuts_zoom_and_page_guides_apply_to_the_running_window()
+    {
+        var (window, vm) = Start();
+
+        Run(Named<MenuItem>(window, "MenuSettingsPreferences"));
+        var settings = Dialog(window)!;
+        var boxes = settings.GetLogicalDescendants().OfType<CheckBox>().ToList();
+        boxes.First(c => (string?)c.Content == "Greek").IsChecked = false;
+        Click(settings.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == "+"));
+        settings.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 2;
+        Answer(window, "Apply");
+        Answer(window, "OK");
+        Assert.Equal("en", AppSettingsStore.GetUiLanguagePreference());
+        Assert.False(Named<Button>(window, "GuideTabGreek").IsVisible);
+        Assert.Equal((13d, 4d), AppSettingsStore.GetDisplaySettings());
+
+        // Give Open the gesture of Save, and let it take it over.
+        Run(Named<MenuItem>(window, "MenuSettingsShortcuts"));
+        var shortcuts = Dialog(window)!;
+        Assert.DoesNotContain(shortcuts.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text!.StartsWith("Shortcut."));
+        var openRow = shortcuts.GetLogicalDescendants().OfType<Grid>()
+            .First(g => g.Children.OfType<TextBlock>().Any(t => t.Text == "Open document"));
+        Click(openRow.Children.OfType<Button>().First());
+        shortcuts.KeyPressQwerty(PhysicalKey.S, RawInputModifiers.Control);
+        Answer(shortcuts, "Reassign");
+        Answer(window, "Apply");
+        Assert.Equal(new KeyGesture(Avalonia.Input.Key.S, KeyModifiers.Control), Named<MenuItem>(window, "MenuFileOpen").InputGesture);
+        Assert.Null(Named<MenuItem>(window, "MenuFileSave").InputGesture);
+        Assert.Equal("Ctrl+S", AppSettingsStore.GetKeyboardShortcuts()["File.Open"]);
+
+        Run(Named<MenuItem>(window, "MenuViewZoomIn"));
+        Assert.Equal("110%", vm.ZoomPercentLabel);
+        Layout(window);
+        var guides = Named<Canvas>(window, "PageGuidesOverlay");
+        Assert.NotEmpty(guides.Children);
+        Run(Named<MenuItem>(window, "MenuViewShowPages"));
+        Assert.Empty(guides.Children);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void About_the_update_link_and_the_calculator_reach_the_system()
+    {
+        var (window, vm) = Start();
+        Run(Named<MenuItem>(window, "MenuHelpAbout"));
+        var texts = Dialog(window)!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
+        Assert.Contains($"Version {AppMetadata.Version}", texts);
+        Answer(window, "OK");
+        Assert.Null(Dialog(window));
+
+        // Stand-ins for the system opener and the desktop launcher note what they were asked to open.
+        var bin = Directory.CreateTempSubdirectory("elranex-open-").FullName;
+        var log = Path.Combine(bin, "opened");
+        foreach (var name in new[] { "xdg-open", "gtk-launch" })
+        {
+            File.WriteAllText(Path.Combine(bin, name), $"#!/bin/sh\necho \"{name} $*\" >> '{log}'\n");
+            File.SetUnixFileMode(Path.Combine(bin, name), (UnixFileMode)0b111_101_101);
+        }
+
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Run(Named<MenuItem>(window, "MenuHelpUpdate"));
+            Run(Named<MenuItem>(window, "MenuViewCalculator"));
+            Assert.Equal("System calculator opened.", vm.StatusText);
+            for (var i = 0; i < 50 && File.ReadAllLines(log).Length < 2; i++)
+                Thread.Sleep(20);
+            Assert.Equal(["xdg-open " + AppUpdateLinks.EnglishDownloadUrl, "gtk-launch org.gnome.Calculator"], File.ReadAllLines(log));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(bin, true);
+        }
+
+        window.Close();
+    }
+
+    /// <summary>
+    /// Opens the main window as the program does, on a new document, and answers the start dialogs:
+    /// author and title, then About on the first start.
+    /// </summary>
+    private static (MainWindow, MainViewModel) Start()
+    {
+        var settings = AppSettingsStore.Load();
+        settings.LastDocumentPath = null;
+        AppSettingsStore.Save(settings);
+        var vm = new MainViewModel();
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        while (Dialog(window) is { } dialog)
+        {
+            foreach (var box in dialog.GetLogicalDescendants().OfType<TextBox>())
+                box.Text = "Test";
+            Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
+        }
+
+        return (window, vm);
+    }
+
+    private static Window? Dialog(Window owner)
+    {
+        Dispatcher.UIThread.RunJobs();
+        return owner.OwnedWindows.LastOrDefault();
+    }
+
+    private static void Answer(Window owner, string button)
+        => Click(Dialog(owner)!.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == button));
+
+    private static void Click(Button button)
+    {
+        new ButtonAutomationPeer(button).Invoke();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Run(MenuItem item)
+    {
+        item.Command!.Execute(item.CommandParameter);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void Layout(Window window)
+    {
+        window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static T Named<T>(Window window, string name) where T : Control
+        => window.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+
+    private static Button TemplateButton(Window window, string id)
+    {
+        Layout(window);
+        return window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.DataContext is FormulaTemplateItemViewModel item && item.Id == id && b.Command == item.InsertCommand);
+    }
+
+    private static Button Key(MathKeyboardControl keyboard, string label)
+        => keyboard.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == label);
+
+    private static Point Centre(Visual visual, Visual root)
+        => visual.TranslatePoint(new Point(visual.Bounds.Width / 2, visual.Bounds.Height / 2), root)!.Value;
+}
