@@ -10,6 +10,8 @@ using ElraNex.Core.Settings;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ElraNex.Tests.App.HeadlessApp))]
+// The app tests share one settings file and one UI thread: one test at a time, so none sees another's settings.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElraNex.Tests.App;
 
