@@ -24,6 +24,14 @@ public sealed partial class RecentDocumentItemViewModel : ObservableObject
 
     public bool FileExists { get; }
 
+    /// <summary>
+    /// Yields first, so the menu showing this item closes before opening rebuilds the recent list:
+    /// an item already taken out of the list can no longer close its menu.
+    /// </summary>
     [RelayCommand]
-    private Task OpenAsync() => _openAsync(Entry.Path);
+    private async Task OpenAsync()
+    {
+        await Task.Yield();
+        await _openAsync(Entry.Path);
+    }
 }

@@ -1,8 +1,14 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Services;
 using ElraNex.Core.Export;
+using ElraNex.Core.Import;
+using ElraNex.Core.Model;
 using ElraNex.Core.Persistence;
 using Xunit;
 
@@ -12,7 +18,7 @@ public sealed class DocumentCommandTests
 {
     private static string TempDocument() => Path.Combine(Path.GetTempPath(), $"elranex-doc-{Guid.NewGuid():N}.smate");
 
-    private static Task Run(Avalonia.Controls.MenuItem item) => ((IAsyncRelayCommand)item.Command!).ExecuteAsync(null);
+    private static Task Run(MenuItem item) => ((IAsyncRelayCommand)item.Command!).ExecuteAsync(null);
 
     [AvaloniaFact]
     public async Task The_start_asks_for_author_and_title_until_all_three_are_given()
@@ -93,6 +99,33 @@ public sealed class DocumentCommandTests
 
         Assert.Equal("y", LatexExporter.ToLatex(ElraNexDocumentSerializer.Load(path)));
         Assert.False(sheet.HasDialog);
+    }
+
+    [AvaloniaFact]
+    public async Task A_recent_document_chosen_in_the_menu_opens_and_the_menu_closes()
+    {
+        var path = TempDocument();
+        var listed = new MathDocument { Metadata = { Title = "Listed" } };
+        listed.ReplaceCell(0, 0, new DocumentLine { Content = LatexImporter.TryParse("r").Content! });
+        ElraNexDocumentSerializer.Save(listed, path);
+        using var sheet = SheetWindow.Show();
+        AppSettingsStore.RememberRecentDocument(path, "Listed");
+        await sheet.AnswerNewDocumentAsync("Other");
+        var file = sheet.Menu("GuideFileMenu");
+        file.Open();
+        var recent = (MenuItem)file.ContainerFromIndex(2)!;
+        recent.Open();
+        Dispatcher.UIThread.RunJobs();
+
+        var item = (MenuItem)recent.ContainerFromIndex(0)!;
+        var root = TopLevel.GetTopLevel(item)!;
+        var centre = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
+        root.MouseDown(centre, MouseButton.Left);
+        root.MouseUp(centre, MouseButton.Left);
+        await WaitUntil(() => sheet.Vm.LatexPreview == "r");
+
+        Assert.False(file.IsSubMenuOpen);
+        Assert.Equal("StoneMate — Listed", sheet.Window.Title);
     }
 
     [AvaloniaFact]
