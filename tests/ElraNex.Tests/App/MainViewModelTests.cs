@@ -10,6 +10,8 @@ using ElraNex.Core.Settings;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ElraNex.Tests.App.HeadlessApp))]
+// The app tests share one settings file and one UI thread: one test at a time, so none sees another's settings.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElraNex.Tests.App;
 
@@ -21,9 +23,9 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        // The program's App brings the Fluent theme MainWindow needs; Skia draws the frames tests capture.
-        return AppBuilder.Configure<ElraNex.App.App>().UseSkia().UseHarfBuzz()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // The program's theme, so the views' XAML finds the control themes it builds on.
+        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(b => b.Instance!.Styles.Add(new Avalonia.Themes.Fluent.FluentTheme()));
     }
 }
 

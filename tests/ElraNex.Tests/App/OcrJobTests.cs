@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
-using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
@@ -209,10 +208,15 @@ public sealed class OcrJobTests : IDisposable
     private static List<string> TextLines(MainViewModel vm) =>
         vm.Lines.Where(l => l.IsText && l.Text is { IsEmpty: false }).Select(l => l.Text!.PlainText).ToList();
 
-    private static async Task CopyImageAsync(AppWindowDriver app, byte[] png)
+    /// <summary>
+    /// Copies an image file's path, which the program reads as the copied image (headless drawing
+    /// has no bitmap codec for a copied bitmap).
+    /// </summary>
+    private async Task CopyImageAsync(AppWindowDriver app, byte[] png)
     {
-        using var stream = new MemoryStream(png);
-        await app.Window.Clipboard!.SetBitmapAsync(new Bitmap(stream));
+        string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".png");
+        File.WriteAllBytes(path, png);
+        await app.Window.Clipboard!.SetTextAsync(path);
     }
 
     /// <summary>Printed text on white, or a picture with nothing to read when <paramref name="text"/> is null.</summary>
