@@ -1,12 +1,11 @@
 using System.IO.Compression;
-using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using CommunityToolkit.Mvvm.Input;
+using Avalonia.Threading;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
-using ElraNex.Core.Model;
 using ElraNex.Core.Plotting;
 using ElraNex.Core.Settings;
+using ElraNex.Tests.Documents;
 using SkiaSharp;
 using Xunit;
 
@@ -26,7 +25,7 @@ public sealed class GeoGebraJobTests : IDisposable
     public async Task The_file_menu_opens_geogebra_and_imports_a_ggb_file_as_a_graph_line()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("GeoGebra");
         string opened = Path.Combine(_dir, "opened.txt");
         string? path = Environment.GetEnvironmentVariable("PATH");
         File.WriteAllText(Path.Combine(_dir, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}'\n");
@@ -34,8 +33,9 @@ public sealed class GeoGebraJobTests : IDisposable
         Environment.SetEnvironmentVariable("PATH", _dir + ":" + path);
         try
         {
-            Menu(app, "MenuFileOpenGeoGebra").Command!.Execute(null);
-            await AppWindowDriver.WaitUntilAsync(() => File.Exists(opened) && new FileInfo(opened).Length > 0);
+            sheet.Menu("MenuFileOpenGeoGebra").Command!.Execute(null);
+            for (int i = 0; i < 250 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++)
+                await Task.Delay(20);
         }
         finally
         {
@@ -43,35 +43,51 @@ public sealed class GeoGebraJobTests : IDisposable
         }
 
         Assert.Equal(GeoGebraBridge.GeometryUrl(Localizer.Language), File.ReadAllText(opened));
-        Assert.Equal(Localizer.T("Msg.GeoGebra_aperto_nel_browser"), app.Vm.StatusText);
+        Assert.Equal(Localizer.T("Msg.GeoGebra_aperto_nel_browser"), sheet.Vm.StatusText);
 
-        app.Vm.StorageProvider = PickedFile.Picking(WriteGgb("parabola.ggb", out byte[] thumbnail));
-        await ((IAsyncRelayCommand)Menu(app, "MenuFileImportGeoGebra").Command!).ExecuteAsync(null);
+        string ggb = WriteGgb("parabola.ggb", out byte[] thumbnail);
+        sheet.Menu("MenuFileImportGeoGebra").Command!.Execute(null);
+        SheetWindow.PickFile(await sheet.DialogAsync(), ggb);
+        await WaitUntilAsync(() => sheet.Vm.Lines.Any(l => l.HasGraph));
 
-        var graph = Assert.Single(app.Vm.Lines, l => l.Graph?.ImagePng?.SequenceEqual(thumbnail) == true).Graph!;
+        var graph = Assert.Single(sheet.Vm.Lines, l => l.HasGraph).Graph!;
+        Assert.Equal(thumbnail, graph.ImagePng);
         Assert.Equal("parabola", graph.Caption);
+        await WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task Opening_and_importing_are_refused_while_locked()
     {
-        await using var app = await AppWindowDriver.StartAsync();
-        app.Vm.StorageProvider = PickedFile.Picking(WriteGgb("parabola.ggb", out byte[] thumbnail));
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("GeoGebra");
 
-        await ((IAsyncRelayCommand)Menu(app, "MenuFileImportGeoGebra").Command!).ExecuteAsync(null);
-        Assert.DoesNotContain(app.Vm.Lines, l => l.Graph?.ImagePng?.SequenceEqual(thumbnail) == true);
-        Menu(app, "MenuFileOpenGeoGebra").Command!.Execute(null);
-        Assert.Equal(Localizer.T("Premium.Locked"), app.Vm.StatusText);
+        sheet.Menu("MenuFileImportGeoGebra").Command!.Execute(null);
+        Assert.False(sheet.HasDialog);
+        Assert.Equal(Localizer.T("Premium.Locked"), sheet.Vm.StatusText);
+        sheet.Vm.StatusText = string.Empty;
+        sheet.Menu("MenuFileOpenGeoGebra").Command!.Execute(null);
+        Assert.Equal(Localizer.T("Premium.Locked"), sheet.Vm.StatusText);
     }
 
-    private static MenuItem Menu(AppWindowDriver app, string name) => app.View.FindControl<MenuItem>(name)!;
+    internal static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (int i = 0; i < 1000 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+
+        Assert.True(condition());
+    }
+
+    /// <summary>An insert autosaves; its save is let finish before the window's settings are put back.</summary>
+    internal static Task WaitForAutosaveAsync(SheetWindow sheet) => WaitUntilAsync(() => !sheet.Vm.IsDirty);
 
     private string WriteGgb(string name, out byte[] thumbnail)
     {
         using (var bitmap = new SKBitmap(12, 8))
         {
-            // A colour of its own, so the picture is told from those of earlier runs' documents.
-            bitmap.Erase(new SKColor((uint)Random.Shared.Next() | 0xFF000000));
+            bitmap.Erase(SKColors.SteelBlue);
             using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
             thumbnail = data.ToArray();
         }

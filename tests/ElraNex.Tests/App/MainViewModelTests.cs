@@ -61,7 +61,8 @@ public sealed class MainViewModelTests : IDisposable
         vm.InsertFractionCommand.Execute(null);
         var latex = vm.LatexPreview;
         await vm.SaveDocumentCommand.ExecuteAsync(null);
-        var path = Assert.Single(vm.RecentDocuments).Entry.Path;
+        // The newest recent document (other tests' documents may stand below it).
+        var path = vm.RecentDocuments[0].Entry.Path;
         Assert.True(File.Exists(path));
 
         var reopened = new MainViewModel { DialogOwner = new Window() };

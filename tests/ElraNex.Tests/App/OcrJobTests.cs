@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs.Internal;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Headless.XUnit;
@@ -11,8 +12,9 @@ using ElraNex.App.Localization;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
 using ElraNex.App.Views;
-using ElraNex.Core.Model;
+using ElraNex.Core.Ocr;
 using ElraNex.Core.Settings;
+using ElraNex.Tests.Documents;
 using ElraNex.Tests.Help;
 using SkiaSharp;
 using Xunit;
@@ -34,25 +36,27 @@ public sealed class OcrJobTests : IDisposable
     public async Task Ocr_mode_checks_the_local_engine_and_an_image_file_becomes_a_text_line()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
 
-        await Run(app.View.FindControl<Button>("GuideTabOcr")!.Command);
-        Assert.True(app.Vm.IsOcrMode);
-        Assert.Contains(FormulaOcrModel(), app.Vm.StatusText);
+        await Run(sheet.Window.ShellView!.FindControl<Button>("GuideTabOcr")!.Command);
+        Assert.True(sheet.Vm.IsOcrMode);
+        Assert.Contains(FormulaOcr.ModelName, sheet.Vm.StatusText);
 
         string png = Path.Combine(_dir, "note.png");
         File.WriteAllBytes(png, Png("HELLO WORLD 42"));
-        app.Vm.StorageProvider = PickedFile.Picking(png);
-        await Run(Menu(app, "MenuEditOcrFile").Command);
+        var ocr = Run(sheet.Menu("MenuEditOcrFile").Command);
+        SheetWindow.PickFile(await sheet.DialogAsync(), png);
+        await ocr;
 
-        Assert.Equal(["HELLO WORLD 42"], TextLines(app.Vm));
+        Assert.Equal(["HELLO WORLD 42"], TextLines(sheet.Vm));
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task Ocr_of_a_pdf_reads_the_pages_chosen_in_the_page_range_dialog()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
         string pdf = Path.Combine(_dir, "two pages.pdf");
         using (var file = File.Create(pdf))
         using (var document = SKDocument.CreatePdf(file))
@@ -64,91 +68,102 @@ public sealed class OcrJobTests : IDisposable
             }
         }
 
-        app.Vm.StorageProvider = PickedFile.Picking(pdf);
-        var ocr = Run(Menu(app, "MenuEditOcrFile").Command);
-        var dialog = await app.WaitForWindowAsync<Window>(w => w.Title == Localizer.T("PdfOcr.Title"));
-        var (from, to) = (dialog.GetLogicalDescendants().OfType<TextBox>().First(), dialog.GetLogicalDescendants().OfType<TextBox>().Last());
-        Assert.Equal(("1", "2"), (from.Text, to.Text));
-        from.Text = "2";
-        AppWindowDriver.Click(dialog, "Dialog.Ok");
+        var ocr = Run(sheet.Menu("MenuEditOcrFile").Command);
+        var chooser = await sheet.DialogAsync();
+        // PDF files show under the chooser's PDF filter.
+        var files = chooser.GetLogicalDescendants().OfType<StyledElement>().Select(e => e.DataContext).OfType<ManagedFileChooserViewModel>().First();
+        files.SelectedFilter = files.Filters.Single(f => f.Name == "PDF");
+        SheetWindow.PickFile(chooser, pdf);
+        var pages = await sheet.DialogAsync();
+        Assert.Equal(Localizer.T("PdfOcr.Title"), pages.Title);
+        var boxes = pages.GetLogicalDescendants().OfType<TextBox>().ToList();
+        Assert.Equal(["1", "2"], boxes.Select(b => b.Text));
+        boxes[0].Text = "2";
+        SheetWindow.Click(pages, Localizer.T("Dialog.Ok"));
         await ocr;
 
-        Assert.Equal(["SECOND PAGE TWO"], TextLines(app.Vm));
+        Assert.Equal(["SECOND PAGE TWO"], TextLines(sheet.Vm));
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task Ocr_from_the_clipboard_reads_the_copied_image()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
-        await CopyImageAsync(app, Png("COPIED TEXT 7"));
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
+        await CopyImageAsync(sheet, Png("COPIED TEXT 7"));
 
-        await Run(Menu(app, "MenuEditOcrClipboard").Command);
+        await Run(sheet.Menu("MenuEditOcrClipboard").Command);
 
-        Assert.Equal(["COPIED TEXT 7"], TextLines(app.Vm));
+        Assert.Equal(["COPIED TEXT 7"], TextLines(sheet.Vm));
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task A_pasted_picture_asks_whether_to_paste_it_or_read_it()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
-        byte[] picture = Png(null);
-        await CopyImageAsync(app, picture);
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
+        await CopyImageAsync(sheet, Png(null));
 
-        var paste = Run(Menu(app, "MenuEditPaste").Command);
-        var dialog = await app.WaitForWindowAsync<Window>(w => w.Title == Localizer.T("Dialog.PasteImageTitle"));
-        AppWindowDriver.Click(dialog, "Dialog.PasteImage");
+        var paste = Run(sheet.Menu("MenuEditPaste").Command);
+        var ask = await sheet.DialogAsync();
+        Assert.Equal(Localizer.T("Dialog.PasteImageTitle"), ask.Title);
+        SheetWindow.Click(ask, Localizer.T("Dialog.PasteImage"));
         await paste;
 
-        Assert.True(Assert.Single(app.Vm.Lines, l => l.HasGraph).Graph!.HasImportedImage);
+        Assert.True(Assert.Single(sheet.Vm.Lines, l => l.HasGraph).Graph!.HasImportedImage);
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task Ocr_from_the_screen_reads_the_region_dragged_on_the_frozen_x11_screen()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        await using var app = await AppWindowDriver.StartAsync();
-        var screen = app.Window.Screens.Primary!.Bounds;
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
+        var screen = sheet.Window.Screens.Primary!.Bounds;
         using var x11 = XvfbScreen.Start(screen.Width, screen.Height);
         x11.Show("xclock", "-digital", "-strftime", "SCREEN TEXT 9", "-render", "-face", "DejaVu Sans:size=40",
             "-geometry", "600x100+100+100");
+        ScreenRegionCaptureOverlay? overlay = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler(typeof(ScreenRegionCaptureOverlay),
+            (window, _) => overlay = (ScreenRegionCaptureOverlay)window!);
 
-        var ocr = Run(Menu(app, "MenuEditOcrScreen").Command);
-        var overlay = await app.WaitForWindowAsync<ScreenRegionCaptureOverlay>();
-        overlay.MouseDown(new Point(90, 90), MouseButton.Left);
-        overlay.MouseMove(new Point(720, 210));
-        overlay.MouseUp(new Point(720, 210), MouseButton.Left);
+        var ocr = Run(sheet.Menu("MenuEditOcrScreen").Command);
+        await GeoGebraJobTests.WaitUntilAsync(() => overlay is not null);
+        var frozen = overlay!;
+        frozen.MouseDown(new Point(90, 90), MouseButton.Left);
+        frozen.MouseMove(new Point(720, 210));
+        frozen.MouseUp(new Point(720, 210), MouseButton.Left);
         await ocr;
 
-        Assert.Equal(["SCREEN TEXT 9"], TextLines(app.Vm));
+        Assert.Equal(["SCREEN TEXT 9"], TextLines(sheet.Vm));
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     [AvaloniaFact]
     public async Task Ocr_is_refused_while_locked_and_a_pasted_image_stays_a_picture()
     {
-        await using var app = await AppWindowDriver.StartAsync();
-        string png = Path.Combine(_dir, "note.png");
-        File.WriteAllBytes(png, Png("HELLO WORLD 42"));
-        app.Vm.StorageProvider = PickedFile.Picking(png);
-        await CopyImageAsync(app, Png("HELLO WORLD 42"));
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("OCR");
+        await CopyImageAsync(sheet, Png("HELLO WORLD 42"));
 
         var commands = new[] { "MenuEditOcrFile", "MenuEditOcrClipboard", "MenuEditOcrScreen" }
-            .Select(name => Menu(app, name).Command).Append(app.View.FindControl<Button>("GuideTabOcr")!.Command);
+            .Select(name => sheet.Menu(name).Command).Append(sheet.Window.ShellView!.FindControl<Button>("GuideTabOcr")!.Command);
         foreach (var command in commands)
         {
-            app.Vm.StatusText = string.Empty;
+            sheet.Vm.StatusText = string.Empty;
             await Run(command);
-            Assert.Equal(Localizer.T("Premium.Locked"), app.Vm.StatusText);
+            Assert.False(sheet.HasDialog);
+            Assert.Equal(Localizer.T("Premium.Locked"), sheet.Vm.StatusText);
         }
 
-        Assert.False(app.Vm.IsOcrMode);
-
-        Assert.Empty(TextLines(app.Vm));
-        await Run(Menu(app, "MenuEditPaste").Command);
-        Assert.Empty(app.OpenDialogs());
-        Assert.Single(app.Vm.Lines, l => l.HasGraph);
-        Assert.Empty(TextLines(app.Vm));
+        Assert.False(sheet.Vm.IsOcrMode);
+        Assert.Empty(TextLines(sheet.Vm));
+        await Run(sheet.Menu("MenuEditPaste").Command);
+        Assert.False(sheet.HasDialog);
+        Assert.Single(sheet.Vm.Lines, l => l.HasGraph);
+        Assert.Empty(TextLines(sheet.Vm));
+        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
     }
 
     /// <summary>
@@ -201,10 +216,6 @@ public sealed class OcrJobTests : IDisposable
 
     private static Task Run(System.Windows.Input.ICommand? command) => ((IAsyncRelayCommand)command!).ExecuteAsync(null);
 
-    private static MenuItem Menu(AppWindowDriver app, string name) => app.View.FindControl<MenuItem>(name)!;
-
-    private static string FormulaOcrModel() => ElraNex.Core.Ocr.FormulaOcr.ModelName;
-
     private static List<string> TextLines(MainViewModel vm) =>
         vm.Lines.Where(l => l.IsText && l.Text is { IsEmpty: false }).Select(l => l.Text!.PlainText).ToList();
 
@@ -212,11 +223,11 @@ public sealed class OcrJobTests : IDisposable
     /// Copies an image file's path, which the program reads as the copied image (headless drawing
     /// has no bitmap codec for a copied bitmap).
     /// </summary>
-    private async Task CopyImageAsync(AppWindowDriver app, byte[] png)
+    private async Task CopyImageAsync(SheetWindow sheet, byte[] png)
     {
         string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".png");
         File.WriteAllBytes(path, png);
-        await app.Window.Clipboard!.SetTextAsync(path);
+        await sheet.Window.Clipboard!.SetTextAsync(path);
     }
 
     /// <summary>Printed text on white, or a picture with nothing to read when <paramref name="text"/> is null.</summary>
