@@ -62,7 +62,7 @@ public sealed partial class GeometryDrawControl : Control
         AvaloniaProperty.Register<GeometryDrawControl, GeometryScene?>(nameof(Scene));
 
     public static readonly StyledProperty<DrawTool> ActiveToolProperty =
-        AvaloniaProperty.Register<GeometryDrawControl, DrawTool>(nameof(ActiveTool), DrawTool.Point);
+        AvaloniaProperty.Register<GeometryDrawControl, DrawTool>(nameof(ActiveTool), DrawTool.Select);
 
     public static readonly StyledProperty<int?> SelectedPointIndexProperty =
         AvaloniaProperty.Register<GeometryDrawControl, int?>(nameof(SelectedPointIndex));
@@ -302,7 +302,7 @@ public sealed partial class GeometryDrawControl : Control
             ShowAxisNumbersProperty);
 
         // A tool change clears the hover flag. What counts as selectable depends on the tool
-        // (labels only with the point tool), so the cursor is recomputed.
+        // (labels only with the select tool), so the cursor is recomputed.
         ActiveToolProperty.Changed.AddClassHandler<GeometryDrawControl>(static (c, _) =>
         {
             c._hoverOverSelectable = false;
@@ -753,7 +753,7 @@ public sealed partial class GeometryDrawControl : Control
 
     /// <summary>
     /// Decides what a press grabs, in this order: the move of an already selected item (area-select
-    /// tool), the marquee, a label (point tool), an angle, a point, a segment or vector, a curve,
+    /// tool), the marquee, a label (select tool), an angle, a point, a segment or vector, a curve,
     /// then a stroke. If nothing is grabbed, the press becomes a pan. The control does not decide
     /// which point, edge, curve or stroke is hit. It raises a *Started event with index -1, and a
     /// handler claims the item by writing an index back into the args. Returns false only when the
@@ -815,9 +815,8 @@ public sealed partial class GeometryDrawControl : Control
             return true;
         }
 
-        // Label dragging is only offered with the point tool. Point labels are excluded here
-        // because a hit of kind Point means no label.
-        if (ActiveTool == DrawTool.Point
+        // Label dragging is only offered with the select tool. A hit of kind None is no label.
+        if (ActiveTool == DrawTool.Select
             && TryHitTestLabel(screen, out var labelKind, out var labelIndex, out var distLabel)
             && labelKind != GeometryLabelTargetKind.None)
         {
@@ -964,7 +963,7 @@ public sealed partial class GeometryDrawControl : Control
         // and a drag pans.
         BeginPan(screen, mathX, mathY);
         _pendingEmptyToolClick = ActiveTool is DrawTool.Vector or DrawTool.Line
-            or DrawTool.InfiniteLine or DrawTool.Polygon;
+            or DrawTool.InfiniteLine or DrawTool.Point or DrawTool.Polygon;
         _capturePointer = pointer;
         pointer.Capture(this);
         return true;
@@ -1261,7 +1260,7 @@ public sealed partial class GeometryDrawControl : Control
                     startMathX,
                     startMathY));
             }
-            else if (!panWasMoved && ActiveTool == DrawTool.Point && HasGroupedDrawSelection())
+            else if (!panWasMoved && ActiveTool == DrawTool.Select && HasGroupedDrawSelection())
             {
                 RaiseEvent(new GeometryAreaSelectEventArgs(
                     AreaSelectCompletedEvent,
@@ -1812,7 +1811,7 @@ public sealed partial class GeometryDrawControl : Control
             || (_dragLabelKind != GeometryLabelTargetKind.None && _dragLabelIndex >= 0));
 
     /// <summary>
-    /// Priority: a pan shows the move cursor. Point and area-select tools show grabbing while
+    /// Priority: a pan shows the move cursor. Select and area-select tools show grabbing while
     /// dragging or drawing a marquee, a hand over selectable geometry, and an arrow otherwise.
     /// Other tools show a hand over selectable geometry first, then the pencil for drawing tools,
     /// then the move cursor inside the plot (a press there pans) and an arrow outside.
@@ -1825,7 +1824,7 @@ public sealed partial class GeometryDrawControl : Control
             return;
         }
 
-        if (ActiveTool == DrawTool.Point || ActiveTool == DrawTool.AreaSelect)
+        if (ActiveTool == DrawTool.Select || ActiveTool == DrawTool.AreaSelect)
         {
             Cursor = IsDraggingElement || _areaSelectActive
                 ? GrabbingCursor
@@ -1840,7 +1839,7 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         if (ActiveTool is DrawTool.Vector or DrawTool.Line
-            or DrawTool.InfiniteLine or DrawTool.Polygon)
+            or DrawTool.InfiniteLine or DrawTool.Point or DrawTool.Polygon)
         {
             Cursor = PencilCursor;
             return;
@@ -1890,7 +1889,7 @@ public sealed partial class GeometryDrawControl : Control
     }
 
     /// <summary>
-    /// Used for the hover cursor and HitTestGeometry. Label hits count only with the point tool,
+    /// Used for the hover cursor and HitTestGeometry. Label hits count only with the select tool,
     /// matching where label drags can start. Curves and strokes get 1.2 times the tolerance. For
     /// example, 0.6 becomes 0.72.
     /// </summary>
@@ -1903,7 +1902,7 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         var labelIndex = 0;
-        if (ActiveTool == DrawTool.Point
+        if (ActiveTool == DrawTool.Select
             && TryGetPlotMetrics(out var plot, out var xMin, out var xMax, out var yMin, out var yMax)
             && GeometryLabelPlacement.HitTest(
                 scene,
@@ -2487,7 +2486,7 @@ public sealed partial class GeometryDrawControl : Control
     }
 
     /// <summary>
-    /// A double tap on a label with the point tool asks for the label offset to be reset. Nothing
+    /// A double tap on a label with the select tool asks for the label offset to be reset. Nothing
     /// is raised when a point is at least as close as the label. The position falls back to (0, 0)
     /// when outside the plot.
     /// </summary>
@@ -2495,7 +2494,7 @@ public sealed partial class GeometryDrawControl : Control
     {
         base.OnDoubleTapped(e);
 
-        if (ActiveTool != DrawTool.Point)
+        if (ActiveTool != DrawTool.Select)
         {
             return;
         }

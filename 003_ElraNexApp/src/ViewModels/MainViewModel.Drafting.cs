@@ -163,8 +163,9 @@ public partial class MainViewModel
         }
 
         // Group membership is checked first. An existing multi-selection that contains the point
-        // is kept. Otherwise edge, curve and angle selections are cleared. The method returns
-        // false only for an out-of-range index.
+        // is kept. Otherwise the point replaces the multi-selection, so the lock rows act on it
+        // alone, and edge, curve and angle selections are cleared. The method returns false only
+        // for an out-of-range index.
         if (TrySelectPersistentGroupOfPoint(index))
         {
             DrawSelectedPointIndex = index;
@@ -186,6 +187,7 @@ public partial class MainViewModel
         ClearDrawCurveSelection();
         ClearDrawAngleSelection();
         DrawSelectedPointIndex = index;
+        ReplaceMultiSelectionWithSingle([index]);
         SyncSelectedPointLabelUi();
         PublishDrawScene();
         return true;

@@ -21,7 +21,11 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The mascot's idle animation would redraw the whole window on every input a test sends.
+        Environment.SetEnvironmentVariable("MATE_REDUCED_MOTION", "1");
+        // The program's App brings the Fluent theme MainWindow needs; Skia draws the frames tests capture.
+        return AppBuilder.Configure<ElraNex.App.App>().UseSkia().UseHarfBuzz()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
 
