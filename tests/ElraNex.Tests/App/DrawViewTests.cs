@@ -8,9 +8,9 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ElraNex.App.Controls;
 using ElraNex.App.ViewModels;
-using ElraNex.App.Views;
 using ElraNex.Core.Model;
 using ElraNex.Core.Plotting;
+using ElraNex.Tests.Documents;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -18,14 +18,16 @@ namespace ElraNex.Tests.App;
 /// <summary>The draw pad as the program shows it: MainWindow, MainView's DrawPlane, MainViewModel.</summary>
 public sealed class DrawViewTests
 {
-    private readonly MainViewModel _vm = new();
-    private readonly Window _window;
+    private MainViewModel _vm = null!;
+    private Window _window = null!;
 
-    public DrawViewTests()
+    /// <summary>The main window on a new document, with the draw tab chosen.</summary>
+    private async Task<SheetWindow> StartAsync()
     {
-        _window = new MainWindow { DataContext = _vm, Width = 1400, Height = 900, WindowState = WindowState.Normal };
-        _window.Show();
+        var sheet = await SheetWindow.ShowNewDocumentAsync("Drawing");
+        (_vm, _window) = (sheet.Vm, sheet.Window);
         Press("GuideTabDraw");
+        return sheet;
     }
 
     private GeometryDrawControl Plane => _window.GetVisualDescendants().OfType<GeometryDrawControl>().Single();
@@ -84,8 +86,9 @@ public sealed class DrawViewTests
     }
 
     [AvaloniaFact]
-    public void Tools_draw_on_the_plane_and_the_drawing_goes_into_the_sheet_and_back()
+    public async Task Tools_draw_on_the_plane_and_the_drawing_goes_into_the_sheet_and_back()
     {
+        using var sheet = await StartAsync();
         Press("GuideDrawPoint");
         Click(1, 2);
         // The new point's label box has the focus, so typing names it.
@@ -131,8 +134,8 @@ public sealed class DrawViewTests
         Assert.Matches(@"^Drawing: \d+ pts, 1 shape$", graph.Caption);
 
         // A double click on the drawing in the sheet opens it in the pad again.
-        var sheet = _window.GetVisualDescendants().OfType<StackPanel>().Single(x => x.Name == "SheetLines");
-        var image = sheet.GetVisualDescendants().OfType<Image>().Single();
+        var lines = _window.GetVisualDescendants().OfType<StackPanel>().Single(x => x.Name == "SheetLines");
+        var image = lines.GetVisualDescendants().OfType<Image>().Single();
         var p = image.TranslatePoint(new Point(40, 40), _window)!.Value;
         Click(p);
         Click(p);
@@ -143,8 +146,9 @@ public sealed class DrawViewTests
     }
 
     [AvaloniaFact]
-    public void The_plane_menu_makes_angles_groups_and_locks_and_the_pad_clears_after_asking()
+    public async Task The_plane_menu_makes_angles_groups_and_locks_and_the_pad_clears_after_asking()
     {
+        using var sheet = await StartAsync();
         Press("GuideDrawLine");
         Click(-4, -4);
         Click(4, -4);
@@ -188,8 +192,9 @@ public sealed class DrawViewTests
     }
 
     [AvaloniaFact]
-    public void A_function_graph_line_is_plotted_by_the_graph_backend()
+    public async Task A_function_graph_line_is_plotted_by_the_graph_backend()
     {
+        using var sheet = await StartAsync();
         _vm.Editor.InsertGraphAfterActive(new EmbeddedGraph("x^2 - 3", -4, 4, null, null));
         Dispatcher.UIThread.RunJobs();
         var plot = _window.GetVisualDescendants().OfType<CartesianPlotControl>().Single().PlotResult!;

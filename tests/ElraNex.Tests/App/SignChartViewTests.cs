@@ -9,9 +9,9 @@ using Avalonia.VisualTree;
 using ElraNex.App.Controls;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
-using ElraNex.App.Views;
 using ElraNex.Core.Plotting;
 using ElraNex.Core.Settings;
+using ElraNex.Tests.Documents;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -21,16 +21,14 @@ public sealed class SignChartViewTests : IDisposable
 {
     public void Dispose() => PremiumAccess.SetEditionForTesting(null);
 
-    private static (MainViewModel Vm, Window Window) Open()
+    /// <summary>The main window on a new document, with the sign chart tab chosen.</summary>
+    private static async Task<SheetWindow> OpenAsync()
     {
-        var vm = new MainViewModel();
-        var window = new MainWindow { DataContext = vm, Width = 1400, Height = 900, WindowState = WindowState.Normal };
-        window.Show();
-        Dispatcher.UIThread.RunJobs();
-        var tab = window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "GuideTabSignChart");
+        var sheet = await SheetWindow.ShowNewDocumentAsync("Signs");
+        var tab = sheet.Window.GetVisualDescendants().OfType<Button>().First(b => b.Name == "GuideTabSignChart");
         tab.Command!.Execute(null);
         Dispatcher.UIThread.RunJobs();
-        return (vm, window);
+        return sheet;
     }
 
     private static void Click(Window window, Visual target, double x, double y)
@@ -43,18 +41,20 @@ public sealed class SignChartViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void The_sign_chart_tab_is_refused_while_locked()
+    public async Task The_sign_chart_tab_is_refused_while_locked()
     {
-        var (vm, window) = Open();
+        using var sheet = await OpenAsync();
+        var (vm, window) = (sheet.Vm, sheet.Window);
         Assert.False(vm.IsSignChartPanelOpen);
         Assert.False(window.GetVisualDescendants().OfType<SignChartControl>().Single().IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
-    public void Columns_signs_and_labels_are_drawn_by_hand_inserted_into_the_sheet_and_edited_again()
+    public async Task Columns_signs_and_labels_are_drawn_by_hand_inserted_into_the_sheet_and_edited_again()
     {
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
-        var (vm, window) = Open();
+        using var sheet = await OpenAsync();
+        var (vm, window) = (sheet.Vm, sheet.Window);
         var chart = window.GetVisualDescendants().OfType<SignChartControl>().Single();
         SignChartLayout Layout() => SignChartLayout.Compute(vm.SignChartScene!, (float)chart.Bounds.Width, (float)chart.Bounds.Height);
 
@@ -82,8 +82,8 @@ public sealed class SignChartViewTests : IDisposable
         vm.InsertSignChartIntoSheetCommand.Execute(null);
         Dispatcher.UIThread.RunJobs();
         Assert.False(vm.IsSignChartPanelOpen);
-        var sheet = window.GetVisualDescendants().OfType<StackPanel>().Single(x => x.Name == "SheetLines");
-        var at = sheet.GetVisualDescendants().OfType<Image>().Single().TranslatePoint(new Point(40, 40), window)!.Value;
+        var lines = window.GetVisualDescendants().OfType<StackPanel>().Single(x => x.Name == "SheetLines");
+        var at = lines.GetVisualDescendants().OfType<Image>().Single().TranslatePoint(new Point(40, 40), window)!.Value;
         Click(window, window, at.X, at.Y);
         Click(window, window, at.X, at.Y);
         Dispatcher.UIThread.RunJobs();
