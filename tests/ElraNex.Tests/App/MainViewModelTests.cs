@@ -63,7 +63,8 @@ public sealed class MainViewModelTests : IDisposable
         vm.InsertFractionCommand.Execute(null);
         var latex = vm.LatexPreview;
         await vm.SaveDocumentCommand.ExecuteAsync(null);
-        var path = Assert.Single(vm.RecentDocuments).Entry.Path;
+        // Newest first; other app tests may have left recent documents in the shared settings.
+        var path = vm.RecentDocuments[0].Entry.Path;
         Assert.True(File.Exists(path));
 
         var reopened = new MainViewModel { DialogOwner = new Window() };
