@@ -38,7 +38,19 @@ public sealed class GraffettaJobTests
         using var sheet = await SheetWindow.ShowNewDocumentAsync("Assistant");
         await OpenAssistantAsync(sheet);
 
-        await AskAsync(sheet, "How do I save the document?");
+        // The guide in full motion: the mascot walks out to the control (the tests' setting keeps
+        // only the outline).
+        string? reduced = Environment.GetEnvironmentVariable("MATE_REDUCED_MOTION");
+        Environment.SetEnvironmentVariable("MATE_REDUCED_MOTION", "0");
+        try
+        {
+            await AskAsync(sheet, "How do I save the document?");
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MATE_REDUCED_MOTION", reduced);
+        }
+
         Assert.True(sheet.Vm.HasGraffettaGuide);
         // The answer from the manual stays beside the guide.
         Assert.Contains("Save (Ctrl+S) writes the document", sheet.Vm.GraffettaAnswer);

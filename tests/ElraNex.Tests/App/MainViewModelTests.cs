@@ -23,9 +23,11 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        // The program's theme, so the views' XAML finds the control themes it builds on.
-        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions())
-            .AfterSetup(b => b.Instance!.Styles.Add(new Avalonia.Themes.Fluent.FluentTheme()));
+        // The mascot's idle animation would redraw the whole window on every input a test sends.
+        Environment.SetEnvironmentVariable("MATE_REDUCED_MOTION", "1");
+        // The program's App brings the Fluent theme MainWindow needs; Skia draws the frames tests capture.
+        return AppBuilder.Configure<ElraNex.App.App>().UseSkia().UseHarfBuzz()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
 
@@ -61,7 +63,7 @@ public sealed class MainViewModelTests : IDisposable
         vm.InsertFractionCommand.Execute(null);
         var latex = vm.LatexPreview;
         await vm.SaveDocumentCommand.ExecuteAsync(null);
-        // The newest recent document (other tests' documents may stand below it).
+        // Newest first; other app tests may have left recent documents in the shared settings.
         var path = vm.RecentDocuments[0].Entry.Path;
         Assert.True(File.Exists(path));
 

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
+using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
@@ -219,15 +220,10 @@ public sealed class OcrJobTests : IDisposable
     private static List<string> TextLines(MainViewModel vm) =>
         vm.Lines.Where(l => l.IsText && l.Text is { IsEmpty: false }).Select(l => l.Text!.PlainText).ToList();
 
-    /// <summary>
-    /// Copies an image file's path, which the program reads as the copied image (headless drawing
-    /// has no bitmap codec for a copied bitmap).
-    /// </summary>
-    private async Task CopyImageAsync(SheetWindow sheet, byte[] png)
+    private static async Task CopyImageAsync(SheetWindow sheet, byte[] png)
     {
-        string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".png");
-        File.WriteAllBytes(path, png);
-        await sheet.Window.Clipboard!.SetTextAsync(path);
+        using var stream = new MemoryStream(png);
+        await sheet.Window.Clipboard!.SetBitmapAsync(new Bitmap(stream));
     }
 
     /// <summary>Printed text on white, or a picture with nothing to read when <paramref name="text"/> is null.</summary>
