@@ -396,6 +396,8 @@ public partial class MainView : UserControl
 
         // Android has no desktop lifetime; the host ends the app.
         if (AppHost.IsAndroid) { AppHost.TryShutdownHost?.Invoke(); return; }
+        // Any other window host: HandleHostClosing cancelled the window's own close, so it is closed here.
+        HostWindow?.Close();
     }
 
     private void OnAnyButtonClick(object? sender, RoutedEventArgs e)

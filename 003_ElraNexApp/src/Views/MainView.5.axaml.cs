@@ -252,9 +252,11 @@ public partial class MainView : UserControl
             return;
         }
 
-        // Column bands need full band layout rebuild.
+        // Column bands need full band layout rebuild, also when the change left none but the sheet
+        // still shows one (its cells sit in a band grid).
         if (_vm.Editor.Document.Bands.Any(b => b.Count > 1)
-            || _vm.Editor.Document.Bands.Count != _vm.Lines.Count)
+            || _vm.Editor.Document.Bands.Count != _vm.Lines.Count
+            || _lineBordersByIndex.Values.Any(b => b.Parent is Grid))
         {
             RebuildSheet();
             return;

@@ -21,10 +21,11 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        return AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        return AppBuilder.Configure<ElraNex.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
 }
 
+[Collection(ProgramWindow.SettingsCollection)]
 public sealed class MainViewModelTests : IDisposable
 {
     public void Dispose()
@@ -57,7 +58,7 @@ public sealed class MainViewModelTests : IDisposable
         vm.InsertFractionCommand.Execute(null);
         var latex = vm.LatexPreview;
         await vm.SaveDocumentCommand.ExecuteAsync(null);
-        var path = Assert.Single(vm.RecentDocuments).Entry.Path;
+        var path = vm.RecentDocuments[0].Entry.Path;
         Assert.True(File.Exists(path));
 
         var reopened = new MainViewModel { DialogOwner = new Window() };

@@ -99,7 +99,12 @@ public sealed partial class FormulaEditor
 
     public void ToggleUnderline() => ToggleStyle(s => s.Underline, (s, on) => s with { Underline = on });
 
-    public void SetTextFontSize(TextFontSizeKind size) => ChangeText(t => t.FontSize != size, t => t.FontSize = size);
+    /// <summary>Title or normal size; the pixel size that the sheet and the exports draw with follows it (a title is 1.5 × the default).</summary>
+    public void SetTextFontSize(TextFontSizeKind size) => ChangeText(t => t.FontSize != size, t =>
+    {
+        t.FontSize = size;
+        t.FontSizePx = (float)(TextTypography.DefaultFontSizePx * (size == TextFontSizeKind.Title ? 1.5 : 1));
+    });
 
     public void SetTextFontSizePx(double sizePx)
     {

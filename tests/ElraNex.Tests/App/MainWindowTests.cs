@@ -1,0 +1,48 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Xunit;
+
+namespace ElraNex.Tests.App;
+
+[Collection(ProgramWindow.SettingsCollection)]
+public sealed class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task The_program_starts_on_an_empty_sheet_and_a_typed_formula_is_drawn_and_previewed()
+    {
+        var program = await ProgramWindow.StartAsync();
+        var row = Assert.Single(program.Rows);
+        Assert.Equal("□", ProgramWindow.Drawn(row));
+        Assert.Equal("StoneMate — Notes", program.Window.Title);
+
+        await program.TypeAsync("x+1");
+
+        Assert.Equal("x+1", ProgramWindow.Drawn(Assert.Single(program.Rows)));
+        Assert.Equal("x+1", program.Vm.LatexPreview);
+    }
+
+    [AvaloniaFact]
+    public async Task Closing_asks_to_save_only_when_the_sheet_changed()
+    {
+        var unchanged = await ProgramWindow.StartAsync();
+        unchanged.Window.Close();
+        await ProgramWindow.PumpAsync();
+        Assert.Empty(unchanged.Window.OwnedWindows);
+        Assert.False(unchanged.Window.IsVisible);
+
+        var changed = await ProgramWindow.StartAsync();
+        await changed.TypeAsync("y");
+        changed.Window.Close();
+        var prompt = await changed.DialogAsync();
+        Assert.True(changed.Window.IsVisible);
+        Assert.Contains("Notes", string.Concat(prompt.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
+
+        await changed.AnswerAsync(prompt, b => b.IsCancel);
+        Assert.True(changed.Window.IsVisible);
+
+        changed.Window.Close();
+        await changed.AnswerAsync(await changed.DialogAsync(), b => !b.IsDefault && !b.IsCancel);
+        Assert.False(changed.Window.IsVisible);
+    }
+}

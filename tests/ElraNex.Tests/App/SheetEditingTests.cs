@@ -1,0 +1,186 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
+using Avalonia.VisualTree;
+using ElraNex.Core.Model;
+using SkiaSharp;
+using Xunit;
+
+namespace ElraNex.Tests.App;
+
+[Collection(ProgramWindow.SettingsCollection)]
+public sealed class SheetEditingTests
+{
+    [AvaloniaFact]
+    public async Task Toolbar_structures_fill_from_the_keyboard_with_slot_moves_undo_and_redo_in_the_preview()
+    {
+        var program = await ProgramWindow.StartAsync();
+        (string Tab, string Button, string Latex)[] structures =
+        [
+            ("GuideTabBase", "GuideFraction", @"\frac{1}{}"),
+            ("GuideTabBase", "GuidePower", "1^{}"),
+            ("GuideTabBase", "GuideSubscript", "1_{}"),
+            ("GuideTabBase", "GuideParens", @"\left(1\right)"),
+            ("GuideTabBase", "GuideBrackets", @"\left[1\right]"),
+            ("GuideTabBase", "GuideAbs", @"\left|1\right|"),
+            ("GuideTabBase", "GuideRoot", @"\sqrt{1}"),
+            ("GuideTabBase", "GuideRootIndex", @"\sqrt[1]{}"),
+            ("GuideTabAnalysis", "GuideSum", @"\Sigma_{1}^{}"),
+            ("GuideTabAnalysis", "GuideProduct", @"\Pi_{1}^{}"),
+            ("GuideTabAnalysis", "GuideIntegral", @"\int_{1}^{}"),
+            ("GuideTabAnalysis", "GuideLimit", @"\lim_{x\to{1}}{}"),
+            ("GuideTabAnalysis", "GuideDerivative", @"\frac{d}{\mathrm{dx}}{1}"),
+            ("GuideTabLog", "GuideLog", @"\log_{1}\left({}\right)"),
+            ("GuideTabTrig", "GuideSin", @"\sin\left(1\right)"),
+            ("GuideTabSymbols", "GuidePi", @"\pi 1"),
+            ("GuideTabMatrix", "GuideMat2x2", @"\begin{pmatrix}1 &  \\  & \end{pmatrix}"),
+            ("GuideTabMatrix", "GuideSys3", @"\begin{cases}1 \\  \\ \end{cases}"),
+        ];
+        foreach (var (tab, button, latex) in structures)
+        {
+            await program.ClickAsync(tab);
+            await program.ClickAsync(button);
+            await program.TypeAsync("1");
+            Assert.Equal(latex, program.Vm.LatexPreview);
+            await program.PressAsync(Key.Z, RawInputModifiers.Control);
+            await program.PressAsync(Key.Z, RawInputModifiers.Control);
+            Assert.Equal("", program.Vm.LatexPreview);
+        }
+
+        await program.ClickAsync("GuideTabBase");
+        await program.ClickAsync("GuideFraction");
+        await program.TypeAsync("1");
+        await program.PressAsync(Key.Tab);
+        await program.TypeAsync("2");
+        await program.PressAsync(Key.Tab);
+        await program.TypeAsync("+");
+        await program.PressAsync(Key.Tab, RawInputModifiers.Shift);
+        await program.TypeAsync("3");
+        Assert.Equal(@"\frac{1}{23}+", program.Vm.LatexPreview);
+        Assert.Equal("123+", ProgramWindow.Drawn(Assert.Single(program.Rows)));
+
+        await program.PressAsync(Key.Z, RawInputModifiers.Control);
+        Assert.Equal(@"\frac{1}{2}+", program.Vm.LatexPreview);
+        await program.PressAsync(Key.Y, RawInputModifiers.Control);
+        Assert.Equal(@"\frac{1}{23}+", program.Vm.LatexPreview);
+        await program.MenuAsync(program.Vm.UndoEditCommand);
+        await program.MenuAsync(program.Vm.RedoEditCommand);
+        Assert.Equal("123+", ProgramWindow.Drawn(Assert.Single(program.Rows)));
+    }
+
+    [AvaloniaFact]
+    public async Task Edit_menu_adds_moves_duplicates_and_deletes_lines_after_asking()
+    {
+        var program = await ProgramWindow.StartAsync();
+        await program.TypeAsync("a");
+        await program.MenuAsync(program.Vm.NewLineCommand);
+        await program.TypeAsync("b");
+        await program.MenuAsync(program.Vm.NewColumnCommand);
+        await program.TypeAsync("c");
+        await program.MenuAsync(program.Vm.InsertSeparatorLineCommand);
+        await program.MenuAsync(program.Vm.InsertTextLineCommand);
+        await program.TypeAsync("t");
+        await program.MenuAsync(program.Vm.DuplicateExpressionCommand);
+        await program.PressAsync(Key.Up, RawInputModifiers.Alt);
+        await program.MenuAsync(program.Vm.MoveActiveLineUpCommand);
+
+        string Kinds() => string.Join(",", program.Vm.Lines.Select(l =>
+            l.IsSeparator ? "-" : l.IsText ? l.Text!.PlainText : LatexOf(l)));
+        Assert.Equal("a,b,c,t,-,t", Kinds());
+        Assert.Equal(6, program.Rows.Count);
+        Assert.Equal("b", ProgramWindow.Drawn(program.Rows[1]));
+
+        await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await program.AnswerAsync(await program.DialogAsync(), b => b.IsCancel);
+        Assert.Equal("a,b,c,t,-,t", Kinds());
+
+        await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await program.AnswerAsync(await program.DialogAsync(), b => b.IsDefault);
+        Assert.Equal("a,b,c,-,t", Kinds());
+        Assert.Equal(5, program.Rows.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Deleting_one_cell_of_a_column_band_keeps_the_other_cell_on_the_sheet()
+    {
+        var program = await ProgramWindow.StartAsync();
+        await program.TypeAsync("b");
+        await program.MenuAsync(program.Vm.NewColumnCommand);
+        await program.TypeAsync("c");
+        await program.ClickAsync(program.Rows[0]);
+        await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await program.AnswerAsync(await program.DialogAsync(), b => b.IsDefault);
+
+        Assert.Equal("c", LatexOf(Assert.Single(program.Vm.Lines)));
+        Assert.Equal("c", ProgramWindow.Drawn(Assert.Single(program.Rows)));
+    }
+
+    [AvaloniaFact]
+    public async Task Text_toolbar_formats_the_selected_text_and_the_title_size_is_drawn_larger()
+    {
+        var program = await ProgramWindow.StartAsync();
+        await program.MenuAsync(program.Vm.InsertTextLineCommand);
+        await program.TypeAsync("Hello");
+        await program.PressAsync(Key.A, RawInputModifiers.Control);
+        await program.ClickAsync("GuideBold");
+        await program.ClickAsync("GuideItalic");
+        await program.ClickAsync("GuideUnderline");
+        await program.ClickAsync("GuideAlignCenter");
+        var normal = DrawnFontSize(program.Rows[1]);
+        await program.ClickAsync("GuideTitleSize");
+
+        var text = program.Vm.Lines[1].Text!;
+        var run = Assert.Single(text.Runs);
+        Assert.True(run.Style.Bold && run.Style.Italic && run.Style.Underline);
+        Assert.Equal((TextFontSizeKind.Title, TextAlign.Center), (text.FontSize, text.Alignment));
+        Assert.Equal(normal * 1.5, DrawnFontSize(program.Rows[1]), 3);
+
+        await program.ClickAsync("GuideNormalSize");
+        Assert.Equal(normal, DrawnFontSize(program.Rows[1]), 3);
+    }
+
+    [AvaloniaFact]
+    public async Task Lines_copy_and_cut_as_latex_and_paste_back_as_formula_and_image()
+    {
+        var program = await ProgramWindow.StartAsync();
+        var clipboard = program.Window.Clipboard!;
+        await program.ClickAsync("GuideFraction");
+        await program.TypeAsync("1");
+        await program.PressAsync(Key.Tab);
+        await program.TypeAsync("2");
+
+        await program.PressAsync(Key.C, RawInputModifiers.Control);
+        await ProgramWindow.FinishedAsync(program.Vm.CopyToClipboardCommand);
+        Assert.Equal(@"\frac{1}{2}", await clipboard.TryGetTextAsync());
+
+        await clipboard.SetTextAsync(@"\sqrt{x}");
+        await program.PressAsync(Key.X, RawInputModifiers.Control);
+        await ProgramWindow.FinishedAsync(program.Vm.CutToClipboardCommand);
+        Assert.Equal(@"\frac{1}{2}", await clipboard.TryGetTextAsync());
+        Assert.Equal("", program.Vm.LatexPreview);
+
+        await program.PressAsync(Key.V, RawInputModifiers.Control);
+        await ProgramWindow.FinishedAsync(program.Vm.PasteFromClipboardCommand);
+        Assert.Equal(@"\frac{1}{2}", program.Vm.LatexPreview);
+        Assert.Equal("12", ProgramWindow.Drawn(Assert.Single(program.Rows)));
+
+        await program.MenuAsync(program.Vm.NewLineCommand);
+        var png = Path.Combine(Path.GetTempPath(), $"elranex-paste-{Environment.ProcessId}.png");
+        using (var bitmap = new SKBitmap(8, 4))
+        using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
+            File.WriteAllBytes(png, data.ToArray());
+        await clipboard.SetFileAsync(await program.Window.StorageProvider.TryGetFileFromPathAsync(png));
+        await program.PressAsync(Key.V, RawInputModifiers.Control);
+        await ProgramWindow.FinishedAsync(program.Vm.PasteFromClipboardCommand);
+
+        Assert.Equal(File.ReadAllBytes(png), program.Vm.Lines[^1].Graph?.ImagePng);
+        Assert.NotEmpty(program.Rows[^1].GetVisualDescendants().OfType<Image>());
+    }
+
+    private static string LatexOf(DocumentLine line) => ElraNex.Core.Export.LatexExporter.ToLatex(line);
+
+    private static double DrawnFontSize(Control row) =>
+        row.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Hello" || t.Inlines?.Count > 0).FontSize;
+}
