@@ -187,9 +187,9 @@ public partial class MainView : UserControl
             return;
         }
 
-        // A selection-only change just moves the active chrome from the previous line to the new
-        // one.
-        if (_vm.LastSheetUpdateKind == SheetUpdateKind.ActiveLineSelect)
+        // A selection-only change, or another line becoming active with no line changed, just
+        // moves the active chrome from the previous line to the new one.
+        if (_vm.LastSheetUpdateKind is SheetUpdateKind.ActiveLineSelect or SheetUpdateKind.CaretOnly)
         {
             ApplyActiveLineChrome(_vm.PreviousActiveLineIndex, _vm.Editor.Document.ActiveLineIndex);
             FocusEditor();

@@ -118,6 +118,20 @@ public sealed class SheetEditingTests
     }
 
     [AvaloniaFact]
+    public async Task Clicking_another_line_ends_the_active_drawing_of_the_formula_line_left()
+    {
+        var program = await ProgramWindow.StartAsync();
+        await program.TypeAsync("z");
+        await program.MenuAsync(program.Vm.InsertTextLineCommand);
+        await program.ClickAsync(program.Rows[0]);
+        await program.ClickAsync(program.Rows[1]);
+
+        var left = program.Rows[0].GetVisualDescendants().OfType<ElraNex.App.Controls.FormulaRenderer>().Single();
+        Assert.True(program.Vm.Lines[1].IsText && program.Vm.Editor.Document.ActiveLineIndex == 1);
+        Assert.False(left.IsActiveLine);
+    }
+
+    [AvaloniaFact]
     public async Task Text_toolbar_formats_the_selected_text_and_the_title_size_is_drawn_larger()
     {
         var program = await ProgramWindow.StartAsync();
