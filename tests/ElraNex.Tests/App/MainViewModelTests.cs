@@ -10,6 +10,8 @@ using ElraNex.Core.Settings;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(ElraNex.Tests.App.HeadlessApp))]
+// The app tests share one settings file and one UI thread: one test at a time, so none sees another's settings.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElraNex.Tests.App;
 
@@ -21,11 +23,14 @@ public sealed class HeadlessApp
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
-        return AppBuilder.Configure<ElraNex.App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The mascot's idle animation would redraw the whole window on every input a test sends.
+        Environment.SetEnvironmentVariable("MATE_REDUCED_MOTION", "1");
+        // The program's App brings the Fluent theme MainWindow needs; Skia draws the frames tests capture.
+        return AppBuilder.Configure<ElraNex.App.App>().UseSkia().UseHarfBuzz()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 }
 
-[Collection(ProgramWindow.SettingsCollection)]
 public sealed class MainViewModelTests : IDisposable
 {
     public void Dispose()
@@ -58,6 +63,7 @@ public sealed class MainViewModelTests : IDisposable
         vm.InsertFractionCommand.Execute(null);
         var latex = vm.LatexPreview;
         await vm.SaveDocumentCommand.ExecuteAsync(null);
+        // Newest first; other app tests may have left recent documents in the shared settings.
         var path = vm.RecentDocuments[0].Entry.Path;
         Assert.True(File.Exists(path));
 

@@ -5,7 +5,6 @@ using Xunit;
 
 namespace ElraNex.Tests.App;
 
-[Collection(ProgramWindow.SettingsCollection)]
 public sealed class MainWindowTests
 {
     [AvaloniaFact]

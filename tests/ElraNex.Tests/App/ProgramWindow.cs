@@ -18,9 +18,6 @@ namespace ElraNex.Tests.App;
 /// </summary>
 internal sealed class ProgramWindow
 {
-    /// <summary>Tests that share the settings file (last and recent documents) run one after another.</summary>
-    public const string SettingsCollection = "App settings";
-
     private ProgramWindow(MainWindow window, MainViewModel vm)
     {
         Window = window;

@@ -10,7 +10,6 @@ using Xunit;
 
 namespace ElraNex.Tests.App;
 
-[Collection(ProgramWindow.SettingsCollection)]
 public sealed class SheetEditingTests
 {
     [AvaloniaFact]
