@@ -10,7 +10,7 @@ public sealed class MainWindowTests
     [AvaloniaFact]
     public async Task The_program_starts_on_an_empty_sheet_and_a_typed_formula_is_drawn_and_previewed()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         var row = Assert.Single(program.Rows);
         Assert.Equal("□", ProgramWindow.Drawn(row));
         Assert.Equal("StoneMate — Notes", program.Window.Title);
@@ -24,24 +24,24 @@ public sealed class MainWindowTests
     [AvaloniaFact]
     public async Task Closing_asks_to_save_only_when_the_sheet_changed()
     {
-        var unchanged = await ProgramWindow.StartAsync();
+        using var unchanged = await ProgramWindow.StartAsync();
         unchanged.Window.Close();
         await ProgramWindow.PumpAsync();
         Assert.Empty(unchanged.Window.OwnedWindows);
         Assert.False(unchanged.Window.IsVisible);
 
-        var changed = await ProgramWindow.StartAsync();
+        using var changed = await ProgramWindow.StartAsync();
         await changed.TypeAsync("y");
         changed.Window.Close();
         var prompt = await changed.DialogAsync();
         Assert.True(changed.Window.IsVisible);
         Assert.Contains("Notes", string.Concat(prompt.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text)));
 
-        await changed.AnswerAsync(prompt, b => b.IsCancel);
+        await changed.AnswerAsync("Cancel");
         Assert.True(changed.Window.IsVisible);
 
         changed.Window.Close();
-        await changed.AnswerAsync(await changed.DialogAsync(), b => !b.IsDefault && !b.IsCancel);
+        await changed.AnswerAsync("Don't save");
         Assert.False(changed.Window.IsVisible);
     }
 }

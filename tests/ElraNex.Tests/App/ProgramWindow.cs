@@ -5,55 +5,35 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Input;
 using ElraNex.App.Controls;
-using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
 using ElraNex.App.Views;
+using ElraNex.Tests.Documents;
 
 namespace ElraNex.Tests.App;
 
 /// <summary>
-/// The main window as App builds it (MainWindow with a new MainViewModel, MainView inside), shown
-/// headless and driven through its input: keys, text, mouse clicks and its dialogs.
+/// The documents helper's window, started on a new document, driven further through its input:
+/// mouse clicks on any control, keys with modifiers, menu items, and the lines the sheet draws.
 /// </summary>
-internal sealed class ProgramWindow
+internal sealed class ProgramWindow : IDisposable
 {
-    private ProgramWindow(MainWindow window, MainViewModel vm)
-    {
-        Window = window;
-        Vm = vm;
-    }
+    private readonly SheetWindow _sheet;
 
-    public MainWindow Window { get; }
+    private ProgramWindow(SheetWindow sheet) => _sheet = sheet;
 
-    public MainViewModel Vm { get; }
+    public MainWindow Window => _sheet.Window;
+
+    public MainViewModel Vm => _sheet.Vm;
 
     public MainView View => Window.ShellView!;
 
-    /// <summary>
-    /// Shows the window and answers the start: with no last document to reopen, the new-document
-    /// dialog, then About on the first run.
-    /// </summary>
-    public static async Task<ProgramWindow> StartAsync()
-    {
-        var settings = AppSettingsStore.Load();
-        settings.LastDocumentPath = null;
-        AppSettingsStore.Save(settings);
-        var vm = new MainViewModel();
-        var program = new ProgramWindow(new MainWindow { DataContext = vm }, vm);
-        program.Window.Show();
-        var dialog = await program.DialogAsync();
-        var boxes = dialog.GetLogicalDescendants().OfType<TextBox>().ToList();
-        boxes[0].Text = "Ada";
-        boxes[1].Text = "Lovelace";
-        boxes[2].Text = "Notes";
-        await program.AnswerAsync(dialog, b => b.IsDefault);
-        if (program.Window.OwnedWindows.Count > 0)
-            await program.AnswerAsync(program.Window.OwnedWindows[0], b => b.IsDefault);
-        return program;
-    }
+    public static async Task<ProgramWindow> StartAsync() => new(await SheetWindow.ShowNewDocumentAsync("Notes"));
 
-    /// <summary>Lets the dispatcher run what the last input started (layout, posted work, awaited dialogs).</summary>
+    public Task<Window> DialogAsync() => _sheet.DialogAsync();
+
+    /// <summary>Lets the dispatcher run what the last input started (layout, posted work, closed dialogs).</summary>
     public static async Task PumpAsync()
     {
         for (var i = 0; i < 3; i++)
@@ -64,7 +44,7 @@ internal sealed class ProgramWindow
     }
 
     /// <summary>Waits until a command that a key started in the background has finished.</summary>
-    public static async Task FinishedAsync(CommunityToolkit.Mvvm.Input.IAsyncRelayCommand command)
+    public static async Task FinishedAsync(IAsyncRelayCommand command)
     {
         for (var i = 0; i < 1000 && command.IsRunning; i++)
         {
@@ -74,31 +54,20 @@ internal sealed class ProgramWindow
         await PumpAsync();
     }
 
-    /// <summary>The dialog the window owns once it has opened.</summary>
-    public async Task<Window> DialogAsync()
+    /// <summary>Clicks the button with this caption in the open dialog.</summary>
+    public async Task AnswerAsync(string caption)
     {
-        for (var i = 0; i < 200 && Window.OwnedWindows.Count == 0; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(5);
-        }
-        return Window.OwnedWindows[^1];
-    }
-
-    /// <summary>Clicks the dialog's first button that matches.</summary>
-    public async Task AnswerAsync(Window dialog, Func<Button, bool> button)
-    {
-        await ClickAsync(dialog.GetLogicalDescendants().OfType<Button>().First(button), dialog);
+        SheetWindow.Click(await DialogAsync(), caption);
+        await PumpAsync();
     }
 
     /// <summary>A left click in the middle of a control, through the window's pointer input.</summary>
-    public async Task ClickAsync(Control control, TopLevel? top = null)
+    public async Task ClickAsync(Control control)
     {
-        top ??= Window;
         await PumpAsync();
-        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), top)!.Value;
-        top.MouseDown(centre, MouseButton.Left);
-        top.MouseUp(centre, MouseButton.Left);
+        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), Window)!.Value;
+        Window.MouseDown(centre, MouseButton.Left);
+        Window.MouseUp(centre, MouseButton.Left);
         await PumpAsync();
     }
 
@@ -126,7 +95,7 @@ internal sealed class ProgramWindow
         await PumpAsync();
     }
 
-    /// <summary>The sheet's line rows as drawn, in order (cells of a column band one by one).</summary>
+    /// <summary>The sheet's line rows as drawn, in order (the cells of a column band one by one).</summary>
     public IReadOnlyList<Border> Rows =>
         View.FindControl<StackPanel>("SheetLines")!.Children
             .SelectMany(c => c is Grid band ? band.Children : [c])
@@ -136,4 +105,6 @@ internal sealed class ProgramWindow
     public static string Drawn(Control row) =>
         string.Concat(row.GetVisualDescendants().OfType<FormulaRenderer>().Take(1)
             .SelectMany(r => r.GetVisualDescendants().OfType<TextBlock>()).Select(t => t.Text));
+
+    public void Dispose() => _sheet.Dispose();
 }

@@ -1,11 +1,11 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.Platform.Storage;
+using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using ElraNex.Core.Model;
-using SkiaSharp;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -15,7 +15,7 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Toolbar_structures_fill_from_the_keyboard_with_slot_moves_undo_and_redo_in_the_preview()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         (string Tab, string Button, string Latex)[] structures =
         [
             ("GuideTabBase", "GuideFraction", @"\frac{1}{}"),
@@ -72,7 +72,7 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Edit_menu_adds_moves_duplicates_and_deletes_lines_after_asking()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         await program.TypeAsync("a");
         await program.MenuAsync(program.Vm.NewLineCommand);
         await program.TypeAsync("b");
@@ -92,11 +92,11 @@ public sealed class SheetEditingTests
         Assert.Equal("b", ProgramWindow.Drawn(program.Rows[1]));
 
         await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await program.AnswerAsync(await program.DialogAsync(), b => b.IsCancel);
+        await program.AnswerAsync("No");
         Assert.Equal("a,b,c,t,-,t", Kinds());
 
         await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await program.AnswerAsync(await program.DialogAsync(), b => b.IsDefault);
+        await program.AnswerAsync("Yes");
         Assert.Equal("a,b,c,-,t", Kinds());
         Assert.Equal(5, program.Rows.Count);
     }
@@ -104,13 +104,13 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Deleting_one_cell_of_a_column_band_keeps_the_other_cell_on_the_sheet()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         await program.TypeAsync("b");
         await program.MenuAsync(program.Vm.NewColumnCommand);
         await program.TypeAsync("c");
         await program.ClickAsync(program.Rows[0]);
         await program.PressAsync(Key.Delete, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await program.AnswerAsync(await program.DialogAsync(), b => b.IsDefault);
+        await program.AnswerAsync("Yes");
 
         Assert.Equal("c", LatexOf(Assert.Single(program.Vm.Lines)));
         Assert.Equal("c", ProgramWindow.Drawn(Assert.Single(program.Rows)));
@@ -119,7 +119,7 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Clicking_another_line_ends_the_active_drawing_of_the_formula_line_left()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         await program.TypeAsync("z");
         await program.MenuAsync(program.Vm.InsertTextLineCommand);
         await program.ClickAsync(program.Rows[0]);
@@ -133,7 +133,7 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Text_toolbar_formats_the_selected_text_and_the_title_size_is_drawn_larger()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         await program.MenuAsync(program.Vm.InsertTextLineCommand);
         await program.TypeAsync("Hello");
         await program.PressAsync(Key.A, RawInputModifiers.Control);
@@ -157,7 +157,7 @@ public sealed class SheetEditingTests
     [AvaloniaFact]
     public async Task Lines_copy_and_cut_as_latex_and_paste_back_as_formula_and_image()
     {
-        var program = await ProgramWindow.StartAsync();
+        using var program = await ProgramWindow.StartAsync();
         var clipboard = program.Window.Clipboard!;
         await program.ClickAsync("GuideFraction");
         await program.TypeAsync("1");
@@ -180,15 +180,12 @@ public sealed class SheetEditingTests
         Assert.Equal("12", ProgramWindow.Drawn(Assert.Single(program.Rows)));
 
         await program.MenuAsync(program.Vm.NewLineCommand);
-        var png = Path.Combine(Path.GetTempPath(), $"elranex-paste-{Environment.ProcessId}.png");
-        using (var bitmap = new SKBitmap(8, 4))
-        using (var data = bitmap.Encode(SKEncodedImageFormat.Png, 100))
-            File.WriteAllBytes(png, data.ToArray());
-        await clipboard.SetFileAsync(await program.Window.StorageProvider.TryGetFileFromPathAsync(png));
+        await clipboard.SetBitmapAsync(new WriteableBitmap(new PixelSize(8, 4), new Vector(96, 96)));
         await program.PressAsync(Key.V, RawInputModifiers.Control);
         await ProgramWindow.FinishedAsync(program.Vm.PasteFromClipboardCommand);
 
-        Assert.Equal(File.ReadAllBytes(png), program.Vm.Lines[^1].Graph?.ImagePng);
+        using var pasted = new Bitmap(new MemoryStream(program.Vm.Lines[^1].Graph!.ImagePng!));
+        Assert.Equal(new PixelSize(8, 4), pasted.PixelSize);
         Assert.NotEmpty(program.Rows[^1].GetVisualDescendants().OfType<Image>());
     }
 
