@@ -187,9 +187,9 @@ public partial class MainView : UserControl
             return;
         }
 
-        // A selection-only change just moves the active chrome from the previous line to the new
-        // one.
-        if (_vm.LastSheetUpdateKind == SheetUpdateKind.ActiveLineSelect)
+        // A selection-only change, or another line becoming active with no line changed, just
+        // moves the active chrome from the previous line to the new one.
+        if (_vm.LastSheetUpdateKind is SheetUpdateKind.ActiveLineSelect or SheetUpdateKind.CaretOnly)
         {
             ApplyActiveLineChrome(_vm.PreviousActiveLineIndex, _vm.Editor.Document.ActiveLineIndex);
             FocusEditor();
@@ -252,9 +252,11 @@ public partial class MainView : UserControl
             return;
         }
 
-        // Column bands need full band layout rebuild.
+        // Column bands need full band layout rebuild, also when the change left none but the sheet
+        // still shows one (its cells sit in a band grid).
         if (_vm.Editor.Document.Bands.Any(b => b.Count > 1)
-            || _vm.Editor.Document.Bands.Count != _vm.Lines.Count)
+            || _vm.Editor.Document.Bands.Count != _vm.Lines.Count
+            || _lineBordersByIndex.Values.Any(b => b.Parent is Grid))
         {
             RebuildSheet();
             return;
