@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using Avalonia.Headless.XUnit;
-using Avalonia.Threading;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
 using ElraNex.Core.Plotting;
@@ -34,8 +33,7 @@ public sealed class GeoGebraJobTests : IDisposable
         try
         {
             sheet.Menu("MenuFileOpenGeoGebra").Command!.Execute(null);
-            for (int i = 0; i < 250 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++)
-                await Task.Delay(20);
+            await SheetWindow.WaitUntilAsync(() => File.Exists(opened) && new FileInfo(opened).Length > 0);
         }
         finally
         {
@@ -48,12 +46,12 @@ public sealed class GeoGebraJobTests : IDisposable
         string ggb = WriteGgb("parabola.ggb", out byte[] thumbnail);
         sheet.Menu("MenuFileImportGeoGebra").Command!.Execute(null);
         SheetWindow.PickFile(await sheet.DialogAsync(), ggb);
-        await WaitUntilAsync(() => sheet.Vm.Lines.Any(l => l.HasGraph));
+        await SheetWindow.WaitUntilAsync(() => sheet.Vm.Lines.Any(l => l.HasGraph));
 
         var graph = Assert.Single(sheet.Vm.Lines, l => l.HasGraph).Graph!;
         Assert.Equal(thumbnail, graph.ImagePng);
         Assert.Equal("parabola", graph.Caption);
-        await WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -68,20 +66,6 @@ public sealed class GeoGebraJobTests : IDisposable
         sheet.Menu("MenuFileOpenGeoGebra").Command!.Execute(null);
         Assert.Equal(Localizer.T("Premium.Locked"), sheet.Vm.StatusText);
     }
-
-    internal static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (int i = 0; i < 1000 && !condition(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-
-        Assert.True(condition());
-    }
-
-    /// <summary>An insert autosaves; its save is let finish before the window's settings are put back.</summary>
-    internal static Task WaitForAutosaveAsync(SheetWindow sheet) => WaitUntilAsync(() => !sheet.Vm.IsDirty);
 
     private string WriteGgb(string name, out byte[] thumbnail)
     {

@@ -56,7 +56,7 @@ public sealed class GraffettaJobTests
         Assert.Contains("Save (Ctrl+S) writes the document", sheet.Vm.GraffettaAnswer);
         var save = sheet.Menu("MenuFileSave");
         var home = Mascot(sheet);
-        await GeoGebraJobTests.WaitUntilAsync(() => home.Opacity == 0);
+        await SheetWindow.WaitUntilAsync(() => home.Opacity == 0);
 
         // The File menu is open on a gold Save item, framed by the guide's outline, with the
         // guide's own mascot out beside it.
@@ -69,7 +69,7 @@ public sealed class GraffettaJobTests
         Assert.Contains(shown.OfType<MatePebble>(), m => m != home);
 
         sheet.Vm.CloseGraffettaCommand.Execute(null);
-        await GeoGebraJobTests.WaitUntilAsync(() => home.Opacity == 1);
+        await SheetWindow.WaitUntilAsync(() => home.Opacity == 1);
         Assert.False(sheet.Menu("GuideFileMenu").IsSubMenuOpen);
     }
 
@@ -85,7 +85,7 @@ public sealed class GraffettaJobTests
             var failure = await sheet.DialogAsync();
             Assert.Equal(Localizer.T("Graffetta.Title"), failure.Title);
             failure.Close();
-            await GeoGebraJobTests.WaitUntilAsync(() => !sheet.Vm.IsGraffettaBusy);
+            await SheetWindow.WaitUntilAsync(() => !sheet.Vm.IsGraffettaBusy);
             Assert.False(sheet.Vm.IsGraffettaEnabled);
         }
         finally
@@ -105,7 +105,7 @@ public sealed class GraffettaJobTests
     private static async Task OpenAssistantAsync(SheetWindow sheet)
     {
         MascotButton(sheet).Command!.Execute(null);
-        await GeoGebraJobTests.WaitUntilAsync(() => sheet.Vm.IsGraffettaOpen && !sheet.Vm.IsGraffettaBusy);
+        await SheetWindow.WaitUntilAsync(() => sheet.Vm.IsGraffettaOpen && !sheet.Vm.IsGraffettaBusy);
         Assert.True(sheet.Vm.IsGraffettaEnabled);
     }
 
@@ -115,6 +115,6 @@ public sealed class GraffettaJobTests
         box.Focus();
         sheet.Type(question);
         sheet.Press(Key.Enter);
-        await GeoGebraJobTests.WaitUntilAsync(() => sheet.Vm.GraffettaAskedQuestion == question && !sheet.Vm.IsGraffettaBusy);
+        await SheetWindow.WaitUntilAsync(() => sheet.Vm.GraffettaAskedQuestion == question && !sheet.Vm.IsGraffettaBusy);
     }
 }

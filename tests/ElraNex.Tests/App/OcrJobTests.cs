@@ -50,7 +50,7 @@ public sealed class OcrJobTests : IDisposable
         await ocr;
 
         Assert.Equal(["HELLO WORLD 42"], TextLines(sheet.Vm));
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -84,7 +84,7 @@ public sealed class OcrJobTests : IDisposable
         await ocr;
 
         Assert.Equal(["SECOND PAGE TWO"], TextLines(sheet.Vm));
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -97,7 +97,7 @@ public sealed class OcrJobTests : IDisposable
         await Run(sheet.Menu("MenuEditOcrClipboard").Command);
 
         Assert.Equal(["COPIED TEXT 7"], TextLines(sheet.Vm));
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -114,7 +114,7 @@ public sealed class OcrJobTests : IDisposable
         await paste;
 
         Assert.True(Assert.Single(sheet.Vm.Lines, l => l.HasGraph).Graph!.HasImportedImage);
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -131,7 +131,7 @@ public sealed class OcrJobTests : IDisposable
             (window, _) => overlay = (ScreenRegionCaptureOverlay)window!);
 
         var ocr = Run(sheet.Menu("MenuEditOcrScreen").Command);
-        await GeoGebraJobTests.WaitUntilAsync(() => overlay is not null);
+        await SheetWindow.WaitUntilAsync(() => overlay is not null);
         var frozen = overlay!;
         frozen.MouseDown(new Point(90, 90), MouseButton.Left);
         frozen.MouseMove(new Point(720, 210));
@@ -139,7 +139,7 @@ public sealed class OcrJobTests : IDisposable
         await ocr;
 
         Assert.Equal(["SCREEN TEXT 9"], TextLines(sheet.Vm));
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     [AvaloniaFact]
@@ -164,7 +164,7 @@ public sealed class OcrJobTests : IDisposable
         Assert.False(sheet.HasDialog);
         Assert.Single(sheet.Vm.Lines, l => l.HasGraph);
         Assert.Empty(TextLines(sheet.Vm));
-        await GeoGebraJobTests.WaitForAutosaveAsync(sheet);
+        await sheet.WaitForAutosaveAsync();
     }
 
     /// <summary>

@@ -46,11 +46,7 @@ internal sealed class ProgramWindow : IDisposable
     /// <summary>Waits until a command that a key started in the background has finished.</summary>
     public static async Task FinishedAsync(IAsyncRelayCommand command)
     {
-        for (var i = 0; i < 1000 && command.IsRunning; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(5);
-        }
+        await SheetWindow.WaitUntilAsync(() => !command.IsRunning);
         await PumpAsync();
     }
 

@@ -95,7 +95,7 @@ public sealed class DocumentCommandTests
         sheet.Window.Close();
         SheetWindow.Click(await sheet.DialogAsync(), "Save");
         SheetWindow.PickFile(await sheet.DialogAsync(), path);
-        await WaitUntil(() => !sheet.Vm.IsDirty);
+        await SheetWindow.WaitUntilAsync(() => !sheet.Vm.IsDirty);
 
         Assert.Equal("y", LatexExporter.ToLatex(ElraNexDocumentSerializer.Load(path)));
         Assert.False(sheet.HasDialog);
@@ -122,7 +122,7 @@ public sealed class DocumentCommandTests
         var centre = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), root)!.Value;
         root.MouseDown(centre, MouseButton.Left);
         root.MouseUp(centre, MouseButton.Left);
-        await WaitUntil(() => sheet.Vm.LatexPreview == "r");
+        await SheetWindow.WaitUntilAsync(() => sheet.Vm.LatexPreview == "r");
 
         Assert.False(file.IsSubMenuOpen);
         Assert.Equal("StoneMate — Listed", sheet.Window.Title);
@@ -153,18 +153,11 @@ public sealed class DocumentCommandTests
         sheet.Type("z");
 
         sheet.Press(Key.Enter);
-        await WaitUntil(() => !sheet.Vm.IsDirty);
+        await SheetWindow.WaitUntilAsync(() => !sheet.Vm.IsDirty);
 
         var saved = ElraNexDocumentSerializer.Load(path);
         Assert.Equal(2, saved.Lines.Count);
         Assert.Equal("z", LatexExporter.ToLatex(saved.Lines[0]));
         Assert.Equal(path, sheet.Vm.RecentDocuments[0].Entry.Path);
-    }
-
-    internal static async Task WaitUntil(Func<bool> done)
-    {
-        for (var i = 0; i < 250 && !done(); i++)
-            await Task.Delay(20);
-        Assert.True(done());
     }
 }

@@ -73,10 +73,26 @@ internal sealed class SheetWindow : IDisposable
     /// <summary>The modal dialog open over the window, waited for while the dispatcher runs.</summary>
     public async Task<Window> DialogAsync()
     {
-        for (var i = 0; i < 250 && !HasDialog; i++)
-            await Task.Delay(20);
+        await WaitUntilAsync(() => HasDialog);
         return Assert.Single(Window.OwnedWindows, w => w.IsVisible);
     }
+
+    /// <summary>Lets the dispatcher run (layout included) until <paramref name="done"/> holds.</summary>
+    public static async Task WaitUntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 1000; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (done())
+                return;
+            await Task.Delay(20);
+        }
+
+        Assert.True(done());
+    }
+
+    /// <summary>An insert autosaves; its save is let finish before the window's settings are put back.</summary>
+    public Task WaitForAutosaveAsync() => WaitUntilAsync(() => !Vm.IsDirty);
 
     public bool HasDialog
     {

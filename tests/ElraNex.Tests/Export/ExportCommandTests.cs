@@ -116,7 +116,7 @@ public sealed class ExportCommandTests : IDisposable
             var manual = Path.Combine(AppContext.BaseDirectory, "Docs", "en", "UserManual.html");
             Assert.Contains("Documents: new, open, save</h2>", File.ReadAllText(manual));
             Assert.Contains("<td>Save</td><td><kbd>Ctrl+Alt+S</kbd></td>", File.ReadAllText(KeyboardShortcutsDocument.PagePath));
-            await DocumentCommandTests.WaitUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
+            await SheetWindow.WaitUntilAsync(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2);
             Assert.Equal([manual, KeyboardShortcutsDocument.PagePath], File.ReadAllLines(opened));
         }
         finally
