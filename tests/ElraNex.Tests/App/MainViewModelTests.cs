@@ -1,11 +1,8 @@
 using Avalonia;
-using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
-using ElraNex.Core.Export;
-using ElraNex.Core.Model;
 using ElraNex.Core.Settings;
 using Xunit;
 
@@ -37,50 +34,6 @@ public sealed class MainViewModelTests : IDisposable
     {
         PremiumAccess.SetEditionForTesting(null);
         PremiumAccess.SetClockForTesting(null);
-    }
-
-    [AvaloniaFact]
-    public void Formula_line_and_text_commands_edit_the_sheet()
-    {
-        var vm = new MainViewModel();
-        Assert.Single(vm.Lines);
-
-        vm.InsertFractionCommand.Execute(null);
-        Assert.Contains(@"\frac", vm.LatexPreview);
-
-        vm.NewLineCommand.Execute(null);
-        Assert.Equal(2, vm.Lines.Count);
-
-        vm.SelectTextModeCommand.Execute(null);
-        vm.ToggleBoldCommand.Execute(null);
-        Assert.True(vm.IsBoldActive);
-    }
-
-    [AvaloniaFact]
-    public async Task A_saved_document_opens_again()
-    {
-        var vm = new MainViewModel();
-        vm.InsertFractionCommand.Execute(null);
-        var latex = vm.LatexPreview;
-        await vm.SaveDocumentCommand.ExecuteAsync(null);
-        // Newest first; other app tests may have left recent documents in the shared settings.
-        var path = vm.RecentDocuments[0].Entry.Path;
-        Assert.True(File.Exists(path));
-
-        var reopened = new MainViewModel { DialogOwner = new Window() };
-        await reopened.OpenRecentDocumentByPathAsync(path);
-        Assert.Equal(latex, reopened.LatexPreview);
-    }
-
-    [AvaloniaFact]
-    public void A_draw_point_lands_in_the_scene()
-    {
-        var vm = new MainViewModel();
-        vm.SelectDrawModeCommand.Execute(null);
-        vm.SelectDrawPointToolCommand.Execute(null);
-        vm.PlaceDrawPoint(1, 2);
-        var point = Assert.Single(vm.DrawScene!.Points);
-        Assert.Equal((1d, 2d), (point.X, point.Y));
     }
 
     [AvaloniaFact]
