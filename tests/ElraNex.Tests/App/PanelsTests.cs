@@ -10,8 +10,8 @@ using Avalonia.VisualTree;
 using ElraNex.App.Controls;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
-using ElraNex.App.Views;
 using ElraNex.Core.Settings;
+using ElraNex.Tests.Documents;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -19,23 +19,21 @@ namespace ElraNex.Tests.App;
 /// <summary>
 /// The formulary, the favourite symbols, the math keyboard, the settings and shortcut dialogs, the
 /// About dialog, the update link and the calculator, driven through the main window as the
-/// program builds it. Each test puts the stored settings back, since the test process shares them.
+/// program builds it (the documents helper's window, which puts the stored settings back).
 /// </summary>
 public sealed class PanelsTests : IDisposable
 {
-    private readonly AppSettings _stored = AppSettingsStore.Load();
-
     public void Dispose()
     {
         PremiumAccess.SetEditionForTesting(null);
-        AppSettingsStore.Save(_stored);
         KeyboardShortcutsRuntime.ReloadFromStore();
     }
 
     [AvaloniaFact]
-    public void The_template_panel_inserts_templates_and_keeps_custom_formulas_in_order()
+    public async Task The_template_panel_inserts_templates_and_keeps_custom_formulas_in_order()
     {
-        var (window, vm) = Start();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("Panels");
+        var (window, vm) = (sheet.Window, sheet.Vm);
         Click(Named<Button>(window, "GuideTemplateToggle"));
         Assert.True(vm.IsTemplatePanelOpen);
 
@@ -73,26 +71,26 @@ public sealed class PanelsTests : IDisposable
         Answer(window, "Yes");
         Assert.DoesNotContain(AppSettingsStore.GetCustomFormulaTemplates(), e => e.Id == fraction);
         Assert.Single(vm.TemplateItems);
-        Close(window);
     }
 
     [AvaloniaFact]
-    public void A_favourite_symbol_chip_inserts_its_symbol_and_moves_to_the_front()
+    public async Task A_favourite_symbol_chip_inserts_its_symbol_and_moves_to_the_front()
     {
-        var (window, vm) = Start();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("Panels");
+        var (window, vm) = (sheet.Window, sheet.Vm);
         Layout(window);
         var chip = window.GetVisualDescendants().OfType<Button>()
             .First(b => b.Classes.Contains("favoriteSymbolChip") && ((FavoriteSymbolItemViewModel)b.DataContext!).Symbol == "π");
         Click(chip);
         Assert.Equal(@"\pi", vm.LatexPreview.Split('\n').Last());
         Assert.Equal("π", vm.FavoriteBarItems[0].Symbol);
-        Close(window);
     }
 
     [AvaloniaFact]
-    public void The_math_keyboard_keys_edit_the_formula_and_its_chemistry_page_opens_only_unlocked()
+    public async Task The_math_keyboard_keys_edit_the_formula_and_its_chemistry_page_opens_only_unlocked()
     {
-        var (window, vm) = Start();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("Panels");
+        var (window, vm) = (sheet.Window, sheet.Vm);
         // The keyboard's host shows on touch browser and Android hosts only; its keys still run here.
         Assert.False(vm.ShowMathKeyboardHost);
         var keyboard = Named<MathKeyboardControl>(window, "MathKeyboard");
@@ -113,13 +111,13 @@ public sealed class PanelsTests : IDisposable
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
         Click(Key(keyboard, "⇌"));
         Assert.Equal(MathKeyboardPage.Chemistry, keyboard.Page);
-        Close(window);
     }
 
     [AvaloniaFact]
-    public void Settings_shortcuts_zoom_and_page_guides_apply_to_the_running_window()
+    public async Task Settings_shortcuts_zoom_and_page_guides_apply_to_the_running_window()
     {
-        var (window, vm) = Start();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("Panels");
+        var (window, vm) = (sheet.Window, sheet.Vm);
 
         Run(Named<MenuItem>(window, "MenuSettingsPreferences"));
         var settings = Dialog(window)!;
@@ -153,13 +151,13 @@ public sealed class PanelsTests : IDisposable
         Assert.NotEmpty(guides.Children);
         Run(Named<MenuItem>(window, "MenuViewShowPages"));
         Assert.Empty(guides.Children);
-        Close(window);
     }
 
     [AvaloniaFact]
-    public void About_the_update_link_and_the_calculator_reach_the_system()
+    public async Task About_the_update_link_and_the_calculator_reach_the_system()
     {
-        var (window, vm) = Start();
+        using var sheet = await SheetWindow.ShowNewDocumentAsync("Panels");
+        var (window, vm) = (sheet.Window, sheet.Vm);
         Run(Named<MenuItem>(window, "MenuHelpAbout"));
         var texts = Dialog(window)!.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
         Assert.Contains($"Version {AppMetadata.Version}", texts);
@@ -182,8 +180,7 @@ public sealed class PanelsTests : IDisposable
             Run(Named<MenuItem>(window, "MenuHelpUpdate"));
             Run(Named<MenuItem>(window, "MenuViewCalculator"));
             Assert.Equal("System calculator opened.", vm.StatusText);
-            for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllLines(log).Length == 2); i++)
-                Thread.Sleep(20);
+            await SheetWindow.WaitUntilAsync(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
             Assert.Equal(["gtk-launch org.gnome.Calculator", "xdg-open " + AppUpdateLinks.EnglishDownloadUrl], File.ReadAllLines(log).Order());
         }
         finally
@@ -191,43 +188,6 @@ public sealed class PanelsTests : IDisposable
             Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(bin, true);
         }
-
-        Close(window);
-    }
-
-    /// <summary>
-    /// Opens the main window as the program does, on a new document, and answers the start dialogs:
-    /// author and title, then About on the first start.
-    /// </summary>
-    private static (MainWindow, MainViewModel) Start()
-    {
-        var settings = AppSettingsStore.Load();
-        settings.LastDocumentPath = null;
-        AppSettingsStore.Save(settings);
-        var vm = new MainViewModel();
-        var window = new MainWindow { DataContext = vm };
-        window.Show();
-        while (Dialog(window) is { } dialog)
-        {
-            foreach (var box in dialog.GetLogicalDescendants().OfType<TextBox>())
-                box.Text = "Test";
-            Click(dialog.GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault));
-        }
-
-        return (window, vm);
-    }
-
-    /// <summary>
-    /// Closes as the window's close button does, leaving unsaved changes; the second close stands in
-    /// for the desktop lifetime's shutdown, which the headless platform lacks.
-    /// </summary>
-    private static void Close(Window window)
-    {
-        window.Close();
-        if (Dialog(window) is not null)
-            Answer(window, "Don't save");
-        window.Close();
-        Assert.False(window.IsVisible);
     }
 
     private static Window? Dialog(Window owner)
