@@ -5,8 +5,8 @@ namespace ElraNex.App.Services;
 /// <summary>Makes the local OCR engine (the Ollama server and its vision model) ready for OCR mode.</summary>
 public static class OcrEnsureService
 {
-    /// <summary>Whether the engine is ready, why not, and the message for the status bar.</summary>
-    public sealed record Outcome(bool IsReady, OllamaRuntimeFailure? Failure, string StatusMessage);
+    /// <summary>The message for the status bar: the engine is ready, or why not.</summary>
+    public sealed record Outcome(string StatusMessage);
 
     /// <summary>Downloads happen only with <paramref name="onDownloadRequested"/>'s consent.</summary>
     public static async Task<Outcome> EnsureOllamaAsync(
@@ -15,6 +15,6 @@ public static class OcrEnsureService
         CancellationToken cancellationToken)
     {
         var ensure = await FormulaOcr.EnsureEngineAsync(progress, cancellationToken, onDownloadRequested).ConfigureAwait(false);
-        return new Outcome(ensure.IsReady, ensure.Failure, ensure.Message);
+        return new Outcome(ensure.Message);
     }
 }
