@@ -9,9 +9,6 @@ public static class FormulaTemplateCatalog
     /// <summary>The custom topic every user formula without a known topic falls back to.</summary>
     public const string DefaultCustomTopicId = "custom";
 
-    /// <summary>Slots a custom topic offers for formulas written from the template panel.</summary>
-    public const int CustomSlotCount = 12;
-
     private static readonly FormulaTemplateTopic[] CustomTopicList =
     [
         new(DefaultCustomTopicId, "My formulas"),
@@ -85,9 +82,6 @@ public static class FormulaTemplateCatalog
         new("logic-exists", "logic", "Exists", "∃□"),
     ];
 
-    // Formulas written into custom slots from the template panel, keyed by LatexKey/ButtonKey.
-    private static readonly Dictionary<string, string> CustomValues = new(StringComparer.Ordinal);
-
     /// <summary>Custom topics first, so the user's formulary opens first; then the built-in ones.</summary>
     public static IReadOnlyList<FormulaTemplateTopic> Topics { get; } = [.. CustomTopicList, .. BuiltInTopics];
 
@@ -103,63 +97,10 @@ public static class FormulaTemplateCatalog
         return IsCustomTopic(trimmed) ? trimmed! : DefaultCustomTopicId;
     }
 
-    /// <summary>
-    /// The templates of a topic in panel order. For a custom topic: its filled slots, with the
-    /// button text as title and the formula as preview.
-    /// </summary>
-    public static IReadOnlyList<FormulaTemplateDefinition> ForTopic(string? topicId)
-    {
-        if (topicId is null)
-            return [];
-        if (IsCustomTopic(topicId))
-        {
-            var list = new List<FormulaTemplateDefinition>();
-            foreach (var slot in CustomSlots(topicId))
-            {
-                if (CustomValues.TryGetValue(slot.LatexKey, out var latex))
-                {
-                    CustomValues.TryGetValue(slot.ButtonKey, out var button);
-                    list.Add(new FormulaTemplateDefinition(slot.SlotId, topicId, button ?? latex, latex));
-                }
-            }
-            return list;
-        }
-        return Templates.Where(t => t.TopicId == topicId).ToList();
-    }
+    /// <summary>The built-in templates of a topic in panel order; none for a custom topic.</summary>
+    public static IReadOnlyList<FormulaTemplateDefinition> ForTopic(string? topicId) =>
+        topicId is null ? [] : Templates.Where(t => t.TopicId == topicId).ToList();
 
     public static FormulaTemplateDefinition? Find(string id) =>
         Templates.FirstOrDefault(t => string.Equals(t.Id, id, StringComparison.Ordinal));
-
-    /// <summary>The first slot of a custom topic that holds no formula yet; null when all are taken or the topic is not custom.</summary>
-    public static string? FindFirstNewCustomSlotId(string topicId)
-    {
-        if (!IsCustomTopic(topicId))
-            return null;
-        return CustomSlots(topicId).FirstOrDefault(s => !CustomValues.ContainsKey(s.LatexKey))?.SlotId;
-    }
-
-    public static FormulaTemplateCustomSlot? FindCustomSlot(string topicId, string slotId) =>
-        IsCustomTopic(topicId)
-            ? CustomSlots(topicId).FirstOrDefault(s => string.Equals(s.SlotId, slotId, StringComparison.Ordinal))
-            : null;
-
-    /// <summary>Writes a formula and its button text into a custom slot; unknown slots are ignored.</summary>
-    public static void SetCustom(FormulaTemplateTopic topic, string slotId, string latex, string buttonText)
-    {
-        ArgumentNullException.ThrowIfNull(topic);
-        var slot = FindCustomSlot(topic.Id, slotId);
-        if (slot is null)
-            return;
-        CustomValues[slot.LatexKey] = latex;
-        CustomValues[slot.ButtonKey] = string.IsNullOrWhiteSpace(buttonText) ? latex : buttonText;
-    }
-
-    private static IEnumerable<FormulaTemplateCustomSlot> CustomSlots(string topicId)
-    {
-        for (var i = 1; i <= CustomSlotCount; i++)
-        {
-            var slotId = $"{topicId}-slot-{i}";
-            yield return new FormulaTemplateCustomSlot(topicId, slotId, $"{slotId}.latex", $"{slotId}.button");
-        }
-    }
 }
