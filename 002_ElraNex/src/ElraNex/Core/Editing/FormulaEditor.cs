@@ -56,9 +56,6 @@ public sealed partial class FormulaEditor
         Text,
     }
 
-    /// <summary>A point in sheet coordinates.</summary>
-    public readonly record struct Point(double X, double Y);
-
     /// <summary>
     /// What a cut captured before the clipboard write: the text put on the clipboard and the target
     /// (line, slot and range; -1 for a whole line) that <see cref="RemoveClipboardTarget"/> removes.
