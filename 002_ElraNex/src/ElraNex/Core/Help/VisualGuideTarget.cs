@@ -1,5 +1,3 @@
-using ElraNex.Core.Localization;
-
 namespace ElraNex.Core.Help;
 
 /// <summary>
@@ -12,11 +10,4 @@ public sealed record VisualGuideTarget(
     string ControlName,
     string[] Aliases,
     string? MenuRootName = null,
-    string? DescriptionKey = null)
-{
-    /// <summary>The target is a control of the app's window that the guide can point at.</summary>
-    public bool IsUiControl => !string.IsNullOrEmpty(ControlName);
-
-    /// <summary>What the guide says about a target it can't point at: its description, else its label.</summary>
-    public string GuideText => CoreLocalizer.T(DescriptionKey ?? LabelKey);
-}
+    string? DescriptionKey = null);
