@@ -55,9 +55,6 @@ public sealed class EmbeddedGraph
 
     public string? SceneJson { get; }
 
-    /// <summary>Identifies this graph among the lines of the sheet (e.g. for a resize); not saved.</summary>
-    public string ImageKey { get; } = Guid.NewGuid().ToString("N");
-
     public bool HasImportedImage => ImagePng is { Length: > 0 };
     public bool HasSignChartScene => SceneJson is not null && IsSignChartScene;
     public bool HasDrawScene => SceneJson is not null && !IsSignChartScene;

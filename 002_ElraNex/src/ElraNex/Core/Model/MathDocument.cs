@@ -26,9 +26,6 @@ public sealed class MathDocument
     /// <summary>The band that holds the active line.</summary>
     public int ActiveBandIndex => FromFlatIndex(ActiveLineIndex).BandIndex;
 
-    /// <summary>The column of the active line inside its band.</summary>
-    public int ActiveCellIndex => FromFlatIndex(ActiveLineIndex).CellIndex;
-
     /// <summary>Flat line index of a band cell.</summary>
     public int ToFlatIndex(int bandIndex, int cellIndex)
     {
