@@ -9,7 +9,6 @@ namespace App.Serialization;
 [JsonSerializable(typeof(EmbedRequest), TypeInfoPropertyName = "EmbedRequestTypeInfo")]
 [JsonSerializable(typeof(EmbedResponse), TypeInfoPropertyName = "EmbedResponseTypeInfo")]
 [JsonSerializable(typeof(GraffettaEmbeddingCache), TypeInfoPropertyName = "EmbeddingCacheTypeInfo")]
-[JsonSerializable(typeof(VersionResponse), TypeInfoPropertyName = "VersionResponseTypeInfo")]
 [JsonSerializable(typeof(TagsResponse), TypeInfoPropertyName = "TagsResponseTypeInfo")]
 [JsonSerializable(typeof(PullRequest), TypeInfoPropertyName = "PullRequestTypeInfo")]
 [JsonSerializable(typeof(PullResponse), TypeInfoPropertyName = "PullResponseTypeInfo")]

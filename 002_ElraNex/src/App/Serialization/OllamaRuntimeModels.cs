@@ -2,12 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace App.Serialization;
 
-internal sealed class VersionResponse
-{
-    [JsonPropertyName("version")]
-    public string? Version { get; set; }
-}
-
 internal sealed class TagsResponse
 {
     [JsonPropertyName("models")]
