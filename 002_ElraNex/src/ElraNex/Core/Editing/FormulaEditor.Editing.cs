@@ -187,11 +187,8 @@ public sealed partial class FormulaEditor
     /// <summary>Π with a lower bound in a subscript and an upper bound in the exponent, as the sum template.</summary>
     public void InsertProduct()
     {
-        var lower = new SubscriptNode();
-        lower.Base.Add(new TextNode("Π"));
-        var power = new PowerNode();
-        power.Base.Add(lower);
-        InsertStructure(power, lower.Index);
+        var (power, lower) = FormulaTemplateBuilder.LargeOp("Π");
+        InsertStructure(power, lower);
     }
 
     public void InsertIntegral() => InsertFormulaTemplate("an-int");

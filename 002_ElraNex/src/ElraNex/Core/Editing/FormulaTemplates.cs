@@ -334,7 +334,7 @@ public static class FormulaTemplateBuilder
     /// subscript and an upper bound in the exponent. Focus starts on the lower bound. The power's
     /// exponent is left empty.
     /// </summary>
-    private static (MathNode, RowNode) LargeOp(string symbol)
+    internal static (MathNode, RowNode) LargeOp(string symbol)
     {
         var sub = new SubscriptNode();
         sub.Base.Add(T(symbol));
