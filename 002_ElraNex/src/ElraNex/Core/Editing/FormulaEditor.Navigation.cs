@@ -216,19 +216,12 @@ public sealed partial class FormulaEditor
 
     private static RowNode? MatrixNeighbour(MatrixNode matrix, RowNode cell, int direction)
     {
-        for (var r = 0; r < matrix.Rows; r++)
-        {
-            for (var c = 0; c < matrix.Cols; c++)
-            {
-                if (ReferenceEquals(matrix.Cell(r, c), cell))
-                {
-                    var target = r + direction;
-                    return target >= 0 && target < matrix.Rows ? matrix.Cell(target, c) : null;
-                }
-            }
-        }
-
-        return null;
+        // The slots of a matrix are its cells row by row.
+        var index = SlotNavigator.SlotIndex(matrix, cell);
+        if (index < 0)
+            return null;
+        var target = index / matrix.Cols + direction;
+        return target >= 0 && target < matrix.Rows ? matrix.Cell(target, index % matrix.Cols) : null;
     }
 
     /// <summary>The caret just before or after the owner of a slot, in the row holding that owner.</summary>
@@ -257,7 +250,7 @@ public sealed partial class FormulaEditor
         if (SlotNavigator.OwningStructure(slot) is not { } owner)
             return null;
         var siblings = SlotNavigator.StructureSlots(owner);
-        var k = IndexOf(siblings, slot);
+        var k = SlotNavigator.SlotIndex(owner, slot);
         if (k >= 0 && k + 1 < siblings.Count)
             return new CaretPosition(siblings[k + 1], 0);
         return TryExit(slot, after: true, out var outside) ? outside : null;
@@ -277,7 +270,7 @@ public sealed partial class FormulaEditor
         if (SlotNavigator.OwningStructure(slot) is not { } owner)
             return null;
         var siblings = SlotNavigator.StructureSlots(owner);
-        var k = IndexOf(siblings, slot);
+        var k = SlotNavigator.SlotIndex(owner, slot);
         if (k > 0)
             return new CaretPosition(siblings[k - 1], siblings[k - 1].Children.Count);
         return TryExit(slot, after: false, out var outside) ? outside : null;
@@ -316,20 +309,11 @@ public sealed partial class FormulaEditor
         RowNode? slot = _caret.Slot;
         while (slot is not null)
         {
-            if (slot.Parent is MatrixNode matrix && IsSystem(matrix))
+            if (slot.Parent is MatrixNode matrix && IsSystem(matrix) && SlotNavigator.SlotIndex(matrix, slot) is var index and >= 0)
             {
-                for (var r = 0; r < matrix.Rows; r++)
-                {
-                    for (var c = 0; c < matrix.Cols; c++)
-                    {
-                        if (ReferenceEquals(matrix.Cell(r, c), slot))
-                        {
-                            system = matrix;
-                            row = r;
-                            return true;
-                        }
-                    }
-                }
+                system = matrix;
+                row = index / matrix.Cols;
+                return true;
             }
 
             slot = slot.Parent is RowNode outer ? outer : slot.Parent?.Parent as RowNode;
@@ -358,16 +342,5 @@ public sealed partial class FormulaEditor
         foreach (var child in node.GetChildren())
             deepest = Math.Max(deepest, SubtreeDepth(child));
         return deepest + 1;
-    }
-
-    private static int IndexOf(IReadOnlyList<RowNode> slots, RowNode slot)
-    {
-        for (var i = 0; i < slots.Count; i++)
-        {
-            if (ReferenceEquals(slots[i], slot))
-                return i;
-        }
-
-        return -1;
     }
 }
