@@ -87,9 +87,6 @@ public static class GeometryCurveFitter
                 AddEnds();
                 break;
             case GeometryCurveKind.Exponential:
-                Add(DefaultHandle(curve, GeometryPointRole.ControlM1), GeometryPointRole.ControlM1);
-                Add(DefaultHandle(curve, GeometryPointRole.ControlM3), GeometryPointRole.ControlM3);
-                break;
             case GeometryCurveKind.Logarithm:
                 Add(DefaultHandle(curve, GeometryPointRole.ControlM1), GeometryPointRole.ControlM1);
                 Add(DefaultHandle(curve, GeometryPointRole.ControlM3), GeometryPointRole.ControlM3);
