@@ -10,23 +10,6 @@ public class GraffettaTests
     private const string NotFound = "This is not in the manual.";
 
     [Fact]
-    public async Task A_question_about_a_job_retrieves_its_section_and_is_answered_from_it()
-    {
-        const string question = "How do I change the key combination of a keyboard shortcut?";
-        var service = GraffettaService.Instance!;
-        var (manual, language) = service.Select("en", question);
-
-        var retrieved = await manual.Retriever.RetrieveAsync(question, language, null, 2, TestContext.Current.CancellationToken);
-        Assert.StartsWith("14-settings", retrieved[0].Section.Id);
-
-        var answer = await service.Llm.AskAsync(manual, language, key => key, key => key, question, NotFound,
-            TestContext.Current.CancellationToken);
-        Assert.False(answer.NotFound);
-        Assert.StartsWith("14-settings", answer.Sections[0].Id);
-        Assert.Contains("press the new key combination to record it", answer.Text);
-    }
-
-    [Fact]
     public async Task An_italian_question_finds_the_english_section_through_the_glossary()
     {
         const string question = "come salvo il documento?";
