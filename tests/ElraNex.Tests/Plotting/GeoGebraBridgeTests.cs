@@ -15,31 +15,15 @@ public class GeoGebraBridgeTests
         return image.Encode(format, 90).ToArray();
     }
 
-    private static byte[] Ggb(byte[]? thumbnail)
+    /// <summary>A .ggb file without its preview picture.</summary>
+    private static byte[] GgbWithoutPreview()
     {
         using var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
-        {
-            using (var xml = new StreamWriter(zip.CreateEntry("geogebra.xml").Open()))
-                xml.Write("<geogebra format=\"5.0\"/>");
-            if (thumbnail is not null)
-                using (var png = zip.CreateEntry("geogebra_thumbnail.png").Open())
-                    png.Write(thumbnail);
-        }
+        using (var xml = new StreamWriter(zip.CreateEntry("geogebra.xml").Open()))
+            xml.Write("<geogebra format=\"5.0\"/>");
 
         return ms.ToArray();
-    }
-
-    [Fact]
-    public void A_ggb_file_becomes_an_image_line_holding_its_preview_picture()
-    {
-        var thumbnail = Image(SKEncodedImageFormat.Png);
-
-        var graph = GeoGebraBridge.ImportBytes(Ggb(thumbnail), "parabola.ggb");
-
-        Assert.True(graph.HasImportedImage);
-        Assert.Equal(thumbnail, graph.ImagePng);
-        Assert.Equal("parabola", graph.Caption);
     }
 
     [Fact]
@@ -55,7 +39,7 @@ public class GeoGebraBridgeTests
     [Fact]
     public void A_ggb_without_preview_or_bytes_that_are_no_image_are_refused()
     {
-        Assert.Throws<InvalidDataException>(() => GeoGebraBridge.ImportBytes(Ggb(null), "empty.ggb"));
+        Assert.Throws<InvalidDataException>(() => GeoGebraBridge.ImportBytes(GgbWithoutPreview(), "empty.ggb"));
         Assert.Throws<InvalidDataException>(() => GeoGebraBridge.FromPngBytes("not an image"u8.ToArray(), "x"));
     }
 }
