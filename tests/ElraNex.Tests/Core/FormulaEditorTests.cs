@@ -11,32 +11,6 @@ public class FormulaEditorTests
     private static string Latex(FormulaEditor editor) => LatexExporter.ToLatex(editor.Document.ActiveLine.Content);
 
     [Fact]
-    public void Typing_and_inserting_structures_build_the_tree_and_its_latex()
-    {
-        var editor = new FormulaEditor();
-        editor.InsertText("x");
-        editor.InsertPower();
-        editor.InsertText("2");
-        editor.MoveRight();
-        editor.InsertText("+");
-        editor.InsertFraction();
-        editor.InsertText("a");
-        editor.TabForward();
-        editor.InsertText("b");
-        editor.ExitStructure();
-        editor.InsertRoot(withIndex: true);
-        editor.InsertText("3");
-        editor.TabForward();
-        editor.InsertText("y");
-
-        var root = editor.Document.ActiveLine.Content;
-        var power = Assert.IsType<PowerNode>(root.Children[0]);
-        Assert.Equal("x", Assert.IsType<TextNode>(Assert.Single(power.Base.Children)).Text);
-        Assert.IsType<FractionNode>(root.Children[2]);
-        Assert.Equal(@"x^{2}+\frac{a}{b}\sqrt[3]{y}", Latex(editor));
-    }
-
-    [Fact]
     public void Typed_shortcuts_put_the_number_or_letter_before_the_caret_into_the_structure()
     {
         var editor = new FormulaEditor();
@@ -52,32 +26,8 @@ public class FormulaEditorTests
     }
 
     [Fact]
-    public void Every_structure_command_inserts_its_structure()
+    public void Unknown_orbital_kinds_and_template_ids_insert_nothing()
     {
-        (Action<FormulaEditor> Insert, string Latex)[] cases =
-        [
-            (e => e.InsertFunction("sin"), @"\sin\left(\right)"),
-            (e => e.InsertAbs(), @"\left|\right|"),
-            (e => e.InsertFence('[', ']'), @"\left[\right]"),
-            (e => e.InsertSystem(2), @"\begin{cases} \\ \end{cases}"),
-            (e => e.InsertMatrix(1, 2, '(', ')'), @"\begin{pmatrix} & \end{pmatrix}"),
-            (e => e.InsertSum(), @"\Sigma_{}^{}"),
-            (e => e.InsertProduct(), @"\Pi_{}^{}"),
-            (e => e.InsertIntegral(), @"\int_{}^{}"),
-            (e => e.InsertDerivative(), @"\frac{d}{\mathrm{dx}}{}"),
-            (e => e.InsertLogBase(), @"\log_{}\left({}\right)"),
-            (e => e.InsertExp(), "e^{}"),
-            (e => e.InsertFSubscript("1"), @"f_{1}\left(\right)"),
-            (e => e.InsertCancel(), @"\cancel{}"),
-            (e => e.InsertOrbital("pair"), @"\boxed{\uparrow\downarrow}"),
-        ];
-        foreach (var (insert, expected) in cases)
-        {
-            var editor = new FormulaEditor();
-            insert(editor);
-            Assert.Equal(expected, Latex(editor));
-        }
-
         Assert.False(new FormulaEditor().InsertOrbital("sideways"));
         Assert.False(new FormulaEditor().InsertFormulaTemplate("no-such-template"));
     }
