@@ -8,7 +8,7 @@ namespace ElraNex.Tests.Core;
 
 public class FormularyTests
 {
-    private static CustomFormulaTemplateEntry Entry(string latex)
+    internal static CustomFormulaTemplateEntry Entry(string latex)
     {
         var row = LatexImporter.TryParse(latex).Content!;
         return CustomFormulaTemplates.TryCreateFromRow(row, "custom")!;
@@ -54,36 +54,5 @@ public class FormularyTests
 
         Assert.True(CustomFormulaTemplates.TryRemove(list, b.Id));
         Assert.Null(CustomFormulaTemplates.Find(list, b.Id));
-    }
-
-    [Fact]
-    public void Settings_exported_by_settings_transfer_import_back()
-    {
-        var settings = new AppSettings { AuthorLastName = "Rossi", SheetZoomLevel = 9, LastDocumentPath = "/tmp/x.smate" };
-        settings.CustomFormulaTemplates.Add(Entry("x+1"));
-
-        var json = SettingsTransfer.Export(settings, "1.0");
-        Assert.Equal(SettingsImportError.None, SettingsTransfer.TryParse(json, out var file));
-        var current = new AppSettings { LastDocumentPath = "/here.smate" };
-        current.CustomFormulaTemplates.Add(Entry("x+1"));
-        var outcome = SettingsTransfer.Apply(current, file!, replaceFormulas: false);
-
-        Assert.Equal("Rossi", outcome.Settings.AuthorLastName);
-        Assert.Equal(SheetZoom.Max, outcome.Settings.SheetZoomLevel);
-        Assert.Equal("/here.smate", outcome.Settings.LastDocumentPath);
-        Assert.Equal((0, 1), (outcome.FormulasAdded, outcome.FormulasSkipped));
-
-        Assert.Equal(SettingsImportError.UnsupportedVersion, SettingsTransfer.TryParse(json.Replace("\"formatVersion\": 1", "\"formatVersion\": 2"), out _));
-        Assert.Equal(SettingsImportError.NotSettingsFile, SettingsTransfer.TryParse("{}", out _));
-    }
-
-    [Fact]
-    public void Sheet_zoom_steps_on_a_ten_percent_grid_within_its_bounds()
-    {
-        Assert.Equal(1.1, SheetZoom.ZoomIn(1.04));
-        Assert.Equal(1.0, SheetZoom.ZoomOut(1.04));
-        Assert.Equal(SheetZoom.Max, SheetZoom.ZoomIn(SheetZoom.Max));
-        Assert.Equal(SheetZoom.Default, SheetZoom.Clamp(double.NaN));
-        Assert.Equal(150, SheetZoom.ToPercent(1.5));
     }
 }
