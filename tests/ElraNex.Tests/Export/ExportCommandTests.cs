@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CommunityToolkit.Mvvm.Input;
@@ -31,14 +30,6 @@ public sealed class ExportCommandTests : IDisposable
         return reason;
     }
 
-    private static string PdfText(string path)
-    {
-        var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
-        var text = pdftotext.StandardOutput.ReadToEnd();
-        pdftotext.WaitForExit();
-        return text;
-    }
-
     private void PutFirstOnPath(string folder) => Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + _path);
 
     [AvaloniaFact]
@@ -69,7 +60,7 @@ public sealed class ExportCommandTests : IDisposable
             Assert.Single(word.MainDocumentPart!.ImageParts);
         }
 
-        Assert.Contains("Ada Lovelace", PdfText(pdf));
+        Assert.Contains("Ada Lovelace", ExportTests.PdfText(pdf));
         Assert.Equal("PDF exported: Sheet.pdf", sheet.Vm.StatusText);
     }
 
@@ -93,7 +84,7 @@ public sealed class ExportCommandTests : IDisposable
 
         Assert.StartsWith("Sent to the printer: request id is stand-in-1", sheet.Vm.StatusText);
         var printed = Assert.Single(Directory.GetFiles(spool, "*.pdf"));
-        Assert.Contains("Ada Lovelace", PdfText(printed));
+        Assert.Contains("Ada Lovelace", ExportTests.PdfText(printed));
     }
 
     [AvaloniaFact]

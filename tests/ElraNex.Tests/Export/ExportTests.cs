@@ -48,10 +48,17 @@ public class ExportTests
             PdfExporter.Export(document, file, 20f);
         }
 
+        var text = PdfText(path);
+        File.Delete(path);
+        return text;
+    }
+
+    /// <summary>The text pdftotext reads from a PDF file.</summary>
+    internal static string PdfText(string path)
+    {
         var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
         var text = pdftotext.StandardOutput.ReadToEnd();
         pdftotext.WaitForExit();
-        File.Delete(path);
         return text;
     }
 
