@@ -112,26 +112,19 @@ public sealed partial class FormulaEditor
         HistoryChanged?.Invoke(this, EventArgs.Empty);
     }
 
-    public void Undo()
-    {
-        if (_undo.Count == 0)
-            return;
-        var current = FormulaSnapshot.Capture(this);
-        var previous = _undo[^1];
-        _undo.RemoveAt(_undo.Count - 1);
-        _redo.Add(current);
-        Restore(previous);
-    }
+    public void Undo() => Step(_undo, _redo);
 
-    public void Redo()
+    public void Redo() => Step(_redo, _undo);
+
+    /// <summary>Restores the last snapshot of one history and keeps the current state in the other.</summary>
+    private void Step(List<FormulaSnapshot> from, List<FormulaSnapshot> to)
     {
-        if (_redo.Count == 0)
+        if (from.Count == 0)
             return;
-        var current = FormulaSnapshot.Capture(this);
-        var next = _redo[^1];
-        _redo.RemoveAt(_redo.Count - 1);
-        _undo.Add(current);
-        Restore(next);
+        var target = from[^1];
+        from.RemoveAt(from.Count - 1);
+        to.Add(FormulaSnapshot.Capture(this));
+        Restore(target);
     }
 
     private void Restore(FormulaSnapshot snapshot)
