@@ -276,28 +276,19 @@ public sealed partial class FormulaEditor
         return TryExit(slot, after: false, out var outside) ? outside : null;
     }
 
-    /// <summary>The end of the next slot the caret enters moving right, or null when it only leaves slots.</summary>
-    private static CaretPosition? NextSlotCaret(CaretPosition caret)
+    private static CaretPosition? NextSlotCaret(CaretPosition caret) => SlotCaret(caret, StepRight);
+
+    private static CaretPosition? PreviousSlotCaret(CaretPosition caret) => SlotCaret(caret, StepLeft);
+
+    /// <summary>The end of the next slot the caret enters stepping one way, or null when it only leaves slots.</summary>
+    private static CaretPosition? SlotCaret(CaretPosition caret, Func<CaretPosition, CaretPosition?> step)
     {
         var current = caret;
-        while (StepRight(current) is { } next)
+        while (step(current) is { } next)
         {
             if (!ReferenceEquals(next.Slot, current.Slot) && Depth(next.Slot) >= Depth(current.Slot))
                 return new CaretPosition(next.Slot, next.Slot.Children.Count);
             current = next;
-        }
-
-        return null;
-    }
-
-    private static CaretPosition? PreviousSlotCaret(CaretPosition caret)
-    {
-        var current = caret;
-        while (StepLeft(current) is { } previous)
-        {
-            if (!ReferenceEquals(previous.Slot, current.Slot) && Depth(previous.Slot) >= Depth(current.Slot))
-                return new CaretPosition(previous.Slot, previous.Slot.Children.Count);
-            current = previous;
         }
 
         return null;
