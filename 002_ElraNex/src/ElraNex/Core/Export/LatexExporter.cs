@@ -79,9 +79,7 @@ public static class LatexExporter
             switch (node)
             {
                 case RowNode group:
-                    Emit("{");
-                    Row(group);
-                    Emit("}");
+                    Braced(group);
                     break;
                 case TextNode text:
                     Text(text.Text);
