@@ -38,7 +38,7 @@ public sealed class EmbeddedGraph
         ImagePng = imagePng;
         DisplayWidthPx = displayWidthPx;
         SceneJson = string.IsNullOrWhiteSpace(sceneJson) ? null : sceneJson;
-        IsSignChartScene = SceneJson is not null && LooksLikeSignChart(SceneJson);
+        HasSignChartScene = SceneJson is not null && LooksLikeSignChart(SceneJson);
     }
 
     /// <summary>The expression of a function graph, or the caption of an image.</summary>
@@ -56,12 +56,10 @@ public sealed class EmbeddedGraph
     public string? SceneJson { get; }
 
     public bool HasImportedImage => ImagePng is { Length: > 0 };
-    public bool HasSignChartScene => SceneJson is not null && IsSignChartScene;
-    public bool HasDrawScene => SceneJson is not null && !IsSignChartScene;
+    public bool HasSignChartScene { get; }
+    public bool HasDrawScene => SceneJson is not null && !HasSignChartScene;
     public string? DrawSceneJson => HasDrawScene ? SceneJson : null;
     public string? SignChartSceneJson => HasSignChartScene ? SceneJson : null;
-
-    private bool IsSignChartScene { get; }
 
     /// <summary>An image line (an imported picture, or the image of a drawing or sign chart).</summary>
     public static EmbeddedGraph FromImportedImage(byte[] png, string caption, string? sceneJson = null)
