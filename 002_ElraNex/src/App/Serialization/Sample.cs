@@ -127,14 +127,6 @@ internal sealed class Sample
 
     public void SetConfirmed(bool? value) => confirmed = value;
 
-    /// <summary>
-    /// SetConfirmed is overloaded by argument type: Guid? stores parentId and double? stores
-    /// minValue.
-    /// </summary>
-    public void SetConfirmed(System.Guid? value) => parentId = value;
-
-    public void SetConfirmed(double? value) => minValue = value;
-
     public System.Guid? GetParentId() => parentId;
 
     public void SetParentId(System.Guid? value) => parentId = value;

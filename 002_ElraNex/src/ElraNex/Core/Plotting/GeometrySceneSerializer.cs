@@ -396,9 +396,9 @@ public static class GeometrySceneSerializer
         doc.SetRank((int)curve.StrokeStyle.Color);
         doc.SetIsLocked(curve.StrokeStyle.Thin);
         doc.SetConfirmed(curve.Locked ? true : (bool?)null);
-        doc.SetConfirmed(curve.GroupId);
+        doc.SetParentId(curve.GroupId);
         doc.SetLabel(string.IsNullOrEmpty(curve.Label) ? null : curve.Label);
-        doc.SetConfirmed(curve.LabelOffset?.X);
+        doc.SetMinValue(curve.LabelOffset?.X);
         doc.SetMaxValue(curve.LabelOffset?.Y);
         return doc;
     }
