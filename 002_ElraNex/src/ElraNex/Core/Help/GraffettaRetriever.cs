@@ -15,17 +15,16 @@ public sealed class GraffettaRetriever
     private float[][]? sectionVectors;
     private string? vectorsModel;
 
-    public GraffettaRetriever(IReadOnlyList<ManualSection> sections, UiTermGlossary glossary, bool expandQueryAcrossLanguages = true)
+    public GraffettaRetriever(IReadOnlyList<ManualSection> sections, UiTermGlossary glossary)
     {
         index = new Bm25Index(sections);
         Glossary = glossary;
-        ExpandQueryAcrossLanguages = expandQueryAcrossLanguages;
     }
 
     public IReadOnlyList<ManualSection> Sections => index.Sections;
 
-    /// <summary>Whether non-English questions are expanded with the glossary's English terms (and answers get its labels).</summary>
-    public bool ExpandQueryAcrossLanguages { get; }
+    /// <summary>Questions are always expanded with the glossary's English terms (and answers get its labels).</summary>
+    public bool ExpandQueryAcrossLanguages => true;
 
     public UiTermGlossary Glossary { get; }
 
@@ -47,10 +46,7 @@ public sealed class GraffettaRetriever
     public async Task<IReadOnlyList<RetrievedSection>> RetrieveAsync(
         string question, string language, IHelpEmbeddingProvider? embedder, int topK, CancellationToken cancellationToken)
     {
-        IReadOnlyDictionary<string, double> terms = ExpandQueryAcrossLanguages
-            ? Glossary.ExpandQuery(question, language)
-            : HelpTextTokenizer.Tokenize(question).Distinct().ToDictionary(token => token, _ => 1d);
-        double[] scores = index.Score(terms);
+        double[] scores = index.Score(Glossary.ExpandQuery(question, language));
         List<int> pool = Enumerable.Range(0, scores.Length)
             .Where(i => scores[i] > 0)
             .OrderByDescending(i => scores[i])
