@@ -240,11 +240,19 @@ public sealed partial class FormulaEditor
     }
 
     /// <summary>Deletes the selection or what stands before the caret.</summary>
-    public void Backspace()
+    public void Backspace() => DeleteAtCaret(forward: false);
+
+    /// <summary>Deletes the selection or what stands after the caret.</summary>
+    public void DeleteForward() => DeleteAtCaret(forward: true);
+
+    private void DeleteAtCaret(bool forward)
     {
         if (UsesTextCaret)
         {
-            TextBackspace();
+            if (forward)
+                TextDeleteForward();
+            else
+                TextBackspace();
             return;
         }
 
@@ -259,71 +267,28 @@ public sealed partial class FormulaEditor
         }
 
         var (slot, index) = _caret;
-        if (index > 0)
+        var at = forward ? index : index - 1;
+        if (at >= 0 && at < slot.Children.Count)
         {
-            var previous = slot.Children[index - 1];
-            var slots = SlotNavigator.StructureSlots(previous);
+            var slots = SlotNavigator.StructureSlots(slot.Children[at]);
             if (slots.Count > 0 && slots.Any(s => !s.IsEmpty))
             {
                 // A structure with content is entered first, so it is emptied before it goes.
-                SetCaret(StepLeft(_caret)!.Value);
+                SetCaret((forward ? StepRight(_caret) : StepLeft(_caret))!.Value);
                 return;
             }
 
             var edit = BeginEdit();
-            slot.Children.RemoveAt(index - 1);
-            _caret = new CaretPosition(slot, index - 1);
-            CommitEdit(edit);
-            return;
-        }
-
-        if (SlotNavigator.OwningStructure(slot) is null)
-        {
-            DeleteEmptyLineBackwards();
-            return;
-        }
-
-        RemoveOrLeaveStructure(forward: false);
-    }
-
-    /// <summary>Deletes the selection or what stands after the caret.</summary>
-    public void DeleteForward()
-    {
-        if (UsesTextCaret)
-        {
-            TextDeleteForward();
-            return;
-        }
-
-        if (!_document.ActiveLine.IsFormula)
-            return;
-        if (HasFormulaSelection)
-        {
-            var edit = BeginEdit();
-            DeleteFormulaSelection();
-            CommitEdit(edit);
-            return;
-        }
-
-        var (slot, index) = _caret;
-        if (index < slot.Children.Count)
-        {
-            var next = slot.Children[index];
-            var slots = SlotNavigator.StructureSlots(next);
-            if (slots.Count > 0 && slots.Any(s => !s.IsEmpty))
-            {
-                SetCaret(StepRight(_caret)!.Value);
-                return;
-            }
-
-            var edit = BeginEdit();
-            slot.Children.RemoveAt(index);
+            slot.Children.RemoveAt(at);
+            _caret = new CaretPosition(slot, at);
             CommitEdit(edit);
             return;
         }
 
         if (SlotNavigator.OwningStructure(slot) is not null)
-            RemoveOrLeaveStructure(forward: true);
+            RemoveOrLeaveStructure(forward);
+        else if (!forward)
+            DeleteEmptyLineBackwards();
     }
 
     /// <summary>
