@@ -30,6 +30,24 @@ internal sealed class OrbitalBoxControl : Control
         VerticalAlignment = VerticalAlignment.Center;
     }
 
+    /// <summary> The box itself: the gap is outside, in the margin. </summary>
+    protected override Size MeasureOverride(Size availableSize)
+        => new(_metrics.Width - 2 * _metrics.Gap, _metrics.Height);
+
+    public override void Render(DrawingContext context)
+    {
+        var border = _metrics.Border;
+        // The outline is stroked on its centre line, so it is inset by half the border.
+        context.DrawRectangle(null, new Pen(_ink, border), new Rect(Bounds.Size).Deflate(border * 0.5));
+        var arrows = new StreamGeometry();
+        using (var geometry = arrows.Open())
+        {
+            OrbitalBoxGeometry.AppendArrows(_kind, border, border, (float)Bounds.Width - border, (float)Bounds.Height - border, new StreamSink(geometry));
+        }
+
+        context.DrawGeometry(null, new Pen(_ink, _metrics.Arrow) { LineCap = PenLineCap.Round }, arrows);
+    }
+
     /// <summary> Adapts the Avalonia geometry context to the framework-free sink the Core driver emits into. </summary>
     private sealed class StreamSink(StreamGeometryContext context) : StretchyDelimiterGeometry.IPathSink
     {

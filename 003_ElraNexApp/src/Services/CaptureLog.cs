@@ -17,7 +17,7 @@ internal static class CaptureLog
     private static readonly object Gate = new();
 
     public static string FilePath { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "ElraNex",
         "capture.log");
 

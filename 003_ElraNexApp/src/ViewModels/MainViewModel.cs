@@ -417,6 +417,7 @@ public partial class MainViewModel : ViewModelBase
     private bool _showToolbarOcr;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowLatexStatusPanel))]
     private bool _showLatexPreview;
 
     [ObservableProperty]

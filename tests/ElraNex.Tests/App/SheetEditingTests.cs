@@ -48,6 +48,17 @@ public sealed class SheetEditingTests
             Assert.Equal("", program.Vm.LatexPreview);
         }
 
+        // Tab from the base of log with base enters the placeholder of its argument.
+        await program.ClickAsync("GuideTabLog");
+        await program.ClickAsync("GuideLog");
+        await program.TypeAsync("2");
+        await program.PressAsync(Key.Tab);
+        await program.TypeAsync("8");
+        Assert.Equal(@"\log_{2}\left({8}\right)", program.Vm.LatexPreview);
+        for (var step = 0; step < 3; step++)
+            await program.PressAsync(Key.Z, RawInputModifiers.Control);
+        Assert.Equal("", program.Vm.LatexPreview);
+
         await program.ClickAsync("GuideTabBase");
         await program.ClickAsync("GuideFraction");
         await program.TypeAsync("1");

@@ -244,7 +244,7 @@ public sealed partial class FormulaEditor
         if (index < slot.Children.Count)
         {
             var slots = SlotNavigator.StructureSlots(slot.Children[index]);
-            return slots.Count > 0 ? new CaretPosition(slots[0], 0) : new CaretPosition(slot, index + 1);
+            return slots.Count > 0 ? Entering(slots[0], atEnd: false) : new CaretPosition(slot, index + 1);
         }
 
         if (SlotNavigator.OwningStructure(slot) is not { } owner)
@@ -252,7 +252,7 @@ public sealed partial class FormulaEditor
         var siblings = SlotNavigator.StructureSlots(owner);
         var k = SlotNavigator.SlotIndex(owner, slot);
         if (k >= 0 && k + 1 < siblings.Count)
-            return new CaretPosition(siblings[k + 1], 0);
+            return Entering(siblings[k + 1], atEnd: false);
         return TryExit(slot, after: true, out var outside) ? outside : null;
     }
 
@@ -263,7 +263,7 @@ public sealed partial class FormulaEditor
         {
             var slots = SlotNavigator.StructureSlots(slot.Children[index - 1]);
             return slots.Count > 0
-                ? new CaretPosition(slots[^1], slots[^1].Children.Count)
+                ? Entering(slots[^1], atEnd: true)
                 : new CaretPosition(slot, index - 1);
         }
 
@@ -272,8 +272,19 @@ public sealed partial class FormulaEditor
         var siblings = SlotNavigator.StructureSlots(owner);
         var k = SlotNavigator.SlotIndex(owner, slot);
         if (k > 0)
-            return new CaretPosition(siblings[k - 1], siblings[k - 1].Children.Count);
+            return Entering(siblings[k - 1], atEnd: true);
         return TryExit(slot, after: false, out var outside) ? outside : null;
+    }
+
+    /// <summary>
+    /// The caret entering a slot at its start or end; a slot that holds only a template placeholder (the
+    /// argument of log with base inside its parentheses) is entered into that placeholder.
+    /// </summary>
+    private static CaretPosition Entering(RowNode slot, bool atEnd)
+    {
+        if (slot.Children is [RowNode placeholder])
+            slot = placeholder;
+        return new CaretPosition(slot, atEnd ? slot.Children.Count : 0);
     }
 
     private static CaretPosition? NextSlotCaret(CaretPosition caret) => SlotCaret(caret, StepRight);

@@ -90,7 +90,7 @@ public sealed class GraffettaService
     }
 
     private static string EmbeddingCachePath(string language)
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElraNex", $"graffetta-embeddings.{language}.json");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ElraNex", $"graffetta-embeddings.{language}.json");
 
     private static GraffettaService? Create()
     {

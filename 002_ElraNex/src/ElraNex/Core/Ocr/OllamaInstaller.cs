@@ -47,7 +47,7 @@ public static class OllamaInstaller
 
     /// <summary>Where the app keeps the runtime it installs itself.</summary>
     public static string InstallDirectory
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElraNex", "ollama");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "ElraNex", "ollama");
 
     /// <summary>Ollama's release archive for this machine, or null where the app can't install it.</summary>
     public static Uri? DownloadUri => !OperatingSystem.IsLinux() ? null : RuntimeInformation.OSArchitecture switch
