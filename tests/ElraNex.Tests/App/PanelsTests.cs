@@ -5,13 +5,17 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ElraNex.App.Controls;
+using ElraNex.App.Localization;
 using ElraNex.App.Services;
 using ElraNex.App.ViewModels;
+using ElraNex.Core.Localization;
 using ElraNex.Core.Settings;
 using ElraNex.Tests.Documents;
+using SkiaSharp;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -27,6 +31,7 @@ public sealed class PanelsTests : IDisposable
     {
         PremiumAccess.SetEditionForTesting(null);
         KeyboardShortcutsRuntime.ReloadFromStore();
+        Localizer.Initialize(AppLanguages.Fallback);
     }
 
     [AvaloniaFact]
@@ -111,6 +116,20 @@ public sealed class PanelsTests : IDisposable
         PremiumAccess.SetEditionForTesting(EditionPreviewMode.Premium);
         Click(Key(keyboard, "⇌"));
         Assert.Equal(MathKeyboardPage.Chemistry, keyboard.Page);
+
+        // An orbital key of the page (its buttons are built when the keyboard shows) puts a box in the
+        // line that takes room and is drawn in ink.
+        vm.ExecuteMathKey(MathKeyboardLayout.Content(MathKeyboardPage.Chemistry).Single(k => k.Data == "pair"));
+        Assert.Equal(@"\frac{7}{9\boxed{\uparrow\downarrow}}", vm.LatexPreview.Split('\n').Last());
+        Layout(window);
+        var box = window.GetVisualDescendants().OfType<OrbitalBoxControl>().Single();
+        Assert.True(box.Bounds.Width > box.Bounds.Height && box.Bounds.Height > 0);
+        using var drawn = new RenderTargetBitmap(new PixelSize((int)box.Bounds.Width + 1, (int)box.Bounds.Height + 1));
+        drawn.Render(box);
+        using var png = new MemoryStream();
+        drawn.Save(png, PngBitmapEncoderOptions.Default);
+        png.Position = 0;
+        Assert.Contains(SKBitmap.Decode(png).Pixels, pixel => pixel.Alpha > 0);
     }
 
     [AvaloniaFact]
@@ -123,10 +142,20 @@ public sealed class PanelsTests : IDisposable
         var settings = Dialog(window)!;
         settings.GetLogicalDescendants().OfType<CheckBox>().First(c => (string?)c.Content == "Greek").IsChecked = false;
         Click(settings.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == "+"));
-        settings.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 2;
+        settings.GetLogicalDescendants().OfType<CheckBox>().First(c => (string?)c.Content == "LaTeX preview").IsChecked = false;
+        settings.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 1;
+        // The LaTeX of three lines stays on the status line's one line.
+        vm.InsertFractionCommand.Execute(null);
+        vm.NewLineCommand.Execute(null);
+        vm.NewLineCommand.Execute(null);
+        Layout(window);
+        var zoom = window.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == vm.ZoomPercentLabel);
+        var latex = ((DockPanel)zoom.Parent!).Children[1];
+        Assert.True(latex.IsVisible && latex.Bounds.Height < 1.5 * zoom.Bounds.Height);
         Answer(window, "Apply");
         Answer(window, "OK");
-        Assert.Equal("en", AppSettingsStore.GetUiLanguagePreference());
+        Assert.Equal("it", AppSettingsStore.GetUiLanguagePreference());
+        Assert.False(latex.IsVisible);
         Assert.False(Named<Button>(window, "GuideTabGreek").IsVisible);
         Assert.Equal((13d, 4d), AppSettingsStore.GetDisplaySettings());
 
@@ -151,6 +180,11 @@ public sealed class PanelsTests : IDisposable
         Assert.NotEmpty(guides.Children);
         Run(Named<MenuItem>(window, "MenuViewShowPages"));
         Assert.Empty(guides.Children);
+
+        // Started again as the program starts, with the language chosen above, it reads Italian.
+        Localizer.Initialize(AppSettingsStore.GetUiLanguagePreference());
+        using var restarted = SheetWindow.Show();
+        Assert.Equal("Modifica", restarted.Menu("GuideEditMenu").Header);
     }
 
     [AvaloniaFact]

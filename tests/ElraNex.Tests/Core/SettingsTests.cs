@@ -1,4 +1,9 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using ElraNex.App.Localization;
 using ElraNex.Core.Editing;
+using ElraNex.Core.Localization;
 using ElraNex.Core.Settings;
 using Xunit;
 
@@ -56,4 +61,32 @@ public class SettingsTests
         Assert.Equal(SheetZoom.Default, SheetZoom.Clamp(double.NaN));
         Assert.Equal(150, SheetZoom.ToPercent(1.5));
     }
+
+    /// <summary>
+    /// Every language's table of the app and of the core holds the keys of its English table, with the same
+    /// placeholders: a missing key shows its name on screen, a dropped placeholder loses a value.
+    /// </summary>
+    [Fact]
+    public void Every_string_table_holds_the_english_keys_with_their_placeholders()
+    {
+        foreach (var (assembly, prefix) in new[] { (typeof(Localizer).Assembly, "ElraNex.App"), (typeof(CoreLocalizer).Assembly, "ElraNex.Core") })
+        {
+            var english = Table(assembly, prefix, AppLanguages.Fallback);
+            foreach (var language in AppLanguages.Supported.Where(l => l != AppLanguages.Fallback))
+            {
+                var table = Table(assembly, prefix, language);
+                Assert.Equal(english.Keys, table.Keys);
+                Assert.All(english, entry => Assert.Equal(Placeholders(entry.Value), Placeholders(table[entry.Key])));
+            }
+        }
+    }
+
+    private static Dictionary<string, string> Table(Assembly assembly, string prefix, string language)
+    {
+        using var stream = assembly.GetManifestResourceStream($"{prefix}.Localization.strings.{language}.json")!;
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+    }
+
+    private static IEnumerable<string> Placeholders(string text)
+        => Regex.Matches(text, @"\{\d+[^}]*\}").Select(m => m.Value).Order();
 }
