@@ -120,9 +120,9 @@ public static partial class LocalFormulaOcr
                 return FormulaOcrResult.Fail(CoreLocalizer.T("Ocr.Cancelled"), toolName);
             }
 
-            // stderr is read only when stdout gives no formula.
+            // stderr is read only when stdout gives no formula and the tool exited with code 0.
             var latex = ExtractLatex(stdout);
-            if (string.IsNullOrWhiteSpace(latex))
+            if (string.IsNullOrWhiteSpace(latex) && exitCode == 0)
             {
                 latex = ExtractLatex(stderr);
             }

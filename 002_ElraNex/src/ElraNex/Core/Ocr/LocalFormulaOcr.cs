@@ -107,8 +107,9 @@ public static partial class LocalFormulaOcr
                 return FormulaOcrResult.Fail(CoreLocalizer.T("Ocr.Cancelled"), toolName);
 
             string? latex = ExtractLatex(standardOutput);
-            // Standard error is searched only when standard output gives nothing usable.
-            if (string.IsNullOrWhiteSpace(latex))
+            // Standard error is searched only when standard output gives nothing usable and the
+            // tool exited with code 0.
+            if (string.IsNullOrWhiteSpace(latex) && exitCode == 0)
                 latex = ExtractLatex(standardError);
 
             // A non-zero exit code is a failure only when no formula text was found. A usable
