@@ -1445,6 +1445,26 @@ public sealed partial class GeometryDrawControl : Control
                 startMathY));
             UpdateCursor();
         }
+        else if (_capturePointer is not null && ReferenceEquals(_capturePointer, e.Pointer))
+        {
+            // Any other gesture that loses capture ends here, so later hover moves do not keep
+            // acting on it. Capture is already gone, so it is not released again.
+            _capturePointer = null;
+            _hasLastDragMath = false;
+            _panActive = false;
+            _panMoved = false;
+            _pendingEmptyToolClick = false;
+            _dragPointIndex = -1;
+            _dragCurveIndex = -1;
+            _dragSegmentIndex = -1;
+            _dragVectorIndex = -1;
+            _dragStrokeIndex = -1;
+            _dragLabelKind = GeometryLabelTargetKind.None;
+            _dragLabelIndex = -1;
+            CancelAreaSelectMarquee(invalidate: true);
+            ClearPressCurveHighlight();
+            UpdateCursor();
+        }
     }
 
     /// <summary>
