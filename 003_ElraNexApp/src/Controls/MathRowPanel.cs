@@ -51,11 +51,11 @@ internal sealed class MathRowPanel : Panel
             c.Measure(child);
             var w = c.DesiredSize.Width;
             var (axis, depth) = AxisExtents(c);
-            // The test runs before the current child is added and asks whether the line already
-            // overflows. The child that crosses the width therefore stays on that line. For
-            // example, at width 100 with children 60, 60 and 30, the first line is 120 wide and 30
-            // starts the second.
-            if (wrap && lineWidth > wrapWidth && lineWidth > 0)
+            // The test runs before the current child is added and asks whether adding it would
+            // overflow the line. The child that crosses the width therefore starts the next line. For
+            // example, at width 100 with children 60, 60 and 30, the first line is 60 wide and the
+            // second holds 60 and 30.
+            if (wrap && lineWidth + w > wrapWidth && lineWidth > 0)
                 CloseLine();
             lineWidth += w;
             lineAxis = Math.Max(lineAxis, axis);
@@ -101,7 +101,7 @@ internal sealed class MathRowPanel : Panel
             var (axis, depth) = AxisExtents(c);
             // This must match the break rule in MeasureOverride, or the arranged lines stop
             // matching the measured height.
-            if (wrap && lineWidth > wrapWidth && lineWidth > 0)
+            if (wrap && lineWidth + w > wrapWidth && lineWidth > 0)
             {
                 Arrange(lineStart, index, y, lineAxis);
                 y += lineAxis + lineDepth;

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using ElraNex.App.Controls;
 using Xunit;
 
 namespace ElraNex.Tests.App;
@@ -19,6 +21,12 @@ public sealed class MainWindowTests
 
         Assert.Equal("x+1", ProgramWindow.Drawn(Assert.Single(program.Rows)));
         Assert.Equal("x+1", program.Vm.LatexPreview);
+
+        // A formula longer than the sheet is wide wraps before the term that would cross the edge.
+        await program.TypeAsync(string.Concat(Enumerable.Repeat("+x", 80)));
+        var line = program.Rows.Single().GetVisualDescendants().OfType<MathRowPanel>().First();
+        Assert.All(line.Children, term => Assert.True(term.Bounds.Right <= line.Bounds.Width + 0.5, $"{term.Bounds.Right} > {line.Bounds.Width}"));
+        Assert.True(line.Bounds.Height > 2 * line.Children[0].Bounds.Height);
     }
 
     [AvaloniaFact]
