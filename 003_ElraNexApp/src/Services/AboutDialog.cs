@@ -31,7 +31,7 @@ internal static class AboutDialog
         var screen = owner.Screens?.ScreenFromWindow(owner) ?? owner.Screens?.Primary;
         // Converts physical pixels to device-independent units. For example, a 2160 px working
         // area at scaling 2.0 gives 1080. Math.Max keeps a zero scaling from dividing by zero.
-        var areaPx = screen?.WorkingArea.Height / Math.Max(0.1, screen.Scaling) ?? 0;
+        var areaPx = screen is null ? 0 : screen.WorkingArea.Height / Math.Max(0.1, screen.Scaling);
         dialog.MaxHeight = DialogMaxHeightForArea(areaPx);
         if (AppIcons.WindowIcon is { } icon)
             dialog.Icon = icon;
