@@ -116,7 +116,7 @@ public partial class MainViewModel : ViewModelBase
             var result = await topLevel.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = "Save Document As",
-                SuggestedFileName = CurrentFilename ?? "document",
+                SuggestedFileName = Path.GetFileName(CurrentFilename) ?? "document",
                 DefaultExtension = "easy",
                 FileTypeChoices = new[]
                 {
@@ -175,8 +175,8 @@ public partial class MainViewModel : ViewModelBase
             await document.SaveToFileAsync(filePath, documentData, DocumentPassword);
 
             // Update current filename
-            CurrentFilename = Path.GetFileName(filePath);
-            ShowFloatingMessage($"Document saved as: {CurrentFilename}");
+            CurrentFilename = filePath;
+            ShowFloatingMessage($"Document saved as: {Path.GetFileName(filePath)}");
             // The dirty flag is cleared only after the write completed.
             IsDocumentDirty = false;
         }
