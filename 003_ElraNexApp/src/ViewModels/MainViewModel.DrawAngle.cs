@@ -264,10 +264,18 @@ public partial class MainViewModel
                 {
                     DrawSelectedAngleIndex = s - 1;
                 }
+
+                if (DrawSelectedAngleIndices.Count > 0)
+                {
+                    DrawSelectedAngleIndices = DrawSelectedAngleIndices
+                        .Where(a => a != i)
+                        .Select(a => a > i ? a - 1 : a)
+                        .ToArray();
+                }
             }
         }
 
-        // Only indices now past the end of the list are dropped. The remaining values are kept as
+        // Indices still past the end of the list are dropped. The remaining values are kept as
         // they are.
         if (DrawSelectedAngleIndices.Count > 0)
         {
