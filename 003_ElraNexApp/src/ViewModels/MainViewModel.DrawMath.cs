@@ -103,6 +103,7 @@ public partial class MainViewModel
                 continue;
             }
 
+            var current = _drawSegments[si];
             _drawSegments[si] = b with
             {
                 X1 = b.X1 + dx,
@@ -110,8 +111,8 @@ public partial class MainViewModel
                 X2 = b.X2 + dx,
                 Y2 = b.Y2 + dy
             };
-            UpdatePolygonsForMovedPoint(b.X1, b.Y1, b.X1 + dx, b.Y1 + dy);
-            UpdatePolygonsForMovedPoint(b.X2, b.Y2, b.X2 + dx, b.Y2 + dy);
+            UpdatePolygonsForMovedPoint(current.X1, current.Y1, b.X1 + dx, b.Y1 + dy);
+            UpdatePolygonsForMovedPoint(current.X2, current.Y2, b.X2 + dx, b.Y2 + dy);
         }
 
         for (var k = 0; k < _groupVectorIndices.Count; k++)
