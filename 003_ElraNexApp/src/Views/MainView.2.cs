@@ -260,8 +260,8 @@ private void OpenLineContextMenu(int lineIndex)
                         if (cursor + h > usableEndPx + 0.5 && h <= pageH - footerReservedPx - keepMargin)
                         {
                             // Continuing the example with h 100: 950 + 100 exceeds 972.5, so pad
-                            // is 22 and cursor becomes 972 before h and spacing are added.
-                            double pad = Math.Max(0, usableEndPx - cursor);
+                            // is 50 and cursor becomes 1000 before h and spacing are added.
+                            double pad = Math.Max(0, pageEndPx - cursor);
                             if (pad > 1.0)
                             {
                                 // Each earlier insert shifts later children down by one, so the

@@ -5,6 +5,8 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
+using ElraNex.App.Controls;
+using ElraNex.Core.Export;
 using ElraNex.Core.Model;
 using Xunit;
 
@@ -110,6 +112,20 @@ public sealed class SheetEditingTests
         await program.AnswerAsync("Yes");
         Assert.Equal("a,b,c,-,t", Kinds());
         Assert.Equal(5, program.Rows.Count);
+
+        // A formula line that would cross a page break starts on the next page instead.
+        for (var i = 0; i < 40; i++)
+        {
+            await program.MenuAsync(program.Vm.NewLineCommand);
+            await program.TypeAsync("x");
+        }
+
+        var sheetBorder = program.View.FindControl<Border>("SheetBorder")!;
+        Assert.All(program.Rows.Where(r => r.GetVisualDescendants().OfType<FormulaRenderer>().Any()), row =>
+        {
+            var top = row.TranslatePoint(default, sheetBorder)!.Value.Y;
+            Assert.Equal(Math.Floor(top / ExportPageMetrics.PageHeightPx), Math.Floor((top + row.Bounds.Height - 1) / ExportPageMetrics.PageHeightPx));
+        });
     }
 
     [AvaloniaFact]
