@@ -376,7 +376,7 @@ public partial class MainViewModel
         // a point whose curve still reads as locked.
         _drawCurves[index] = curve.WithLocked(locked);
 
-        // V10.46 BUG 65: i punti agganciati alla curva seguono il suo lock.
+        // I punti agganciati alla curva seguono il suo lock.
         var curveId = curve.Id;
         for (var i = 0; i < _drawPoints.Count; i++)
         {
@@ -509,7 +509,7 @@ public partial class MainViewModel
             return true;
         }
 
-        // V10.46 BUG 66: un punto agganciato a una curva bloccata resta bloccato.
+        // Un punto agganciato a una curva bloccata resta bloccato.
         return point.AttachedCurveId is Guid attachedCurveId
                && FindCurveIndexById(attachedCurveId) is var curveIndex
                && curveIndex >= 0
@@ -523,7 +523,7 @@ public partial class MainViewModel
         for (var i = 0; i < _drawSegments.Count; i++)
         {
             var segment = _drawSegments[i];
-            // V10.46 BUG 67: la retta infinita si clicca anche oltre i punti che definiscono
+            // La retta infinita si clicca anche oltre i punti che definiscono
             // il suo tratto pieno.
             var extent = InfiniteSolidThrough(segment);
             var distance = GeometryArrowHead.DistanceToEdge(x, y, segment, extent);
@@ -539,7 +539,7 @@ public partial class MainViewModel
     }
 
     /// <summary>
-    /// V10.46 BUG 67: punti per cui passa il tratto pieno di una retta infinita,
+    /// Punti per cui passa il tratto pieno di una retta infinita,
     /// oppure <c>null</c> se il segmento non è una retta infinita.
     /// </summary>
     private IReadOnlyList<(double X, double Y)>? InfiniteSolidThrough(GeometrySegment segment)
