@@ -2,124 +2,137 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using ElraNex.Core.Localization;
+using ElraNex.Core.Ocr;
 
 namespace ElraNex.Core.Ocr;
 
 /// <summary>
-/// 调用本机已安装的 pix2tex（LaTeX-OCR）命令行工具识别公式图片。
-/// 优先尝试：pix2tex → texify → python3/python + pix2tex.cli。
+/// Optional local CLI OCR without Ollama. Tries pix2tex and texify on PATH (formula images only).
+/// Install: pip install pix2tex, or pip install texify.
 /// </summary>
 public static partial class LocalFormulaOcr
 {
+    private readonly record struct Candidate(string FileName, string ToolName, CandidateKind Kind, string? ModuleName = null);
+
+    private enum CandidateKind
+    {
+        Executable,
+        PythonModule
+    }
+
     public static string InstallHint => CoreLocalizer.T("Ocr.CliInstallHint");
 
+    /// <summary>
+    /// Runs the same probe as recognition and may start Python processes.
+    /// </summary>
     public static bool IsAvailable()
     {
         return TryResolveTool(out _, out _);
     }
 
-    public static bool TryResolveTool(out string? fileName, out string? toolName)
+    /// <summary>For diagnostics: which tool would run first.</summary>
+    public static bool TryResolveTool(out string fileName, out string toolName)
     {
-        // Candidates are tried in order: pix2tex, texify, python3, python. The first one that
-        // resolves wins.
-        foreach (Candidate candidate in EnumerateCandidates())
+        foreach (var candidate in EnumerateCandidates())
         {
             if (candidate.Kind == CandidateKind.Executable)
             {
-                string? direct = Resolve(candidate.FileName);
-                if (string.IsNullOrEmpty(direct))
+                var path = FindOnPath(candidate.FileName);
+                if (string.IsNullOrEmpty(path))
+                {
                     continue;
-                fileName = direct;
+                }
+
+                fileName = path;
                 toolName = candidate.ToolName;
                 return true;
             }
 
-            if (candidate.Kind != CandidateKind.PythonModule)
-                continue;
-
-            string? python = Resolve(candidate.FileName);
-            if (string.IsNullOrEmpty(python))
-                continue;
-            if (!HasModule(python, candidate.ModuleName!))
-                continue;
-
-            fileName = python;
-            toolName = candidate.ToolName;
-            return true;
+            if (candidate.Kind == CandidateKind.PythonModule)
+            {
+                var path = FindOnPath(candidate.FileName);
+                // ModuleName is always set for PythonModule candidates built in
+                // EnumerateCandidates.
+                if (!string.IsNullOrEmpty(path) && CanImportPythonModule(path, candidate.ModuleName!))
+                {
+                    fileName = path;
+                    toolName = candidate.ToolName;
+                    return true;
+                }
+            }
         }
 
-        // On failure both outputs are empty strings, not null.
         fileName = string.Empty;
         toolName = string.Empty;
         return false;
     }
 
-    /// <summary>识别本地图片文件（通常是公式截图）。</summary>
     public static Task<FormulaOcrResult> RecognizeFileAsync(string imagePath, CancellationToken cancellationToken = default)
     {
-        // A blank path throws, but a missing file comes back as a Fail result.
         ArgumentException.ThrowIfNullOrWhiteSpace(imagePath);
+        // A blank path throws; a missing file returns a localized failure.
         if (!File.Exists(imagePath))
+        {
             return Task.FromResult(FormulaOcrResult.Fail(CoreLocalizer.Tf("Ocr.FileNotFound", imagePath)));
+        }
 
-        return InvokeAsync(imagePath, deleteAfter: false, cancellationToken);
+        return RecognizeCoreAsync(imagePath, deleteAfter: false, cancellationToken);
     }
 
-    public static async Task<FormulaOcrResult> RecognizeBytesAsync(
-        byte[] imageBytes,
-        string extension = ".png",
-        CancellationToken cancellationToken = default)
+    public static async Task<FormulaOcrResult> RecognizeBytesAsync(byte[] imageBytes, string extension = ".png", CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(imageBytes);
+        // An empty array returns a failure; a null array throws.
         if (imageBytes.Length == 0)
+        {
             return FormulaOcrResult.Fail(CoreLocalizer.T("Ocr.EmptyImage"));
+        }
 
-        string ext = string.IsNullOrWhiteSpace(extension) ? ".png" : extension;
-        // For example, "png" becomes ".png".
+        // A blank extension becomes ".png", and "jpg" becomes ".jpg".
+        var ext = string.IsNullOrWhiteSpace(extension) ? ".png" : extension;
         if (!ext.StartsWith('.'))
+        {
             ext = "." + ext;
+        }
 
-        // The GUID keeps concurrent calls from sharing a temp file. The extension keeps the image
-        // format visible in the name.
-        string tempPath = Path.Combine(Path.GetTempPath(), $"elranex-ocr-{Guid.NewGuid():N}{ext}");
-        await File.WriteAllBytesAsync(tempPath, imageBytes, cancellationToken).ConfigureAwait(false);
-        return await InvokeAsync(tempPath, deleteAfter: true, cancellationToken).ConfigureAwait(false);
+        // A GUID in the name keeps concurrent calls from colliding, and the file keeps the
+        // caller's extension.
+        var temp = Path.Combine(Path.GetTempPath(), $"elranex-ocr-{Guid.NewGuid():N}{ext}");
+        await File.WriteAllBytesAsync(temp, imageBytes, cancellationToken).ConfigureAwait(false);
+        return await RecognizeCoreAsync(temp, deleteAfter: true, cancellationToken).ConfigureAwait(false);
     }
 
-    private static async Task<FormulaOcrResult> InvokeAsync(string imagePath, bool deleteAfter, CancellationToken cancellationToken)
+    private static async Task<FormulaOcrResult> RecognizeCoreAsync(string imagePath, bool deleteAfter, CancellationToken cancellationToken)
     {
-        // The tool is resolved again on every call, which may start Python to probe for the
-        // module.
-        if (!TryResolveTool(out var exe, out var toolName))
+        // Resolution runs on every call, so each Python candidate may cost a probe of up to 3 s.
+        if (!TryResolveTool(out var fileName, out var toolName))
+        {
             return FormulaOcrResult.Unavailable(InstallHint);
+        }
 
         try
         {
-            (int exitCode, string standardOutput, string standardError) = await RunProcessAsync(
-                exe!,
-                toolName!,
-                imagePath,
-                cancellationToken).ConfigureAwait(false);
-
-            // WaitForExitAsync throws when cancelled while waiting. This check covers cancellation
-            // requested after the process has already exited.
+            var (exitCode, stdout, stderr) = await RunToolAsync(fileName, toolName, imagePath, cancellationToken).ConfigureAwait(false);
+            // A cancellation that arrives after the tool has exited ends up here. A cancellation
+            // during the wait throws instead, and the temp file is still deleted in finally.
             if (cancellationToken.IsCancellationRequested)
+            {
                 return FormulaOcrResult.Fail(CoreLocalizer.T("Ocr.Cancelled"), toolName);
+            }
 
-            string? latex = ExtractLatex(standardOutput);
-            // Standard error is searched only when standard output gives nothing usable and the
-            // tool exited with code 0.
+            // stderr is read only when stdout gives no formula and the tool exited with code 0.
+            var latex = ExtractLatex(stdout);
             if (string.IsNullOrWhiteSpace(latex) && exitCode == 0)
-                latex = ExtractLatex(standardError);
+            {
+                latex = ExtractLatex(stderr);
+            }
 
-            // A non-zero exit code is a failure only when no formula text was found. A usable
-            // formula is still returned even if the tool then exited with an error.
+            // A non-zero exit code still counts as success when a formula was extracted.
             if (exitCode != 0 && string.IsNullOrWhiteSpace(latex))
             {
-                string detail = string.IsNullOrWhiteSpace(standardError) ? standardOutput : standardError;
-                // For example, a 300-character error text is cut to its first 280 characters plus
-                // "…".
-                detail = TrimForMessage(detail.Trim(), 280);
+                var detail = string.IsNullOrWhiteSpace(stderr) ? stdout : stderr;
+                // A 300-character message becomes its first 280 characters plus "…", 281 in all.
+                detail = Truncate(detail.Trim(), 280);
                 return FormulaOcrResult.Fail(
                     string.IsNullOrWhiteSpace(detail)
                         ? CoreLocalizer.Tf("Ocr.FailedExit", exitCode)
@@ -127,6 +140,7 @@ public static partial class LocalFormulaOcr
                     toolName);
             }
 
+            // An exit code of 0 with no formula is reported as Empty, not as a failure.
             if (string.IsNullOrWhiteSpace(latex))
             {
                 return new FormulaOcrResult
@@ -145,48 +159,55 @@ public static partial class LocalFormulaOcr
         }
         finally
         {
-            // The temp file is removed on every exit path, and a failed delete is ignored.
             if (deleteAfter)
             {
                 try
                 {
                     if (File.Exists(imagePath))
+                    {
                         File.Delete(imagePath);
+                    }
                 }
                 catch
                 {
+                    // ignored
                 }
             }
         }
     }
 
-    private static async Task<(int ExitCode, string StandardOutput, string StandardError)> RunProcessAsync(
+    private static async Task<(int ExitCode, string Stdout, string Stderr)> RunToolAsync(
         string fileName,
         string toolName,
         string imagePath,
         CancellationToken cancellationToken)
     {
-        var psi = CreateStartInfo(fileName, toolName, imagePath);
-        using var process = new Process { StartInfo = psi };
-        var standardOutput = new StringBuilder();
-        var standardError = new StringBuilder();
+        var startInfo = CreateProcessStartInfo(fileName, toolName, imagePath);
 
+        using var process = new Process { StartInfo = startInfo };
+        var stdout = new StringBuilder();
+        var stderr = new StringBuilder();
         process.OutputDataReceived += (_, e) =>
         {
             if (e.Data is not null)
-                standardOutput.AppendLine(e.Data);
+            {
+                stdout.AppendLine(e.Data);
+            }
         };
         process.ErrorDataReceived += (_, e) =>
         {
             if (e.Data is not null)
-                standardError.AppendLine(e.Data);
+            {
+                stderr.AppendLine(e.Data);
+            }
         };
 
         if (!process.Start())
+        {
             throw new InvalidOperationException(CoreLocalizer.Tf("Ocr.CannotStartTool", toolName));
+        }
 
-        // Both pipes are read asynchronously before waiting, so a tool that writes a lot of output
-        // cannot fill a pipe and stall while this side waits for it to exit.
+        // Both streams are read asynchronously so that neither pipe fills up and stalls the tool.
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
 
@@ -198,23 +219,27 @@ public static partial class LocalFormulaOcr
         {
             try
             {
-                // The whole process tree is killed, then the cancellation is rethrown so the
-                // caller sees it.
-                if (!process.HasExited) process.Kill(entireProcessTree: true);
+                if (!process.HasExited)
+                {
+                    // The whole process tree is killed, including any children the tool started,
+                    // before the cancellation is rethrown.
+                    process.Kill(entireProcessTree: true);
+                }
             }
             catch
             {
+                // ignored
             }
 
             throw;
         }
 
-        return (process.ExitCode, standardOutput.ToString(), standardError.ToString());
+        return (process.ExitCode, stdout.ToString(), stderr.ToString());
     }
 
-    private static ProcessStartInfo CreateStartInfo(string fileName, string toolName, string imagePath)
+    private static ProcessStartInfo CreateProcessStartInfo(string fileName, string toolName, string imagePath)
     {
-        var psi = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = fileName,
             RedirectStandardOutput = true,
@@ -223,33 +248,38 @@ public static partial class LocalFormulaOcr
             CreateNoWindow = true
         };
 
+        // The module candidate runs "-m pix2tex.cli <image>". The executables get only the image
+        // path.
         if (string.Equals(toolName, "pix2tex-module", StringComparison.Ordinal))
         {
-            psi.ArgumentList.Add("-m");
-            psi.ArgumentList.Add("pix2tex.cli");
-            psi.ArgumentList.Add(imagePath);
-            return psi;
+            startInfo.ArgumentList.Add("-m");
+            startInfo.ArgumentList.Add("pix2tex.cli");
+            startInfo.ArgumentList.Add(imagePath);
+            return startInfo;
         }
 
         if (string.Equals(toolName, "texify", StringComparison.Ordinal))
         {
-            psi.ArgumentList.Add(imagePath);
-            return psi;
+            startInfo.ArgumentList.Add(imagePath);
+            return startInfo;
         }
 
-        psi.ArgumentList.Add(imagePath);
-        return psi;
+        startInfo.ArgumentList.Add(imagePath);
+        return startInfo;
     }
 
+    /// <summary>
+    /// Yield order sets priority: pix2tex, then texify, then python3 before python.
+    /// </summary>
     private static IEnumerable<Candidate> EnumerateCandidates()
     {
-        yield return new Candidate("pix2tex", "pix2tex", CandidateKind.Executable, null);
-        yield return new Candidate("texify", "texify", CandidateKind.Executable, null);
+        yield return new Candidate("pix2tex", "pix2tex", CandidateKind.Executable);
+        yield return new Candidate("texify", "texify", CandidateKind.Executable);
         yield return new Candidate("python3", "pix2tex-module", CandidateKind.PythonModule, "pix2tex");
         yield return new Candidate("python", "pix2tex-module", CandidateKind.PythonModule, "pix2tex");
     }
 
-    private static bool HasModule(string pythonPath, string module)
+    private static bool CanImportPythonModule(string pythonPath, string moduleName)
     {
         try
         {
@@ -260,16 +290,35 @@ public static partial class LocalFormulaOcr
                 RedirectStandardError = true,
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                ArgumentList = { "-c", $"import importlib.util,sys; sys.exit(0 if importlib.util.find_spec('{module}') else 1)" }
+                ArgumentList =
+                {
+                    "-c",
+                    "import importlib.util,sys; sys.exit(0 if importlib.util.find_spec(sys.argv[1]) else 1)",
+                    moduleName
+                }
             });
-            if (process is null) return false;
-            // The probe is given 3000 ms. A Python that does not answer in time is killed and
-            // treated as lacking the module.
-            if (!process.WaitForExit(3000))
+
+            if (process is null)
             {
-                try { process.Kill(entireProcessTree: true); } catch { }
                 return false;
             }
+
+            // Waits at most 3000 ms. A timeout, a failed start or any exception counts as not
+            // installed.
+            if (!process.WaitForExit(3000))
+            {
+                try
+                {
+                    process.Kill(entireProcessTree: true);
+                }
+                catch
+                {
+                    // ignored
+                }
+
+                return false;
+            }
+
             return process.ExitCode == 0;
         }
         catch
@@ -278,104 +327,116 @@ public static partial class LocalFormulaOcr
         }
     }
 
-    private static string? Resolve(string executable)
+    private static string? FindOnPath(string fileName)
     {
-        // A rooted path is used as-is if it exists. Otherwise the first PATH directory holding
-        // exactly this name wins.
-        if (Path.IsPathRooted(executable) && File.Exists(executable))
-            return executable;
+        // Only this exact file name is tried; no executable extensions are appended.
+        if (Path.IsPathRooted(fileName) && File.Exists(fileName))
+        {
+            return fileName;
+        }
 
-        string pathValue = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
-        foreach (string directory in pathValue.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        var pathVar = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        // PATH entries are searched in order and the first existing file wins.
+        foreach (var dir in pathVar.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
-                string candidate = Path.Combine(directory, executable);
+                var candidate = Path.Combine(dir, fileName);
                 if (File.Exists(candidate))
+                {
                     return candidate;
+                }
             }
             catch
             {
+                // ignored
             }
         }
 
         return null;
     }
 
-    /// <summary>从控制台输出中挑出最像 LaTeX 的部分（CLI 可能打加载提示输出到 stdout 的前几行）。</summary>
-    public static string? ExtractLatex(string? output)
+    /// <summary>Prefer the last non-noise line that looks like LaTeX or math.</summary>
+    public static string? ExtractLatex(string output)
     {
-        if (string.IsNullOrWhiteSpace(output)) return null;
-        List<string> lines = output
-            .Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(line => !IsNoiseLine(line))
-            .ToList();
-        if (lines.Count == 0) return null;
-
-        // Lines are scanned from the last one backwards, because tools print loading messages
-        // before the result. For example, "Downloading weights" followed by "Predicted LaTeX:
-        // x^{2}" yields "x^{2}".
-        for (int i = lines.Count - 1; i >= 0; i--)
+        if (string.IsNullOrWhiteSpace(output))
         {
-            if (LooksLikeLatex(lines[i]))
-                return StripLabel(lines[i]);
+            return null;
         }
 
-        // If no line looks formula-like, the last remaining line is returned anyway, so any
-        // leftover text counts as a result.
-        return StripLabel(lines[^1]);
+        var lines = output
+            .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(l => !IsNoiseLine(l))
+            .ToList();
+
+        if (lines.Count == 0)
+        {
+            return null;
+        }
+
+        // Scans from the last line backwards, so the final LaTeX-looking line wins over earlier
+        // output.
+        foreach (var line in lines.AsEnumerable().Reverse())
+        {
+            if (LooksLikeLatex(line))
+            {
+                return CleanLatexLine(line);
+            }
+        }
+
+        // If no line looks like LaTeX, the last non-noise line is returned anyway.
+        return CleanLatexLine(lines[^1]);
     }
 
     private static bool IsNoiseLine(string line)
     {
-        if (string.IsNullOrWhiteSpace(line)) return true;
-        string lower = line.ToLowerInvariant();
-        return lower.Contains("downloading", StringComparison.Ordinal) ||
-               lower.Contains("loading checkpoint", StringComparison.Ordinal) ||
-               lower.Contains("warning", StringComparison.Ordinal) ||
-               lower.StartsWith("info:", StringComparison.Ordinal) ||
-               (lower.Contains("torch", StringComparison.Ordinal) && !LooksLikeLatex(line));
+        if (string.IsNullOrWhiteSpace(line))
+        {
+            return true;
+        }
+
+        var lower = line.ToLowerInvariant();
+        return lower.Contains("downloading", StringComparison.Ordinal)
+               || lower.Contains("loading checkpoint", StringComparison.Ordinal)
+               || lower.Contains("warning", StringComparison.Ordinal)
+               || lower.StartsWith("info:", StringComparison.Ordinal)
+               || (lower.Contains("torch", StringComparison.Ordinal) && !LooksLikeLatex(line));
     }
 
     private static bool LooksLikeLatex(string line)
     {
+        // Any backslash, caret, underscore or opening brace counts as LaTeX.
         if (line.Contains('\\') || line.Contains('^') || line.Contains('_') || line.Contains('{'))
+        {
             return true;
-        // Lines made only of digits, Latin letters, whitespace and the listed operators and
-        // brackets also count. For example, "1+2=3" qualifies even without backslashes or braces.
-        return LatexHintRegex().IsMatch(line);
+        }
+
+        return SimpleMathLineRegex().IsMatch(line);
     }
 
-    private static string StripLabel(string line)
+    private static string CleanLatexLine(string line)
     {
-        string trimmed = line.Trim();
-        const string prefix1 = "Predicted LaTeX:";
-        const string prefix2 = "Predicted Latex:";
-        if (trimmed.StartsWith(prefix1, StringComparison.OrdinalIgnoreCase))
-            trimmed = trimmed[prefix1.Length..].Trim();
-        else if (trimmed.StartsWith(prefix2, StringComparison.OrdinalIgnoreCase))
-            trimmed = trimmed[prefix2.Length..].Trim();
-        // Backticks wrapped around the formula are removed after the label.
+        var trimmed = line.Trim();
+        // The prefix match ignores case, and any text after the prefix is trimmed.
+        if (trimmed.StartsWith("Predicted LaTeX:", StringComparison.OrdinalIgnoreCase))
+        {
+            trimmed = trimmed["Predicted LaTeX:".Length..].Trim();
+        }
+        else if (trimmed.StartsWith("Predicted Latex:", StringComparison.OrdinalIgnoreCase))
+        {
+            trimmed = trimmed["Predicted Latex:".Length..].Trim();
+        }
+
+        // Backticks are stripped from both ends, for example "`x^2`" becomes "x^2".
         return trimmed.Trim('`');
     }
 
-    private static string TrimForMessage(string text, int maxLength)
-    {
-        return text.Length <= maxLength ? text : text[..maxLength] + "…";
-    }
+    private static string Truncate(string s, int max) => s.Length <= max ? s : s[..max] + "…";
 
+    /// <summary>
+    /// Matches a whole line made only of digits, ASCII letters, the listed math symbols, brackets,
+    /// punctuation and whitespace.
+    /// </summary>
     [GeneratedRegex(@"^[0-9A-Za-zπ∞≤≥≠±×÷\+\-\*/=\(\)\[\]\{\},\.\s]+$")]
-    private static partial Regex LatexHintRegex();
-
-    private enum CandidateKind
-    {
-        Executable,
-        PythonModule
-    }
-
-    private readonly record struct Candidate(
-        string FileName,
-        string ToolName,
-        CandidateKind Kind,
-        string? ModuleName);
+    private static partial Regex SimpleMathLineRegex();
 }
