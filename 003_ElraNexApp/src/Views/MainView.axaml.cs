@@ -33,7 +33,7 @@ public partial class MainView : UserControl
     {
         _sheetImages = new SheetImageCache();
         // The generated InitializeComponent(bool) loads the XAML and assigns the x:Name fields;
-        // the parameterless one in MainView.3 would only load it.
+        // the parameterless one in MainView.DrawHandlers would only load it.
         InitializeComponent(loadXaml: true);
 
         DataContextChanged += OnDataContextChanged;

@@ -1,7 +1,7 @@
 // Left out of the build (ElraNex.App.csproj: Compile Remove="src/Views/Excluded/**").
-// Moved unchanged from MainView.3.axaml.cs: the lambda forms of the draw-style and create-angle menus call view-model members that exist nowhere
+// Moved unchanged from MainView.DrawHandlers.cs: the lambda forms of the draw-style and create-angle menus call view-model members that exist nowhere
 // (SetSelectedDrawStroke*, Create/RemoveAngleKeepingMenuAtSelectedPoint); the built copies in
-// MainView.3.axaml.cs wire the MainView.12 state classes instead (inventory/views.md §1.2 rows 11, 12).
+// MainView.DrawHandlers.cs wire the MainView.MenuState state classes instead.
 
 using System.Collections.Generic;
 using System.Globalization;

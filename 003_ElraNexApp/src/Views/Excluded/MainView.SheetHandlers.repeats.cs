@@ -1,6 +1,6 @@
 // Left out of the build (ElraNex.App.csproj: Compile Remove="src/Views/Excluded/**").
-// Moved unchanged from MainView.11.axaml.cs: decompiler closure forms of lambdas that other pieces
-// already wire (inventory/views.md §1.2 rows 1-3, 5-10, 13-16, 20-23), and small methods that repeat them.
+// Moved unchanged from MainView.SheetHandlers.cs: decompiler closure forms of lambdas that other pieces
+// already wire, and small methods that repeat them.
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;

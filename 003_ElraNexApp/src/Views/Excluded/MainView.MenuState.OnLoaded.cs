@@ -1,6 +1,6 @@
 // Left out of the build (ElraNex.App.csproj: Compile Remove="src/Views/Excluded/**").
-// Moved unchanged from MainView.12.axaml.cs: its browser branch and the posted RunTempLayout call members and a DrawModeCheck control that exist
-// nowhere (inventory/views.md §1.3); the built OnLoaded in MainView.12.axaml.cs leaves them out.
+// Moved unchanged from MainView.MenuState.cs: its browser branch and the posted RunTempLayout call members and a DrawModeCheck control that exist
+// nowhere; the built OnLoaded in MainView.MenuState.cs leaves them out.
 
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 // Left out of the build (ElraNex.App.csproj: Compile Remove="src/Views/Excluded/**").
-// Moved unchanged from MainView.8.axaml.cs: the lambda form of the graph resize handle calls ResizeEmbeddedGraph, which exists nowhere; the built
-// copy in MainView.8.axaml.cs wires the MainView.11 GraphResizeHandlers (inventory/views.md §1.2 row 4).
+// Moved unchanged from MainView.DragDrop.cs: the lambda form of the graph resize handle calls ResizeEmbeddedGraph, which exists nowhere; the built
+// copy in MainView.DragDrop.cs wires the MainView.SheetHandlers GraphResizeHandlers.
 
 using Avalonia;
 using Avalonia.Controls;
