@@ -511,8 +511,8 @@ public sealed class FormulaRenderer : ContentControl
         var rowBottom = found ? lineBottom : nearestChild.Bounds.Bottom;
 
         var best = (int?)null;
-        var bestDistance = double.MaxValue;
-        var maximumIndex = 0;
+        var bestLeft = double.MaxValue;
+        var rightmostIndex = 0;
         var rightmostLeft = double.NegativeInfinity;
 
         // Second pass, limited to children that overlap the band. The caret goes before the
@@ -537,19 +537,19 @@ public sealed class FormulaRenderer : ContentControl
             if (bounds.X >= rightmostLeft)
             {
                 rightmostLeft = bounds.X;
-                maximumIndex = index;
+                rightmostIndex = index;
             }
 
-            // bestDistance holds the smallest qualifying left edge, not a distance, so the
-            // leftmost candidate wins whatever the child order.
-            if (position.X < bounds.X + bounds.Width * 0.5 && bounds.X < bestDistance)
+            // The smallest qualifying left edge wins, so the leftmost candidate wins whatever the
+            // child order.
+            if (position.X < bounds.X + bounds.Width * 0.5 && bounds.X < bestLeft)
             {
-                bestDistance = bounds.X;
+                bestLeft = bounds.X;
                 best = index;
             }
         }
 
-        return best ?? maximumIndex + 1;
+        return best ?? rightmostIndex + 1;
     }
 
     /// <summary>
@@ -680,7 +680,7 @@ public sealed class FormulaRenderer : ContentControl
         var visual = this.InputHitTest(positionInRenderer) as Avalonia.Visual;
         while (visual != null)
         {
-            if (visual is MathRowPanel { Tag: RowNode rowNode })
+            if (visual is MathRowPanel { Tag: RowNode rowNode } panel)
             {
                 var topLeft = visual.TranslatePoint(new Point(0, 0), this);
                 if (topLeft == null)
@@ -692,7 +692,7 @@ public sealed class FormulaRenderer : ContentControl
                     positionInRenderer.X - topLeft.Value.X,
                     positionInRenderer.Y - topLeft.Value.Y);
                 slot = rowNode;
-                index = CaretIndexAtPointer((MathRowPanel)visual, local);
+                index = CaretIndexAtPointer(panel, local);
                 return true;
             }
 
@@ -1313,16 +1313,15 @@ public sealed class FormulaRenderer : ContentControl
             var stroke = _stroke;
             var x0 = stroke * 0.5;
             // The vinculum runs to the right edge less half a stroke, covering the whole radicand.
-            var right = Bounds.Width - stroke * 0.5;
+            var vinculumRight = Bounds.Width - stroke * 0.5;
             var yTop = stroke * 0.5;
             var yBottom = Bounds.Height - stroke * 0.5;
-            var borderX = (float)right;
 
             var geometry = new StreamGeometry();
             using (var ctx = geometry.Open())
             {
                 var sink = new AvaloniaPathSink(ctx);
-                StretchyRadicalGeometry.Append((float)x0, (float)yTop, (float)(_surdWidth - stroke * 0.5), (float)yBottom, borderX, sink);
+                StretchyRadicalGeometry.Append((float)x0, (float)yTop, (float)(_surdWidth - stroke * 0.5), (float)yBottom, (float)vinculumRight, sink);
                 sink.Flush();
             }
 

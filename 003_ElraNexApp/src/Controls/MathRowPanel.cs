@@ -25,7 +25,7 @@ internal sealed class MathRowPanel : Panel
         var wrap = !double.IsInfinity(wrapWidth) && !double.IsNaN(wrapWidth) && wrapWidth > 0;
         // Children are measured unconstrained, so each reports its natural width. A child wider
         // than the panel is not shrunk.
-        var child = new Size(double.PositiveInfinity, double.PositiveInfinity);
+        var infinite = new Size(double.PositiveInfinity, double.PositiveInfinity);
         double lineWidth = 0;
         double lineAxis = 0;
         double lineDepth = 0;
@@ -48,7 +48,7 @@ internal sealed class MathRowPanel : Panel
 
         foreach (var c in Children)
         {
-            c.Measure(child);
+            c.Measure(infinite);
             var w = c.DesiredSize.Width;
             var (axis, depth) = AxisExtents(c);
             // The test runs before the current child is added and asks whether adding it would
