@@ -16,8 +16,8 @@ namespace ElraNex.App.Controls;
 public sealed partial class GeometryDrawControl : Control
 {
     /// <summary>
-    /// Paddings between the control bounds and the plot area. They equal the literal paddings in
-    /// ExpandViewportToFill and GetPlotRect.
+    /// Paddings between the control bounds and the plot area, used by ExpandViewportToFill and
+    /// GetPlotRect.
     /// </summary>
     public const double PlotPadLeft = 36d;
     public const double PlotPadTop = 12d;
@@ -215,7 +215,7 @@ public sealed partial class GeometryDrawControl : Control
 
     /// <summary>
     /// -1 means nothing of that kind is being dragged. A label drag counts as active only when the
-    /// kind is not Point and the index is 0 or more.
+    /// kind is not None and the index is 0 or more.
     /// </summary>
     private int _dragPointIndex = -1;
     private int _dragCurveIndex = -1;
@@ -844,7 +844,7 @@ public sealed partial class GeometryDrawControl : Control
                     LabelOriginY = originMathY
                 };
                 RaiseEvent(started);
-                // A handler can refuse the label drag by setting Kind back to Point or Index below
+                // A handler can refuse the label drag by setting Kind back to None or Index below
                 // 0. The press then falls through to angle and point handling.
                 if (started.Kind != GeometryLabelTargetKind.None && started.Index >= 0)
                 {
@@ -994,7 +994,7 @@ public sealed partial class GeometryDrawControl : Control
         // Wheel up gives a step of 1/1.1 (about 0.909), wheel down 1.1. A fractional delta, as
         // many touchpads send, is scaled as a power. A 0.5 zoom-in becomes 0.909^0.5, about 0.953.
         // A delta of one notch or more applies a single step.
-        var zoomStep = e.Delta.Y > 0 ? 1 / 1.1 : WheelZoomFactor;
+        var zoomStep = e.Delta.Y > 0 ? 1 / WheelZoomFactor : WheelZoomFactor;
         const double maxNotches = 3;
         var notches = Math.Min(maxNotches, Math.Abs(e.Delta.Y));
         if (notches < 1)
@@ -2051,15 +2051,11 @@ public sealed partial class GeometryDrawControl : Control
         ref double yMin,
         ref double yMax)
     {
-        // Same paddings as GetPlotRect and the PlotPad* constants. The span widened here has to be
-        // fitted into the same inner area later.
-        const double left = 36;
-        const double top = 12;
-        const double right = 12;
-        const double bottom = 36;
+        // Same paddings as GetPlotRect. The span widened here has to be fitted into the same inner
+        // area later.
         CartesianEqualAspect.ExpandToFill(
-            bounds.Width - left - right,
-            bounds.Height - top - bottom,
+            bounds.Width - PlotPadLeft - PlotPadRight,
+            bounds.Height - PlotPadTop - PlotPadBottom,
             ref xMin,
             ref xMax,
             ref yMin,
@@ -2073,17 +2069,13 @@ public sealed partial class GeometryDrawControl : Control
         double yMin,
         double yMax)
     {
-        const double left = 36;
-        const double top = 12;
-        const double right = 12;
-        const double bottom = 36;
         // Widths and heights are floored at 1 so a tiny control never passes a zero or negative
         // size to the fit.
         CartesianEqualAspect.Fit(
-            left,
-            top,
-            Math.Max(1, bounds.Width - left - right),
-            Math.Max(1, bounds.Height - top - bottom),
+            PlotPadLeft,
+            PlotPadTop,
+            Math.Max(1, bounds.Width - PlotPadLeft - PlotPadRight),
+            Math.Max(1, bounds.Height - PlotPadTop - PlotPadBottom),
             xMin,
             xMax,
             yMin,
@@ -2189,7 +2181,7 @@ public sealed partial class GeometryDrawControl : Control
         HitTestLabel(pos, out index, out _);
 
     /// <summary>
-    /// Hit tests point, segment, vector, curve and stroke labels. A result of kind Point means
+    /// Hit tests point, segment, vector, curve and stroke labels. A result of kind None means
     /// nothing was hit, with index -1 and an infinite distance.
     /// </summary>
     public GeometryLabelTargetKind HitTestLabel(Point pos, out int index, out double distancePlotPx)
@@ -2578,14 +2570,14 @@ public sealed partial class GeometryDrawControl : Control
         // Radius in math units: 28 px, but never below 0.9 units. Example: 20 units over 400 px is
         // 0.05 units per px, giving 1.4 units.
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var pointRadius = Math.Max(0.9, 28 * mathPerPixelX);
-        var arcTolerance = hitTolerance > 0 ? hitTolerance : pointRadius * 0.35;
+        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var arcTolerance = hitTolerance > 0 ? hitTolerance : arcRadiusMath * 0.35;
 
         var best = -1;
         var bestDist = double.MaxValue;
         for (var i = 0; i < scene.Angles.Count; i++)
         {
-            var dist = GeometryAngles.DistanceToArc(scene.Angles[i], mathX, mathY, pointRadius);
+            var dist = GeometryAngles.DistanceToArc(scene.Angles[i], mathX, mathY, arcRadiusMath);
             if (dist <= arcTolerance && dist < bestDist)
             {
                 bestDist = dist;
@@ -3039,7 +3031,7 @@ public sealed partial class GeometryDrawControl : Control
             5,
             lineCap: PenLineCap.Round,
             lineJoin: PenLineJoin.Round);
-        var useAsymptotePen = new Pen(
+        var asymptotePen = new Pen(
             new SolidColorBrush(Color.Parse("#8A8A8A")),
             1.2,
             new DashStyle([5d, 4d], 0),
@@ -3054,7 +3046,7 @@ public sealed partial class GeometryDrawControl : Control
                               && c.H >= xMin && c.H <= xMax)
             {
                 var px = MapX(c.H, plot, xMin, xMax);
-                context.DrawLine(useAsymptotePen, new Point(px, plot.Top), new Point(px, plot.Bottom));
+                context.DrawLine(asymptotePen, new Point(px, plot.Top), new Point(px, plot.Bottom));
             }
 
             if (c.Kind == GeometryCurveKind.Tan)
@@ -3067,7 +3059,7 @@ public sealed partial class GeometryDrawControl : Control
                     }
 
                     var px = MapX(x, plot, xMin, xMax);
-                    context.DrawLine(useAsymptotePen, new Point(px, plot.Top), new Point(px, plot.Bottom));
+                    context.DrawLine(asymptotePen, new Point(px, plot.Top), new Point(px, plot.Bottom));
                 }
             }
         }
@@ -3337,8 +3329,8 @@ public sealed partial class GeometryDrawControl : Control
         // units over 2000 px is 0.01 units per px. 28 × 0.01 = 0.28 is raised to 0.9, which is 90
         // px on screen.
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var pointRadius = Math.Max(0.9, 28 * mathPerPixelX);
-        var radiusPx = pointRadius / mathPerPixelX;
+        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var radiusPx = arcRadiusMath / mathPerPixelX;
 
         var fillBrush = new SolidColorBrush(Color.FromArgb(48, 31, 106, 165));
         var selectedFillBrush = new SolidColorBrush(Color.FromArgb(150, 46, 125, 76));
@@ -3407,7 +3399,7 @@ public sealed partial class GeometryDrawControl : Control
             var measureFontPx = GeometryAngles.ScaledMeasureLabelFontSize(plot.Width);
             var (labelX, labelY) = GeometryAngles.MeasureLabelAnchor(
                 angle,
-                pointRadius,
+                arcRadiusMath,
                 mathPerPixelX,
                 angle.LabelOffset,
                 measureFontPx);
@@ -3463,8 +3455,8 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var pointRadius = Math.Max(0.9, 28 * mathPerPixelX);
-        var radiusPx = pointRadius / mathPerPixelX;
+        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var radiusPx = arcRadiusMath / mathPerPixelX;
 
         // Faint pastel wedges — same soft cyan tone as the live angle preview, labelled by index.
         var guideFill = new SolidColorBrush(Color.FromArgb(22, 31, 106, 165));
@@ -3497,7 +3489,7 @@ public sealed partial class GeometryDrawControl : Control
             }
 
             // The label sits along the bisector at 55% of the arc radius, inside the wedge.
-            var (lx, ly) = angle.BisectorPoint(pointRadius * 0.55);
+            var (lx, ly) = angle.BisectorPoint(arcRadiusMath * 0.55);
             var labelText = new FormattedText(
                 wedge.Index.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 System.Globalization.CultureInfo.InvariantCulture,
@@ -3525,8 +3517,8 @@ public sealed partial class GeometryDrawControl : Control
         double yMax)
     {
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var pointRadius = Math.Max(0.9, 28 * mathPerPixelX);
-        var radiusPx = pointRadius / mathPerPixelX;
+        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var radiusPx = arcRadiusMath / mathPerPixelX;
         var previewFill = new SolidColorBrush(Color.FromArgb(36, 31, 106, 165));
         var previewStroke = new Pen(
             new SolidColorBrush(Color.FromArgb(160, 31, 106, 165)),
@@ -4013,13 +4005,13 @@ public sealed partial class GeometryDrawControl : Control
     private static void DrawPadlock(DrawingContext context, double cx, double cy)
     {
         var brush = new SolidColorBrush(Color.Parse("#5A6B7D"));
-        var penBrush = new Pen(brush, 1.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
+        var pen = new Pen(brush, 1.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
 
         var body = new Rect(cx - 4.5, cy - 1.5, 9, 7.5);
         context.DrawRectangle(brush, null, body, 1.2, 1.2);
-        context.DrawLine(penBrush, new Point(cx - 2.6, cy - 1.5), new Point(cx - 2.6, cy - 5.2));
-        context.DrawLine(penBrush, new Point(cx + 2.6, cy - 1.5), new Point(cx + 2.6, cy - 5.2));
-        context.DrawLine(penBrush, new Point(cx - 2.6, cy - 5.2), new Point(cx + 2.6, cy - 5.2));
+        context.DrawLine(pen, new Point(cx - 2.6, cy - 1.5), new Point(cx - 2.6, cy - 5.2));
+        context.DrawLine(pen, new Point(cx + 2.6, cy - 1.5), new Point(cx + 2.6, cy - 5.2));
+        context.DrawLine(pen, new Point(cx - 2.6, cy - 5.2), new Point(cx + 2.6, cy - 5.2));
         context.DrawEllipse(
             new SolidColorBrush(Color.Parse("#FAFBFC")),
             null,
@@ -4707,14 +4699,14 @@ public sealed partial class GeometryDrawControl : Control
             return;
         }
 
-        var livePen = new SolidColorBrush(Color.Parse("#1F6AA5"));
+        var liveBrush = new SolidColorBrush(Color.Parse("#1F6AA5"));
         if (ActiveTool == DrawTool.Vector)
         {
             var start2d = new Point(MapX(start.X, plot, xMin, xMax), MapY(start.Y, plot, yMin, yMax));
             var tip = new Point(MapX(end.X, plot, xMin, xMax), MapY(end.Y, plot, yMin, yMax));
-            var pen = new Pen(livePen, 2.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
+            var pen = new Pen(liveBrush, 2.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Round);
             DrawArrow(context, start2d, tip, pen);
-            context.DrawEllipse(null, new Pen(livePen, 2), tip, 6.5, 6.5);
+            context.DrawEllipse(null, new Pen(liveBrush, 2), tip, 6.5, 6.5);
             return;
         }
 
@@ -4733,15 +4725,15 @@ public sealed partial class GeometryDrawControl : Control
             var scene = Scene ?? new GeometryScene(new GraphViewport(xMin, xMax, yMin, yMax));
             DrawInfiniteSegment(context, plot, scene, through, xMin, xMax, yMin, yMax, halo: false);
             var ep = new Point(MapX(end.X, plot, xMin, xMax), MapY(end.Y, plot, yMin, yMax));
-            context.DrawEllipse(null, new Pen(livePen, 2), ep, 6.5, 6.5);
+            context.DrawEllipse(null, new Pen(liveBrush, 2), ep, 6.5, 6.5);
             return;
         }
 
-        var pen2 = new Pen(livePen, 2.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Miter);
+        var pen2 = new Pen(liveBrush, 2.4, lineCap: PenLineCap.Round, lineJoin: PenLineJoin.Miter);
         var p1 = new Point(MapX(start.X, plot, xMin, xMax), MapY(start.Y, plot, yMin, yMax));
         var p2 = new Point(MapX(end.X, plot, xMin, xMax), MapY(end.Y, plot, yMin, yMax));
         context.DrawLine(pen2, p1, p2);
-        context.DrawEllipse(null, new Pen(livePen, 2), p2, 6.5, 6.5);
+        context.DrawEllipse(null, new Pen(liveBrush, 2), p2, 6.5, 6.5);
     }
 
     /// <summary>
