@@ -51,9 +51,8 @@ internal static class AboutDialog
     /// </summary>
     public static Task ShowOverlayAsync(Panel host)
     {
-        Panel owner = host;
         return BrowserOverlay.ShowAsync<object>(
-            owner,
+            host,
             complete => BuildContent(includeHeading: true, onClose: () => complete(null)),
             maxWidth: 480,
             maxContentHeight: null,
@@ -73,8 +72,8 @@ internal static class AboutDialog
         // Leaves a 48 unit margin. For example, an area of 1000 gives min(952,
         // MaxDialogHeight(1000), 999).
         var fromArea = Math.Max(1, areaPx - 48);
-        var cap720 = SettingsDialog.MaxDialogHeight(areaPx);
-        return Math.Min(Math.Min(fromArea, cap720), areaPx - 1);
+        var dialogCap = SettingsDialog.MaxDialogHeight(areaPx);
+        return Math.Min(Math.Min(fromArea, dialogCap), areaPx - 1);
     }
 
     internal static Control BuildContent(bool includeHeading, Action onClose)

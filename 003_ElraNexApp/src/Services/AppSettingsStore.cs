@@ -166,7 +166,7 @@ internal static class AppSettingsStore
         settings.RecentDocuments.RemoveAll(
             e => string.Equals(e.Path, path, StringComparison.OrdinalIgnoreCase));
         // A null title is stored as an empty string. Paths are compared case-insensitively above,
-        // so "C:\A.msf" and "c:\a.msf" collapse into one entry.
+        // so "C:\A.smate" and "c:\a.smate" collapse into one entry.
         settings.RecentDocuments.Insert(0, new RecentDocumentEntry
         {
             Path = path,

@@ -67,13 +67,12 @@ internal static class BrowserOverlay
 
         var innerContent = buildContent(Close);
 
-        var hostBounds = host.Bounds;
-        var hostSize = hostBounds.Size;
+        var hostSize = host.Bounds.Size;
         // Either side below 520 counts as small. A zero size, before layout, counts as not small,
         // so padding is 14 for small hosts and 24 otherwise.
-        var medium = (hostSize.Width > 0 && hostSize.Width < 520)
+        var small = (hostSize.Width > 0 && hostSize.Width < 520)
             || (hostSize.Height > 0 && hostSize.Height < 520);
-        var outerPad = medium ? 14d : 24d;
+        var outerPad = small ? 14d : 24d;
 
         ScrollViewer? scroll = null;
         if (maxContentHeight is > 0)
@@ -117,9 +116,9 @@ internal static class BrowserOverlay
             {
                 // Example: a host 300 wide gives 280, so the card gets max width min(440, 280) =
                 // 280 and min width min(320, 280) = 280. The width never drops below 120.
-                var hScroll = Math.Max(120, s.Width - 20);
-                card.MaxWidth = Math.Min(maxWidth, hScroll);
-                card.MinWidth = Math.Min(Math.Min(320, maxWidth), hScroll);
+                var hAvail = Math.Max(120, s.Width - 20);
+                card.MaxWidth = Math.Min(maxWidth, hAvail);
+                card.MinWidth = Math.Min(Math.Min(320, maxWidth), hAvail);
             }
 
             if (s.Height > 0)

@@ -149,7 +149,7 @@ internal static class ShortcutsSettingsDialog
             {
                 var conflictDef = KeyboardShortcutCatalog.Find(conflictId!);
                 // Falls back to the raw id when the catalog has no definition for it.
-                var conflictLabel = conflictDef != null ? ShortcutDef(conflictDef) : conflictId!;
+                var conflictLabel = conflictDef != null ? ShortcutLabel(conflictDef) : conflictId!;
                 var reassign = await askConflictAsync(
                     Localizer.Tf("Shortcut.ConflictMessage", gesture.ToDisplayString(), conflictLabel),
                     Localizer.T("Shortcut.ConflictTitle"),
@@ -223,7 +223,7 @@ internal static class ShortcutsSettingsDialog
                 // clicked it is set, and this check covers the gap.
                 if (captureHint != null)
                 {
-                    captureHint.Text = $"{ShortcutDef(def)} — {Localizer.T("Shortcut.CaptureHint")}";
+                    captureHint.Text = $"{ShortcutLabel(def)} — {Localizer.T("Shortcut.CaptureHint")}";
                     captureHint.IsVisible = true;
                 }
             };
@@ -243,7 +243,7 @@ internal static class ShortcutsSettingsDialog
                 {
                     Col(0, new TextBlock
                     {
-                        Text = ShortcutDef(def),
+                        Text = ShortcutLabel(def),
                         VerticalAlignment = VerticalAlignment.Center,
                         TextWrapping = TextWrapping.Wrap,
                     }),
@@ -377,7 +377,7 @@ internal static class ShortcutsSettingsDialog
         return new Session { Root = root, TryHandleCaptureKey = TryHandleCaptureKey };
     }
 
-    internal static string ShortcutDef(KeyboardShortcutDefinition def) =>
+    internal static string ShortcutLabel(KeyboardShortcutDefinition def) =>
         CoreLocalizer.T(def.LabelKey);
 
     internal static string ShortcutSection(KeyboardShortcutSection section) => section switch
