@@ -4,53 +4,48 @@ using System;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Rank and both values default to 0, and the other fields to null, until set.
+/// A point: its role and both coordinates default to 0, and the other fields to null, until set.
 /// </summary>
 internal sealed class Annotation
 {
-    [JsonInclude, JsonPropertyName("x")] internal double startValue;
-    [JsonInclude, JsonPropertyName("y")] internal double endValue;
-    [JsonInclude, JsonPropertyName("label")] internal string title;
-    [JsonInclude, JsonPropertyName("attachedCurveId")] internal Guid? sourceId;
-    [JsonInclude, JsonPropertyName("role")] internal int rank;
-    [JsonInclude, JsonPropertyName("locked")] internal bool? isVisible;
-    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? minimumOverride;
-    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? maximumOverride;
-    [JsonInclude, JsonPropertyName("intersectionKey")] internal string caption;
-    [JsonInclude, JsonPropertyName("groupId")] internal Guid? targetId;
+    [JsonInclude, JsonPropertyName("x")] internal double x;
+    [JsonInclude, JsonPropertyName("y")] internal double y;
+    [JsonInclude, JsonPropertyName("label")] internal string label;
+    [JsonInclude, JsonPropertyName("attachedCurveId")] internal Guid? attachedCurveId;
+    [JsonInclude, JsonPropertyName("role")] internal int role;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? locked;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? labelOffsetX;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? labelOffsetY;
+    [JsonInclude, JsonPropertyName("intersectionKey")] internal string intersectionKey;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? groupId;
 
-    public double GetStartValue() => startValue;
-    public void SetStartValue(double value) => startValue = value;
+    public double GetX() => x;
+    public void SetX(double value) => x = value;
 
-    public double GetEndValue() => endValue;
-    public void SetEndValue(double value) => endValue = value;
+    public double GetY() => y;
+    public void SetY(double value) => y = value;
 
-    public string GetTitle() => title;
-    public void SetTitle(string value) => title = value;
+    public string GetLabel() => label;
+    public void SetLabel(string value) => label = value;
 
-    public Guid? GetSourceId() => sourceId;
-    /// <summary>
-    /// SetIsVisible is split by argument type: Guid? sets sourceId, bool? sets isVisible and
-    /// double? sets minimumOverride. SetMaximumOverride likewise takes double? for maximumOverride
-    /// and Guid? for targetId.
-    /// </summary>
-    public void SetIsVisible(Guid? value) => sourceId = value;
+    public Guid? GetAttachedCurveId() => attachedCurveId;
+    public void SetAttachedCurveId(Guid? value) => attachedCurveId = value;
 
-    public int GetRank() => rank;
-    public void SetRank(int value) => rank = value;
+    public int GetRole() => role;
+    public void SetRole(int value) => role = value;
 
-    public bool? GetIsVisible() => isVisible;
-    public void SetIsVisible(bool? value) => isVisible = value;
+    public bool? GetLocked() => locked;
+    public void SetLocked(bool? value) => locked = value;
 
-    public double? GetMinimumOverride() => minimumOverride;
-    public void SetIsVisible(double? value) => minimumOverride = value;
+    public double? GetLabelOffsetX() => labelOffsetX;
+    public void SetLabelOffsetX(double? value) => labelOffsetX = value;
 
-    public double? GetMaximumOverride() => maximumOverride;
-    public void SetMaximumOverride(double? value) => maximumOverride = value;
+    public double? GetLabelOffsetY() => labelOffsetY;
+    public void SetLabelOffsetY(double? value) => labelOffsetY = value;
 
-    public string GetCaption() => caption;
-    public void SetCaption(string value) => caption = value;
+    public string GetIntersectionKey() => intersectionKey;
+    public void SetIntersectionKey(string value) => intersectionKey = value;
 
-    public Guid? GetTargetId() => targetId;
-    public void SetMaximumOverride(Guid? value) => targetId = value;
+    public Guid? GetGroupId() => groupId;
+    public void SetGroupId(Guid? value) => groupId = value;
 }

@@ -122,8 +122,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetMean(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetMean(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetVertexX(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetVertexX(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -140,8 +140,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetVariance(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetVariance(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetVertexY(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetVertexY(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -158,8 +158,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetMinimum(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetMinimum(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetArm1X(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetArm1X(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -176,8 +176,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetMaximum(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetMaximum(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetArm1Y(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetArm1Y(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -194,8 +194,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetTotal(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetTotal(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetArm2X(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetArm2X(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -212,8 +212,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetWeight(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetWeight(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetArm2Y(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetArm2Y(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -230,8 +230,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetIsValid(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetIsValid(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetReflex(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetReflex(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -248,8 +248,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetNote(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetNote(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetLabel(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetLabel(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -266,8 +266,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetIsPinned(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetIsPinned(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetLocked(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetLocked(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -284,8 +284,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetTolerance(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetIsValid(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetLabelOffsetX(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetLabelOffsetX(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -302,8 +302,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetOffset(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetIsPinned(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetLabelOffsetY(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetLabelOffsetY(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -320,8 +320,8 @@ namespace App.Serialization
                 IsVirtual = false,
                 DeclaringType = typeof(Measurement),
                 Converter = null,
-                Getter = static (__obj) => ((Measurement)__obj).GetKey(),
-                Setter = static (__obj, __value) => ((Measurement)__obj).SetIsValid(__value),
+                Getter = static (__obj) => ((Measurement)__obj).GetGroupId(),
+                Setter = static (__obj, __value) => ((Measurement)__obj).SetGroupId(__value),
                 IgnoreCondition = default,
                 HasJsonInclude = false,
                 IsExtensionData = false,
@@ -343,47 +343,47 @@ namespace App.Serialization
             }
 
             writer.WriteStartObject();
-            writer.WriteNumber(VertexXName, value.GetMean());
-            writer.WriteNumber(VertexYName, value.GetVariance());
-            writer.WriteNumber(Arm1XName, value.GetMinimum());
-            writer.WriteNumber(Arm1YName, value.GetMaximum());
-            writer.WriteNumber(Arm2XName, value.GetTotal());
-            writer.WriteNumber(Arm2YName, value.GetWeight());
-            bool? reflex = value.GetIsValid();
+            writer.WriteNumber(VertexXName, value.GetVertexX());
+            writer.WriteNumber(VertexYName, value.GetVertexY());
+            writer.WriteNumber(Arm1XName, value.GetArm1X());
+            writer.WriteNumber(Arm1YName, value.GetArm1Y());
+            writer.WriteNumber(Arm2XName, value.GetArm2X());
+            writer.WriteNumber(Arm2YName, value.GetArm2Y());
+            bool? reflex = value.GetReflex();
             if (reflex.HasValue)
             {
                 writer.WritePropertyName(ReflexName);
                 System.Text.Json.JsonSerializer.Serialize(writer, reflex, NullableBooleanInfo);
             }
 
-            string? label = value.GetNote();
+            string? label = value.GetLabel();
             if (label != null)
             {
                 writer.WriteString(labelName, label);
             }
 
-            bool? locked = value.GetIsPinned();
+            bool? locked = value.GetLocked();
             if (locked.HasValue)
             {
                 writer.WritePropertyName(lockedName);
                 System.Text.Json.JsonSerializer.Serialize(writer, locked, NullableBooleanInfo);
             }
 
-            double? labelOffsetX = value.GetTolerance();
+            double? labelOffsetX = value.GetLabelOffsetX();
             if (labelOffsetX.HasValue)
             {
                 writer.WritePropertyName(labelOffsetXName);
                 System.Text.Json.JsonSerializer.Serialize(writer, labelOffsetX, NullableDoubleInfo);
             }
 
-            double? labelOffsetY = value.GetOffset();
+            double? labelOffsetY = value.GetLabelOffsetY();
             if (labelOffsetY.HasValue)
             {
                 writer.WritePropertyName(labelOffsetYName);
                 System.Text.Json.JsonSerializer.Serialize(writer, labelOffsetY, NullableDoubleInfo);
             }
 
-            global::System.Guid? groupId = value.GetKey();
+            global::System.Guid? groupId = value.GetGroupId();
             if (groupId.HasValue)
             {
                 writer.WritePropertyName(groupIdName);

@@ -4,69 +4,65 @@ using System;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Display values that are not nullable default to 0 or false, so scale is 0 unless set. Nullable
-/// options start null, which lets a reader tell unset from explicit.
+/// A segment or a vector: values that are not nullable default to 0 or false, so x2 is 0 unless set.
+/// Nullable options start null, which lets a reader tell unset from explicit.
 /// </summary>
 internal sealed class Options2
 {
-    [JsonInclude, JsonPropertyName("x1")] internal double originX;
-    [JsonInclude, JsonPropertyName("y1")] internal double originY;
-    [JsonInclude, JsonPropertyName("x2")] internal double scale;
-    [JsonInclude, JsonPropertyName("y2")] internal double rotation;
+    [JsonInclude, JsonPropertyName("x1")] internal double x1;
+    [JsonInclude, JsonPropertyName("y1")] internal double y1;
+    [JsonInclude, JsonPropertyName("x2")] internal double x2;
+    [JsonInclude, JsonPropertyName("y2")] internal double y2;
     [JsonInclude, JsonPropertyName("label")] internal string label;
-    [JsonInclude, JsonPropertyName("dashed")] internal bool isLocked;
-    [JsonInclude, JsonPropertyName("thick")] internal bool isHidden;
-    [JsonInclude, JsonPropertyName("color")] internal int zOrder;
-    [JsonInclude, JsonPropertyName("thin")] internal bool isSelected;
-    [JsonInclude, JsonPropertyName("infinite")] internal bool? isEnabled;
-    [JsonInclude, JsonPropertyName("locked")] internal bool? isDefault;
-    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? opacity;
-    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? lineWidth;
-    [JsonInclude, JsonPropertyName("groupId")] internal Guid? colorKey;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool dashed;
+    [JsonInclude, JsonPropertyName("thick")] internal bool thick;
+    [JsonInclude, JsonPropertyName("color")] internal int color;
+    [JsonInclude, JsonPropertyName("thin")] internal bool thin;
+    [JsonInclude, JsonPropertyName("infinite")] internal bool? infinite;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? locked;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? labelOffsetX;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? labelOffsetY;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? groupId;
 
-    public double GetOriginX() => originX;
-    public void SetOriginX(double value) => originX = value;
+    public double GetX1() => x1;
+    public void SetX1(double value) => x1 = value;
 
-    public double GetOriginY() => originY;
-    public void SetOriginY(double value) => originY = value;
+    public double GetY1() => y1;
+    public void SetY1(double value) => y1 = value;
 
-    public double GetScale() => scale;
-    public void SetScale(double value) => scale = value;
+    public double GetX2() => x2;
+    public void SetX2(double value) => x2 = value;
 
-    public double GetRotation() => rotation;
-    public void SetRotation(double value) => rotation = value;
+    public double GetY2() => y2;
+    public void SetY2(double value) => y2 = value;
 
     public string GetLabel() => label;
     public void SetLabel(string value) => label = value;
 
-    public bool GetIsLocked() => isLocked;
-    public void SetIsLocked(bool value) => isLocked = value;
+    public bool GetDashed() => dashed;
+    public void SetDashed(bool value) => dashed = value;
 
-    public bool GetIsHidden() => isHidden;
-    public void SetIsHidden(bool value) => isHidden = value;
+    public bool GetThick() => thick;
+    public void SetThick(bool value) => thick = value;
 
-    public int GetZOrder() => zOrder;
-    public void SetZOrder(int value) => zOrder = value;
+    public int GetColor() => color;
+    public void SetColor(int value) => color = value;
 
-    public bool GetIsSelected() => isSelected;
-    public void SetIsSelected(bool value) => isSelected = value;
+    public bool GetThin() => thin;
+    public void SetThin(bool value) => thin = value;
 
-    public bool? GetIsEnabled() => isEnabled;
-    /// <summary>
-    /// SetColorKey is overloaded by type: bool? stores isEnabled, double? stores opacity and Guid?
-    /// stores colorKey. SetIsDefault with double? stores lineWidth.
-    /// </summary>
-    public void SetColorKey(bool? value) => isEnabled = value;
+    public bool? GetInfinite() => infinite;
+    public void SetInfinite(bool? value) => infinite = value;
 
-    public bool? GetIsDefault() => isDefault;
-    public void SetIsDefault(bool? value) => isDefault = value;
+    public bool? GetLocked() => locked;
+    public void SetLocked(bool? value) => locked = value;
 
-    public double? GetOpacity() => opacity;
-    public void SetColorKey(double? value) => opacity = value;
+    public double? GetLabelOffsetX() => labelOffsetX;
+    public void SetLabelOffsetX(double? value) => labelOffsetX = value;
 
-    public double? GetLineWidth() => lineWidth;
-    public void SetIsDefault(double? value) => lineWidth = value;
+    public double? GetLabelOffsetY() => labelOffsetY;
+    public void SetLabelOffsetY(double? value) => labelOffsetY = value;
 
-    public Guid? GetColorKey() => colorKey;
-    public void SetColorKey(Guid? value) => colorKey = value;
+    public Guid? GetGroupId() => groupId;
+    public void SetGroupId(Guid? value) => groupId = value;
 }

@@ -3,28 +3,28 @@ namespace App.Serialization;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Every flag starts false and mode starts at 0 until set; SetMode accepts any int.
+/// A stroke style: every flag starts false and color starts at 0 until set; SetColor accepts any int.
 /// </summary>
 internal sealed class Options3
 {
-    [JsonInclude, JsonPropertyName("dashed")] internal bool isActive;
-    [JsonInclude, JsonPropertyName("thick")] internal bool isReadOnly;
-    [JsonInclude, JsonPropertyName("color")] internal int mode;
-    [JsonInclude, JsonPropertyName("thin")] internal bool isHidden;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool dashed;
+    [JsonInclude, JsonPropertyName("thick")] internal bool thick;
+    [JsonInclude, JsonPropertyName("color")] internal int color;
+    [JsonInclude, JsonPropertyName("thin")] internal bool thin;
 
-    public bool GetIsActive() => isActive;
+    public bool GetDashed() => dashed;
 
-    public void SetIsActive(bool value) => isActive = value;
+    public void SetDashed(bool value) => dashed = value;
 
-    public bool GetIsReadOnly() => isReadOnly;
+    public bool GetThick() => thick;
 
-    public void SetIsReadOnly(bool value) => isReadOnly = value;
+    public void SetThick(bool value) => thick = value;
 
-    public int GetMode() => mode;
+    public int GetColor() => color;
 
-    public void SetMode(int value) => mode = value;
+    public void SetColor(int value) => color = value;
 
-    public bool GetIsHidden() => isHidden;
+    public bool GetThin() => thin;
 
-    public void SetIsHidden(bool value) => isHidden = value;
+    public void SetThin(bool value) => thin = value;
 }

@@ -3,143 +3,143 @@ namespace App.Serialization;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Plain holder: every setter stores its argument as given, so no range, sign or bounds check
-/// applies to the measurements, rank or priority.
+/// A fitted curve, a plain holder: every setter stores its argument as given, so no range, sign or
+/// bounds check applies to the kind, the x range, the shape parameters or the colour.
 /// </summary>
 internal sealed class Sample
 {
-    [JsonInclude, JsonPropertyName("id")] internal System.Guid identifier;
-    [JsonInclude, JsonPropertyName("kind")] internal int priority;
-    [JsonInclude, JsonPropertyName("xMin")] internal double weight;
-    [JsonInclude, JsonPropertyName("xMax")] internal double height;
-    [JsonInclude, JsonPropertyName("a")] internal double depth;
-    [JsonInclude, JsonPropertyName("h")] internal double length;
-    [JsonInclude, JsonPropertyName("k")] internal double radius;
-    [JsonInclude, JsonPropertyName("m")] internal double angle;
-    [JsonInclude, JsonPropertyName("q")] internal double offset;
-    [JsonInclude, JsonPropertyName("rx")] internal double scale;
-    [JsonInclude, JsonPropertyName("ry")] internal double speed;
-    [JsonInclude, JsonPropertyName("omega")] internal double mass;
-    [JsonInclude, JsonPropertyName("phase")] internal double pressure;
-    [JsonInclude, JsonPropertyName("amp")] internal double temperature;
-    [JsonInclude, JsonPropertyName("baseline")] internal double velocity;
-    [JsonInclude, JsonPropertyName("dashed")] internal bool isEnabled;
-    [JsonInclude, JsonPropertyName("thick")] internal bool isVisible;
-    [JsonInclude, JsonPropertyName("color")] internal int rank;
-    [JsonInclude, JsonPropertyName("thin")] internal bool isLocked;
+    [JsonInclude, JsonPropertyName("id")] internal System.Guid id;
+    [JsonInclude, JsonPropertyName("kind")] internal int kind;
+    [JsonInclude, JsonPropertyName("xMin")] internal double xMin;
+    [JsonInclude, JsonPropertyName("xMax")] internal double xMax;
+    [JsonInclude, JsonPropertyName("a")] internal double a;
+    [JsonInclude, JsonPropertyName("h")] internal double h;
+    [JsonInclude, JsonPropertyName("k")] internal double k;
+    [JsonInclude, JsonPropertyName("m")] internal double m;
+    [JsonInclude, JsonPropertyName("q")] internal double q;
+    [JsonInclude, JsonPropertyName("rx")] internal double rx;
+    [JsonInclude, JsonPropertyName("ry")] internal double ry;
+    [JsonInclude, JsonPropertyName("omega")] internal double omega;
+    [JsonInclude, JsonPropertyName("phase")] internal double phase;
+    [JsonInclude, JsonPropertyName("amp")] internal double amp;
+    [JsonInclude, JsonPropertyName("baseline")] internal double baseline;
+    [JsonInclude, JsonPropertyName("dashed")] internal bool dashed;
+    [JsonInclude, JsonPropertyName("thick")] internal bool thick;
+    [JsonInclude, JsonPropertyName("color")] internal int color;
+    [JsonInclude, JsonPropertyName("thin")] internal bool thin;
     /// <summary>
     /// Tri-state: null stays distinct from false, so a record never set differs from one set to
     /// false.
     /// </summary>
-    [JsonInclude, JsonPropertyName("locked")] internal bool? confirmed;
+    [JsonInclude, JsonPropertyName("locked")] internal bool? locked;
     /// <summary>
-    /// Null until set; nothing checks that it differs from identifier.
+    /// Null until set; nothing checks that it differs from id.
     /// </summary>
-    [JsonInclude, JsonPropertyName("groupId")] internal System.Guid? parentId;
+    [JsonInclude, JsonPropertyName("groupId")] internal System.Guid? groupId;
     /// <summary>
     /// Starts null despite the non-nullable type, so GetLabel returns null until SetLabel is
     /// called.
     /// </summary>
     [JsonInclude, JsonPropertyName("label")] internal string label = null!;
     /// <summary>
-    /// Either bound may be null on its own; nothing keeps minValue at or below maxValue.
+    /// Either offset may be null on its own.
     /// </summary>
-    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? minValue;
-    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? maxValue;
+    [JsonInclude, JsonPropertyName("labelOffsetX")] internal double? labelOffsetX;
+    [JsonInclude, JsonPropertyName("labelOffsetY")] internal double? labelOffsetY;
 
-    public System.Guid GetIdentifier() => identifier;
+    public System.Guid GetId() => id;
 
-    public void SetIdentifier(System.Guid value) => identifier = value;
+    public void SetId(System.Guid value) => id = value;
 
-    public int GetPriority() => priority;
+    public int GetKind() => kind;
 
-    public void SetPriority(int value) => priority = value;
+    public void SetKind(int value) => kind = value;
 
-    public double GetWeight() => weight;
+    public double GetXMin() => xMin;
 
-    public void SetWeight(double value) => weight = value;
+    public void SetXMin(double value) => xMin = value;
 
-    public double GetHeight() => height;
+    public double GetXMax() => xMax;
 
-    public void SetHeight(double value) => height = value;
+    public void SetXMax(double value) => xMax = value;
 
-    public double GetDepth() => depth;
+    public double GetA() => a;
 
-    public void SetDepth(double value) => depth = value;
+    public void SetA(double value) => a = value;
 
-    public double GetLength() => length;
+    public double GetH() => h;
 
-    public void SetLength(double value) => length = value;
+    public void SetH(double value) => h = value;
 
-    public double GetRadius() => radius;
+    public double GetK() => k;
 
-    public void SetRadius(double value) => radius = value;
+    public void SetK(double value) => k = value;
 
-    public double GetAngle() => angle;
+    public double GetM() => m;
 
-    public void SetAngle(double value) => angle = value;
+    public void SetM(double value) => m = value;
 
-    public double GetOffset() => offset;
+    public double GetQ() => q;
 
-    public void SetOffset(double value) => offset = value;
+    public void SetQ(double value) => q = value;
 
-    public double GetScale() => scale;
+    public double GetRx() => rx;
 
-    public void SetScale(double value) => scale = value;
+    public void SetRx(double value) => rx = value;
 
-    public double GetSpeed() => speed;
+    public double GetRy() => ry;
 
-    public void SetSpeed(double value) => speed = value;
+    public void SetRy(double value) => ry = value;
 
-    public double GetMass() => mass;
+    public double GetOmega() => omega;
 
-    public void SetMass(double value) => mass = value;
+    public void SetOmega(double value) => omega = value;
 
-    public double GetPressure() => pressure;
+    public double GetPhase() => phase;
 
-    public void SetPressure(double value) => pressure = value;
+    public void SetPhase(double value) => phase = value;
 
-    public double GetTemperature() => temperature;
+    public double GetAmp() => amp;
 
-    public void SetTemperature(double value) => temperature = value;
+    public void SetAmp(double value) => amp = value;
 
-    public double GetVelocity() => velocity;
+    public double GetBaseline() => baseline;
 
-    public void SetVelocity(double value) => velocity = value;
+    public void SetBaseline(double value) => baseline = value;
 
-    public bool GetIsEnabled() => isEnabled;
+    public bool GetDashed() => dashed;
 
-    public void SetIsEnabled(bool value) => isEnabled = value;
+    public void SetDashed(bool value) => dashed = value;
 
-    public bool GetIsVisible() => isVisible;
+    public bool GetThick() => thick;
 
-    public void SetIsVisible(bool value) => isVisible = value;
+    public void SetThick(bool value) => thick = value;
 
-    public int GetRank() => rank;
+    public int GetColor() => color;
 
-    public void SetRank(int value) => rank = value;
+    public void SetColor(int value) => color = value;
 
-    public bool GetIsLocked() => isLocked;
+    public bool GetThin() => thin;
 
-    public void SetIsLocked(bool value) => isLocked = value;
+    public void SetThin(bool value) => thin = value;
 
-    public bool? GetConfirmed() => confirmed;
+    public bool? GetLocked() => locked;
 
-    public void SetConfirmed(bool? value) => confirmed = value;
+    public void SetLocked(bool? value) => locked = value;
 
-    public System.Guid? GetParentId() => parentId;
+    public System.Guid? GetGroupId() => groupId;
 
-    public void SetParentId(System.Guid? value) => parentId = value;
+    public void SetGroupId(System.Guid? value) => groupId = value;
 
     public string GetLabel() => label;
 
     public void SetLabel(string value) => label = value;
 
-    public double? GetMinValue() => minValue;
+    public double? GetLabelOffsetX() => labelOffsetX;
 
-    public void SetMinValue(double? value) => minValue = value;
+    public void SetLabelOffsetX(double? value) => labelOffsetX = value;
 
-    public double? GetMaxValue() => maxValue;
+    public double? GetLabelOffsetY() => labelOffsetY;
 
-    public void SetMaxValue(double? value) => maxValue = value;
+    public void SetLabelOffsetY(double? value) => labelOffsetY = value;
 }

@@ -5,21 +5,21 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Holds a trace's values, index and id. The values list and id stay null and the index stays 0
-/// until set.
+/// Holds a polygon's vertices, colour and group id. The vertex list and group id stay null and the
+/// colour stays 0 until set.
 /// </summary>
 internal sealed class Trace
 {
-    [JsonInclude, JsonPropertyName("vertices")] internal List<double> values;
-    [JsonInclude, JsonPropertyName("color")] internal int index;
-    [JsonInclude, JsonPropertyName("groupId")] internal Guid? traceId;
+    [JsonInclude, JsonPropertyName("vertices")] internal List<double> vertices;
+    [JsonInclude, JsonPropertyName("color")] internal int color;
+    [JsonInclude, JsonPropertyName("groupId")] internal Guid? groupId;
 
-    public List<double> GetValues() => values;
-    public void SetValues(List<double> value) => values = value;
+    public List<double> GetVertices() => vertices;
+    public void SetVertices(List<double> value) => vertices = value;
 
-    public int GetIndex() => index;
-    public void SetIndex(int value) => index = value;
+    public int GetColor() => color;
+    public void SetColor(int value) => color = value;
 
-    public Guid? GetTraceId() => traceId;
-    public void SetTraceId(Guid? value) => traceId = value;
+    public Guid? GetGroupId() => groupId;
+    public void SetGroupId(Guid? value) => groupId = value;
 }

@@ -5,23 +5,23 @@ using System.Text.Json.Serialization;
 internal sealed class ValueRange
 {
     /// <summary>
-    /// Limits are -10 and 10 when never set, and both overrides start null. Setters store values as
-    /// given, with no ordering check between lower and upper.
+    /// The x bounds are -10 and 10 when never set, and both y bounds start null. Setters store values
+    /// as given, with no ordering check between lower and upper.
     /// </summary>
-    [JsonInclude, JsonPropertyName("xMin")] internal double lowerLimit = -10d;
-    [JsonInclude, JsonPropertyName("xMax")] internal double upperLimit = 10d;
-    [JsonInclude, JsonPropertyName("yMin")] internal double? lowerOverride;
-    [JsonInclude, JsonPropertyName("yMax")] internal double? upperOverride;
+    [JsonInclude, JsonPropertyName("xMin")] internal double xMin = -10d;
+    [JsonInclude, JsonPropertyName("xMax")] internal double xMax = 10d;
+    [JsonInclude, JsonPropertyName("yMin")] internal double? yMin;
+    [JsonInclude, JsonPropertyName("yMax")] internal double? yMax;
 
-    public double GetLowerLimit() => lowerLimit;
-    public void SetLowerLimit(double value) => lowerLimit = value;
+    public double GetXMin() => xMin;
+    public void SetXMin(double value) => xMin = value;
 
-    public double GetUpperLimit() => upperLimit;
-    public void SetUpperLimit(double value) => upperLimit = value;
+    public double GetXMax() => xMax;
+    public void SetXMax(double value) => xMax = value;
 
-    public double? GetLowerOverride() => lowerOverride;
-    public void SetLowerOverride(double? value) => lowerOverride = value;
+    public double? GetYMin() => yMin;
+    public void SetYMin(double? value) => yMin = value;
 
-    public double? GetUpperOverride() => upperOverride;
-    public void SetUpperOverride(double? value) => upperOverride = value;
+    public double? GetYMax() => yMax;
+    public void SetYMax(double? value) => yMax = value;
 }

@@ -5,51 +5,47 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 /// <summary>
-/// Plain holder filled by other code. Fields start at 0 or null until set, and each getter returns
-/// the stored list itself rather than a copy.
+/// A drawing: a plain holder filled by other code. Fields start at 0 or null until set, and each
+/// getter returns the stored list itself rather than a copy.
 /// </summary>
 internal sealed class Workbook
 {
-    [JsonInclude, JsonPropertyName("version")] internal int revision;
-    [JsonInclude, JsonPropertyName("viewport")] internal ValueRange bounds;
-    [JsonInclude, JsonPropertyName("strokeLocked")] internal List<bool?> flags;
-    [JsonInclude, JsonPropertyName("strokeGroupIds")] internal List<Guid?> ids;
-    [JsonInclude, JsonPropertyName("strokeLabels")] internal List<string> names;
-    [JsonInclude, JsonPropertyName("strokeLabelOffsetX")] internal List<double?> thresholds;
-    [JsonInclude, JsonPropertyName("strokeLabelOffsetY")] internal List<double?> offsets;
+    [JsonInclude, JsonPropertyName("version")] internal int version;
+    [JsonInclude, JsonPropertyName("viewport")] internal ValueRange viewport;
+    [JsonInclude, JsonPropertyName("strokeLocked")] internal List<bool?> strokeLocked;
+    [JsonInclude, JsonPropertyName("strokeGroupIds")] internal List<Guid?> strokeGroupIds;
+    [JsonInclude, JsonPropertyName("strokeLabels")] internal List<string> strokeLabels;
+    [JsonInclude, JsonPropertyName("strokeLabelOffsetX")] internal List<double?> strokeLabelOffsetX;
+    [JsonInclude, JsonPropertyName("strokeLabelOffsetY")] internal List<double?> strokeLabelOffsetY;
 
-    public int GetRevision() => revision;
-    public void SetRevision(int value) => revision = value;
+    public int GetVersion() => version;
+    public void SetVersion(int value) => version = value;
 
-    public ValueRange GetBounds() => bounds;
-    public void SetBounds(ValueRange value) => bounds = value;
+    public ValueRange GetViewport() => viewport;
+    public void SetViewport(ValueRange value) => viewport = value;
 
-    [JsonPropertyName("points")] public List<Annotation> Annotations { get; set; }
-    [JsonPropertyName("segments")] public List<Options2> Styles { get; set; }
-    [JsonPropertyName("vectors")] public List<Options2> FallbackStyles { get; set; }
-    [JsonPropertyName("strokes")] public List<List<double>> SeriesValues { get; set; }
-    [JsonPropertyName("strokeStyles")] public List<Options3> Markers { get; set; }
+    [JsonPropertyName("points")] public List<Annotation> Points { get; set; }
+    [JsonPropertyName("segments")] public List<Options2> Segments { get; set; }
+    [JsonPropertyName("vectors")] public List<Options2> Vectors { get; set; }
+    [JsonPropertyName("strokes")] public List<List<double>> Strokes { get; set; }
+    [JsonPropertyName("strokeStyles")] public List<Options3> StrokeStyles { get; set; }
 
-    public List<bool?> GetFlags() => flags;
-    public void SetFlags(List<bool?> value) => flags = value;
+    public List<bool?> GetStrokeLocked() => strokeLocked;
+    public void SetStrokeLocked(List<bool?> value) => strokeLocked = value;
 
-    public List<Guid?> GetIds() => ids;
-    /// <summary>
-    /// SetFlags overloads are picked by element type: this one stores ids, and the next two store
-    /// names and thresholds. A bare null argument matches several overloads and will not compile.
-    /// </summary>
-    public void SetFlags(List<Guid?> value) => ids = value;
+    public List<Guid?> GetStrokeGroupIds() => strokeGroupIds;
+    public void SetStrokeGroupIds(List<Guid?> value) => strokeGroupIds = value;
 
-    public List<string> GetNames() => names;
-    public void SetFlags(List<string> value) => names = value;
+    public List<string> GetStrokeLabels() => strokeLabels;
+    public void SetStrokeLabels(List<string> value) => strokeLabels = value;
 
-    public List<double?> GetThresholds() => thresholds;
-    public void SetFlags(List<double?> value) => thresholds = value;
+    public List<double?> GetStrokeLabelOffsetX() => strokeLabelOffsetX;
+    public void SetStrokeLabelOffsetX(List<double?> value) => strokeLabelOffsetX = value;
 
-    public List<double?> GetOffsets() => offsets;
-    public void SetOffsets(List<double?> value) => offsets = value;
+    public List<double?> GetStrokeLabelOffsetY() => strokeLabelOffsetY;
+    public void SetStrokeLabelOffsetY(List<double?> value) => strokeLabelOffsetY = value;
 
-    [JsonPropertyName("curves")] public List<Sample> Labels { get; set; }
-    [JsonPropertyName("polygons")] public List<Trace> Traces { get; set; }
-    [JsonPropertyName("angles")] public List<Measurement> Measurements { get; set; }
+    [JsonPropertyName("curves")] public List<Sample> Curves { get; set; }
+    [JsonPropertyName("polygons")] public List<Trace> Polygons { get; set; }
+    [JsonPropertyName("angles")] public List<Measurement> Angles { get; set; }
 }

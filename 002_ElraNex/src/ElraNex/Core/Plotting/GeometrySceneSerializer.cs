@@ -23,29 +23,29 @@ public static class GeometrySceneSerializer
         ArgumentNullException.ThrowIfNull(scene);
 
         var document = new Workbook();
-        document.SetRevision(CurrentVersion);
-        var bounds = new ValueRange();
-        bounds.SetLowerLimit(scene.Viewport.XMin);
-        bounds.SetUpperLimit(scene.Viewport.XMax);
-        bounds.SetLowerOverride(scene.Viewport.YMin);
-        bounds.SetUpperOverride(scene.Viewport.YMax);
-        document.SetBounds(bounds);
-        document.Annotations = scene.Points.Select(Map).ToList();
-        document.Styles = scene.Segments.Select(Map).ToList();
-        document.FallbackStyles = scene.Vectors.Select(Map).ToList();
+        document.SetVersion(CurrentVersion);
+        var viewport = new ValueRange();
+        viewport.SetXMin(scene.Viewport.XMin);
+        viewport.SetXMax(scene.Viewport.XMax);
+        viewport.SetYMin(scene.Viewport.YMin);
+        viewport.SetYMax(scene.Viewport.YMax);
+        document.SetViewport(viewport);
+        document.Points = scene.Points.Select(Map).ToList();
+        document.Segments = scene.Segments.Select(Map).ToList();
+        document.Vectors = scene.Vectors.Select(Map).ToList();
         // Each stroke becomes one flat list. Points (1,2) and (3,4) are stored as [1,2,3,4].
-        document.SeriesValues = scene.Strokes.Select(stroke => stroke.Points.SelectMany(point => new[] { point.X, point.Y }).ToList()).ToList();
-        document.Markers = scene.Strokes.Select(stroke => Map(stroke.StrokeStyle)).ToList();
-        document.SetFlags(scene.Strokes.Any(stroke => stroke.Locked) ? scene.Strokes.Select(stroke => stroke.Locked ? true : (bool?)null).ToList() : null);
-        document.SetFlags(scene.Strokes.Any(stroke => stroke.GroupId != null) ? scene.Strokes.Select(stroke => stroke.GroupId).ToList() : null);
-        document.SetFlags(scene.Strokes.Any(stroke => !string.IsNullOrEmpty(stroke.Label)) ? scene.Strokes.Select(stroke => string.IsNullOrEmpty(stroke.Label) ? null : stroke.Label).ToList() : null);
-        document.SetFlags(scene.Strokes.Any(stroke => stroke.LabelOffset != null) ? scene.Strokes.Select(stroke => stroke.LabelOffset?.X).ToList() : null);
-        document.SetOffsets(scene.Strokes.Any(stroke => stroke.LabelOffset != null) ? scene.Strokes.Select(stroke => stroke.LabelOffset?.Y).ToList() : null);
-        document.Labels = scene.Curves.Select(Map).ToList();
+        document.Strokes = scene.Strokes.Select(stroke => stroke.Points.SelectMany(point => new[] { point.X, point.Y }).ToList()).ToList();
+        document.StrokeStyles = scene.Strokes.Select(stroke => Map(stroke.StrokeStyle)).ToList();
+        document.SetStrokeLocked(scene.Strokes.Any(stroke => stroke.Locked) ? scene.Strokes.Select(stroke => stroke.Locked ? true : (bool?)null).ToList() : null);
+        document.SetStrokeGroupIds(scene.Strokes.Any(stroke => stroke.GroupId != null) ? scene.Strokes.Select(stroke => stroke.GroupId).ToList() : null);
+        document.SetStrokeLabels(scene.Strokes.Any(stroke => !string.IsNullOrEmpty(stroke.Label)) ? scene.Strokes.Select(stroke => string.IsNullOrEmpty(stroke.Label) ? null : stroke.Label).ToList() : null);
+        document.SetStrokeLabelOffsetX(scene.Strokes.Any(stroke => stroke.LabelOffset != null) ? scene.Strokes.Select(stroke => stroke.LabelOffset?.X).ToList() : null);
+        document.SetStrokeLabelOffsetY(scene.Strokes.Any(stroke => stroke.LabelOffset != null) ? scene.Strokes.Select(stroke => stroke.LabelOffset?.Y).ToList() : null);
+        document.Curves = scene.Curves.Select(Map).ToList();
         // Empty polygon and angle collections are written as null. The loader reads null as empty,
         // so both forms load the same way.
-        document.Traces = scene.Polygons.Count == 0 ? null : scene.Polygons.Select(Map).ToList();
-        document.Measurements = scene.Angles.Count == 0 ? null : scene.Angles.Select(Map).ToList();
+        document.Polygons = scene.Polygons.Count == 0 ? null : scene.Polygons.Select(Map).ToList();
+        document.Angles = scene.Angles.Count == 0 ? null : scene.Angles.Select(Map).ToList();
 
         return JsonSerializer.Serialize(document, DrawingJsonContext.Default.DiagramTypeInfo);
     }
@@ -79,26 +79,26 @@ public static class GeometrySceneSerializer
     private static GeometryScene Map(Workbook document)
     {
         // A document without bounds gets a square viewport from -10 to 10 on both axes.
-        GraphViewport viewport = document.GetBounds() is { } viewportDoc
-            ? new GraphViewport(viewportDoc.GetLowerLimit(), viewportDoc.GetUpperLimit(), viewportDoc.GetLowerOverride(), viewportDoc.GetUpperOverride())
+        GraphViewport viewport = document.GetViewport() is { } viewportDoc
+            ? new GraphViewport(viewportDoc.GetXMin(), viewportDoc.GetXMax(), viewportDoc.GetYMin(), viewportDoc.GetYMax())
             : new GraphViewport(-10, 10, -10, 10);
 
-        GeometryPoint[] points = (document.Annotations ?? []).Select(Map).ToArray();
-        GeometrySegment[] segments = (document.Styles ?? []).Select(Map).ToArray();
-        GeometryVector[] vectors = (document.FallbackStyles ?? []).Select(MapVector).ToArray();
+        GeometryPoint[] points = (document.Points ?? []).Select(Map).ToArray();
+        GeometrySegment[] segments = (document.Segments ?? []).Select(Map).ToArray();
+        GeometryVector[] vectors = (document.Vectors ?? []).Select(MapVector).ToArray();
         // Null stroke entries are skipped, so this list can end up shorter than the stored stroke
         // array.
         List<GeometryStroke> strokes = [];
-        List<Options3> strokeStyles = document.Markers ?? [];
-        List<bool?> strokeLocks = document.GetFlags() ?? [];
-        List<Guid?> strokeGroups = document.GetIds() ?? [];
-        List<string?> strokeLabels = document.GetNames() ?? [];
-        List<double?> strokeOffsetXs = document.GetThresholds() ?? [];
-        List<double?> strokeOffsetYs = document.GetOffsets() ?? [];
+        List<Options3> strokeStyles = document.StrokeStyles ?? [];
+        List<bool?> strokeLocks = document.GetStrokeLocked() ?? [];
+        List<Guid?> strokeGroups = document.GetStrokeGroupIds() ?? [];
+        List<string?> strokeLabels = document.GetStrokeLabels() ?? [];
+        List<double?> strokeOffsetXs = document.GetStrokeLabelOffsetX() ?? [];
+        List<double?> strokeOffsetYs = document.GetStrokeLabelOffsetY() ?? [];
         // The stroke index moves in step with the stored array, not with the strokes kept, so the
         // parallel style, lock, group, label and offset lists stay aligned.
         int strokeIndex = 0;
-        foreach (List<double>? strokeDoc in document.SeriesValues ?? [])
+        foreach (List<double>? strokeDoc in document.Strokes ?? [])
         {
             if (strokeDoc is null)
             {
@@ -118,7 +118,7 @@ public static class GeometrySceneSerializer
 
             // Any parallel list may be shorter than the stroke array or missing. An absent entry
             // falls back to the default style, unlocked, no group, no label and no offset.
-            GeometryStrokeStyle style = strokeIndex < strokeStyles.Count && strokeStyles[strokeIndex] is { } sd ? Map(sd.GetIsActive(), sd.GetIsReadOnly(), sd.GetMode(), sd.GetIsHidden()) : default;
+            GeometryStrokeStyle style = strokeIndex < strokeStyles.Count && strokeStyles[strokeIndex] is { } sd ? Map(sd.GetDashed(), sd.GetThick(), sd.GetColor(), sd.GetThin()) : default;
             bool locked = strokeIndex < strokeLocks.Count && strokeLocks[strokeIndex] == true;
             Guid? group = strokeIndex < strokeGroups.Count ? strokeGroups[strokeIndex] : null;
             string? label = strokeIndex < strokeLabels.Count ? strokeLabels[strokeIndex] : null;
@@ -130,8 +130,8 @@ public static class GeometrySceneSerializer
 
         // Curves of an unknown kind are removed before mapping, because the curve mapper casts the
         // kind without checking it.
-        var curves = (document.Labels ?? [])
-            .Where(curve => Enum.IsDefined(typeof(GeometryCurveKind), curve.GetPriority()))
+        var curves = (document.Curves ?? [])
+            .Where(curve => Enum.IsDefined(typeof(GeometryCurveKind), curve.GetKind()))
             .Select(Map)
             .ToArray();
 
@@ -145,11 +145,11 @@ public static class GeometrySceneSerializer
             .ToArray();
 
         var polygons = new List<GeometryPolygon>();
-        foreach (Trace? polygon in document.Traces ?? [])
+        foreach (Trace? polygon in document.Polygons ?? [])
         {
             // A polygon needs at least six numbers, which is three vertices. Null polygons and
             // polygons with null or shorter value lists are skipped.
-            if (polygon?.GetValues() is not { Count: >= 6 } flat)
+            if (polygon?.GetVertices() is not { Count: >= 6 } flat)
             {
                 continue;
             }
@@ -166,13 +166,13 @@ public static class GeometrySceneSerializer
             }
 
             // Colour numbers outside the enum fall back to Automatic rather than failing the load.
-            GeometrySegmentColor color = Enum.IsDefined(typeof(GeometrySegmentColor), polygon.GetIndex())
-                ? (GeometrySegmentColor)polygon.GetIndex()
+            GeometrySegmentColor color = Enum.IsDefined(typeof(GeometrySegmentColor), polygon.GetColor())
+                ? (GeometrySegmentColor)polygon.GetColor()
                 : GeometrySegmentColor.Automatic;
-            polygons.Add(new GeometryPolygon(vertices, color, polygon.GetTraceId()));
+            polygons.Add(new GeometryPolygon(vertices, color, polygon.GetGroupId()));
         }
 
-        GeometryAngle[] angles = (document.Measurements ?? []).Select(Map).ToArray();
+        GeometryAngle[] angles = (document.Angles ?? []).Select(Map).ToArray();
 
         // This runs after orphaned controls have been removed and after the curves are final, so
         // it only works with controls whose curve exists.
@@ -191,10 +191,10 @@ public static class GeometrySceneSerializer
     private static Options3 Map(GeometryStrokeStyle style)
     {
         var doc = new Options3();
-        doc.SetIsActive(style.Dashed);
-        doc.SetIsReadOnly(style.Thick);
-        doc.SetMode((int)style.Color);
-        doc.SetIsHidden(style.Thin);
+        doc.SetDashed(style.Dashed);
+        doc.SetThick(style.Thick);
+        doc.SetColor((int)style.Color);
+        doc.SetThin(style.Thin);
         return doc;
     }
 
@@ -215,82 +215,82 @@ public static class GeometrySceneSerializer
     private static Annotation Map(GeometryPoint point)
     {
         var doc = new Annotation();
-        doc.SetStartValue(point.X);
-        doc.SetEndValue(point.Y);
-        doc.SetTitle(point.Label ?? string.Empty);
-        doc.SetIsVisible(point.AttachedCurveId);
-        doc.SetRank((int)point.Role);
-        doc.SetIsVisible(point.Locked ? true : (bool?)null);
-        doc.SetIsVisible(point.LabelOffset?.X);
-        doc.SetMaximumOverride(point.LabelOffset?.Y);
-        doc.SetCaption(string.IsNullOrEmpty(point.IntersectionKey) ? null : point.IntersectionKey);
-        doc.SetMaximumOverride(point.GroupId);
+        doc.SetX(point.X);
+        doc.SetY(point.Y);
+        doc.SetLabel(point.Label ?? string.Empty);
+        doc.SetAttachedCurveId(point.AttachedCurveId);
+        doc.SetRole((int)point.Role);
+        doc.SetLocked(point.Locked ? true : (bool?)null);
+        doc.SetLabelOffsetX(point.LabelOffset?.X);
+        doc.SetLabelOffsetY(point.LabelOffset?.Y);
+        doc.SetIntersectionKey(string.IsNullOrEmpty(point.IntersectionKey) ? null : point.IntersectionKey);
+        doc.SetGroupId(point.GroupId);
         return doc;
     }
 
     private static Options2 Map(GeometrySegment segment)
     {
         var doc = new Options2();
-        doc.SetOriginX(segment.X1);
-        doc.SetOriginY(segment.Y1);
-        doc.SetScale(segment.X2);
-        doc.SetRotation(segment.Y2);
+        doc.SetX1(segment.X1);
+        doc.SetY1(segment.Y1);
+        doc.SetX2(segment.X2);
+        doc.SetY2(segment.Y2);
         doc.SetLabel(segment.Label ?? string.Empty);
-        doc.SetIsLocked(segment.Dashed);
-        doc.SetIsHidden(segment.Thick);
-        doc.SetZOrder((int)segment.Color);
-        doc.SetIsSelected(segment.Thin);
-        doc.SetColorKey(segment.Infinite ? true : (bool?)null);
-        doc.SetIsDefault(segment.Locked ? true : (bool?)null);
-        doc.SetColorKey(segment.LabelOffset?.X);
-        doc.SetIsDefault(segment.LabelOffset?.Y);
-        doc.SetColorKey(segment.GroupId);
+        doc.SetDashed(segment.Dashed);
+        doc.SetThick(segment.Thick);
+        doc.SetColor((int)segment.Color);
+        doc.SetThin(segment.Thin);
+        doc.SetInfinite(segment.Infinite ? true : (bool?)null);
+        doc.SetLocked(segment.Locked ? true : (bool?)null);
+        doc.SetLabelOffsetX(segment.LabelOffset?.X);
+        doc.SetLabelOffsetY(segment.LabelOffset?.Y);
+        doc.SetGroupId(segment.GroupId);
         return doc;
     }
 
     private static Options2 Map(GeometryVector vector)
     {
         var doc = new Options2();
-        doc.SetOriginX(vector.X1);
-        doc.SetOriginY(vector.Y1);
-        doc.SetScale(vector.X2);
-        doc.SetRotation(vector.Y2);
+        doc.SetX1(vector.X1);
+        doc.SetY1(vector.Y1);
+        doc.SetX2(vector.X2);
+        doc.SetY2(vector.Y2);
         doc.SetLabel(vector.Label ?? string.Empty);
-        doc.SetIsLocked(vector.StrokeStyle.Dashed);
-        doc.SetIsHidden(vector.StrokeStyle.Thick);
-        doc.SetZOrder((int)vector.StrokeStyle.Color);
-        doc.SetIsSelected(vector.StrokeStyle.Thin);
-        doc.SetIsDefault(vector.Locked ? true : (bool?)null);
-        doc.SetColorKey(vector.LabelOffset?.X);
-        doc.SetIsDefault(vector.LabelOffset?.Y);
-        doc.SetColorKey(vector.GroupId);
+        doc.SetDashed(vector.StrokeStyle.Dashed);
+        doc.SetThick(vector.StrokeStyle.Thick);
+        doc.SetColor((int)vector.StrokeStyle.Color);
+        doc.SetThin(vector.StrokeStyle.Thin);
+        doc.SetLocked(vector.Locked ? true : (bool?)null);
+        doc.SetLabelOffsetX(vector.LabelOffset?.X);
+        doc.SetLabelOffsetY(vector.LabelOffset?.Y);
+        doc.SetGroupId(vector.GroupId);
         return doc;
     }
 
     private static Trace Map(GeometryPolygon polygon)
     {
         var doc = new Trace();
-        doc.SetValues(polygon.Vertices.SelectMany(vertex => new[] { vertex.X, vertex.Y }).ToList());
-        doc.SetIndex((int)polygon.Color);
-        doc.SetTraceId(polygon.GroupId);
+        doc.SetVertices(polygon.Vertices.SelectMany(vertex => new[] { vertex.X, vertex.Y }).ToList());
+        doc.SetColor((int)polygon.Color);
+        doc.SetGroupId(polygon.GroupId);
         return doc;
     }
 
     private static Measurement Map(GeometryAngle angle)
     {
         var doc = new Measurement();
-        doc.SetMean(angle.VertexX);
-        doc.SetVariance(angle.VertexY);
-        doc.SetMinimum(angle.Arm1X);
-        doc.SetMaximum(angle.Arm1Y);
-        doc.SetTotal(angle.Arm2X);
-        doc.SetWeight(angle.Arm2Y);
-        doc.SetIsValid(angle.Reflex ? true : (bool?)null);
-        doc.SetNote(string.IsNullOrEmpty(angle.Label) ? null : angle.Label);
-        doc.SetIsPinned(angle.Locked ? true : (bool?)null);
-        doc.SetIsValid(angle.LabelOffset?.X);
-        doc.SetIsPinned(angle.LabelOffset?.Y);
-        doc.SetIsValid(angle.GroupId);
+        doc.SetVertexX(angle.VertexX);
+        doc.SetVertexY(angle.VertexY);
+        doc.SetArm1X(angle.Arm1X);
+        doc.SetArm1Y(angle.Arm1Y);
+        doc.SetArm2X(angle.Arm2X);
+        doc.SetArm2Y(angle.Arm2Y);
+        doc.SetReflex(angle.Reflex ? true : (bool?)null);
+        doc.SetLabel(string.IsNullOrEmpty(angle.Label) ? null : angle.Label);
+        doc.SetLocked(angle.Locked ? true : (bool?)null);
+        doc.SetLabelOffsetX(angle.LabelOffset?.X);
+        doc.SetLabelOffsetY(angle.LabelOffset?.Y);
+        doc.SetGroupId(angle.GroupId);
         return doc;
     }
 
@@ -298,108 +298,108 @@ public static class GeometrySceneSerializer
     /// An undefined role number loads as a normal point.
     /// </summary>
     private static GeometryPoint Map(Annotation doc) => new(
-        X: doc.GetStartValue(),
-        Y: doc.GetEndValue(),
-        Label: doc.GetTitle() ?? string.Empty,
-        Locked: doc.GetIsVisible() == true,
-        Role: Enum.IsDefined(typeof(GeometryPointRole), doc.GetRank()) ? (GeometryPointRole)doc.GetRank() : GeometryPointRole.Normal,
-        AttachedCurveId: doc.GetSourceId(),
-        LabelOffset: doc.GetMinimumOverride() is { } lox && doc.GetMaximumOverride() is { } loy ? new GeometryLabelOffset(lox, loy) : null,
-        IntersectionKey: string.IsNullOrEmpty(doc.GetCaption()) ? null : doc.GetCaption(),
-        GroupId: doc.GetTargetId());
+        X: doc.GetX(),
+        Y: doc.GetY(),
+        Label: doc.GetLabel() ?? string.Empty,
+        Locked: doc.GetLocked() == true,
+        Role: Enum.IsDefined(typeof(GeometryPointRole), doc.GetRole()) ? (GeometryPointRole)doc.GetRole() : GeometryPointRole.Normal,
+        AttachedCurveId: doc.GetAttachedCurveId(),
+        LabelOffset: doc.GetLabelOffsetX() is { } lox && doc.GetLabelOffsetY() is { } loy ? new GeometryLabelOffset(lox, loy) : null,
+        IntersectionKey: string.IsNullOrEmpty(doc.GetIntersectionKey()) ? null : doc.GetIntersectionKey(),
+        GroupId: doc.GetGroupId());
 
     private static GeometrySegment Map(Options2 doc) => new(
-        X1: doc.GetOriginX(),
-        Y1: doc.GetOriginY(),
-        X2: doc.GetScale(),
-        Y2: doc.GetRotation(),
+        X1: doc.GetX1(),
+        Y1: doc.GetY1(),
+        X2: doc.GetX2(),
+        Y2: doc.GetY2(),
         Label: doc.GetLabel() ?? string.Empty,
-        Dashed: doc.GetIsLocked(),
-        Thick: doc.GetIsHidden(),
-        Color: Enum.IsDefined(typeof(GeometrySegmentColor), doc.GetZOrder()) ? (GeometrySegmentColor)doc.GetZOrder() : GeometrySegmentColor.Automatic,
-        Thin: doc.GetIsSelected(),
-        Infinite: doc.GetIsEnabled() == true,
-        Locked: doc.GetIsDefault() == true,
-        LabelOffset: doc.GetOpacity() is { } lox && doc.GetLineWidth() is { } loy ? new GeometryLabelOffset(lox, loy) : null,
-        GroupId: doc.GetColorKey());
+        Dashed: doc.GetDashed(),
+        Thick: doc.GetThick(),
+        Color: Enum.IsDefined(typeof(GeometrySegmentColor), doc.GetColor()) ? (GeometrySegmentColor)doc.GetColor() : GeometrySegmentColor.Automatic,
+        Thin: doc.GetThin(),
+        Infinite: doc.GetInfinite() == true,
+        Locked: doc.GetLocked() == true,
+        LabelOffset: doc.GetLabelOffsetX() is { } lox && doc.GetLabelOffsetY() is { } loy ? new GeometryLabelOffset(lox, loy) : null,
+        GroupId: doc.GetGroupId());
 
     private static GeometryVector MapVector(Options2 doc) => new(
-        X1: doc.GetOriginX(),
-        Y1: doc.GetOriginY(),
-        X2: doc.GetScale(),
-        Y2: doc.GetRotation(),
+        X1: doc.GetX1(),
+        Y1: doc.GetY1(),
+        X2: doc.GetX2(),
+        Y2: doc.GetY2(),
         Label: doc.GetLabel() ?? string.Empty,
-        StrokeStyle: Map(doc.GetIsLocked(), doc.GetIsHidden(), doc.GetZOrder(), doc.GetIsSelected()),
-        Locked: doc.GetIsDefault() == true,
-        LabelOffset: doc.GetOpacity() is { } vlox && doc.GetLineWidth() is { } vloy ? new GeometryLabelOffset(vlox, vloy) : null,
-        GroupId: doc.GetColorKey());
+        StrokeStyle: Map(doc.GetDashed(), doc.GetThick(), doc.GetColor(), doc.GetThin()),
+        Locked: doc.GetLocked() == true,
+        LabelOffset: doc.GetLabelOffsetX() is { } vlox && doc.GetLabelOffsetY() is { } vloy ? new GeometryLabelOffset(vlox, vloy) : null,
+        GroupId: doc.GetGroupId());
 
     private static GeometryAngle Map(Measurement doc) => new(
-        VertexX: doc.GetMean(),
-        VertexY: doc.GetVariance(),
-        Arm1X: doc.GetMinimum(),
-        Arm1Y: doc.GetMaximum(),
-        Arm2X: doc.GetTotal(),
-        Arm2Y: doc.GetWeight(),
-        Reflex: doc.GetIsValid() == true,
-        Label: doc.GetNote() ?? string.Empty,
-        Locked: doc.GetIsPinned() == true,
-        LabelOffset: Map(doc.GetTolerance(), doc.GetOffset()),
-        GroupId: doc.GetKey());
+        VertexX: doc.GetVertexX(),
+        VertexY: doc.GetVertexY(),
+        Arm1X: doc.GetArm1X(),
+        Arm1Y: doc.GetArm1Y(),
+        Arm2X: doc.GetArm2X(),
+        Arm2Y: doc.GetArm2Y(),
+        Reflex: doc.GetReflex() == true,
+        Label: doc.GetLabel() ?? string.Empty,
+        Locked: doc.GetLocked() == true,
+        LabelOffset: Map(doc.GetLabelOffsetX(), doc.GetLabelOffsetY()),
+        GroupId: doc.GetGroupId());
 
     /// <summary>
     /// The kind cast here is unchecked, so callers must filter out unknown kinds first, as the
     /// loader does.
     /// </summary>
     private static GeometryFittedCurve Map(Sample doc) => GeometryFittedCurve.From(
-        doc.GetIdentifier(),
-        (GeometryCurveKind)doc.GetPriority(),
-        doc.GetWeight(),
-        doc.GetHeight(),
-        doc.GetDepth(),
-        doc.GetLength(),
-        doc.GetRadius(),
-        doc.GetAngle(),
-        doc.GetOffset(),
-        doc.GetScale(),
-        doc.GetSpeed(),
-        doc.GetMass(),
-        doc.GetPressure(),
-        doc.GetTemperature(),
-        doc.GetVelocity(),
-        Map(doc.GetIsEnabled(), doc.GetIsVisible(), doc.GetRank(), doc.GetIsLocked()),
-        doc.GetConfirmed() == true,
-        doc.GetParentId(),
+        doc.GetId(),
+        (GeometryCurveKind)doc.GetKind(),
+        doc.GetXMin(),
+        doc.GetXMax(),
+        doc.GetA(),
+        doc.GetH(),
+        doc.GetK(),
+        doc.GetM(),
+        doc.GetQ(),
+        doc.GetRx(),
+        doc.GetRy(),
+        doc.GetOmega(),
+        doc.GetPhase(),
+        doc.GetAmp(),
+        doc.GetBaseline(),
+        Map(doc.GetDashed(), doc.GetThick(), doc.GetColor(), doc.GetThin()),
+        doc.GetLocked() == true,
+        doc.GetGroupId(),
         doc.GetLabel(),
-        Map(doc.GetMinValue(), doc.GetMaxValue()));
+        Map(doc.GetLabelOffsetX(), doc.GetLabelOffsetY()));
 
     private static Sample Map(GeometryFittedCurve curve)
     {
         var doc = new Sample();
-        doc.SetIdentifier(curve.Id);
-        doc.SetPriority((int)curve.Kind);
-        doc.SetWeight(curve.XMin);
-        doc.SetHeight(curve.XMax);
-        doc.SetDepth(curve.A);
-        doc.SetLength(curve.H);
-        doc.SetRadius(curve.K);
-        doc.SetAngle(curve.M);
-        doc.SetOffset(curve.Q);
-        doc.SetScale(curve.Rx);
-        doc.SetSpeed(curve.Ry);
-        doc.SetMass(curve.Omega);
-        doc.SetPressure(curve.Phase);
-        doc.SetTemperature(curve.Amp);
-        doc.SetVelocity(curve.Baseline);
-        doc.SetIsEnabled(curve.StrokeStyle.Dashed);
-        doc.SetIsVisible(curve.StrokeStyle.Thick);
-        doc.SetRank((int)curve.StrokeStyle.Color);
-        doc.SetIsLocked(curve.StrokeStyle.Thin);
-        doc.SetConfirmed(curve.Locked ? true : (bool?)null);
-        doc.SetParentId(curve.GroupId);
+        doc.SetId(curve.Id);
+        doc.SetKind((int)curve.Kind);
+        doc.SetXMin(curve.XMin);
+        doc.SetXMax(curve.XMax);
+        doc.SetA(curve.A);
+        doc.SetH(curve.H);
+        doc.SetK(curve.K);
+        doc.SetM(curve.M);
+        doc.SetQ(curve.Q);
+        doc.SetRx(curve.Rx);
+        doc.SetRy(curve.Ry);
+        doc.SetOmega(curve.Omega);
+        doc.SetPhase(curve.Phase);
+        doc.SetAmp(curve.Amp);
+        doc.SetBaseline(curve.Baseline);
+        doc.SetDashed(curve.StrokeStyle.Dashed);
+        doc.SetThick(curve.StrokeStyle.Thick);
+        doc.SetColor((int)curve.StrokeStyle.Color);
+        doc.SetThin(curve.StrokeStyle.Thin);
+        doc.SetLocked(curve.Locked ? true : (bool?)null);
+        doc.SetGroupId(curve.GroupId);
         doc.SetLabel(string.IsNullOrEmpty(curve.Label) ? null : curve.Label);
-        doc.SetMinValue(curve.LabelOffset?.X);
-        doc.SetMaxValue(curve.LabelOffset?.Y);
+        doc.SetLabelOffsetX(curve.LabelOffset?.X);
+        doc.SetLabelOffsetY(curve.LabelOffset?.Y);
         return doc;
     }
 }
