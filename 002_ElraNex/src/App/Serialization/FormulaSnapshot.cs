@@ -30,7 +30,7 @@ internal sealed class FormulaSnapshot
         // construction.
         Bytes = editDocumentSnapshot;
         LineIndex = activeLineIndex;
-        CaretIndex = textCaretIndex;
+        TextCaretIndex = textCaretIndex;
         CaretPath = activeStructurePath;
         CaretSlotIndex = activeStructureCaretIndex;
         Style = pendingTextStyle;
@@ -49,7 +49,7 @@ internal sealed class FormulaSnapshot
     /// <summary>
     /// Gets the text caret index.
     /// </summary>
-    public int CaretIndex { get; }
+    public int TextCaretIndex { get; }
 
     /// <summary>
     /// Gets the active structure path.

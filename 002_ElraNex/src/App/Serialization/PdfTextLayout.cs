@@ -99,7 +99,7 @@ internal static class TextLayouter
         SKFontStyle style,
         TextRunStyle run)
     {
-        SKTypeface? firstFace = null;
+        SKTypeface? lastUnmatchedFace = null;
         foreach (var candidate in TextTypography.SkiaFamilyFallbacks(family))
         {
             var typeface = SKTypeface.FromFamilyName(candidate, style);
@@ -109,13 +109,13 @@ internal static class TextLayouter
             }
             if (SatisfiesRunStyle(typeface, run))
             {
-                DisposeFallbackTypeface(firstFace);
+                DisposeFallbackTypeface(lastUnmatchedFace);
                 return typeface;
             }
-            DisposeFallbackTypeface(firstFace);
-            firstFace = typeface;
+            DisposeFallbackTypeface(lastUnmatchedFace);
+            lastUnmatchedFace = typeface;
         }
-        return firstFace;
+        return lastUnmatchedFace;
     }
 
     private static bool SatisfiesRunStyle(SKTypeface typeface, TextRunStyle run)
@@ -350,18 +350,18 @@ internal static class TextLayouter
         /// Fonts are keyed only by bold and italic, because family and size are fixed per cache.
         /// Other style fields do not change measurement.
         /// </summary>
-        private readonly Dictionary<(bool Bold, bool Italic), LoadedFont> _runs = [];
+        private readonly Dictionary<(bool Bold, bool Italic), LoadedFont> _fonts = [];
 
         public float MeasureWidth(string text, TextRunStyle style)
         {
             return text.Length == 0
                 ? 0
-                : Run(style).Font.MeasureText(text);
+                : Load(style).Font.MeasureText(text);
         }
 
         public (float Ascent, float Height) MeasureMetrics(TextRunStyle style)
         {
-            var font = Run(style).Font;
+            var font = Load(style).Font;
             var metrics = font.Metrics;
             // Skia reports ascent as negative (above the baseline), so it is negated. Faces
             // reporting under 0.5 fall back to 0.8 × size.
@@ -382,22 +382,22 @@ internal static class TextLayouter
 
         public void Dispose()
         {
-            foreach (var run in _runs.Values)
+            foreach (var font in _fonts.Values)
             {
-                run.Dispose();
+                font.Dispose();
             }
-            _runs.Clear();
+            _fonts.Clear();
         }
 
-        private LoadedFont Run(TextRunStyle style)
+        private LoadedFont Load(TextRunStyle style)
         {
             var key = (style.Bold, style.Italic);
-            if (_runs.TryGetValue(key, out var existing))
+            if (_fonts.TryGetValue(key, out var existing))
             {
                 return existing;
             }
             var created = CreateFont(family, fontSize, style);
-            _runs[key] = created;
+            _fonts[key] = created;
             return created;
         }
     }

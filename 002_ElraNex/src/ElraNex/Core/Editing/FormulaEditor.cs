@@ -146,7 +146,7 @@ public sealed partial class FormulaEditor
             _caret = new CaretPosition(line.Content, 0);
         }
 
-        _textCaret = Math.Clamp(snapshot.CaretIndex, 0, line.Text?.Length ?? 0);
+        _textCaret = Math.Clamp(snapshot.TextCaretIndex, 0, line.Text?.Length ?? 0);
         PendingTextStyle = snapshot.Style;
         Changed?.Invoke(this, EventArgs.Empty);
         HistoryChanged?.Invoke(this, EventArgs.Empty);

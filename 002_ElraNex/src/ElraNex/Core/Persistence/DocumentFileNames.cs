@@ -28,7 +28,7 @@ public static class DocumentFileNames
         // different name on another day.
         var date = (metadata.CreatedDate ?? DateOnly.FromDateTime(DateTime.Today)).ToString("yyyyMMdd");
 
-        var builder = new List<string> { title };
+        var parts = new List<string> { title };
 
         if (first is not null || last is not null)
         {
@@ -36,12 +36,12 @@ public static class DocumentFileNames
                 ? first + "_" + last
                 : first ?? last;
 
-            builder.Add("(" + author + ")");
+            parts.Add("(" + author + ")");
         }
 
-        builder.Add(date);
+        parts.Add(date);
 
-        return string.Join('_', builder);
+        return string.Join('_', parts);
     }
 
     public static string? SanitizeSegment(string? value, string? fallback)

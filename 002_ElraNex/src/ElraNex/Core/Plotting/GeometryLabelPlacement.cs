@@ -169,13 +169,13 @@ public static class GeometryLabelPlacement
         // candidate with positive clearance wins.
         var candidates = new[]
         {
-            (anchorX - textWidth - PointDefaultGapXPx, anchorY - textHeight - 2),
-            (anchorX + PointDefaultGapXPx, anchorY - textHeight - 2),
+            (anchorX - textWidth - PointDefaultGapXPx, anchorY - textHeight - PointDefaultGapAbovePx),
+            (anchorX + PointDefaultGapXPx, anchorY - textHeight - PointDefaultGapAbovePx),
             (anchorX + PointDefaultGapXPx, anchorY + 2 + 1.6),
             (anchorX - textWidth - PointDefaultGapXPx, anchorY + 2 + 1.6),
             (anchorX + PointDefaultGapXPx + 1.6, anchorY - textHeight * 0.5),
             (anchorX - textWidth - PointDefaultGapXPx - 1.6, anchorY - textHeight * 0.5),
-            (anchorX - textWidth * 0.5, anchorY - textHeight - 2 - 3.2),
+            (anchorX - textWidth * 0.5, anchorY - textHeight - PointDefaultGapAbovePx - 3.2),
             (anchorX - textWidth * 0.5, anchorY + 2 + 3.2),
             (anchorX - textWidth - 11.2, anchorY - textHeight - 8.8),
             (anchorX + 11.2, anchorY - textHeight - 8.8),
@@ -186,7 +186,7 @@ public static class GeometryLabelPlacement
         };
 
         var bestLeft = anchorX - textWidth - PointDefaultGapXPx;
-        var bestTop = anchorY - textHeight - 2;
+        var bestTop = anchorY - textHeight - PointDefaultGapAbovePx;
         // Starting at negative infinity lets the first candidate replace the default. The strict
         // comparison below keeps the earliest candidate on ties.
         var bestClearance = double.NegativeInfinity;
@@ -353,7 +353,7 @@ public static class GeometryLabelPlacement
 
         foreach (var stroke in scene.Strokes)
         {
-            // The value passed as vertexStepPx becomes each sample's obstacle radius. Freehand
+            // The value passed as obstacleRadiusPx becomes each sample's obstacle radius. Freehand
             // strokes therefore reserve 10 px around the line, against 5 px for fitted curves.
             AddSampledCurveObstacles(
                 obstacles,
@@ -366,7 +366,7 @@ public static class GeometryLabelPlacement
                 xMax,
                 yMin,
                 yMax,
-                vertexStepPx: PointPadlockOffsetXPx);
+                obstacleRadiusPx: PointPadlockOffsetXPx);
         }
 
         if (includeLockIcons)
@@ -493,7 +493,7 @@ public static class GeometryLabelPlacement
         double plotLeft, double plotTop, double plotWidth, double plotHeight,
         double xMin, double xMax, double yMin, double yMax)
     {
-        const double step = 8;
+        const double obstacleRadiusPx = 8;
         foreach (var seg in scene.Segments)
         {
             if (!seg.Infinite)
@@ -509,7 +509,7 @@ public static class GeometryLabelPlacement
                 var pts = new[] { (part.X1, part.Y1), (part.X2, part.Y2) };
                 // Each part is a two-point polyline, sampled like a curve with an 8 px obstacle
                 // radius.
-                AddSampledCurveObstacles(obstacles, pts, plotLeft, plotTop, plotWidth, plotHeight, xMin, xMax, yMin, yMax, step);
+                AddSampledCurveObstacles(obstacles, pts, plotLeft, plotTop, plotWidth, plotHeight, xMin, xMax, yMin, yMax, obstacleRadiusPx);
             }
         }
     }
@@ -525,7 +525,7 @@ public static class GeometryLabelPlacement
         double xMax,
         double yMin,
         double yMax,
-        double vertexStepPx = CurveObstacleRadiusPx)
+        double obstacleRadiusPx = CurveObstacleRadiusPx)
     {
         if (mathPoints.Count == 0)
         {
@@ -536,7 +536,7 @@ public static class GeometryLabelPlacement
         var prevY = MapY(mathPoints[0].Y, plotTop, plotHeight, yMin, yMax);
         // The first vertex is added separately because the loop below only adds the far end of
         // each piece.
-        obstacles.Add(new GeometryVectorLabel.Obstacle(prevX, prevY, vertexStepPx));
+        obstacles.Add(new GeometryVectorLabel.Obstacle(prevX, prevY, obstacleRadiusPx));
 
         for (var i = 1; i < mathPoints.Count; i++)
         {
@@ -553,7 +553,7 @@ public static class GeometryLabelPlacement
             for (var s = 1; s <= steps; s++)
             {
                 var t = s / (double)steps;
-                obstacles.Add(new GeometryVectorLabel.Obstacle(prevX + dx * t, prevY + dy * t, vertexStepPx));
+                obstacles.Add(new GeometryVectorLabel.Obstacle(prevX + dx * t, prevY + dy * t, obstacleRadiusPx));
             }
 
             prevX = cx;
@@ -654,20 +654,19 @@ public static class GeometryLabelPlacement
     public static bool ShouldDrawLeader(double anchorX, double anchorY, double labelX, double labelY)
     {
         // A leader is drawn at 48 px or more. Example: dx = 30, dy = 40 → 50 px, so true.
-        const double minDistPx = 48;
         var dx = labelX - anchorX;
         var dy = labelY - anchorY;
-        return dx * dx + dy * dy >= minDistPx * minDistPx;
+        return dx * dx + dy * dy >= GeometryLabelOffset.LeaderThresholdPx * GeometryLabelOffset.LeaderThresholdPx;
     }
 
     public static GeometryLabelOffset OffsetFromPointTopLeft(GeometryPoint point, double topLeftMathX, double topLeftMathY) =>
-        new GeometryLabelOffset(topLeftMathX - point.X, topLeftMathY - point.Y).Clamped(4);
+        new GeometryLabelOffset(topLeftMathX - point.X, topLeftMathY - point.Y).Clamped();
 
     public static GeometryLabelOffset OffsetFromEdgeCenter(double x1, double y1, double x2, double y2, double centerMathX, double centerMathY)
     {
         var midX = (x1 + x2) * 0.5;
         var midY = (y1 + y2) * 0.5;
-        return new GeometryLabelOffset(centerMathX - midX, centerMathY - midY).Clamped(4);
+        return new GeometryLabelOffset(centerMathX - midX, centerMathY - midY).Clamped();
     }
 
     public static GeometryLabelTargetKind HitTest(
@@ -874,7 +873,7 @@ public static class GeometryLabelPlacement
             }
         }
 
-        HitTestStateLabels(
+        HitTestCurveAndStrokeLabels(
             scene,
             plotX,
             plotY,
@@ -914,7 +913,7 @@ public static class GeometryLabelPlacement
         }
     }
 
-    private static void HitTestStateLabels(
+    private static void HitTestCurveAndStrokeLabels(
         GeometryScene scene,
         double plotX,
         double plotY,
@@ -967,7 +966,7 @@ public static class GeometryLabelPlacement
 
         void TryHitFunctionLabel(
             GeometryLabelTargetKind kind,
-            int strokeIndex,
+            int index,
             double mathX,
             double mathY,
             string? label,
@@ -1005,7 +1004,7 @@ public static class GeometryLabelPlacement
             }
 
             var d = DistancePointToRect(plotX, plotY, tlx, tly, tw, th);
-            applyHit(kind, strokeIndex, d);
+            applyHit(kind, index, d);
         }
     }
 

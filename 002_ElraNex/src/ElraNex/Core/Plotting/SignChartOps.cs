@@ -307,7 +307,7 @@ public static class SignChartOps
     {
         // One more than the zero count, which is the length RemapInterval builds; its last slot
         // reads the old rightmost interval.
-        var editedZeroCount = source.Zeros.Count + 1;
+        var intervalCount = source.Zeros.Count + 1;
         var zeros = source.Zeros.ToList();
         var originalZero = zeros[editedIndex];
         // Moved zeros are kept inside [0.02, 0.98], the same band AddZero uses for its insertion
@@ -326,11 +326,11 @@ public static class SignChartOps
         var oldIndices = sorted.Select(t => t.OldIndex).ToList();
         var factors = source.Factors
             .Select(f => new SignChartFactor(f.Label,
-                RemapInterval(f.IntervalSigns, oldIndices, editedZeroCount),
+                RemapInterval(f.IntervalSigns, oldIndices, intervalCount),
                 RemapColumn(f.ColumnMarks, oldIndices)))
             .ToList();
 
-        var productSigns = RemapInterval(source.ProductSigns, oldIndices, editedZeroCount);
+        var productSigns = RemapInterval(source.ProductSigns, oldIndices, intervalCount);
         var productColumnMarks = RemapColumn(source.ProductColumnMarks, oldIndices);
         var newEditedIndex = sorted.FindIndex(t => t.OldIndex == editedIndex);
 
@@ -348,7 +348,7 @@ public static class SignChartOps
     /// intervals s0..s3; moving A past C gives oldIndices [1, 2, 0] and intervals [s1, s2, s0, s3].
     /// Clamping keeps a short source row from throwing.
     /// </summary>
-    private static IReadOnlyList<SignMark> RemapInterval(IReadOnlyList<SignMark> source, IReadOnlyList<int> oldIndices, int editedZeroCount)
+    private static IReadOnlyList<SignMark> RemapInterval(IReadOnlyList<SignMark> source, IReadOnlyList<int> oldIndices, int intervalCount)
     {
         var result = new SignMark[oldIndices.Count + 1];
         for (var i = 0; i < oldIndices.Count; i++)
@@ -357,7 +357,7 @@ public static class SignChartOps
             result[i] = source[Math.Clamp(oldGap, 0, source.Count - 1)];
         }
 
-        result[oldIndices.Count] = source[Math.Clamp(editedZeroCount - 1, 0, source.Count - 1)];
+        result[oldIndices.Count] = source[Math.Clamp(intervalCount - 1, 0, source.Count - 1)];
         return result;
     }
 
