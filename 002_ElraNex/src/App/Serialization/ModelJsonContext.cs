@@ -14,6 +14,4 @@ namespace App.Serialization;
 [JsonSerializable(typeof(PullResponse), TypeInfoPropertyName = "PullResponseTypeInfo")]
 internal partial class ModelJsonContext : JsonSerializerContext
 {
-    /// <summary>The callers ask for the shared instance through a method.</summary>
-    public static ModelJsonContext GetDefault() => Default;
 }

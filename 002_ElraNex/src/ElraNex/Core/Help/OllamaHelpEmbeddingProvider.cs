@@ -39,14 +39,14 @@ public sealed class OllamaHelpEmbeddingProvider : IHelpEmbeddingProvider
         using HttpResponseMessage response = await http.PostAsJsonAsync(
             new Uri(OllamaFormulaOcr.BaseAddress, "api/embed"),
             request,
-            ModelJsonContext.GetDefault().EmbedRequestTypeInfo,
+            ModelJsonContext.Default.EmbedRequestTypeInfo,
             cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
             return null;
         }
         EmbedResponse? reply = await response.Content.ReadFromJsonAsync(
-            ModelJsonContext.GetDefault().EmbedResponseTypeInfo, cancellationToken).ConfigureAwait(false);
+            ModelJsonContext.Default.EmbedResponseTypeInfo, cancellationToken).ConfigureAwait(false);
         List<float[]>? vectors = reply?.Embeddings;
         // Null unless there is exactly one vector per input text, so callers can pair vectors with
         // texts by index.
@@ -69,7 +69,7 @@ public sealed class OllamaHelpEmbeddingProvider : IHelpEmbeddingProvider
             {
                 GraffettaEmbeddingCache? cached = JsonSerializer.Deserialize(
                     await File.ReadAllTextAsync(cachePath, cancellationToken).ConfigureAwait(false),
-                    ModelJsonContext.GetDefault().EmbeddingCacheTypeInfo);
+                    ModelJsonContext.Default.EmbeddingCacheTypeInfo);
                 // Any mismatch in model, hash or vector count falls through to a full recompute
                 // that overwrites the file.
                 if (cached is not null
@@ -106,7 +106,7 @@ public sealed class OllamaHelpEmbeddingProvider : IHelpEmbeddingProvider
             Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
             string json = JsonSerializer.Serialize(
                 new GraffettaEmbeddingCache { Model = provider.ModelName, Hash = hash, Vectors = vectors },
-                ModelJsonContext.GetDefault().EmbeddingCacheTypeInfo);
+                ModelJsonContext.Default.EmbeddingCacheTypeInfo);
             await File.WriteAllTextAsync(cachePath, json, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception writeError) when (writeError is IOException or UnauthorizedAccessException)

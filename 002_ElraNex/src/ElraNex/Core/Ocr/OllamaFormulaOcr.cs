@@ -75,13 +75,13 @@ public static class OllamaFormulaOcr
         using HttpResponseMessage response = await Http.PostAsJsonAsync(
             new Uri(BaseAddress, "api/chat"),
             request,
-            ModelJsonContext.GetDefault().ChatRequestTypeInfo,
+            ModelJsonContext.Default.ChatRequestTypeInfo,
             cancellationToken).ConfigureAwait(false);
         string body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         ChatResponse? reply = null;
         try
         {
-            reply = JsonSerializer.Deserialize(body, ModelJsonContext.GetDefault().ChatResponseTypeInfo);
+            reply = JsonSerializer.Deserialize(body, ModelJsonContext.Default.ChatResponseTypeInfo);
         }
         catch (JsonException) when (!response.IsSuccessStatusCode)
         {
