@@ -2570,7 +2570,7 @@ public sealed partial class GeometryDrawControl : Control
         // Radius in math units: 28 px, but never below 0.9 units. Example: 20 units over 400 px is
         // 0.05 units per px, giving 1.4 units.
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var arcRadiusMath = Math.Max(GeometryAngles.DefaultArcRadiusMath, 28 * mathPerPixelX);
         var arcTolerance = hitTolerance > 0 ? hitTolerance : arcRadiusMath * 0.35;
 
         var best = -1;
@@ -3329,7 +3329,7 @@ public sealed partial class GeometryDrawControl : Control
         // units over 2000 px is 0.01 units per px. 28 × 0.01 = 0.28 is raised to 0.9, which is 90
         // px on screen.
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var arcRadiusMath = Math.Max(GeometryAngles.DefaultArcRadiusMath, 28 * mathPerPixelX);
         var radiusPx = arcRadiusMath / mathPerPixelX;
 
         var fillBrush = new SolidColorBrush(Color.FromArgb(48, 31, 106, 165));
@@ -3455,7 +3455,7 @@ public sealed partial class GeometryDrawControl : Control
         }
 
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var arcRadiusMath = Math.Max(GeometryAngles.DefaultArcRadiusMath, 28 * mathPerPixelX);
         var radiusPx = arcRadiusMath / mathPerPixelX;
 
         // Faint pastel wedges — same soft cyan tone as the live angle preview, labelled by index.
@@ -3517,7 +3517,7 @@ public sealed partial class GeometryDrawControl : Control
         double yMax)
     {
         var mathPerPixelX = (xMax - xMin) / Math.Max(1, plot.Width);
-        var arcRadiusMath = Math.Max(0.9, 28 * mathPerPixelX);
+        var arcRadiusMath = Math.Max(GeometryAngles.DefaultArcRadiusMath, 28 * mathPerPixelX);
         var radiusPx = arcRadiusMath / mathPerPixelX;
         var previewFill = new SolidColorBrush(Color.FromArgb(36, 31, 106, 165));
         var previewStroke = new Pen(

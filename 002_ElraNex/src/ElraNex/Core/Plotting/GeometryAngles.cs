@@ -18,7 +18,7 @@ public static partial class GeometryAngles
     /// <summary>Default arc radius in math units (before px scaling at draw time).</summary>
     public const double DefaultArcRadiusMath = 0.9;
 
-    /// <summary>Default measure label size at the reference plot width (blueprint slice 15).</summary>
+    /// <summary>Default measure label size at the reference plot width.</summary>
     public const double MeasureLabelFontSizePx = 11;
 
     /// <summary>Gap between the arc stroke edge and the measure label, on-screen px.</summary>
@@ -67,7 +67,7 @@ public static partial class GeometryAngles
         var text = (raw ?? string.Empty).Trim();
         if (text.Length == 0)
             return string.Empty;
-        // Formula mode (blueprint slice 17): preserve the raw entry, including LaTeX.
+        // Formula mode: preserve the raw entry, including LaTeX.
         if (GeometryLabelText.IsFormula(text))
             return text;
 
@@ -275,7 +275,7 @@ public static partial class GeometryAngles
     }
 
     /// <summary>Same vertex + same drawn sector (by sweep and bisector), not just matching arms.</summary>
-    public static bool MatchesWedge(GeometryAngle angle, AngleWedge wedge, double tolerance = 1e-6)
+    public static bool MatchesWedge(GeometryAngle angle, AngleWedge wedge, double tolerance = DefaultCoordTolerance)
     {
         // The vertex uses the caller's tolerance, but the sector comparison uses a fixed 1e-3 rad.
         if (!IsNear(angle.VertexX, angle.VertexY, wedge.VertexX, wedge.VertexY, tolerance))
@@ -287,7 +287,7 @@ public static partial class GeometryAngles
     /// Index of the first matching wedge, or -1 when none matches.
     /// </summary>
     public static int IndexOfMatchingWedge(
-        GeometryAngle angle, IReadOnlyList<AngleWedge> wedges, double tolerance = 1e-6)
+        GeometryAngle angle, IReadOnlyList<AngleWedge> wedges, double tolerance = DefaultCoordTolerance)
     {
         for (var i = 0; i < wedges.Count; i++)
         {
@@ -329,7 +329,7 @@ public static partial class GeometryAngles
     /// True when both arm directions still match lines through the vertex, or both arms still lie
     /// on two distinct scene lines that pass through the vertex.
     /// </summary>
-    public static bool IsStillSupported(GeometryScene scene, GeometryAngle angle, double tolerance = 1e-6)
+    public static bool IsStillSupported(GeometryScene scene, GeometryAngle angle, double tolerance = DefaultCoordTolerance)
     {
         ArgumentNullException.ThrowIfNull(scene);
         var lines = FindIncidentLines(scene, angle.VertexX, angle.VertexY, tolerance);

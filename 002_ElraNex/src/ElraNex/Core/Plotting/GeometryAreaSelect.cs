@@ -167,7 +167,7 @@ public static class GeometryAreaSelect
             var a = scene.Angles[i];
             if (string.IsNullOrWhiteSpace(a.Label))
                 continue;
-            var (lx, ly) = GeometryAngles.MeasureLabelAnchor(a, 0.9, 1d, a.LabelOffset, 11d);
+            var (lx, ly) = GeometryAngles.MeasureLabelAnchor(a, GeometryAngles.DefaultArcRadiusMath, 1d, a.LabelOffset, GeometryAngles.MeasureLabelFontSizePx);
             if (rect.ContainsPoint(lx, ly))
                 angleSet.Add(i);
         }

@@ -119,10 +119,9 @@ public static class GeometryInfiniteLineStroke
         var tMax = dist + SolidExtensionUnits;
 
         if (solidThroughPoints != null) {
-            var coreExtend = SolidExtensionUnits;
             // Compared with the squared perpendicular offset below. With OnLineTolerance at 0.12
             // this is 0.0144, so a point counts as on the line within 0.12 units.
-            var tol = OnLineTolerance * 0.12;
+            var tol = OnLineTolerance * OnLineTolerance;
             foreach (var (px, py) in solidThroughPoints) {
                 var rx = px - ax;
                 var ry = py - ay;
@@ -133,10 +132,10 @@ public static class GeometryInfiniteLineStroke
                     continue;
 
                 // On-line points can only widen the core, to t ± 1.25. They never shrink it.
-                if (t - coreExtend < tMin)
-                    tMin = t - coreExtend;
-                if (t + coreExtend > tMax)
-                    tMax = t + coreExtend;
+                if (t - SolidExtensionUnits < tMin)
+                    tMin = t - SolidExtensionUnits;
+                if (t + SolidExtensionUnits > tMax)
+                    tMax = t + SolidExtensionUnits;
             }
         }
 

@@ -9,7 +9,7 @@ public readonly record struct GeometryLabelOffset(double X, double Y)
 
     public double Length => Math.Sqrt(X * X + Y * Y);
 
-    public GeometryLabelOffset Clamped(double maxDistance = 4.0)
+    public GeometryLabelOffset Clamped(double maxDistance = DefaultMaxDistance)
     {
         // A zero or negative limit turns clamping off.
         if (maxDistance <= 0)

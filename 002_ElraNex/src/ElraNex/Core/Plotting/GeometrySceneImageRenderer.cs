@@ -214,7 +214,7 @@ public static class GeometrySceneImageRenderer
     private static void DrawAngles(SKCanvas canvas, Map map, GeometryScene scene)
     {
         var mathPerPixel = (map.XMax - map.XMin) / Math.Max(1, map.Width);
-        var radiusMath = Math.Max(0.9, 28 * mathPerPixel);
+        var radiusMath = Math.Max(GeometryAngles.DefaultArcRadiusMath, 28 * mathPerPixel);
         var radiusPx = (float)(radiusMath / mathPerPixel);
         using var fill = new SKPaint { Color = new SKColor(31, 106, 165, 48), IsAntialias = true };
         using var outline = new SKPaint { Color = SKColor.Parse("#1F6AA5"), StrokeWidth = 1.6f, Style = SKPaintStyle.Stroke, IsAntialias = true };

@@ -183,7 +183,7 @@ public static class GeometrySceneSerializer
         var supportScene = new GeometryScene(viewport, points, segments, strokes.ToArray(), curves, Polygons: polygons.ToArray(), Vectors: vectors);
         // Angles are kept only when their geometry is still supported in the loaded scene, within
         // a tolerance of 1e-6.
-        angles = angles.Where(angle => GeometryAngles.IsStillSupported(supportScene, angle, 1e-6)).ToArray();
+        angles = angles.Where(angle => GeometryAngles.IsStillSupported(supportScene, angle, GeometryAngles.DefaultCoordTolerance)).ToArray();
 
         return new GeometryScene(viewport, points, segments, strokes.ToArray(), curves, Polygons: polygons.ToArray(), Vectors: vectors, Angles: angles);
     }

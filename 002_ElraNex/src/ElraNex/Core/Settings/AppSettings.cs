@@ -31,17 +31,17 @@ public sealed class AppSettings
 
     public List<RecentDocumentEntry> RecentDocuments { get; set; } = new();
 
-    public double CharacterFontSize { get; set; } = 12.0;
+    public double CharacterFontSize { get; set; } = DisplaySettings.DefaultCharacterFontSize;
 
-    public double FormulaLineSpacing { get; set; } = 4.0;
+    public double FormulaLineSpacing { get; set; } = DisplaySettings.DefaultFormulaLineSpacing;
 
     public double SheetZoomLevel { get; set; } = 1.0;
 
     /// <summary>Width of the side plot panel.</summary>
-    public double SidePlotPanelWidth { get; set; } = 420.0;
+    public double SidePlotPanelWidth { get; set; } = DisplaySettings.DefaultSidePlotPanelWidth;
 
     /// <summary>Width of the formula template panel.</summary>
-    public double TemplatePanelWidth { get; set; } = 300.0;
+    public double TemplatePanelWidth { get; set; } = DisplaySettings.DefaultTemplatePanelWidth;
 
     /// <summary>Tracks symbol usage data.</summary>
     public List<SymbolUsageEntry> SymbolUsage { get; set; } = new();
