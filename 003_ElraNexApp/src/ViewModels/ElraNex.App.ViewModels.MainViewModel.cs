@@ -231,7 +231,7 @@ public partial class MainViewModel
     /// fallback.
     /// </summary>
     private Avalonia.Platform.Storage.IStorageProvider? ResolveStorageProvider(Window? dialogWindow)
-        => ((TopLevel?)dialogWindow)?.StorageProvider ?? StorageProvider;
+        => dialogWindow?.StorageProvider ?? StorageProvider;
 
     private async Task ShowTransferMessageAsync(Window? dialogWindow, string message)
     {

@@ -28,7 +28,7 @@ namespace ElraNex.App.ViewModels;
 public partial class MainViewModel : ViewModelBase
 {
     private sealed record ClipboardImageResult(
-        (byte[] Pixels, string ContentType)? Image,
+        (byte[] Bytes, string Extension)? Image,
         string? Problem);
 
     private readonly record struct DrawPlacement(double X, double Y, bool JoinedExistingEndpoint)
@@ -57,7 +57,7 @@ private async Task CutToClipboardAsync()
             StatusText = Localizer.T("Msg.Niente_da_copiare_seleziona_testo_o_una_formula");
             return;
         }
-        var clipboard = (DialogOwner as TopLevel)?.Clipboard;
+        var clipboard = DialogOwner?.Clipboard;
         if (clipboard is null)
         {
             StatusText = Localizer.T("Msg.Copia_appunti_non_accessibili_dal_sistema");

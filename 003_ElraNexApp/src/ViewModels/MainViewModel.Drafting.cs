@@ -47,13 +47,13 @@ public partial class MainViewModel
         // gives (false, true). An empty selection gives (false, false).
         if (SelectionActsAsOneUnit())
         {
-            var any = false;
+            var anyLocked = false;
             var anyUnlocked = false;
             foreach (var locked in EnumerateMultiSelectionLockStates())
             {
                 if (locked)
                 {
-                    any = true;
+                    anyLocked = true;
                 }
                 else
                 {
@@ -61,12 +61,12 @@ public partial class MainViewModel
                 }
             }
 
-            if (any && anyUnlocked)
+            if (anyLocked && anyUnlocked)
             {
                 return (true, false);
             }
 
-            return (Lock: anyUnlocked, Unlock: any);
+            return (Lock: anyUnlocked, Unlock: anyLocked);
         }
 
         // Outside one-unit mode a mixed selection offers both entries; for example, a locked point
@@ -132,7 +132,7 @@ public partial class MainViewModel
             }
         }
 
-        // MULTI-ANGLE: anche gli angoli selezionati contano per lo stato di blocco
+        // Anche gli angoli selezionati contano per lo stato di blocco.
         foreach (var index in DrawSelectedAngleIndices)
         {
             if (index >= 0 && index < _drawAngles.Count)
@@ -174,7 +174,7 @@ public partial class MainViewModel
             return true;
         }
 
-        // SEL-FIX: la selezione multipla resta se il punto ne fa parte, come per i segmenti/curve.
+        // La selezione multipla resta se il punto ne fa parte, come per i segmenti/curve.
         if (HasDrawMultiSelection && DrawSelectedPointIndices.Contains(index))
         {
             DrawSelectedPointIndex = index;
@@ -241,7 +241,7 @@ public partial class MainViewModel
             }
         }
 
-        // MULTI-ANGLE: anche gli angoli selezionati si bloccano/sbloccano
+        // Anche gli angoli selezionati si bloccano/sbloccano.
         if (DrawSelectedAngleIndex is { } angleIndex
             && angleIndex >= 0 && angleIndex < _drawAngles.Count)
         {
@@ -266,7 +266,7 @@ public partial class MainViewModel
             return;
         }
 
-        // VELOCITÀ: lo stato blocco vive nei modelli — nessun riavvolgimento del documento completo
+        // Per velocità: lo stato blocco vive nei modelli — nessun riavvolgimento del documento completo
         PublishDrawScene();
         DeleteSelectedDrawCurveCommand.NotifyCanExecuteChanged();
         DeleteSelectedDrawPointCommand.NotifyCanExecuteChanged();
@@ -308,7 +308,7 @@ public partial class MainViewModel
             yield return _drawStrokes[strokeIndex].Locked;
         }
 
-        // MULTI-ANGLE: l'angolo selezionato va incluso per far apparire il
+        // L'angolo selezionato va incluso per far apparire il
         // menù di blocco/sblocco.
         if (DrawSelectedAngleIndex is { } angleIndex
             && angleIndex >= 0 && angleIndex < _drawAngles.Count)
@@ -641,7 +641,7 @@ public partial class MainViewModel
             : Localizer.Tf("Draw.MoveTo", pointName, FormatCoord(x), FormatCoord(y));
         RefreshIntersectionPoints();
 
-        // VELOCITÀ: solo scena, niente serializzazione a ogni movimento del puntatore
+        // Per velocità: solo scena, niente serializzazione a ogni movimento del puntatore
         PublishDrawScene();
     }
 
@@ -736,10 +736,10 @@ public partial class MainViewModel
         // Runs after both the join path and the snap path.
         RefreshIntersectionPoints();
         PruneUnsupportedAngles();
-        // VELOCITÀ: un solo rendering per il completamento dello spostamento
+        // Per velocità: un solo rendering per il completamento dello spostamento
         PublishDrawScene();
         NotifyDrawHistoryCommands();
-        ((IRelayCommand)ClearDrawCommand).NotifyCanExecuteChanged();
+        ClearDrawCommand.NotifyCanExecuteChanged();
         InsertDrawIntoSheetCommand.NotifyCanExecuteChanged();
         DeleteSelectedDrawCurveCommand.NotifyCanExecuteChanged();
         OnPropertyChanged(nameof(HasDrawSelectedCurve));
@@ -837,7 +837,7 @@ public partial class MainViewModel
             // Lasciare sulla griglia significa unirsi a un estremo dello stesso angolo.
             // Anche se la cattura morbida del tocco non lo avesse evidenziato, i due punti
             // sono già sovrapposti: è l'unica scelta capace di chiudere per davvero il
-            // percorso selezionato (GEO-LINEWELD-GRID).
+            // percorso selezionato.
             var sameGridCorner = PointsEqual(candidate.X, candidate.Y, snappedX, snappedY);
             // Distance is measured from the unsnapped pointer, so among several candidates the one
             // nearest the finger wins, even for grid-corner matches. Ties keep the lowest index.

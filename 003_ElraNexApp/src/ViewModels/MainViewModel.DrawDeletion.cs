@@ -929,14 +929,12 @@ public partial class MainViewModel : ViewModelBase
         title ??= Localizer.T("Dialog.Confirm");
         if (DialogOwner is not null)
         {
-            var accepted = await ConfirmDialog.ShowYesNoAsync(DialogOwner, message, title, null, null, 380d);
-            return accepted;
+            return await ConfirmDialog.ShowYesNoAsync(DialogOwner, message, title, null, null, 380d);
         }
 
         if (AppHost.UsesOverlayDialogs && ModalHost is not null)
         {
-            var accepted = await ConfirmDialog.ShowYesNoOverlayAsync(ModalHost, message, title, null, null, 380d);
-            return accepted;
+            return await ConfirmDialog.ShowYesNoOverlayAsync(ModalHost, message, title, null, null, 380d);
         }
 
         return null;

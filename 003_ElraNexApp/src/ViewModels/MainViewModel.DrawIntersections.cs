@@ -182,7 +182,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Indices shift once intersections are removed and rebuilt, so a selected intersection is
         // remembered by position and label and looked up again at the end.
-        var editorFocused = false;
+        var hadSelectedIntersection = false;
         var selX = 0d;
         var selY = 0d;
         var selLabel = string.Empty;
@@ -190,7 +190,7 @@ public partial class MainViewModel : ViewModelBase
         if (selIndex is { } sel && sel >= 0 && sel < _drawPoints.Count
             && _drawPoints[sel].Role == GeometryPointRole.Intersection)
         {
-            editorFocused = true;
+            hadSelectedIntersection = true;
             selX = _drawPoints[sel].X;
             selY = _drawPoints[sel].Y;
             selLabel = _drawPoints[sel].Label ?? string.Empty;
@@ -220,9 +220,9 @@ public partial class MainViewModel : ViewModelBase
         }
 
         var hits = new List<GeometryPoint>();
-        var nextKeys = GeometryIntersections.Collect(
+        var collected = GeometryIntersections.Collect(
             _drawCurves, edges, DrawShowCartesianPlane);
-        foreach (var h in nextKeys)
+        foreach (var h in collected)
         {
             hits.Add(new GeometryPoint(h.X, h.Y, string.Empty, null, GeometryPointRole.Intersection,
                 false, null, h.Keys));
@@ -260,7 +260,7 @@ public partial class MainViewModel : ViewModelBase
 
         AbsorbHiddenIntersections();
 
-        if (!editorFocused)
+        if (!hadSelectedIntersection)
         {
             return;
         }
@@ -478,7 +478,7 @@ public partial class MainViewModel : ViewModelBase
         List<GeometrySegment> edgeList)
     {
         // Chiavi delle intersezioni attualmente visibili.
-        var edgeKeys = new HashSet<string>(StringComparer.Ordinal);
+        var visibleKeys = new HashSet<string>(StringComparer.Ordinal);
         // Keys are '|'-separated parts. Empty parts are ignored here and in SharesVisibleKey.
         foreach (var p in _drawPoints)
         {
@@ -495,7 +495,7 @@ public partial class MainViewModel : ViewModelBase
                     continue;
                 }
 
-                edgeKeys.Add(part);
+                visibleKeys.Add(part);
             }
         }
 
@@ -507,7 +507,7 @@ public partial class MainViewModel : ViewModelBase
         {
             // Axis hits that share any key part with a visible intersection are not parked.
             if (!GeometryIntersections.IsAxisKey(h.Keys)
-                || SharesVisibleKey(h.Keys, edgeKeys))
+                || SharesVisibleKey(h.Keys, visibleKeys))
             {
                 continue;
             }

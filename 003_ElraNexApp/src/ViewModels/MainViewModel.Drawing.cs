@@ -66,14 +66,12 @@ public partial class MainViewModel
         if (kind == GeometryCurveKind.Parabola
             && moved != null)
         {
-            var h = GeometryCurveFitter.RebuildParabolaFromHandle(_drawCurves[index], movedRole, (moved.Value.X, moved.Value.Y));
-            rebuilt = h;
+            rebuilt = GeometryCurveFitter.RebuildParabolaFromHandle(_drawCurves[index], movedRole, (moved.Value.X, moved.Value.Y));
         }
         else if (kind == GeometryCurveKind.Sinusoid
                  && moved != null)
         {
-            var h = GeometryCurveFitter.RebuildSinusoidFromHandle(_drawCurves[index], movedRole, (moved.Value.X, moved.Value.Y));
-            rebuilt = h;
+            rebuilt = GeometryCurveFitter.RebuildSinusoidFromHandle(_drawCurves[index], movedRole, (moved.Value.X, moved.Value.Y));
         }
         else
         {

@@ -259,8 +259,7 @@ public partial class MainViewModel
         // Prefisso c: sistema con n righe (es. "c3").
         if (value.StartsWith('c') || value.StartsWith('C'))
         {
-            var spec = value;
-            if (int.TryParse(spec[1..], out var lines) && lines > 0)
+            if (int.TryParse(value[1..], out var lines) && lines > 0)
             {
                 _editor.InsertSystem(lines);
                 return;
@@ -274,8 +273,7 @@ public partial class MainViewModel
         {
             open = '[';
             close = ']';
-            var prefixed = value;
-            value = prefixed[1..];
+            value = value[1..];
         }
 
         // Accepts 'x', 'X' or '×' as separator: "2×3" is 2 rows by 3 columns. Any other shape,
@@ -648,7 +646,7 @@ public partial class MainViewModel
     private string BuildExportSuggestedFileName(string extension)
     {
         // An unsaved document takes its name from metadata. A saved one reuses its file name, so
-        // "Notes.mst" with "docx" gives "Notes.docx". A leading dot on the extension is removed to
+        // "Notes.smate" with "docx" gives "Notes.docx". A leading dot on the extension is removed to
         // avoid "Notes..docx".
         var baseName = string.IsNullOrWhiteSpace(_documentPath)
             ? DocumentFileNames.BuildBaseName(_editor.Document.Metadata)

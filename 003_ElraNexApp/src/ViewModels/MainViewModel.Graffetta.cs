@@ -535,11 +535,11 @@ public partial class MainViewModel
 
     [RelayCommand]
     private void EnlargeGraffettaAnswer()
-        => GraffettaAnswerFontSize = Math.Min(GraffettaFontMax, GraffettaAnswerFontSize + 2);
+        => GraffettaAnswerFontSize = Math.Min(GraffettaFontMax, GraffettaAnswerFontSize + GraffettaFontStep);
 
     [RelayCommand]
     private void ShrinkGraffettaAnswer()
-        => GraffettaAnswerFontSize = Math.Max(GraffettaFontMin, GraffettaAnswerFontSize - 2);
+        => GraffettaAnswerFontSize = Math.Max(GraffettaFontMin, GraffettaAnswerFontSize - GraffettaFontStep);
 
     /// <summary>
     /// Also gates the Ask command while a request or preparation holds IsGraffettaBusy.

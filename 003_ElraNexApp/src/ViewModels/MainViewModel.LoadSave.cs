@@ -158,24 +158,24 @@ public partial class MainViewModel : ViewModelBase
 
     private void ApplyDisplaySettingsFromStore(bool rebuild)
     {
-        var (height, spacing) = AppSettingsStore.GetDisplaySettings();
-        ApplyDisplaySettings(height, spacing, rebuild);
+        var (fontSize, spacing) = AppSettingsStore.GetDisplaySettings();
+        ApplyDisplaySettings(fontSize, spacing, rebuild);
     }
 
     private void ApplyDisplaySettings(double characterFontSize, double formulaLineSpacing, bool rebuild)
     {
         // Values are normalized before they reach the shared renderer and typography settings,
         // which all documents read.
-        var h = DisplaySettings.NormalizeCharacterFontSize(characterFontSize);
+        var fontSize = DisplaySettings.NormalizeCharacterFontSize(characterFontSize);
         var spacing = DisplaySettings.NormalizeFormulaLineSpacing(formulaLineSpacing);
 
-        FormulaRenderer.CurrentFontSize = h;
-        TextTypography.DefaultFontSizePx = h;
+        FormulaRenderer.CurrentFontSize = fontSize;
+        TextTypography.DefaultFontSizePx = fontSize;
         FormulaLineSpacing = spacing;
         // The selected text size follows the default only when not in title size. The 0.01
         // tolerance avoids a property change for rounding noise.
-        if (!IsTitleSize && Math.Abs(SelectedTextFontSize - h) > 0.01)
-            SelectedTextFontSize = h;
+        if (!IsTitleSize && Math.Abs(SelectedTextFontSize - fontSize) > 0.01)
+            SelectedTextFontSize = fontSize;
 
         // Without rebuild, existing lines keep their old layout until the next refresh.
         if (rebuild)

@@ -184,7 +184,7 @@ public partial class MainViewModel
             return;
         }
 
-        var clipboard = DialogOwner is TopLevel tl ? tl.Clipboard : null;
+        var clipboard = DialogOwner?.Clipboard;
         if (clipboard is null)
         {
             StatusText = Localizer.T("Msg.Copia_appunti_non_accessibili_dal_sistema");
@@ -231,7 +231,7 @@ public partial class MainViewModel
                 return;
             }
 
-            var clipboard = DialogOwner is TopLevel tl ? tl.Clipboard : null;
+            var clipboard = DialogOwner?.Clipboard;
             if (clipboard is null)
             {
                 StatusText = Localizer.T("Msg.Incolla_appunti_non_accessibili_dal_sistema");
@@ -631,11 +631,11 @@ public partial class MainViewModel
     /// </summary>
     private async Task<ClipboardImageResult> TryReadClipboardImageAsync()
     {
-        var clipboard = DialogOwner is TopLevel tlImg ? tlImg.Clipboard : null;
+        var clipboard = DialogOwner?.Clipboard;
         if (clipboard is null)
             return new ClipboardImageResult(null, Localizer.T("Status.ClipboardInaccessible"));
 
-        string? bitmapError = null;
+        string? firstError = null;
         Bitmap? bitmap = null;
         try
         {
@@ -650,12 +650,12 @@ public partial class MainViewModel
                 if (bytes.Length > 0)
                     return new ClipboardImageResult((bytes, ".png"), null);
 
-                bitmapError = Localizer.T("Status.ClipboardImageEmpty");
+                firstError = Localizer.T("Status.ClipboardImageEmpty");
             }
         }
         catch (Exception ex)
         {
-            bitmapError = Localizer.Tf("Status.ClipboardImageReadFailed", ex.Message);
+            firstError = Localizer.Tf("Status.ClipboardImageReadFailed", ex.Message);
         }
         finally
         {
@@ -698,7 +698,7 @@ public partial class MainViewModel
         catch (Exception ex)
         {
             // Keeps any earlier bitmap error; this message is used only if none was recorded.
-            bitmapError ??= Localizer.Tf("Status.ClipboardFileReadFailed", ex.Message);
+            firstError ??= Localizer.Tf("Status.ClipboardFileReadFailed", ex.Message);
         }
 
         try
@@ -722,10 +722,10 @@ public partial class MainViewModel
         }
         catch (Exception ex)
         {
-            bitmapError ??= Localizer.Tf("Status.ClipboardTextReadFailed", ex.Message);
+            firstError ??= Localizer.Tf("Status.ClipboardTextReadFailed", ex.Message);
         }
 
-        return new ClipboardImageResult(null, bitmapError ?? Localizer.T("Status.ClipboardNoImage"));
+        return new ClipboardImageResult(null, firstError ?? Localizer.T("Status.ClipboardNoImage"));
     }
 
     /// <summary>

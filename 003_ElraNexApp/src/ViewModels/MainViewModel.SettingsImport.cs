@@ -49,10 +49,10 @@ public partial class MainViewModel : ViewModelBase
             string text;
             // The whole file is read into memory and decoded as UTF-8 before parsing.
             await using (var stream = await picked[0].OpenReadAsync().ConfigureAwait(true))
-            using (var reader = new MemoryStream())
+            using (var buffer = new MemoryStream())
             {
-                await stream.CopyToAsync(reader).ConfigureAwait(true);
-                text = Encoding.UTF8.GetString(reader.ToArray());
+                await stream.CopyToAsync(buffer).ConfigureAwait(true);
+                text = Encoding.UTF8.GetString(buffer.ToArray());
             }
 
             var error = ElraNex.Core.Settings.SettingsTransfer.TryParse(text, out var file);

@@ -18,8 +18,6 @@ using SkiaSharp;
 using AvaloniaImage = Avalonia.Controls.Image;
 using AvaloniaPixelPoint = Avalonia.PixelPoint;
 using AvaloniaPoint = Avalonia.Point;
-using StoneColor = System.Drawing.Color;
-using StonePoint = System.Drawing.Point;
 using ElraNex.App.Controls;
 using ElraNex.App.Localization;
 using ElraNex.App.Services;
@@ -654,7 +652,7 @@ public partial class MainViewModel : ViewModelBase
 
             var ensure = await OcrEnsureService.EnsureOllamaAsync(
                 progress: null,
-                onDownloadRequested: (OcrDownloadConsentAsync)ConfirmInstallOllamaAsync,
+                onDownloadRequested: ConfirmInstallOllamaAsync,
                 cancellationToken: cts.Token).ConfigureAwait(true);
 
             // Once the ensure call returns, the mode is pinned whatever the result. The outcome
@@ -725,11 +723,11 @@ public partial class MainViewModel : ViewModelBase
         var runtime = "StoneMate";
         // Only RuntimeAndModel asks to install both. Any other value produces the model-only
         // message.
-        var need2 = need == OllamaDownloadNeed.RuntimeAndModel
+        var what = need == OllamaDownloadNeed.RuntimeAndModel
             ? Localizer.Tf("Ocr.InstallRuntimeAndModel", runtime, model)
             : Localizer.Tf("Ocr.InstallModelOnly", runtime, model);
         var message =
-            Localizer.Tf("Ocr.AuthorizeBody", model, need2);
+            Localizer.Tf("Ocr.AuthorizeBody", model, what);
 
         IsOcrUiLocked = true;
         try

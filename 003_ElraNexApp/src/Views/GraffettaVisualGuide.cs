@@ -333,7 +333,7 @@ sealed class GraffettaVisualGuide : IDisposable
         // Hide the home mascot while the guiding one is out, so only one is visible. Opacity is
         // restored when the target is lost and in Dispose.
         if (_home is not null) _home.Opacity = 0;
-        var graph = new Rect(point, size);
+        var targetRect = new Rect(point, size);
         Rect? bubbleRect = null;
         if (_view.GetVisualDescendants().OfType<Border>().FirstOrDefault(b => b.Name == "MateBubble") is { IsEffectivelyVisible: true } bubble
             && TryGetOverlayPoint(bubble, out var bubblePoint, out var bubbleSize))
@@ -349,7 +349,7 @@ sealed class GraffettaVisualGuide : IDisposable
         // would cover the target or the speech bubble.
         var approaches = new Approach[]
         {
-            new(new Point(point.X + size.Width + gap, centerY), new Point(28, HandOffsetY), new Point(-1, 0)), // right of graph, Mate approaches leftward
+            new(new Point(point.X + size.Width + gap, centerY), new Point(28, HandOffsetY), new Point(-1, 0)), // right of target, Mate approaches leftward
             new(new Point(point.X - gap, centerY), new Point(100, HandOffsetY), new Point(1, 0)), // left, approaches rightward
             new(new Point(centerX, point.Y + size.Height + gap), new Point(64, 8), new Point(0, -1)), // below, approaches upward
             new(new Point(centerX, point.Y - gap), new Point(64, 120), new Point(0, 1)), // above, approaches downward
@@ -368,7 +368,7 @@ sealed class GraffettaVisualGuide : IDisposable
             var mateArea = new Rect(pos, new Size(mateWidth, mateHeight));
             // This check runs after clamping, so a side that the clamp pushes back onto the target
             // is rejected.
-            if (mateArea.Intersects(graph)) continue;
+            if (mateArea.Intersects(targetRect)) continue;
             if (bubbleRect is { } br && mateArea.Intersects(br)) continue;
             chosen = a;
             chosenPos = pos;
@@ -401,10 +401,9 @@ sealed class GraffettaVisualGuide : IDisposable
         // Grip covers the first part of the shaft at Mate's hand.
         _grip.StartPoint = grip;
         _grip.EndPoint = new Point(grip.X + approach.Dir.X * 12, grip.Y + approach.Dir.Y * 12);
-        const double tipSize = WandTipSize;
         // The star is drawn centred in a WandTipSize square, so offsetting by half a side puts its
         // centre on the wand's end.
-        double tx = wandEnd.X - tipSize / 2, ty = wandEnd.Y - tipSize / 2;
+        double tx = wandEnd.X - WandTipSize / 2, ty = wandEnd.Y - WandTipSize / 2;
         Canvas.SetLeft(_tipGlow, tx);
         Canvas.SetTop(_tipGlow, ty);
         Canvas.SetLeft(_tip, tx);

@@ -259,10 +259,9 @@ public partial class MainView : UserControl
     {
         if (_vm is null)
             return;
-        var opened = e.PointIndex;
         // The control keeps dragging whatever index the view model returns. Its own hit index is
         // only passed in.
-        e.PointIndex = _vm.BeginDrawPointMove(e.X, e.Y, e.HitTolerancePlot, opened);
+        e.PointIndex = _vm.BeginDrawPointMove(e.X, e.Y, e.HitTolerancePlot, e.PointIndex);
     }
 
     private void OnDrawPointMoving(object? sender, GeometryDrawPointMoveEventArgs e)
@@ -340,8 +339,7 @@ public partial class MainView : UserControl
     {
         if (_vm is null)
             return;
-        var opened = e.CurveIndex;
-        e.CurveIndex = _vm.BeginDrawCurveMove(e.X, e.Y, e.HitTolerancePlot, opened);
+        e.CurveIndex = _vm.BeginDrawCurveMove(e.X, e.Y, e.HitTolerancePlot, e.CurveIndex);
     }
 
     private void OnDrawCurveMoving(object? sender, GeometryDrawCurveMoveEventArgs e)
@@ -359,8 +357,7 @@ public partial class MainView : UserControl
     {
         if (_vm is null)
             return;
-        var opened = e.StrokeIndex;
-        e.StrokeIndex = _vm.BeginDrawStrokeMove(e.X, e.Y, e.HitTolerancePlot, opened);
+        e.StrokeIndex = _vm.BeginDrawStrokeMove(e.X, e.Y, e.HitTolerancePlot, e.StrokeIndex);
     }
 
     private void OnDrawStrokeMoving(object? sender, GeometryDrawStrokeMoveEventArgs e)

@@ -453,21 +453,21 @@ public partial class MainView : UserControl
         // anchor, so mouse menus use default placement.
         if (hasPoint || e.TryGetPosition(plane, out point))
         {
-            var label = plane.HitTestLabel(point, out int li, out double ld);
+            var label = plane.HitTestLabel(point, out int labelIndex, out double labelDistance);
             // A label yields to a point that lies closer to the press.
             bool pointWins = plane.TryMeasureNearestPointDistancePx(point, out var pointDist)
                            && label != GeometryLabelTargetKind.None
-                           && GeometryDrawHitRules.PreferFirstWhenCloser(pointDist, ld);
+                           && GeometryDrawHitRules.PreferFirstWhenCloser(pointDist, labelDistance);
             // The hit tests run in a fixed order: label, preferred angle, point, style, any angle,
             // then geometry. The first one that matches opens its menu.
             if (label != GeometryLabelTargetKind.None && !pointWins)
             {
-                OpenDrawLabelMenu(plane, label, li, hasPoint ? point : null);
+                OpenDrawLabelMenu(plane, label, labelIndex, hasPoint ? point : null);
                 e.Handled = true;
                 return;
             }
-            int angleColumn = plane.HitTestAngleIndex(point, out double angleLabelDist);
-            if (angleColumn >= 0
+            int angleIndex = plane.HitTestAngleIndex(point, out double angleLabelDist);
+            if (angleIndex >= 0
                  && plane.TryGetMathPoint(point, out _, out _, out var mathTolerance))
             {
                 plane.TryMeasureNearestPointDistanceMath(point, out var pointMathDist, out _);
@@ -479,7 +479,7 @@ public partial class MainView : UserControl
                         || GeometryDrawHitRules.PreferAngleOverEdge(
                             angleLabelDist, edgeDist)))
                 {
-                    OpenDrawAngleMenu(plane, angleColumn, hasPoint ? point : null);
+                    OpenDrawAngleMenu(plane, angleIndex, hasPoint ? point : null);
                     e.Handled = true;
                     return;
                 }
@@ -500,9 +500,9 @@ public partial class MainView : UserControl
             }
             // An angle that lost to a point or edge above still gets its menu when nothing else
             // was hit.
-            if (angleColumn >= 0)
+            if (angleIndex >= 0)
             {
-                OpenDrawAngleMenu(plane, angleColumn, hasPoint ? point : null);
+                OpenDrawAngleMenu(plane, angleIndex, hasPoint ? point : null);
                 e.Handled = true;
                 return;
             }

@@ -230,12 +230,11 @@ private void OpenLineContextMenu(int lineIndex)
             var sheetOrigin = sheet.TranslatePoint(new Point(0, 0), sheetBorder);
             if (sheetOrigin is { } origin)
             {
-                double dy = origin.Y;
                 double spacing = sheet.Spacing;
                 var inserts = new List<(int Index, double Height)>();
                 // The cursor starts at the sheet's offset inside SheetBorder, so page boundaries
                 // are counted from the border's top.
-                double cursor = dy;
+                double cursor = origin.Y;
 
                 for (int i = 0; i < sheet.Children.Count; i++)
                 {

@@ -193,7 +193,7 @@ public partial class MainView : UserControl
             {
                 // With an area or multi selection, the kinds are tried in order: curve, edge,
                 // angle, point. The || stops at the first delete that succeeds.
-                bool deleted = _vm.TryDeleteSelectedDrawCurve()
+                _ = _vm.TryDeleteSelectedDrawCurve()
                     || _vm.TryDeleteSelectedDrawEdge()
                     || _vm.TryDeleteSelectedDrawAngle()
                     || _vm.TryDeleteSelectedDrawPoint();
@@ -271,14 +271,10 @@ public partial class MainView : UserControl
             }
         }
 
-        var drawCtrl = e.KeyModifiers.HasFlag(KeyModifiers.Control);
-        var drawShift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-        var drawAlt = e.KeyModifiers.HasFlag(KeyModifiers.Alt);
-
         // Ctrl+Shift+Z — إعادة
 
-        if (drawCtrl
-            && drawShift
+        if (ctrl
+            && shift
             && e.Key == Key.Z)
         {
             // This is checked before the shortcut table, so Ctrl+Shift+Z redoes whatever the

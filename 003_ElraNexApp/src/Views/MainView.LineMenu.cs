@@ -38,7 +38,7 @@ public partial class MainView : UserControl
         // The window is measured from the first release, not the first press. A release at t and a
         // second press at t+300 ms opens the editor; at t+500 ms the press just starts a new tap.
         if (_sheetGraphEditArmLine == row
-            && System.Diagnostics.Stopwatch.GetElapsedTime(_sheetGraphEditArmTimestamp).TotalMilliseconds <= 450)
+            && System.Diagnostics.Stopwatch.GetElapsedTime(_sheetGraphEditArmTimestamp).TotalMilliseconds <= SheetGraphEditDoubleTapMs)
         {
             _sheetGraphEditArmLine = -1;
             _sheetGraphEditPressLine = -1;

@@ -684,7 +684,7 @@ public partial class MainView : UserControl
         {
             _vm.Editor.EndFormulaPointerSelection();
             // Capture is released only if this view holds it.
-            if (e.Pointer.Captured == (object)this)
+            if (e.Pointer.Captured == this)
                 e.Pointer.Capture(null);
             return;
         }
@@ -692,7 +692,7 @@ public partial class MainView : UserControl
         // When a text drag is active, capture is released further down instead, together with
         // ending the selection.
         if ((releasedFormulaLineDrag || releasedTextLineDrag)
-            && e.Pointer.Captured == (object)this
+            && e.Pointer.Captured == this
             && !_textDragSelecting)
             e.Pointer.Capture(null);
 
@@ -704,7 +704,7 @@ public partial class MainView : UserControl
         _textDragPendingEdge = false;
         _vm?.Editor.EndTextPointerSelection();
 
-        if (e.Pointer.Captured == (object)this)
+        if (e.Pointer.Captured == this)
             e.Pointer.Capture(null);
     }
 }

@@ -361,7 +361,7 @@ public partial class MainView : UserControl
             TouchSlotTolerance,
             TouchFilledSlotTolerance,
             TouchSlotMinScreenHeight,
-            6,
+            TouchSlotAmbiguityMargin,
             zoomedOut);
         if (picked.Slot is null)
             return;
@@ -511,9 +511,9 @@ public partial class MainView : UserControl
             : null;
         // A graph line that shows no formula renderer is treated as a media tap even off the
         // image.
-        var graph = tappedLine is { HasGraph: true }
+        var graphLineWithoutFormula = tappedLine is { HasGraph: true }
             && !LineVisualRules.ShouldShowFormulaRenderer(tappedLine);
-        var graphMediaTap = _touchPressOnGraphMedia || graph;
+        var graphMediaTap = _touchPressOnGraphMedia || graphLineWithoutFormula;
         var ambiguousSlot = !graphMediaTap && _touchSlotAmbiguous && _touchSlotTarget is { } ambiguous
             ? ambiguous
             : (RowNode?)null;

@@ -17,7 +17,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using AvaloniaAnimation = Avalonia.Animation.Animation;
-using AvaloniaEasing = Avalonia.Animation.Easings.CubicEaseOut;
 
 namespace ElraNex.App.Views;
 

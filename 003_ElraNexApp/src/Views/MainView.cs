@@ -48,7 +48,7 @@ public partial class MainView : UserControl
             Margin = new Thickness(4, 2, 2, 0),
             IsHitTestVisible = false
         };
-        var frictionStrip = new Border
+        var reorderHandle = new Border
         {
             Tag = lineIndex,
             Child = reorderDot,
@@ -59,9 +59,9 @@ public partial class MainView : UserControl
             Background = Brushes.Transparent,
             Cursor = new Cursor(StandardCursorType.SizeAll),
         };
-        frictionStrip.Classes.Add("sheetSection");
-        ToolTip.SetTip(frictionStrip, Localizer.T("Ui.Tip.DragRow"));
-        AttachLineReorderHandle(frictionStrip);
+        reorderHandle.Classes.Add("sheetSection");
+        ToolTip.SetTip(reorderHandle, Localizer.T("Ui.Tip.DragRow"));
+        AttachLineReorderHandle(reorderHandle);
 
         var kindMark = new TextBlock
         {
@@ -84,8 +84,8 @@ public partial class MainView : UserControl
             VerticalAlignment = VerticalAlignment.Stretch,
             Background = Brushes.Transparent,
         };
-        DockPanel.SetDock(frictionStrip, Dock.Top);
-        sectionRail.Children.Add(frictionStrip);
+        DockPanel.SetDock(reorderHandle, Dock.Top);
+        sectionRail.Children.Add(reorderHandle);
         DockPanel.SetDock(kindMark, Dock.Bottom);
         sectionRail.Children.Add(kindMark);
         // Must be registered before ApplyLineBorderChrome runs below, because ApplyLineKindMark
