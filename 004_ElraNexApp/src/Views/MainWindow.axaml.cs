@@ -381,10 +381,13 @@ public partial class MainWindow : Window
 			if (result is null || result.Length < 1)
 				return;
 
-			// The list is cleared before reading. If Read throws, the list stays empty or partly
-			// filled and the error goes to the message text.
+			// The file is read into a new list first. If Read throws, the current formulas stay as
+			// they were and the error goes to the message text.
+			var loaded = new System.Collections.ObjectModel.ObservableCollection<Formula>();
+			MateFileService.Read(result[0], loaded);
 			MainWindowViewModel.Instance.Formulas.Clear();
-			MateFileService.Read(result[0], MainWindowViewModel.Instance.Formulas!);
+			foreach (var formula in loaded)
+				MainWindowViewModel.Instance.Formulas.Add(formula);
 		}
 		catch (Exception message)
 		{

@@ -968,7 +968,7 @@ public partial class MainViewModel : ViewModelBase
                     body = DocumentParagraph.CreateTextThenEmpty(segments[0], segments[1]);
                     break;
                 default:
-                    body = DocumentParagraph.CreateTextThenEmpty(segments[0], segments[1], segments[2]);
+                    body = DocumentParagraph.CreateTextThenEmpty(segments);
                     break;
             }
 

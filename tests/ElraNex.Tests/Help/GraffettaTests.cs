@@ -55,6 +55,19 @@ public class GraffettaTests
         Assert.True(again.IsReady);
     }
 
+    [Fact]
+    public async Task A_cancelled_reply_ends_quietly()
+    {
+        using var cancel = new CancellationTokenSource();
+        cancel.Cancel();
+        var tokens = new List<string>();
+
+        await foreach (var token in new OllamaGraffettaLlm().StreamAsync(new GraffettaPrompt("Answer briefly.", "How do I save?"), cancel.Token))
+            tokens.Add(token);
+
+        Assert.Empty(tokens);
+    }
+
     private sealed class CountingLlm : IGraffettaLlm
     {
         public int Calls { get; private set; }

@@ -42,7 +42,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void DuplicateExpression()
     {
-        UndoEdit();
+        _editor.DuplicateLine();
     }
 
     [RelayCommand]
@@ -206,7 +206,7 @@ public partial class MainViewModel
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanUndoDraw))] private void UndoDraw() { if (_draw.Undo()) RefreshAfterDrawingChange(); RefreshDrawingState(); }
     [RelayCommand(CanExecute = nameof(CanRedoDraw))] private void RedoDraw() { if (_draw.Redo()) RefreshAfterDrawingChange(); RefreshDrawingState(); }
-    [RelayCommand(CanExecute = nameof(CanClearDraw))] private Task ClearDrawAsync() => ClearDrawAsync();
+    [RelayCommand(CanExecute = nameof(CanClearDraw))] private Task ClearDraw() => ClearDrawAsync();
     [RelayCommand(CanExecute = nameof(CanInsertDraw))] private void InsertDrawIntoSheet() => InsertDrawIntoCurrentSheet();
     [RelayCommand] private void EditDrawing() => EditCurrentDrawing();
     [RelayCommand] private void OpenGeoGebra() => OpenGeoGebraCurrentSource();
@@ -298,7 +298,7 @@ public partial class MainViewModel
     [RelayCommand] private void ApplySignChartLabel() => ApplySignChartSelectionLabel();
 
     [RelayCommand(CanExecute = nameof(CanUndoSignChart))] private void UndoSignChart() { if (_signChart.Undo()) RefreshAfterSignChartChange(); }
-    [RelayCommand(CanExecute = nameof(CanClearSignChart))] private Task ClearSignChartAsync() => ClearSignChartAsync();
+    [RelayCommand(CanExecute = nameof(CanClearSignChart))] private Task ClearSignChart() => ClearSignChartAsync();
     [RelayCommand(CanExecute = nameof(CanInsertSignChart))] private void InsertSignChartIntoSheet() => InsertSignChartIntoSheetDocument();
     [RelayCommand] private void EditSignChart() => EditCurrentSignChart();
 

@@ -5,10 +5,10 @@ namespace ElraNex.Core.Settings;
 /// </summary>
 public sealed class SettingsExportFile
 {
-    /// <summary>Serialization format of the file body.</summary>
-    public string Format { get; set; } = "json";
+    /// <summary>The settings-file id that <see cref="SettingsTransfer.TryParse"/> checks.</summary>
+    public string Format { get; set; } = SettingsTransfer.FormatId;
 
-    public int FormatVersion { get; set; } = 2;
+    public int FormatVersion { get; set; } = SettingsTransfer.CurrentFormatVersion;
 
     public string? AppVersion { get; set; }
 
